@@ -1,0 +1,522 @@
+namespace HEALER
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Data;
+    using System.Drawing;
+    using System.Windows.Forms;
+    using DevExpress.XtraEditors;
+    using ScottPlot;
+    using ScottPlot.Plottables;
+    using ScottPlot.TickGenerators;
+    using ScottPlot.WinForms;
+
+    public partial class ucChartNew : XtraUserControl
+    {
+        private void DrawJisuFullChart()
+        {
+            // Hide the old crosshairs before redrawing so a stale position is not shown.
+            // DrawJisuCandle clears each plot and adds new hidden ones anyway.
+            var plt1 = GetLastCrosshair(formsPlotPrice.Plot); 
+            if (plt1 != null)
+                plt1.IsVisible = false;
+            var plt2 = GetLastCrosshair(formsPlotVolume.Plot);
+            if (plt2 != null)
+                plt2.IsVisible = false;
+
+            var kospiDates = _jisuMinuteMode ? _jminKospiDates : GlobalChart.KospiDates;
+            var kospiOpen  = _jisuMinuteMode ? _jminKospiOpen  : GlobalChart.KospiOpen;
+            var kospiHigh  = _jisuMinuteMode ? _jminKospiHigh  : GlobalChart.KospiHigh;
+            var kospiLow   = _jisuMinuteMode ? _jminKospiLow   : GlobalChart.KospiLow;
+            var kospiClose = _jisuMinuteMode ? _jminKospiClose : GlobalChart.KospiClose;
+
+            var kosdaqDates = _jisuMinuteMode ? _jminKosdaqDates : GlobalChart.KosdaqDates;
+            var kosdaqOpen  = _jisuMinuteMode ? _jminKosdaqOpen  : GlobalChart.KosdaqOpen;
+            var kosdaqHigh  = _jisuMinuteMode ? _jminKosdaqHigh  : GlobalChart.KosdaqHigh;
+            var kosdaqLow   = _jisuMinuteMode ? _jminKosdaqLow   : GlobalChart.KosdaqLow;
+            var kosdaqClose = _jisuMinuteMode ? _jminKosdaqClose : GlobalChart.KosdaqClose;
+
+            // Both indices must have data. Minute and daily arrays are chosen as a set so that
+            // dates and prices stay in step.
+            if (kospiDates == null || kospiClose == null || kospiDates.Length == 0) return;
+            if (kosdaqDates == null || kosdaqClose == null || kosdaqDates.Length == 0) return;
+
+            int totalCnt = kospiDates.Length;
+            // The bar count changed, so the scrollbar range is rebuilt. If the view was pinned to
+            // the newest bar, it stays pinned.
+            if (totalCnt != _jisuTotalCnt)
+            {
+                bool atEnd = (hScrollBar1.Value + hScrollBar1.LargeChange >= _jisuTotalCnt);
+                _jisuTotalCnt = totalCnt;
+                // Detaching the handler keeps the Maximum and Value updates from firing a nested
+                // redraw.
+                hScrollBar1.ValueChanged -= hScrollBar1_ValueChanged;
+                hScrollBar1.Maximum = _jisuTotalCnt - 1;
+                if (atEnd) {
+                    // Clamp to 0 when there are fewer bars than one screen.
+                    int newVal = _jisuTotalCnt - hScrollBar1.LargeChange;
+                    if (newVal < 0) newVal = 0;
+                    hScrollBar1.Value = newVal;
+                }
+                hScrollBar1.ValueChanged += hScrollBar1_ValueChanged;
+            }
+
+            int sliceStart = hScrollBar1.Value;
+            int duration = hScrollBar1.LargeChange;
+            int sliceEnd = sliceStart + duration - 1;
+            // The last page can be shorter than LargeChange. Example: 100 bars, Value 80 and
+            // LargeChange 60 give bars 80 to 99, so sliceLen is 20.
+            if (sliceEnd >= _jisuTotalCnt) sliceEnd = _jisuTotalCnt - 1;
+            int sliceLen = sliceEnd - sliceStart + 1;
+
+            extraPoints = 0;
+
+            viewTime = new DateTime[sliceLen];
+            Array.Copy(kospiDates, sliceStart, viewTime, 0, sliceLen);
+
+            // Reset the cached slice start so that any code comparing against it sees a new slice.
+            _lastSliceStart = -1;
+            _viewStartIndex = sliceStart;
+            _viewEndIndex = sliceEnd;
+            _viewExtraPoints = 0;
+
+            formsPlotPrice.SuspendLayout();
+            formsPlotVolume.SuspendLayout();
+
+            // ── 코스피(위 차트) ──
+            DrawJisuCandle(formsPlotPrice, kospiDates, kospiOpen, kospiHigh, kospiLow, kospiClose, sliceStart, sliceLen, "KOSPI");
+            DrawJisuIndicators(formsPlotPrice.Plot, kospiClose, sliceStart, sliceLen);
+
+            // 가로라인(세로라인)
+            if (isDispLine && !_jisuMinuteMode && lineTable != null)
+            {
+                var rightEdge = sliceLen - 0.5 + 2;
+                foreach (DataRowView drj in lineTable.DefaultView)
+                {
+                    var rowj = drj.Row;
+                    if (rowj.RowState == DataRowState.Deleted) continue;
+                    int valJ = Convert.ToInt32(rowj["value"]);
+                    var hlj = formsPlotPrice.Plot.Add.HorizontalLine(valJ);
+                    hlj.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorLine);
+                    hlj.LineStyle.Width = 1;
+                    hlj.LineStyle.AntiAlias = false;
+                    var txj = formsPlotPrice.Plot.Add.Text(valJ.ToString("#,#"), rightEdge, valJ);
+                    txj.LabelFontSize = 11;
+                    txj.LabelFontColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartText);
+                    txj.LabelBackgroundColor = Colors.Transparent;
+                    txj.LabelAlignment = ScottPlot.Alignment.LowerRight;
+                }
+            }
+
+            // 사선(코스피)
+            if (isDispDiagonal && !_jisuMinuteMode)
+            {
+                if (_jisuDiagKospi.Count > 0)
+                {
+                    DrawJisuDiagonals(formsPlotPrice.Plot, kospiDates, sliceStart, sliceLen, _jisuDiagKospi);
+                }
+                // A trend line still being drawn is shown only once both points have prices above
+                // zero.
+                if (사선그리는중 && curJm != null
+                    && curJm.xDate1 != DateTime.MinValue
+                    && curJm.yValue1 > 0 && curJm.yValue2 > 0)
+                {
+                    int i1 = FindJisuDateIndex(kospiDates, curJm.xDate1);
+                    int i2 = FindJisuDateIndex(kospiDates, curJm.xDate2);
+                    // When both dates map to the same bar, the line would be a single vertical
+                    // point, so it is skipped.
+                    if (i1 != i2)
+                    {
+                        // Plot X is local to the slice, so subtract the slice start. Points
+                        // outside the view give negative or too-large X and are clipped by the
+                        // axis limits.
+                        int localX1 = i1 - sliceStart;
+                        int localX2 = i2 - sliceStart;
+                        var scatter = formsPlotPrice.Plot.Add.ScatterLine(
+                            new double[] { localX1, localX2 },
+                            new double[] { curJm.yValue1, curJm.yValue2 });
+                        scatter.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorDiagonal);
+                        scatter.LineWidth = (float)tickNessDiagonal;
+                        scatter.LineStyle.AntiAlias = false;
+                    }
+                }
+            }
+
+            // ── 코스닥(아래 차트) ──
+            DrawJisuCandle(formsPlotVolume, kosdaqDates, kosdaqOpen, kosdaqHigh, kosdaqLow, kosdaqClose, sliceStart, sliceLen, "KOSDAQ", false);
+            DrawJisuIndicators(formsPlotVolume.Plot, kosdaqClose, sliceStart, sliceLen);
+
+            // 가로라인(코스닥)
+            if (isDispLine && !_jisuMinuteMode && _jisuLineTableKosdaq != null)
+            {
+                var rightEdge = sliceLen - 0.5 + 2;
+                foreach (DataRowView drj in _jisuLineTableKosdaq.DefaultView)
+                {
+                    var rowj = drj.Row;
+                    if (rowj.RowState == DataRowState.Deleted) continue;
+                    int valJ = Convert.ToInt32(rowj["value"]);
+                    var hlj = formsPlotVolume.Plot.Add.HorizontalLine(valJ);
+                    hlj.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorLine);
+                    hlj.LineStyle.Width = 1;
+                    hlj.LineStyle.AntiAlias = false;
+                    var txj = formsPlotVolume.Plot.Add.Text(valJ.ToString("#,#"), rightEdge, valJ);
+                    txj.LabelFontSize = 11;
+                    txj.LabelFontColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartText);
+                    txj.LabelBackgroundColor = Colors.Transparent;
+                    txj.LabelAlignment = ScottPlot.Alignment.LowerRight;
+                }
+            }
+
+            // 사선(코스닥)
+            if (isDispDiagonal && !_jisuMinuteMode)
+            {
+                if (_jisuDiagKosdaq.Count > 0)
+                {
+                    DrawJisuDiagonals(formsPlotVolume.Plot, kosdaqDates, sliceStart, sliceLen, _jisuDiagKosdaq);
+                }
+                // The in-progress line is drawn on KOSDAQ only when it was started there.
+                if (사선그리는중 && _jisuDiagOnKosdaq && curJm != null
+                    && curJm.xDate1 != DateTime.MinValue
+                    && curJm.yValue1 > 0 && curJm.yValue2 > 0)
+                {
+                    int i1 = FindJisuDateIndex(kosdaqDates, curJm.xDate1);
+                    int i2 = FindJisuDateIndex(kosdaqDates, curJm.xDate2);
+                    if (i1 != i2)
+                    {
+                        int localX1 = i1 - sliceStart;
+                        int localX2 = i2 - sliceStart;
+                        var scatter = formsPlotVolume.Plot.Add.ScatterLine(
+                            new double[] { localX1, localX2 },
+                            new double[] { curJm.yValue1, curJm.yValue2 });
+                        scatter.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorDiagonal);
+                        scatter.LineWidth = (float)tickNessDiagonal;
+                        scatter.LineStyle.AntiAlias = false;
+                    }
+                }
+            }
+            // Resume layout before refreshing so both charts repaint with their final layout.
+            formsPlotPrice.ResumeLayout();
+            formsPlotVolume.ResumeLayout();
+
+            formsPlotPrice.Refresh();
+            formsPlotVolume.Refresh();
+        }
+
+        private void DrawJisuIndicators(Plot plot, double[] fullClose, int startIdx, int duration)
+        {
+            // At least two closes are needed for any indicator.
+            if (fullClose == null || fullClose.Length < 2) return;
+            int totalCount = fullClose.Length;
+            if (btnMa5.Checked) DrawMA(plot, fullClose, totalCount, startIdx, duration, 5, GlobalSetting.ColorMA5, false);
+            if (btnMa20.Checked) DrawMA(plot, fullClose, totalCount, startIdx, duration, 20, GlobalSetting.ColorMA20, false);
+            if (btnMa60.Checked) DrawMA(plot, fullClose, totalCount, startIdx, duration, 60, GlobalSetting.ColorMA60, false);
+            if (btnMa120.Checked) DrawMA(plot, fullClose, totalCount, startIdx, duration, 120, GlobalSetting.ColorMA120, false);
+            if (btnMa240.Checked) DrawMA(plot, fullClose, totalCount, startIdx, duration, 240, GlobalSetting.ColorMA240, false);
+            if (btnMa330.Checked) DrawMA(plot, fullClose, totalCount, startIdx, duration, 330, GlobalSetting.ColorMA330, false);
+            if (btnMaQuestion.Checked)
+            {
+                var customColors = new System.Drawing.Color[] { GlobalSetting.ColorMACustom, GlobalSetting.ColorMACustom2, GlobalSetting.ColorMACustom3 };
+                var customPeriods = ParseCustomMaPeriods();
+                // Custom periods are matched to the three custom colours by index, so more than
+                // three periods would overrun the colour array.
+                for (int i = 0; i < customPeriods.Count; i++)
+                    DrawMA(plot, fullClose, totalCount, startIdx, duration, customPeriods[i], customColors[i], false);
+            }
+            if (btnBollinger.Checked) DrawBollinger(plot, fullClose, totalCount, startIdx, duration, 20, 2.0, GlobalSetting.ColorBollingerBorder, GlobalSetting.ColorBollingerFill, false);
+        }
+
+        private List<OHLC> DrawJisuCandle(FormsPlot formsPlot, DateTime[] dates, double[] opens, double[] highs, double[] lows, double[] closes, int startIdx, int duration, string title, bool showXLabels = true)
+        {
+            Plot plot4l = formsPlot.Plot;
+            plot4l.Clear();
+            int totalCount = dates.Length;
+            if (totalCount == 0 || opens == null || highs == null || lows == null || closes == null) return new List<OHLC>();
+
+            int endIdx = startIdx + duration; if (endIdx > totalCount) endIdx = totalCount;
+            var ohlc = new List<OHLC>(); var viewTimeTmp = new List<DateTime>();
+            for (int i = startIdx; i < endIdx; i++)
+            {
+                double openTmp = opens[i]; double highTmp = highs[i]; double lowTmp = lows[i]; double closeTmp = closes[i];
+                // A bar with a non-positive low is drawn as a flat candle at 1, so an empty or
+                // missing row cannot pull the Y range down to zero or below.
+                if (lowTmp <= 0) { openTmp = 1; highTmp = 1; lowTmp = 1; closeTmp = 1; }
+                ohlc.Add(new OHLC(openTmp, highTmp, lowTmp, closeTmp, dates[i], TimeSpan.FromDays(1)));
+                viewTimeTmp.Add(dates[i]);
+            }
+            if (ohlc.Count == 0) return ohlc;
+
+            int ohlcCount = ohlc.Count;
+            float axisRight = 55;
+            double chartWidthPixel = formsPlot.Width - axisRight;
+            int[] widthList = new int[] { 16, 14, 12, 10, 7, 5 };
+            int candWidth = 5;
+            for (int m = 0; m < widthList.Length; m++)
+            {
+                // Pick the widest candle body whose slot (width plus a 1px gap) still fits every
+                // visible bar into the plot width. Example: 945 px of plot and 60 bars gives
+                // 945/17 ≈ 55 < 60, then 945/15 = 63 ≥ 60, so width 14. If even width 5 does not
+                // fit, 5 is kept and the bars overdraw.
+                if (chartWidthPixel / (widthList[m] + 1) >= ohlcCount) { candWidth = widthList[m]; break; }
+            }
+            int candGap = candWidth + 1;
+            int thick = candWidth >= 10 ? 2 : 1;
+
+            var candle = plot4l.Add.Candlestick(ohlc);
+            candle.Sequential = true;
+            // SymbolWidth is a fraction of one bar slot, so 14/15 leaves about one pixel of gap
+            // between neighbouring candles.
+            candle.SymbolWidth = (double)candWidth / candGap;
+            var risingColor = ScottPlot.Color.FromColor(GlobalSetting.ColorCandleRising);
+            var fallingColor = ScottPlot.Color.FromColor(GlobalSetting.ColorCandleFalling);
+            candle.RisingColor = risingColor;
+            candle.FallingColor = fallingColor;
+            candle.RisingFillStyle.Color = risingColor;
+            candle.RisingFillStyle.AntiAlias = false;
+            candle.FallingFillStyle.Color = fallingColor;
+            candle.FallingFillStyle.AntiAlias = false;
+            candle.RisingLineStyle.Width = thick;
+            candle.RisingLineStyle.AntiAlias = false;
+            candle.RisingLineStyle.Color = risingColor;
+            candle.FallingLineStyle.Width = thick;
+            candle.FallingLineStyle.AntiAlias = false;
+            candle.FallingLineStyle.Color = fallingColor;
+
+            double graphMax, graphMin;
+            // Whole-history scaling reads the raw arrays, not the slice. It starts from index 0
+            // even if that low is non-positive, and it skips non-positive lows later on, so
+            // scrolling keeps one fixed Y range.
+            if (allScaleCheck)
+            {
+                graphMax = highs[0]; graphMin = lows[0];
+                for (int i = 1; i < totalCount; i++)
+                {
+                    if (highs[i] > graphMax) graphMax = highs[i];
+                    if (lows[i] > 0 && lows[i] < graphMin) graphMin = lows[i];
+                }
+                // The 5% headroom above and 3% below keep the top and bottom wicks off the frame.
+                graphMax = graphMax * 1.05; graphMin = graphMin * 0.97;
+            }
+            else
+            {
+                graphMax = ohlc[0].High; graphMin = ohlc[0].Low;
+                for (int i = 1; i < ohlcCount; i++)
+                {
+                    if (ohlc[i].High > graphMax) graphMax = ohlc[i].High;
+                    if (ohlc[i].Low < graphMin) graphMin = ohlc[i].Low;
+                }
+                graphMax = graphMax * 1.05; graphMin = graphMin * 0.97;
+            }
+            plot4l.Axes.SetLimitsY(graphMin, graphMax);
+            // The two extra X units on the right leave empty room after the last bar. The line
+            // labels are placed at that edge (sliceLen - 0.5 + 2).
+            plot4l.Axes.SetLimitsX(-0.5, ohlcCount - 0.5 + 2);
+
+            plot4l.Layout.Fixed(new PixelPadding(0, axisRight, 20, 0));
+
+            plot4l.FigureBackground.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorChartFigureBg);
+            plot4l.DataBackground.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorChartDataBg);
+            plot4l.Grid.MajorLineColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartGrid);
+            var chartFrameColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartFrame);
+            plot4l.Axes.Bottom.FrameLineStyle.Color = chartFrameColor;
+            plot4l.Axes.Top.FrameLineStyle.Color = chartFrameColor;
+            plot4l.Axes.Top.TickGenerator = new ScottPlot.TickGenerators.EmptyTickGenerator();
+            plot4l.Axes.Left.FrameLineStyle.Color = chartFrameColor;
+            plot4l.Axes.Right.FrameLineStyle.Color = chartFrameColor;
+            plot4l.Axes.AntiAlias(false);
+            plot4l.Axes.Hairline(true);
+
+            // Y축 눈금
+            var yTicks = new List<Tick>();
+            double yRange = graphMax - graphMin;
+            double baseStep = yRange / 5.0;
+            double yInterval;
+            // A zero, NaN or infinite step (flat or empty data) falls back to the whole range, or
+            // to 1, so the tick loop below always ends.
+            if (baseStep <= 0 || double.IsNaN(baseStep) || double.IsInfinity(baseStep)) 
+                yInterval = Math.Max(yRange, 1);
+            else
+            {
+                // Round one fifth of the Y range up to 1, 2, 5 or 10 times a power of ten.
+                // Example: a range of 230 gives a step of 46, magnitude 10, multiplier 5, so the
+                // interval is 50.
+                double magnitude = Math.Pow(10, Math.Floor(Math.Log10(baseStep)));
+                double[] multipliers = { 1, 2, 5, 10 };
+                double selectedMult = 1;
+                foreach (var m in multipliers) { if (magnitude * m >= baseStep) { selectedMult = m; break; } }
+                yInterval = magnitude * selectedMult;
+            }
+            if (yInterval <= 0) yInterval = 1;
+            double startTick = Math.Ceiling(graphMin / yInterval) * yInterval;
+            for (double val = startTick; val <= graphMax; val += yInterval)
+                yTicks.Add(new Tick(val, val.ToString("#,0.00")));
+
+            int tickLimit = 8;
+            // Thin the ticks to 8 spread evenly from first to last. Example: 20 ticks keep indexes
+            // 0, 2, 5, 8, 10, 13, 16 and 19.
+            if (yTicks.Count > tickLimit)
+            {
+                var filteredTicks = new List<Tick>();
+                for (int i = 0; i < tickLimit; i++)
+                {
+                    double ratio = (double)i / (tickLimit - 1);
+                    int originalIndex = (int)(ratio * (yTicks.Count - 1));
+                    filteredTicks.Add(yTicks[originalIndex]);
+                }
+                yTicks = filteredTicks;
+            }
+            var numericTickGenerator = new NumericManual(yTicks.ToArray());
+            plot4l.Axes.Right.TickGenerator = numericTickGenerator;
+            plot4l.Axes.Right.Min = graphMin;
+            plot4l.Axes.Right.Max = graphMax;
+            plot4l.Axes.Right.IsVisible = true;
+            plot4l.Axes.Right.FrameLineStyle.Width = 1;
+            plot4l.Axes.Right.TickLabelStyle.FontSize = 11;
+            plot4l.Axes.Right.TickLabelStyle.ForeColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartText);
+
+            plot4l.Axes.Left.TickGenerator = new ScottPlot.TickGenerators.EmptyTickGenerator();
+            plot4l.Axes.Left.FrameLineStyle.Width = 0;
+            plot4l.Axes.Left.IsVisible = false;
+            // The grid follows the right axis, because the left axis is hidden and carries no
+            // ticks.
+            plot4l.Grid.YAxis = plot4l.Axes.Right;
+
+            // X축 눈금 (Manual, 모든 센터틱 고정)
+            var xTicks = new List<Tick>();
+            if (_jisuMinuteMode)
+            {
+                int lastH = -1;
+                for (int i = 0; i < ohlcCount; i++)
+                {
+                    int h = viewTimeTmp[i].Hour;
+                    if (h != lastH) { lastH = h; xTicks.Add(new Tick(i, viewTimeTmp[i].ToString("HH:mm"))); }
+                }
+            }
+            else
+            {
+                int lastYear = viewTimeTmp[0].Year, lastMonth = viewTimeTmp[0].Month;
+                for (int i = 1; i < ohlcCount; i++)
+                {
+                    int curYear = viewTimeTmp[i].Year, curMonth = viewTimeTmp[i].Month;
+                    // A tick is placed only on the first bar of a new month. The year is shown as
+                    // "yy.MM" when it changes, otherwise just the month number. Bar 0 never gets a
+                    // tick.
+                    if (viewTimeTmp[i - 1].Year == curYear && viewTimeTmp[i - 1].Month == curMonth) { lastYear = curYear; lastMonth = curMonth; continue; }
+                    if (curYear != lastYear) { lastYear = curYear; lastMonth = curMonth; xTicks.Add(new Tick(i, viewTimeTmp[i].ToString("yy.MM"))); }
+                    else if (curMonth != lastMonth) { lastMonth = curMonth; xTicks.Add(new Tick(i, viewTimeTmp[i].ToString("%M"))); }
+                }
+            }
+            plot4l.Axes.Bottom.TickGenerator = new NumericManual(xTicks.ToArray());
+            plot4l.Axes.Bottom.TickLabelStyle.IsVisible = showXLabels;
+            plot4l.Axes.Bottom.TickLabelStyle.ForeColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartText);
+            if (!showXLabels)
+            {
+                // With the labels hidden, the bottom padding is dropped so the lower chart uses
+                // the full height.
+                plot4l.Layout.Fixed(new PixelPadding(0, axisRight, 0, 0));
+            }
+
+            var titleAnn = plot4l.Add.Annotation(title, ScottPlot.Alignment.UpperLeft);
+            titleAnn.OffsetX = 5; titleAnn.OffsetY = 5;
+            titleAnn.LabelFontName = "굴림"; titleAnn.LabelFontSize = 14; titleAnn.LabelBold = true;
+            titleAnn.LabelFontColor = Colors.Black; titleAnn.LabelBackgroundColor = Colors.White; titleAnn.LabelBorderColor = Colors.Transparent;
+
+            // 현재가 라인 & 정보 (전체차트는 우측 오버레이 대신 우측 Y축 라벨 + 호버 툴팁)
+            double lastClose = ohlc[ohlcCount - 1].Close;
+            var latestPriceHorizLine = plot4l.Add.HorizontalLine(lastClose);
+            // The line itself is invisible. It exists only to carry the last close label on the
+            // right axis.
+            latestPriceHorizLine.LineWidth = 0; latestPriceHorizLine.LineColor = Colors.Transparent;
+            latestPriceHorizLine.LabelOppositeAxis = true;
+            latestPriceHorizLine.LabelBackgroundColor = ScottPlot.Color.FromHex("#339933");
+            latestPriceHorizLine.LabelFontColor = Colors.White; latestPriceHorizLine.LabelBold = true; latestPriceHorizLine.LabelFontSize = 11;
+            latestPriceHorizLine.LabelRotation = 0; latestPriceHorizLine.LabelOffsetX = 2; latestPriceHorizLine.LabelOffsetY = -7;
+            latestPriceHorizLine.LabelPixelPadding = new PixelPadding(2, 2, 0, 2);
+            latestPriceHorizLine.ManualLabelAlignment = ScottPlot.Alignment.MiddleLeft;
+            latestPriceHorizLine.Text = lastClose.ToString("#,0.00");
+
+            // The crosshair is added last, so GetLastCrosshair finds this one after every Clear
+            // and redraw.
+            var crosshair = plot4l.Add.Crosshair(0, 0);
+            crosshair.IsVisible = false;
+            crosshair.LineColor = Colors.Gray; crosshair.LineWidth = 1;
+            crosshair.HorizontalLine.LinePattern = ScottPlot.LinePattern.Dotted;
+            crosshair.VerticalLine.LinePattern = ScottPlot.LinePattern.Dotted;
+            crosshair.HorizontalLine.LabelOppositeAxis = true; // Y축 라벨은 우측
+            crosshair.HorizontalLine.LabelBackgroundColor = Colors.Black;
+            crosshair.HorizontalLine.LabelFontColor = Colors.Yellow;
+            crosshair.HorizontalLine.LabelBold = true;
+            crosshair.HorizontalLine.LabelFontSize = 11;
+            crosshair.HorizontalLine.LabelRotation = 0;
+            crosshair.HorizontalLine.LabelOffsetX = 2;
+            crosshair.HorizontalLine.LabelOffsetY = -7;
+            crosshair.HorizontalLine.LabelPixelPadding = new PixelPadding(1, 1, 0, 1);
+            crosshair.HorizontalLine.ManualLabelAlignment = ScottPlot.Alignment.MiddleLeft;
+
+            return ohlc;
+        }
+
+        private void HandleJisuCrosshair(int mouseX, int mouseY)
+        {
+            var dates = _jisuMinuteMode ? _jminKospiDates : GlobalChart.KospiDates;
+            var kosdaqDates = _jisuMinuteMode ? _jminKosdaqDates : GlobalChart.KosdaqDates;
+            if (dates == null || kosdaqDates == null) return;
+            int sliceStart = hScrollBar1.Value;
+            int sliceDuration = hScrollBar1.LargeChange;
+            // This must use the same slice math as DrawJisuFullChart, or the crosshair index would
+            // drift from the drawn bar.
+            int sliceEnd = sliceStart + sliceDuration;
+            if (sliceEnd > dates.Length) sliceEnd = dates.Length;
+            int sliceLen = sliceEnd - sliceStart;
+            if (sliceLen <= 0) return;
+            var coords = formsPlotPrice.Plot.GetCoordinates(new Pixel(mouseX, mouseY));
+            // Round to the nearest bar centre. Positions in the right margin or before bar 0 are
+            // ignored.
+            int localIdx = (int)Math.Round(coords.X);
+            if (localIdx < 0 || localIdx >= sliceLen) return;
+            int actualIdx = sliceStart + localIdx;
+
+            String dateTime = _jisuMinuteMode ? dates[actualIdx].ToString("HH:mm") : dates[actualIdx].ToString("yy.MM.dd");
+
+            // 지수는 우측 Y축 라벨(LabelOppositeAxis + LabelPixelPadding)
+            double priceValue = coords.Y;
+            var crosshairPrice = GetLastCrosshair(formsPlotPrice.Plot);
+            if (crosshairPrice != null)
+            {
+                crosshairPrice.IsVisible = true;
+                crosshairPrice.HorizontalLine.IsVisible = true; // 상단에서 숨겨뒀던 라벨 복구
+                crosshairPrice.Position = new Coordinates(coords.X, coords.Y);
+                crosshairPrice.HorizontalLine.Text = priceValue.ToString("#,0.00");
+                crosshairPrice.VerticalLine.IsVisible = true;
+                crosshairPrice.VerticalLine.LabelOppositeAxis = false; // X축 라벨 하단
+                crosshairPrice.VerticalLine.LabelBackgroundColor = ScottPlot.Color.FromHex("#339933");
+                crosshairPrice.VerticalLine.LabelFontColor = Colors.White;
+                crosshairPrice.VerticalLine.LabelBold = true;
+                crosshairPrice.VerticalLine.LabelFontSize = 11;
+                crosshairPrice.VerticalLine.LabelPixelPadding = new PixelPadding(2, 2, 0, 2);
+                crosshairPrice.VerticalLine.LabelOffsetY = 6;
+                crosshairPrice.VerticalLine.Text = dateTime;
+                formsPlotPrice.Refresh();
+            }
+            
+            // X축 눈금은 크로스헤어 숨길 때 다시 그리지 않으므로, 하단 차트(코스닥)에 수직선만 그릴 때도 설정해준다.
+            var crosshairVol = GetLastCrosshair(formsPlotVolume.Plot);
+            if (crosshairVol != null)
+            {
+                // The lower chart has its own Y scale, so only the X coordinate is shared. Y is
+                // just a mid-height point, and the horizontal line stays hidden.
+                var scatterPos = formsPlotVolume.Plot.GetCoordinates(new Pixel(mouseX, formsPlotVolume.Height / 2));
+                crosshairVol.IsVisible = true;
+                crosshairVol.Position = new Coordinates(coords.X, scatterPos.Y);
+                crosshairVol.HorizontalLine.IsVisible = false;
+                crosshairVol.HorizontalLine.Text = "";
+                crosshairVol.VerticalLine.IsVisible = true;
+                crosshairVol.VerticalLine.Text = "";
+                formsPlotVolume.Refresh();
+            }
+
+            // 일봉: 종목 구간차트와 동일하게 날짜 툴팁 표시(분봉 모드는 시간이 붙어 key 매칭 불가이니 스킵)
+            if (!_jisuMinuteMode)
+                ShowJisuReportOverlay(dates[actualIdx].Date, mouseX, mouseY, formsPlotPrice);
+        }
+    }
+}
