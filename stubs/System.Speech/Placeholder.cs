@@ -1,0 +1,1 @@
+namespace Placeholder_System_Speech { }
