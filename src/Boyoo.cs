@@ -181,6 +181,7 @@ namespace HEALER
                     }
                     else
                     {
+                        if (_jm == null) return null;   // 종목 미상이면 장부에 올리지 않는다
                         // 미체결 추가하고
                         찾은미체결 = new NONE(_jm, _주문번호, _원주문번호, _매도수구분, _호가유형코드, _주문가격, _주문수량, _체결수량, _미체결수량, _거래소구분);
                         // The array is fixed at 400. When full, the order is still returned but
@@ -830,8 +831,7 @@ namespace HEALER
                 대기주문환원(_ORDER, "계좌 전환(" + _ORDER.계좌번호 + "→" + Boyoo.현재계좌번호 + ")");
                 return;
             }
-            // With no handler attached, the order is neither sent nor put in queFinished, and its
-            // booked amounts stay held.
+            // With no handler attached, the order is not sent and its booked amounts go back.
             if (eventSndOrd != null)
             {
                 _ORDER.전송시각 = DateTime.Now;
@@ -840,6 +840,8 @@ namespace HEALER
                 queFinished.Enqueue(_ORDER);
                 MyLog.AddLogMM($"주문하기() queFinished에 삽입 {_ORDER.종목코드}, queFinished.Count:{queFinished.Count} queNew.Count:{queNew.Count}");
             }
+            else
+                대기주문환원(_ORDER, "주문 전송 대상 없음");
         }
         // 미송신(대기) 주문 사전차감 환원 — ORDER의 Try환원클레임으로 1회만 환원
         static void 대기주문환원(ORDER o, string 사유)
@@ -993,7 +995,7 @@ namespace HEALER
             orNew.적용증거금율 = m증거금율;   // 체결 재원장 증거금율
 
             // 주문조건
-            if (queFinished.Count < 50)   // 50건까지는 바로전송, 1초 뒤에 정리는 Ti_Tick에서
+            if (queFinished.Count < 50 && queNew.IsEmpty)   // 50건까지는 바로전송(앞선 대기주문이 없을 때만), 1초 뒤에 정리는 Ti_Tick에서
             {
                 주문하기(orNew);
                 string log2 = $"주문전송해야함 막바로 주문시도 {orNew.종목코드}, queFinished.Count:{queFinished.Count} queNew.Count:{queNew.Count}";

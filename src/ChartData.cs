@@ -83,6 +83,7 @@ namespace HEALER
             for (int i = 0; i < allPoints.Count; i++)
             {
                 PivotPoint point = allPoints[i];
+                if (point.Price <= 0) continue;                                    // 가격 0 피벗은 건너뜀(0 나눗셈 방지)
                 if (filtered.Count == 0) { filtered.Add(point); continue; }
                 PivotPoint lastPoint = filtered[filtered.Count - 1];
                 if (point.Kind == lastPoint.Kind)                                  // 고점→고점(저점→저점)은 갱신만
@@ -95,7 +96,7 @@ namespace HEALER
                     continue;
                 }
                 decimal priceMove = Math.Abs(point.Price - lastPoint.Price);        // 방향 전환
-                // A zero last price would throw divide-by-zero here.
+                // Zero prices were skipped above, so the last price is never 0 here.
                 decimal actualMoveRatio = priceMove / lastPoint.Price;
                 // Example with the default 0.055: after a high at 10,000, a low must be 9,450 or
                 // below to be kept. Smaller reversals are dropped without moving the reference.

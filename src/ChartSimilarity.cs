@@ -285,9 +285,9 @@ namespace HEALER
                     if (rs == null) return null;
                     using (var zip = new ZipArchive(rs, ZipArchiveMode.Read))
                     {
-                        // Lookup is by exact entry name, so entries inside a sub-folder of the zip
-                        // are not found.
-                        ZipArchiveEntry e = zip.GetEntry(name + ".txt");
+                        // Lookup is by file name, as LoadEmbedded names entries, so entries inside a
+                        // sub-folder of the zip are found too.
+                        ZipArchiveEntry e = zip.Entries.FirstOrDefault(x => x.FullName.EndsWith(".txt", StringComparison.OrdinalIgnoreCase) && Path.GetFileNameWithoutExtension(x.FullName) == name);
                         if (e == null) return null;
                         string dir = Path.Combine(Path.GetTempPath(), "HEALER정답지");
                         Directory.CreateDirectory(dir);

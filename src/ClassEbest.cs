@@ -74,14 +74,14 @@ namespace HEALER
         }
 
         // Broker.Current 이벤트 → 기존 이벤트 배선
-        private static bool _brokerEventBridgeWired = false;
+        private static Broker _brokerEventBridgeWired = null;
         /// <summary>
-        /// Skipped while no broker exists and made idempotent by the flag, so handlers are never
-        /// attached twice even across relogins.
+        /// Skipped while no broker exists and made idempotent per broker, so handlers are never
+        /// attached twice even across relogins; a new Broker.Current gets its own bridge.
         /// </summary>
         public static void WireBrokerEventBridge() {
             if (Broker.Current == null) return;
-            if (_brokerEventBridgeWired) return;
+            if (_brokerEventBridgeWired == Broker.Current) return;
             Broker.Current.DailyChartReceived    += OnBrokerDailyChart;   // ← ClassEbest.EbestChartReceive8410
             Broker.Current.MinuteChartReceived   += OnBrokerMinuteChart;  // ← ClassEbest.EbestChartReceive8412
             Broker.Current.CashReceived          += OnBrokerCash;         // ← ClassEbest.ReceiveT22200Cash
@@ -91,7 +91,7 @@ namespace HEALER
             // The alarm handler listens to the same fill event directly, alongside the bridge to
             // EbestRealChegyul.
             Broker.Current.ChegyulReceived       += AlarmOperation.OnChegyul;
-            _brokerEventBridgeWired = true;
+            _brokerEventBridgeWired = Broker.Current;
         }
 
         // 주문 경로 — MaemaeTime.eventSndOrd 구독, Broker.Current.SendOrder 로 중계
@@ -291,6 +291,7 @@ namespace HEALER
         {
             string jisu = XAQ1511_KOSPI.GetFieldData("t1511OutBlock", "pricejisu", 0).Trim();
             string drate = XAQ1511_KOSPI.GetFieldData("t1511OutBlock", "diffjisu", 0).Trim();
+            string sign = XAQ1511_KOSPI.GetFieldData("t1511OutBlock", "sign", 0).Trim();
             double.TryParse(jisu, out _kospiJisu);
             double.TryParse(drate, out _kospiDrate);
             // t1511 may return the index as an integer scaled by 100. Values above 10000 are
@@ -299,6 +300,8 @@ namespace HEALER
             // The change rate is treated the same way: a magnitude above 100 is read as a value
             // scaled by 100.
             if (Math.Abs(_kospiDrate) > 100) _kospiDrate /= 100;
+            // 하한/하락 (실시간 IJ_ 와 같게)
+            if (sign == "4" || sign == "5") _kospiDrate = -Math.Abs(_kospiDrate);
 
             // Any pending KOSDAQ chain timer is disposed first, so a repeated KOSPI response never
             // produces two KOSDAQ requests.
@@ -320,10 +323,12 @@ namespace HEALER
         {
             string jisu = XAQ1511_KOSDAQ.GetFieldData("t1511OutBlock", "pricejisu", 0).Trim();
             string drate = XAQ1511_KOSDAQ.GetFieldData("t1511OutBlock", "diffjisu", 0).Trim();
+            string sign = XAQ1511_KOSDAQ.GetFieldData("t1511OutBlock", "sign", 0).Trim();
             double.TryParse(jisu, out _kosdaqJisu);
             double.TryParse(drate, out _kosdaqDrate);
             if (_kosdaqJisu > 10000) _kosdaqJisu /= 100;
             if (Math.Abs(_kosdaqDrate) > 100) _kosdaqDrate /= 100;
+            if (sign == "4" || sign == "5") _kosdaqDrate = -Math.Abs(_kosdaqDrate);
 
             FireJisuEvent();
 
@@ -341,6 +346,7 @@ namespace HEALER
             if (raw == null || raw.Length == 0) return;
 
             byte[] data = StripRealAttrSeparators(_layoutIJ, raw);
+            if (data == null) return;
             string upcode = szKey;
             // szKey is the registration key (001 or 301). The packet's own upcode field is used
             // only when the key is empty.
@@ -355,6 +361,7 @@ namespace HEALER
             string lowStr = RealGetField(_layoutIJ, data, "lowjisu").Trim();
 
             double.TryParse(jisuStr, out double jisu);
+            if (jisu == 0) return;
             double.TryParse(drateStr, out double drate);
             double.TryParse(openStr, out double open);
             double.TryParse(highStr, out double high);
@@ -564,7 +571,7 @@ namespace HEALER
         {
             // An existing connection is torn down the same way before a new client is created, so
             // reconnecting does not trigger relogin.
-            if (client != null && client.IsConnected())
+            if (client != null)
             {
                 client.OnDisconnected -= Client_Disconnected;  // 수동 disconnect는 재로그인 트리거 제외
                 client.Disconnect();
@@ -735,9 +742,11 @@ namespace HEALER
             // Only the first call hooks the handler. Hooking it on both calls would process each
             // response twice.
             Get9945(true, "1");
-            // Sent right after the first request without a delay. The two responses arrive through
-            // the same handler.
-            Get9945(false, "2");
+            // The KOSDAQ request waits 1.1 s like the index chains below. The two responses arrive
+            // through the same handler.
+            var tiKosdaq9945 = new System.Windows.Forms.Timer { Interval = 1100 };  // LS 조회제한 안전 마진
+            tiKosdaq9945.Tick += (s, ev) => { tiKosdaq9945.Stop(); tiKosdaq9945.Dispose(); Get9945(false, "2"); };
+            tiKosdaq9945.Start();
             Get8429("001", XAQ8429_KOSPI);
             if (tiKosdaq8429 != null) { tiKosdaq8429.Stop(); tiKosdaq8429.Dispose(); }  // 체이닝 Timer 정리
             tiKosdaq8429 = new System.Windows.Forms.Timer { Interval = 1100 };  // LS 조회제한 안전 마진
@@ -1011,7 +1020,7 @@ namespace HEALER
         //--------------------------------------------------------------------------
         private static RawQuery XAQ8407 = null;
         /// <summary>
-        /// The list is never cleared before it is refilled, so calling 멀티현재가받기시작 again appends a
+        /// The list is cleared before it is refilled, so calling 멀티현재가받기시작 again (relogin) does not append a
         /// second full set of batches.
         /// </summary>
         private static List<string> 멀티현재가리스트 = new List<string>();
@@ -1022,6 +1031,7 @@ namespace HEALER
             XAQ8407 = new RawQuery(client);
             XAQ8407.ResFileName = RES_PATH + "t8407.res";
             XAQ8407.ReceiveData += XAQ8407_ReceiveData;
+            멀티현재가리스트.Clear();
 
             StringBuilder szBuf = new StringBuilder();
             int nCount = 0;
@@ -1117,8 +1127,8 @@ namespace HEALER
                     double.TryParse(XAQ8407.GetFieldData("t8407OutBlock1", "open", i), out double openValue);
                     double.TryParse(XAQ8407.GetFieldData("t8407OutBlock1", "high", i), out double highValue);
                     double.TryParse(XAQ8407.GetFieldData("t8407OutBlock1", "low", i), out double lowValue);
-                    double.TryParse(XAQ8407.GetFieldData("t8407OutBlock1", "Volume", i), out double volumeValue);
-                    double.TryParse(XAQ8407.GetFieldData("t8407OutBlock1", "Value", i), out double valueValue);
+                    double.TryParse(XAQ8407.GetFieldData("t8407OutBlock1", "volume", i), out double volumeValue);
+                    double.TryParse(XAQ8407.GetFieldData("t8407OutBlock1", "value", i), out double valueValue);
 
                     if (jmDic.TryGetValue(shcode, out JM cjJm))
                         cjJm.SetCheValueT8407(nowValue, diffValue, openValue, highValue, lowValue, volumeValue, valueValue);
@@ -1564,23 +1574,11 @@ namespace HEALER
         //--------------------------------------------------------------------------
         // 5. 거래소 시간 구분 (지연개장일은 1시간 늦춤)
         //--------------------------------------------------------------------------
-        private static DateTime 장개시 { get { return SessionTime(8, 50, 9, 50); } }
-        private static DateTime 장종료 { get { return SessionTime(15, 30, 16, 30); } }
-        private static DateTime 장후 { get { return SessionTime(15, 40, 16, 40); } }
-
-        private static DateTime SessionTime(int normH, int normM, int specH, int specM)
-        {
-            DateTime now = DateTime.Now;
-            // On delayed-opening days every session boundary moves one hour later, for example
-            // 08:50 becomes 09:50.
-            return now.Date.Add(MaemaeTime.Is지연개장일(now) ? new TimeSpan(specH, specM, 0) : new TimeSpan(normH, normM, 0));
-        }
-
         public static string 현재거래소확인()
         {
-            // Before 장개시 or after 장후, orders are routed to NXT. The 15:30 to 15:40 gap still
-            // counts as KRX.
-            if (DateTime.Now < 장개시 || 장후 < DateTime.Now)
+            // Before 장개시 or from 장후 on, orders are routed to NXT (same boundary as MaemaeTime). The
+            // 15:30 to 15:40 gap still counts as KRX.
+            if (DateTime.Now < MaemaeTime.장개시 || MaemaeTime.장후 <= DateTime.Now)
                 return "NXT";
             return "KRX";
         }
@@ -1638,6 +1636,8 @@ namespace HEALER
                     serchjmDt.Rows.Add(row);
                 EbestReceive1857?.Invoke(serchjmDt);
             }
+            else
+                EbestReceive1857?.Invoke(serchjmDt);   // 결과 0건도 알린다(표는 요청 때 비웠음)
         }
 
         //--------------------------------------------------------------------------

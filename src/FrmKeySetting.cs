@@ -69,7 +69,7 @@ namespace HEALER
         {
             // HasConfig is read after saving, so the message reflects the values just stored; an
             // empty token or channel disables forwarding without blocking the save.
-            GlobalSetting.SaveTelegramSetting(txtToken.Text, txtChannel.Text);
+            GlobalSetting.SaveTelegramSetting((txtToken.Text ?? "").Trim(), (txtChannel.Text ?? "").Trim());
             XtraMessageBox.Show(TelegramClient.HasConfig
                 ? "텔레그램 설정을 저장했습니다."
                 : "텔레그램 설정을 저장했습니다.\n(봇 토큰 또는 채널명이 비어 알림 전송은 비활성화됩니다.)",
@@ -90,7 +90,8 @@ namespace HEALER
             }
 
             // The button is disabled for the whole send so a second click cannot start a parallel
-            // test; the finally block restores text and state even if the send throws.
+            // test; a send exception becomes a failed result, and the finally block restores text
+            // and state.
             btnTest.Enabled = false;
             string prev = btnTest.Text;
             btnTest.Text = "전송 중...";
@@ -99,6 +100,10 @@ namespace HEALER
             {
                 r = await TelegramClient.SendDetailedAsync(token, channel,
                     "[HEALER] 텔레그램 알림 테스트입니다. ✅");
+            }
+            catch (Exception ex)
+            {
+                r = new TelegramSendResult { Ok = false, StatusCode = 0, Description = ex.Message };
             }
             finally
             {

@@ -20,7 +20,7 @@ namespace HEALER
         private const string RoleBookDir = @"C:\Healer\RoleBook";
         private const string RoleBookFile = @"C:\Healer\RoleBook\룰북.txt";
         private const string RequestDir = @"C:\Healer\RoleBook\판정요청"; // Owner의 현재 차트 캔들 텍스트 + 판정 결과 저장
-        private const string CorrectDir = @"C:\Healer\RoleBook\정답지";   // 사람이 판단한 정답 텍스트 저장
+        private const string CorrectDir = ChartSimilarity.CorpusDir;   // 사람이 판단한 정답 텍스트 저장 (유사판례 코퍼스와 같은 폴더)
         private const string MyOpinionDir = @"C:\Healer\RoleBook\정답지_내의견";
         private const string BojungDir = @"C:\Healer\RoleBook\추출보정";
         private const string T1716Dir = @"C:\Healer\RoleBook\T1716기관외인FM데이터";
@@ -40,7 +40,10 @@ namespace HEALER
             // request is #8.
             _seq = GetNextRequestNo() - 1; // 기존 저장된 번호 이후부터 이어서 (앱 재시작해도 유지)
 
-            try { this.txtDeepSeekApiKey.Text = DeepSeekClient.LoadApiKey(ApiKeyPath); } catch { }
+            // 키 저장소는 GlobalSetting 하나 — 비어 있을 때만 예전 키 파일을 읽어 채움
+            this.txtDeepSeekApiKey.Text = GlobalSetting.DeepSeekApiKey ?? "";
+            if (string.IsNullOrEmpty(this.txtDeepSeekApiKey.Text))
+                try { this.txtDeepSeekApiKey.Text = DeepSeekClient.LoadApiKey(ApiKeyPath) ?? ""; } catch { }
 
             this.btnLoadRoleBook.Click += (s, e) => LoadRoleBook(silent: false);
             this.btnSendDecisionRequest.Click += btnSendDecisionRequest_Click;
@@ -132,17 +135,15 @@ namespace HEALER
                 return;
             }
 
-            // 입력한 키를 로컬에 저장 (다음 실행에 자동 입력)
+            // 입력한 키를 설정에 저장 (다음 실행에 자동 입력, FrmKeySetting과 같은 저장소)
             try
             {
-                System.IO.Directory.CreateDirectory(RoleBookDir);
-                DeepSeekClient.SaveApiKey(apiKey, ApiKeyPath);
+                if (apiKey != GlobalSetting.DeepSeekApiKey) GlobalSetting.SaveDeepSeekApiKey(apiKey);
             }
             catch { }
 
-            // Interlocked.Increment hands out the number before the awaited call, so two
-            // overlapping sends (the button is not disabled while waiting) still get different
-            // numbers. The number is taken even if the request later fails, which leaves a gap in
+            // Interlocked.Increment hands out the number before the awaited call (the button is
+            // disabled while waiting), so every send gets its own number. The number is taken even if the request later fails, which leaves a gap in
             // the saved files.
             int reqNo = Interlocked.Increment(ref _seq);
             bool thinking = chkThinkingMode.Checked;
@@ -153,6 +154,7 @@ namespace HEALER
                 new { role = "user", content = candleData }
             };
 
+            SetBusy(true);
             try
             {
                 // Temperature is fixed at 0.0 so the same rule book and candles give replies that
@@ -171,6 +173,7 @@ namespace HEALER
                 AppendLine($"[일련번호:{reqNo}] [오류] " + ex.Message);
                 AppendLine(string.Empty);
             }
+            finally { SetBusy(false); }
         }
 
 
@@ -336,9 +339,15 @@ namespace HEALER
             // 요청 리소스 RawQuery
             if (_xaq1716 == null || _xaq1716Client != ClassEbest.client)
             {
+                // 이전 클라이언트에 물린 조회기의 핸들러는 떼어 냄(늦은 응답이 두 번 처리되지 않게)
+                if (_xaq1716 != null)
+                {
+                    _xaq1716.ReceiveData -= Xaq1716_ReceiveData;
+                    _xaq1716.ReceiveMessage -= Xaq1716_ReceiveMessage;
+                }
                 _xaq1716 = new XingApiLib.RawQuery(ClassEbest.client);
                 _xaq1716Client = ClassEbest.client;
-                _xaq1716.ResFileName = @"C:\LS_SEC\xingAPI\Res\t1716.res";
+                _xaq1716.ResFileName = ClassEbest.RES_PATH + "t1716.res";
                 _xaq1716.ReceiveData += Xaq1716_ReceiveData;
                 _xaq1716.ReceiveMessage += Xaq1716_ReceiveMessage;
             }
@@ -426,10 +435,8 @@ namespace HEALER
 
         private void Xaq1716_ReceiveMessage(string trCode, string msg, bool isError)
         {
-            // Messages that are not errors are ignored and leave the busy flag set; only a data
-            // reply or an error message ends the round trip.
-            if (!isError) return;
-            Report1716("[t1716] 오류: " + msg);
+            // Any message ends the busy state; an error message is reported as such.
+            Report1716((isError ? "[t1716] 오류: " : "[t1716] 메시지: ") + msg);
         }
 
         private void Report1716(string line)
@@ -575,9 +582,9 @@ namespace HEALER
                 else
                     lastDate = raw;
             }
-            // The code comes from the global current stock code, not from the chart text, so it
-            // can differ from the name in the first line.
-            string code = GlobalCurrent.현재종목코드;
+            // The code comes from the same chart as the candle text, so it matches the name in the
+            // first line.
+            string code = GetChart()?.currentJmCode;
 
             return $"판정요청함 {name}({code}), 일봉수:{count} 최종날자:{lastDate}";
         }

@@ -119,11 +119,11 @@ namespace HEALER
                 using (Graphics g = CreateGraphics())
                 using (Font fn = new Font("굴림", 9.5f))
                 {
-                    // The height comes from the full report string, wrapped at 450 px inside the
+                    // The height comes from the displayed text, wrapped at 450 px inside the
                     // 460 px window. Adding 28 px for the date header and margins and capping at
                     // 600 px gives, for example, a measured 130.4 px → 158 px, and a measured 700
                     // px → 600 px.
-                    SizeF sz = g.MeasureString(report ?? "", fn, 450);
+                    SizeF sz = g.MeasureString(display, fn, 450);
                     Width = 460;
                     Height = Math.Min((int)sz.Height + 28, 600);
                 }
@@ -362,6 +362,10 @@ namespace HEALER
             // Writing the choice back makes it the preferred account and password the next time
             // the picker opens.
             Boyoo.현재계좌비밀번호 = AccountPassword;
+            // 마지막 사용 계좌로도 저장 — 다음 실행 때 현재 계좌가 없어도 미리 채워짐
+            Boyoo.마지막계좌번호 = SelectedAccount;
+            Boyoo.마지막계좌비밀번호 = AccountPassword;
+            GlobalSetting.SaveLastAccount();
 
             DialogResult = DialogResult.OK;
             Close();

@@ -351,7 +351,8 @@ namespace HEALER
                             lastDay.거래량 = _Volume;
                             lastDay.거래대금 = _Value;
                         }
-                        else
+                        // 휴장일(직전 봉 = 현재 시세)·미래 일자 봉 뒤에는 오늘 봉을 붙이지 않는다
+                        else if (lastDay.날자.Date < DateTime.Today && !Is휴장잔존스냅(lastDay.시가, lastDay.고가, lastDay.저가, lastDay.종가, lastDay.거래량))
                         {
                             serverDayList.Add(new BongDay(DateTime.Today, _open, _High, _Low, _price, _Volume, 0, _Value, 0L, 0, 0, ""));
                         }
@@ -369,7 +370,7 @@ namespace HEALER
                             lastRow["jdiff_vol"] = _Volume;
                             lastRow["value"] = _Value;
                         }
-                        else
+                        else if (lastDate < DateTime.Today && !Is휴장잔존스냅(lastRow["open"] is double o ? o : 0, lastRow["high"] is double h ? h : 0, lastRow["low"] is double l ? l : 0, lastRow["close"] is double c ? c : 0, lastRow["jdiff_vol"] is double v ? v : 0))
                         {
                             DataRow row = cachedDayChart.NewRow();
                             row["date"] = DateTime.Today;

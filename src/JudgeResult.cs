@@ -2,6 +2,9 @@ using System;
 
 namespace HEALER
 {
+    /// <summary>
+    /// DiagDate1/DiagPrice1 and DiagDate2/DiagPrice2 form the two points of one diagonal line.
+    /// </summary>
     public sealed class JudgeResult
     {
         public string Label { get; set; }

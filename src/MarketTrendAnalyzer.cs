@@ -393,7 +393,7 @@ namespace HEALER
                 {
                     var code = m?.shcode?.Trim();
                     // The stock being graded is excluded, so it never counts as its own peer.
-                    if (string.IsNullOrEmpty(code) || code == exceptCode) continue;
+                    if (string.IsNullOrEmpty(code) || code == exceptCode || !보통주(code)) continue;   // 우선주 제외(Build 와 같이)
                     if (!store.TryGetValue(code, out var jm) || jm == null || jm.etf구분 != "0") continue;
                     if (ShootScan(jm, asOf, true, out int firstDk, out int lastDk, out bool eligible))
                         shooters.Add((lastDk, firstDk, jm.종목명));
@@ -688,7 +688,7 @@ namespace HEALER
                 foreach (var m in members)
                 {
                     var code = m?.shcode?.Trim();
-                    if (string.IsNullOrEmpty(code) || code == exceptCode) continue;
+                    if (string.IsNullOrEmpty(code) || code == exceptCode || !보통주(code)) continue;   // 우선주 제외(Build 와 같이)
                     if (!store.TryGetValue(code, out var jm) || jm == null || jm.etf구분 != "0") continue;
                     double ret;
                     double av;

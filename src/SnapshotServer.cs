@@ -8,6 +8,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("HEALER.Tests")]
+
 namespace HEALER
 
 {
@@ -88,6 +90,7 @@ namespace HEALER
             catch (Exception ex)
             {
                 MyLog.AddLogMM("[스냅샷서버] 기동 실패(무시): " + ex.Message);
+                Interlocked.Exchange(ref _started, 0);   // 실패한 기동은 다시 시도할 수 있게
             }
         }
 
@@ -174,9 +177,8 @@ namespace HEALER
                     if (sink == null) { status = 404; body = "{\"error\":\"검수 수신 미배선 — 추출 화면(ucChoochool) 생성 전\"}"; return; }
                     // A missing body is passed to the sink as an empty string, never as null.
                     var r = sink(postBody ?? "");
-                    // Whatever status the sink returns is sent as-is to WriteResponse.
-                    // WriteResponse maps every status other than 200 and 500 to the 404 status
-                    // line, but keeps the sink's JSON body.
+                    // Whatever status the sink returns is sent as-is to WriteResponse, which puts
+                    // it on the status line with the sink's JSON body.
                     status = r.status; body = r.body;
                     return;
                 }
@@ -701,8 +703,8 @@ namespace HEALER
         private static void WriteResponse(NetworkStream st, int status, string body)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(body ?? "");
-            // Only three status lines are produced. Any other code is sent as 404.
-            string status200 = status == 200 ? "200 OK" : (status == 500 ? "500 Internal Server Error" : "404 Not Found");
+            // The status line carries the code given (e.g. 400 from the review sink).
+            string status200 = status + " " + (status == 200 ? "OK" : status == 400 ? "Bad Request" : status == 404 ? "Not Found" : status == 500 ? "Internal Server Error" : "Error");
             string head = "HTTP/1.1 " + status200 + "\r\nContent-Type: application/json; charset=utf-8\r\n"
                         + "Content-Length: " + bytes.Length + "\r\nConnection: close\r\n\r\n";
             byte[] hb = Encoding.ASCII.GetBytes(head);

@@ -38,10 +38,11 @@ namespace HEALER
         // 거부 복원 후 재발동 쿨다운(분)
         public const int 거부재발동쿨다운분 = 10;
 
+        private static bool _초기화됨 = false;
         public static void Init()
         {
             tiCheck.Interval = 1000;
-            tiCheck.Tick += new EventHandler(TiCheck_Tick);
+            if (!_초기화됨) { _초기화됨 = true; tiCheck.Tick += new EventHandler(TiCheck_Tick); }
             tiCheck.Start();
         }
         private static void TiCheck_Tick(object sender, EventArgs e)
@@ -206,7 +207,7 @@ namespace HEALER
                     m.익절완료일1 = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     long sent = 매도주문(m.jm, sellQty, "익절1");
                     m.익절누적송신1 += sent;
-                    if (sent > 0) { RemQty -= sellQty; 매매설정즉시저장(); }
+                    if (sent > 0) { RemQty -= sent; 매매설정즉시저장(); }
                     else if (m.익절실행여부1) { m.익절실행여부1 = false; m.익절완료일1 = ""; }   // 송신 0주면 단계를 되돌린다
                 }
             }
@@ -224,7 +225,7 @@ namespace HEALER
                     m.익절완료일2 = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     long sent = 매도주문(m.jm, sellQty, "익절2");
                     m.익절누적송신2 += sent;
-                    if (sent > 0) { RemQty -= sellQty; 매매설정즉시저장(); }
+                    if (sent > 0) { RemQty -= sent; 매매설정즉시저장(); }
                     else if (m.익절실행여부2) { m.익절실행여부2 = false; m.익절완료일2 = ""; }
                 }
             }
@@ -240,7 +241,7 @@ namespace HEALER
                     m.익절완료일3 = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     long sent = 매도주문(m.jm, sellQty, "익절3");
                     m.익절누적송신3 += sent;
-                    if (sent > 0) { RemQty -= sellQty; 매매설정즉시저장(); }
+                    if (sent > 0) { RemQty -= sent; 매매설정즉시저장(); }
                     else if (m.익절실행여부3) { m.익절실행여부3 = false; m.익절완료일3 = ""; }
                 }
             }
@@ -256,7 +257,7 @@ namespace HEALER
                     m.익절완료일4 = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     long sent = 매도주문(m.jm, sellQty, "익절4");
                     m.익절누적송신4 += sent;
-                    if (sent > 0) { RemQty -= sellQty; 매매설정즉시저장(); }
+                    if (sent > 0) { RemQty -= sent; 매매설정즉시저장(); }
                     else if (m.익절실행여부4) { m.익절실행여부4 = false; m.익절완료일4 = ""; }
                 }
             }
@@ -536,7 +537,7 @@ namespace HEALER
             {
                 for (int i = 0; i < Cnt매매설정; i++)
                 {
-                    if (Array매매설정[i].jm.종목코드 == _종목코드)
+                    if (Array매매설정[i].jm != null && Array매매설정[i].jm.종목코드 == _종목코드)
                     {
                         // Moves the last entry into the gap instead of shifting, so entry order is
                         // not preserved. Only the first match is removed.
@@ -581,7 +582,7 @@ namespace HEALER
                 for (int i = 0; i < Cnt매매설정; i++)
                 {
                     // Linear search that returns the first setting with this code.
-                    if (Array매매설정[i].jm.종목코드 == _종목코드)
+                    if (Array매매설정[i].jm != null && Array매매설정[i].jm.종목코드 == _종목코드)
                         return Array매매설정[i];
                 }
             }

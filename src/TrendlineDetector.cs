@@ -181,8 +181,7 @@ namespace HEALER
                     int firstViolationIndex = int.MaxValue;
 
                     // Today's bar is left out so it cannot count as a touch or a violation. A bar
-                    // can appear twice (high and body), which is why touches are later counted by
-                    // distinct index.
+                    // can appear twice (high and body) in points; it enters between once.
                     foreach (var t in points.Where(p =>
                         p.Index >= anchor.Index &&
                         p.Index < last))
@@ -202,7 +201,9 @@ namespace HEALER
                         // точка почти на линии
                         if (Math.Abs(diff) <= 0.025m)
                         {
-                            between.Add(t);
+                            // one touch per bar (points come in index order, wick before body)
+                            if (between.Count == 0 || between[between.Count - 1].Index != t.Index)
+                                between.Add(t);
                         }
                         // цена выше линии = нарушение
                         else if (diff > 0.04m)

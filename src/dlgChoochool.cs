@@ -9,7 +9,15 @@ namespace HEALER
 {
     public partial class ucChoochool : DevExpress.XtraEditors.XtraUserControl
     {
+        /// <summary>
+        /// Minute-bar rally threshold as a multiplier, so 1.05m means a rise of at least 5% over
+        /// the base price.
+        /// </summary>
         private static readonly decimal 분봉MinRally = 1.05m;
+        /// <summary>
+        /// Near-band width as a fraction of the price, so 0.02m is a band of ±2%, about 200 on a
+        /// price of 10000.
+        /// </summary>
         private static readonly decimal 분봉근접밴드 = 0.02m;
 
         private static readonly object _회차번호락 = new object();
@@ -128,75 +136,4 @@ namespace HEALER
             }
         }
     }
-
-    // 분봉 라벨 표시 설정 다이얼로그 — 체크한 라벨만 분봉추출 그리드에 표시.
-    sealed class FrmMinDispSetting : DevExpress.XtraEditors.XtraForm
-    {
-        internal static readonly string[] 라벨전체 = { "수평돌파", "사선돌파", "수평걸침", "사선걸침", "지지걸침", "수평유지", "수평근접" };
-        private readonly List<DevExpress.XtraEditors.CheckEdit> _checks = new List<DevExpress.XtraEditors.CheckEdit>();
-
-        public FrmMinDispSetting()
-        {
-            this.Text = "분봉 디스플레이 설정";
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.ShowInTaskbar = false;
-            this.StartPosition = FormStartPosition.CenterParent;
-
-            var lb = new DevExpress.XtraEditors.LabelControl { Text = "체크한 라벨만 분봉추출 그리드에 표시\n(적용: 다음 완주 회차부터)", Location = new System.Drawing.Point(16, 12) };
-            this.Controls.Add(lb);
-
-            // 체크박스 좌/우 2열 배치
-            var sideOf = new Dictionary<string, (int col, int row)>
-            {
-                ["수평돌파"] = (0, 0), ["수평걸침"] = (0, 1), ["수평유지"] = (0, 2), ["수평근접"] = (0, 3),
-                ["사선돌파"] = (1, 0), ["사선걸침"] = (1, 1), ["지지걸침"] = (1, 3),
-            };
-            int maxRow = 0, extraRow = 4;
-            var cur = GlobalSetting.MinDispLabels;
-            foreach (var l in 라벨전체)
-            {
-                int col; int row;
-                // Labels missing from the layout map go down the left column from row 4, one row
-                // each, so none overlap.
-                if (sideOf.TryGetValue(l, out var p)) { col = p.col; row = p.row; }
-                else { col = 0; row = extraRow++; } // 신규 라벨 — 좌열 추가
-                // When no setting is saved yet, every box starts unchecked.
-                var chk = new DevExpress.XtraEditors.CheckEdit {
-                    Text = l,
-                    Location = new System.Drawing.Point(col == 0 ? 20 : 115, 52 + row * 27),
-                    Width = 90,
-                    Checked = cur != null && cur.Contains(l),
-                    Tag = l,
-                };
-                _checks.Add(chk);
-                this.Controls.Add(chk);
-                // maxRow counts rows in use so the buttons sit below the lowest box. With rows 0
-                // to 3 it is 4, and btnY is 52 + 4 × 27 = 160.
-                if (row + 1 > maxRow) maxRow = row + 1;
-            }
-
-            int btnY = 52 + maxRow * 27;
-            var btnOK = new DevExpress.XtraEditors.SimpleButton { Text = "확인", Location = new System.Drawing.Point(26, btnY + 10), Size = new System.Drawing.Size(75, 26) };
-            var btnCancel = new DevExpress.XtraEditors.SimpleButton { Text = "취소", Location = new System.Drawing.Point(112, btnY + 10), Size = new System.Drawing.Size(75, 26) };
-            btnOK.Click += (s, e) =>
-            {
-                // Saves only the checked labels, in 라벨전체 order. Cancel, Esc and the close box save
-                // nothing.
-                GlobalSetting.SaveMinDispLabels(_checks.Where(c => c.Checked).Select(c => (string)c.Tag));
-                this.DialogResult = DialogResult.OK;
-                this.Close();
-            };
-            btnCancel.Click += (s, e) => { this.DialogResult = DialogResult.Cancel; this.Close(); };
-            this.Controls.Add(btnOK);
-            this.Controls.Add(btnCancel);
-            this.AcceptButton = btnOK;
-            this.CancelButton = btnCancel;
-            // The height fits the 26-pixel buttons at btnY + 10 and leaves a 12-pixel bottom
-            // margin.
-            this.ClientSize = new System.Drawing.Size(214, btnY + 48);
-        }
-    }
-
 }

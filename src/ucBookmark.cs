@@ -29,7 +29,6 @@ namespace HEALER
         private DevExpress.XtraGrid.Columns.GridColumn gridColumn1;
         private DevExpress.XtraGrid.GridControl gridControlChild;
         private DevExpress.XtraGrid.Views.Grid.GridView gridViewChild;
-        private DevExpress.XtraGrid.Columns.GridColumn gridColumnGb;
         private DevExpress.XtraGrid.Columns.GridColumn gClmChildCode;
         private DevExpress.XtraGrid.Columns.GridColumn gridColumn3;
         private DevExpress.XtraEditors.Repository.RepositoryItemSpinEdit repositoryItemSpinEdit1;
@@ -357,12 +356,8 @@ namespace HEALER
                 // as several rows, for example "005930|1" and "005930|2".
                 string key = h.jm.종목코드 + "|" + h.SliceKey;
                 _miniHaveKeys.Add(key);
-                // 현재가U is preferred when it is positive; otherwise 현재가 is used.
-                double curr = h.jm.현재가U > 0 ? h.jm.현재가U : h.jm.현재가;
-                // The value is percent gain minus 수수료율. For example, an average of 10000, a
-                // current price of 10500 and a fee of 0.3 give 5.0 - 0.3 = 4.7. An average of 0 or
-                // below shows 0 instead of dividing by zero.
-                double rt = (h.평균매수단가 > 0) ? ((curr - h.평균매수단가) * 100.0 / h.평균매수단가) - GlobalSetting.수수료율 : 0.0;
+                // 수익률은 보유 장부(HAVE.수익률, 수수료 반영)의 값을 그대로 표시한다.
+                double rt = h.수익률;
                 DataRow row = dtHaveMini.Rows.Find(key);
                 if (row == null) { row = dtHaveMini.NewRow(); row["행키"] = key; dtHaveMini.Rows.Add(row); }
                 row["종목코드"] = h.jm.종목코드;
@@ -499,6 +494,7 @@ namespace HEALER
                     // Because parentList wraps the server list, this one Add updates both the grid
                     // and MySocket.ServerBookmarkParents.
                     parentList.Add(info);
+                    gridViewParent.FocusedRowHandle = gridViewParent.GetRowHandle(parentList.Count - 1);
                     txtGroupName.Text = "";
                     txtGroupName.Focus();
                     return true;
@@ -657,7 +653,7 @@ namespace HEALER
                     // The code and name are copied first, because 관심전체에서종목삭제 rebuilds
                     // childViewList and cv leaves the list.
                     string shcode = cv.shcode;
-                    string shname = cv.shname;
+                    string shname = string.IsNullOrEmpty(cv.shname) ? cv.shcode : cv.shname;
                     // The stock is removed from every group before it is added to the target. The
                     // result is a move, not a copy.
                     관심전체에서종목삭제(cv.shcode);
@@ -780,7 +776,6 @@ namespace HEALER
         }
         private void InitializeComponent()
         {
-            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ucBookmark));
             DevExpress.XtraEditors.Controls.EditorButtonImageOptions editorButtonImageOptions1 = new DevExpress.XtraEditors.Controls.EditorButtonImageOptions();
             DevExpress.Utils.SerializableAppearanceObject serializableAppearanceObject1 = new DevExpress.Utils.SerializableAppearanceObject();
             DevExpress.Utils.SerializableAppearanceObject serializableAppearanceObject2 = new DevExpress.Utils.SerializableAppearanceObject();
@@ -798,7 +793,6 @@ namespace HEALER
             this.btnAddGroup = new DevExpress.XtraEditors.SimpleButton();
             this.gridControlChild = new DevExpress.XtraGrid.GridControl();
             this.gridViewChild = new DevExpress.XtraGrid.Views.Grid.GridView();
-            this.gridColumnGb = new DevExpress.XtraGrid.Columns.GridColumn();
             this.gClmChildCode = new DevExpress.XtraGrid.Columns.GridColumn();
             this.gridColumn3 = new DevExpress.XtraGrid.Columns.GridColumn();
             this.repositoryItemSpinEdit1 = new DevExpress.XtraEditors.Repository.RepositoryItemSpinEdit();
@@ -947,7 +941,7 @@ namespace HEALER
             // 
             // btnDeleteGroup
             // 
-            this.btnDeleteGroup.ImageOptions.Image = ((System.Drawing.Image)(resources.GetObject("btnDeleteGroup.ImageOptions.Image")));
+            this.btnDeleteGroup.ImageOptions.Image = 버튼이미지(false);
             this.btnDeleteGroup.ImageOptions.Location = DevExpress.XtraEditors.ImageLocation.MiddleLeft;
             this.btnDeleteGroup.Location = new System.Drawing.Point(190, 4);
             this.btnDeleteGroup.Name = "btnDeleteGroup";
@@ -966,7 +960,7 @@ namespace HEALER
             // 
             // btnAddGroup
             // 
-            this.btnAddGroup.ImageOptions.Image = ((System.Drawing.Image)(resources.GetObject("btnAddGroup.ImageOptions.Image")));
+            this.btnAddGroup.ImageOptions.Image = 버튼이미지(true);
             this.btnAddGroup.ImageOptions.Location = DevExpress.XtraEditors.ImageLocation.MiddleLeft;
             this.btnAddGroup.Location = new System.Drawing.Point(165, 3);
             this.btnAddGroup.Name = "btnAddGroup";
@@ -1001,7 +995,6 @@ namespace HEALER
             this.gridViewChild.Appearance.HeaderPanel.Options.UseFont = true;
             this.gridViewChild.BorderStyle = DevExpress.XtraEditors.Controls.BorderStyles.NoBorder;
             this.gridViewChild.Columns.AddRange(new DevExpress.XtraGrid.Columns.GridColumn[] {
-            this.gridColumnGb,
             this.gClmChildCode,
             this.gridColumn3,
             this.gridColumn4});
@@ -1028,14 +1021,6 @@ namespace HEALER
             this.gridViewChild.MouseDown += new System.Windows.Forms.MouseEventHandler(this.gridViewChild_MouseDown);
             this.gridViewChild.Appearance.Row.ForeColor = System.Drawing.Color.White;
             this.gridViewChild.Appearance.Row.Options.UseForeColor = true;
-            // 
-            // gridColumnGb
-            // 
-            this.gridColumnGb.Caption = "시장";
-            this.gridColumnGb.FieldName = "gb";
-            this.gridColumnGb.MinWidth = 23;
-            this.gridColumnGb.Name = "gridColumnGb";
-            this.gridColumnGb.Width = 86;
             // 
             // gClmChildCode
             // 
@@ -1379,5 +1364,18 @@ namespace HEALER
         /// </summary>
         private static readonly Image _imgMenuDelete = RenderSvgToImage(SVG_DELETE, 16);
         private static readonly Image _imgMenuAdd = RenderSvgToImage(SVG_ADD, 16);
+
+        // 그룹 추가(+)/삭제(×) 버튼 자리표시 이미지 — ucBookmark.resx 이미지 대신 코드로 그림
+        private static Image 버튼이미지(bool add)
+        {
+            Bitmap bmp = new Bitmap(16, 16);
+            using (Graphics g = Graphics.FromImage(bmp))
+            using (Pen pen = new Pen(add ? Color.FromArgb(3, 156, 35) : Color.FromArgb(209, 28, 28), 3f))
+            {
+                if (add) { g.DrawLine(pen, 8, 2, 8, 14); g.DrawLine(pen, 2, 8, 14, 8); }
+                else { g.DrawLine(pen, 3, 3, 13, 13); g.DrawLine(pen, 13, 3, 3, 13); }
+            }
+            return bmp;
+        }
     }
 }

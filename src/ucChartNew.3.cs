@@ -6,16 +6,7 @@ using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using System.Data;
 using System.Drawing;
-using static GlobalUtil;
-using static GlobalSetting;
-using static GlobalUtilUi;
-using static GlobalUtilDx;
-using static GlobalUtilWin;
-using static GlobalBongData;
-using static GlobalJm;
-using static GlobalJmData;
-using static GlobalAccountData;
-using static 차트Util;
+using static HEALER.GlobalSetting;
 using ScottPlot;
 using ScottPlot.TickGenerators;
 using System.Diagnostics;
@@ -115,6 +106,7 @@ namespace HEALER {
                     int v = Convert.ToInt32(dr["value"]);
                     if (v > maxY) maxY = v;
                 }
+                라인글자길이 = maxY.ToString("#,#").Length;
                 if (maxY > 0) {
                     int lineW = maxY.ToString("#,#").Length * 7 + 10;
                     lineAreaPx = lineW;
@@ -705,7 +697,7 @@ namespace HEALER {
                     // volume plot ────────────────────────────────
                     Plot pv = formsPlotVolume.Plot;
                     pv.Clear();
-                    pv.Layout.Fixed(new PixelPadding(paddingBottom, paddingRight, 20, 0));
+                    pv.Layout.Fixed(new PixelPadding(paddingLeft, paddingRight, 20, 0));
                     pv.FigureBackground.Color = ScottPlot.Color.FromColor(ColorChartFigureBg);
                     pv.DataBackground.Color = ScottPlot.Color.FromColor(ColorChartDataBg);
                     pv.Grid.MajorLineColor = ScottPlot.Color.FromColor(ColorChartGrid);

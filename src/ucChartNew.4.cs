@@ -62,33 +62,6 @@ namespace HEALER
         }
 
         /// <summary>
-        /// List overload: x is the index into ohlcList itself, and each window is summed again from
-        /// scratch, so the cost is count × period.
-        /// </summary>
-        private void DrawMA(ScottPlot.Plot plot, List<ScottPlot.OHLC> ohlcList, int period, System.Drawing.Color color)
-        {
-            // Fewer bars than the period gives no full window, so nothing is drawn.
-            if (ohlcList.Count < period) return;
-            var xs = new List<double>();
-            var ys = new List<double>();
-            for (int i = period - 1; i < ohlcList.Count; i++)
-            {
-                double sum = 0;
-                for (int j = i - period + 1; j <= i; j++)
-                    sum += ohlcList[j].Close;
-                xs.Add(i);
-                ys.Add(sum / period);
-            }
-            if (xs.Count > 1)
-            {
-                var sig = plot.Add.SignalXY(xs.ToArray(), ys.ToArray());
-                sig.Color = ScottPlot.Color.FromColor(color);
-                sig.LineWidth = 1;
-                sig.LineStyle.AntiAlias = false;
-            }
-        }
-
-        /// <summary>
         /// Same windowing as DrawMA; the bands are avg ± stdDevMult × population standard deviation
         /// (divided by period, not period-1).
         /// </summary>
@@ -182,64 +155,6 @@ namespace HEALER
             }
         }
 
-        /// <summary>
-        /// List overload of the bands, with x as the index in ohlcList and no log conversion; the
-        /// caller must pass values already in axis units.
-        /// </summary>
-        private void DrawBollinger(ScottPlot.Plot plot, List<ScottPlot.OHLC> ohlcList, int period, double stdDevMult, System.Drawing.Color borderColor, System.Drawing.Color fillColor)
-        {
-            if (ohlcList.Count < period) return;
-
-            var xs = new List<double>();
-            var upper = new List<double>();
-            var lower = new List<double>();
-            var middle = new List<double>();
-
-            for (int i = period - 1; i < ohlcList.Count; i++)
-            {
-                double sum = 0;
-                for (int j = i - period + 1; j <= i; j++)
-                    sum += ohlcList[j].Close;
-                double avg = sum / period;
-
-                double sqSum = 0;
-                for (int j = i - period + 1; j <= i; j++)
-                {
-                    double diff = ohlcList[j].Close - avg;
-                    sqSum += diff * diff;
-                }
-                double std = Math.Sqrt(sqSum / period);
-
-                xs.Add(i);
-                middle.Add(avg);
-                upper.Add(avg + (stdDevMult * std));
-                lower.Add(avg - (stdDevMult * std));
-            }
-
-            if (xs.Count > 1)
-            {
-                var xArr = xs.ToArray();
-                var fill = plot.Add.FillY(xArr, upper.ToArray(), lower.ToArray());
-                fill.FillColor = ScottPlot.Color.FromColor(fillColor).WithAlpha(80);
-                fill.LineWidth = 0;
-
-                var sigU = plot.Add.SignalXY(xArr, upper.ToArray());
-                sigU.Color = ScottPlot.Color.FromColor(borderColor);
-                sigU.LineWidth = 1;
-                sigU.LineStyle.AntiAlias = false;
-
-                var sigL = plot.Add.SignalXY(xArr, lower.ToArray());
-                sigL.Color = ScottPlot.Color.FromColor(borderColor);
-                sigL.LineWidth = 1;
-                sigL.LineStyle.AntiAlias = false;
-
-                var sigM = plot.Add.SignalXY(xArr, middle.ToArray());
-                sigM.Color = ScottPlot.Color.FromColor(borderColor);
-                sigM.LineWidth = 1;
-                sigM.LinePattern = LinePattern.Dashed;
-                sigM.LineStyle.AntiAlias = false;
-            }
-        }
         #endregion
 
         #region DrawJisu
@@ -555,6 +470,7 @@ namespace HEALER
                 {
                     int curValue = hScrollBar1.Value;
                     hScrollBar1.LargeChange = newShown;
+                    intInputCntView.Value = newShown;
                     // Moving Value by the change in shown count keeps the right edge of the view
                     // in place. Example: value 100, shown 50 → 60 gives 90.
                     int maxAfter = curValue + shownBefore - newShown;
@@ -733,9 +649,8 @@ namespace HEALER
             {
                 int prevStartIndex = FindDateIndex(FullTime, totalCnt, curJm.xDate1);
                 int prevEndIndex = FindDateIndex(FullTime, totalCnt, curJm.xDate2);
-                // The preview compares against -1 directly instead of FIND_DATE_FAIL, and its ends
-                // are not swapped to the full span when they clip to the same point.
-                if (prevStartIndex != -1 && prevEndIndex != -1 && prevStartIndex != prevEndIndex)
+                // Its ends are not swapped to the full span when they clip to the same point.
+                if (prevStartIndex != FIND_DATE_FAIL && prevEndIndex != FIND_DATE_FAIL && prevStartIndex != prevEndIndex)
                 {
                     // 표시영역으로 클리핑
                     int pi1 = Math.Max(curStartIndex, Math.Min(curEndIndex, prevStartIndex));

@@ -6,12 +6,9 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using static HEALER.ChartDraw;
-using static HEALER.GlobalMethod;
 using ScottPlot;
 using ScottPlot.Plottables;
 using ScottPlot.TickGenerators;
-using DiagonalItem = HEALER.ChartDraw.DiagonalItem;
 using Color = System.Drawing.Color;
 using Point = System.Drawing.Point;
 using Size = System.Drawing.Size;
@@ -39,7 +36,7 @@ namespace HEALER
         // 현재 마우스 커서가 가격/거래량 차트 위에 있는지 확인
         private bool IsMouseOverAnyChart()
         {
-            Point cursorPos = Cursor.Position;
+            Point cursorPos = System.Windows.Forms.Cursor.Position;
             if (formsPlotPrice.ClientRectangle.Contains(formsPlotPrice.PointToClient(cursorPos))) return true;
             if (formsPlotVolume.ClientRectangle.Contains(formsPlotVolume.PointToClient(cursorPos))) return true;
             return false;
@@ -129,6 +126,8 @@ namespace HEALER
         // Index mode handles every button here and always returns. The stock chart logic below
         // never runs for it.
         if (_jisuChartMode) {
+            // 분봉 지수에는 사선·보류선이 표시되지 않으므로 클릭으로 지우거나 저장하지 않는다
+            if (_jisuMinuteMode) return;
             // (A) 사선 모드 + 드래그 시작: 위치/최신 날짜 초기화
             if (btnDiagonal.Checked && isDispDiagonal && e.Button == MouseButtons.Left) {
                 사선그리는중 = true;
@@ -384,6 +383,7 @@ namespace HEALER
                             캔들너비 = savedCandleW;
                             int oldScroll = hScrollBar1.Value;
                             hScrollBar1.LargeChange = newVisible;
+                            intInputCntView.Value = newVisible;
                             // Keeps the right edge of the view where it was. For example, with
                             // oldScroll 100, 120 points drawn and 115 now visible, the scroll
                             // becomes 105. Values below zero are clamped to 0.
@@ -604,8 +604,8 @@ namespace HEALER
                     // The id comes from the server insert before the line is added, because later
                     // updates and deletes are sent by Id.
                     diag.Id = MySocket.InsertDiagonal(diag);
-                    diagonalList.Add(diag);
-                    if (_jisuChartMode) _jisuDiagKospi = diagonalList;
+                    if (_jisuChartMode) { _jisuDiagKospi.Add(diag); diagonalList = _jisuDiagKospi; }
+                    else diagonalList.Add(diag);
 
                     // MinValue and -1 mark "no line in progress" for the next drag.
                     curJm.xDate1 = DateTime.MinValue;
@@ -785,7 +785,19 @@ namespace HEALER
             else if (baseDate < dates[0])
                 baseIdx = -(int)Math.Round((dates[0].Ticks - baseDate.Ticks) / (double)dayStep);
             else
+            {
                 baseIdx = FindJisuDateIndex(dates, baseDate);
+                // 그날 봉이 없으면(휴장일 등) 가장 가까운 날짜의 봉에 맞춘다
+                if (baseIdx == FIND_DATE_FAIL)
+                {
+                    long minDiff = long.MaxValue;
+                    for (int i = 0; i < dates.Length; i++)
+                    {
+                        long diff = Math.Abs((dates[i].Date - baseDate.Date).Ticks);
+                        if (diff < minDiff) { minDiff = diff; baseIdx = i; }
+                    }
+                }
+            }
 
             int newIdx = baseIdx + dayDelta;
             if (newIdx >= 0 && newIdx < dates.Length) return dates[newIdx];
@@ -886,6 +898,299 @@ namespace HEALER
         private void btnDiagL_Right_Click(object sender, EventArgs e) => AdjustDiagonal(true, 1, 0);
         private void btnDiagL_Up_Click(object sender, EventArgs e) => AdjustDiagonal(true, 0, GetPriceTick());
         private void btnDiagL_Down_Click(object sender, EventArgs e) => AdjustDiagonal(true, 0, -GetPriceTick());
+        private void btnDiagR_Left_Click(object sender, EventArgs e) => AdjustDiagonal(false, -1, 0);
+        private void btnDiagR_Right_Click(object sender, EventArgs e) => AdjustDiagonal(false, 1, 0);
+        private void btnDiagR_Up_Click(object sender, EventArgs e) => AdjustDiagonal(false, 0, GetPriceTick());
+        private void btnDiagR_Down_Click(object sender, EventArgs e) => AdjustDiagonal(false, 0, -GetPriceTick());
+
+        // 라인테이블의 추가/삭제분을 서버에 반영
+        private void MySave()
+        {
+            MySocket.SaveLines(lineTable);
+            lineTable.AcceptChanges();
+        }
+
+        private int 라인글자길이 { get; set; }
+
+        #region 마우스 이동 / 휠 / 크로스헤어
+
+        private void FormsPlotPrice_MouseMove(object sender, MouseEventArgs e)
+        {
+            if (_jisuChartMode)
+            {
+                if (사선그리는중 && !_jisuDiagOnKosdaq) { 사선끝X = e.X; 사선끝Y = e.Y; ExtrapolateDiagonalEndPoint(e.X, e.Y); DrawJisuFullChart(); return; }
+                if (_chartDragging) { PanChart(e.X); return; }
+                HandleJisuCrosshair(e.X, e.Y);
+                return;
+            }
+            if (FullTime == null || totalCnt < 1 || viewTime == null) return;
+            if (사선그리는중)
+            {
+                사선끝X = e.X; 사선끝Y = e.Y;
+                ExtrapolateDiagonalEndPoint(e.X, e.Y);
+                DrawChart();
+                return;
+            }
+            if (_chartDragging) { PanChart(e.X); return; }
+            TrackCrosshair(e.X, e.Y, false);
+        }
+
+        private void FormsPlotVolume_MouseMove(object sender, MouseEventArgs e)
+        {
+            if (_jisuChartMode)
+            {
+                if (사선그리는중 && _jisuDiagOnKosdaq) { 사선끝X = e.X; 사선끝Y = e.Y; ExtrapolateDiagonalEndPoint(e.X, e.Y); DrawJisuFullChart(); return; }
+                if (_chartDragging) { PanChart(e.X); return; }
+                HandleJisuCrosshair(e.X, e.Y);
+                return;
+            }
+            if (FullTime == null || totalCnt < 1 || viewTime == null) return;
+            if (_chartDragging) { PanChart(e.X); return; }
+            TrackCrosshair(e.X, e.Y, true);
+        }
+
+        // 드래그한 픽셀만큼 봉 단위로 스크롤
+        private void PanChart(int mouseX)
+        {
+            int total = _jisuChartMode ? _jisuTotalCnt : totalCnt;
+            double pxPerBar = _jisuChartMode
+                ? Math.Max(1.0, (formsPlotPrice.Width - 55.0) / Math.Max(1, hScrollBar1.LargeChange + 2))
+                : 캔들너비 + 1;
+            int v = _dragStartScrollVal - (int)Math.Round((mouseX - _dragStartX) / pxPerBar);
+            int max = Math.Max(0, total - hScrollBar1.LargeChange);
+            if (v > max) v = max;
+            if (v < 0) v = 0;
+            if (v != hScrollBar1.Value) hScrollBar1.Value = v;   // ValueChanged → 다시 그림
+        }
+
+        // 마우스 위치 봉의 크로스헤어, OHLC 범례, 정보창
+        private void TrackCrosshair(int x, int y, bool fromVolume)
+        {
+            if (_crosshairPrice == null || _crosshairVolume == null || viewTime == null) return;
+            var plot = fromVolume ? formsPlotVolume.Plot : formsPlotPrice.Plot;
+            Coordinates c = plot.GetCoordinates(new Pixel(x, y));
+            int idx = (int)Math.Round(c.X);
+            if (idx < 0 || idx >= viewTime.Length || viewOp == null || idx >= viewOp.Length)
+            {
+                _crosshairPrice.IsVisible = false; _crosshairVolume.IsVisible = false;
+                _infoOverlay?.Hide();
+                formsPlotPrice.Refresh(); formsPlotVolume.Refresh();
+                return;
+            }
+            _lastCrosshairX = x; _lastCrosshairY = y;
+            string dateText = viewTime[idx].ToString(joogiInt == 1 ? "MM/dd HH:mm" : "yyyy.MM.dd");
+            Coordinates vc = formsPlotVolume.Plot.GetCoordinates(new Pixel(x, fromVolume ? y : formsPlotVolume.Height / 2));
+            Coordinates pc = formsPlotPrice.Plot.GetCoordinates(new Pixel(x, fromVolume ? formsPlotPrice.Height / 2 : y));
+
+            _crosshairPrice.IsVisible = true;
+            _crosshairPrice.Position = new Coordinates(idx, pc.Y);
+            _crosshairPrice.HorizontalLine.IsVisible = !fromVolume;
+            double price = logScaleCheck ? Math.Pow(10, pc.Y) : pc.Y;
+            _crosshairPrice.HorizontalLine.Text = price.ToString("#,0");
+            _crosshairPrice.VerticalLine.Text = "";
+
+            _crosshairVolume.IsVisible = true;
+            _crosshairVolume.Position = new Coordinates(idx, vc.Y);
+            _crosshairVolume.HorizontalLine.IsVisible = fromVolume;
+            _crosshairVolume.HorizontalLine.Text = (vc.Y * yUnitValue).ToString("#,0");
+            _crosshairVolume.VerticalLine.Text = dateText;
+
+            int gi = _viewStartIndex + idx;
+            double prev = gi > 0 && gi - 1 < totalCnt ? FullClose[gi - 1] : 0;
+            string Rate(double v) => prev > 0 ? ((v - prev) * 100 / prev).ToString("0.00") + "%" : "";
+            lblOhlcLegend.Text = string.Format("시 {0:#,0}  고 {1:#,0}  저 {2:#,0}  종 {3:#,0}  량 {4:#,0}",
+                viewOp[idx], viewHi[idx], viewLo[idx], viewCl[idx], viewVo[idx]);
+            lblDateBox.Text = dateText;
+
+            var r = new TrackResult
+            {
+                PnlLocation = new Point(x + 16, Math.Max(0, y - 90)),
+                PnlVisible = true,
+                YValue = price,
+                YPixel = y,
+                CurrentDate = dateText,
+                OpenPrice = viewOp[idx].ToString("#,0"), HighPrice = viewHi[idx].ToString("#,0"),
+                LowPrice = viewLo[idx].ToString("#,0"), ClosePrice = viewCl[idx].ToString("#,0"),
+                OpenRate = Rate(viewOp[idx]), HighRate = Rate(viewHi[idx]), LowRate = Rate(viewLo[idx]), CloseRate = Rate(viewCl[idx]),
+                Sayoo = joogiInt == 2 ? 상승사유해당일자찾기(viewTime[idx].ToString("yyyy-MM-dd")) : null
+            };
+            ApplyTrackResult(r, fromVolume);
+            formsPlotPrice.Refresh();
+            formsPlotVolume.Refresh();
+        }
+
+        // 다시 그린 뒤 마우스가 차트 위에 있으면 마지막 위치로 크로스헤어를 되살린다
+        private void RestoreCrosshairIfMouseOver()
+        {
+            if (_lastCrosshairX < 0 || _crosshairPrice == null || viewTime == null || !IsMouseOverAnyChart()) return;
+            Coordinates c = formsPlotPrice.Plot.GetCoordinates(new Pixel(_lastCrosshairX, _lastCrosshairY));
+            int idx = (int)Math.Round(c.X);
+            if (idx < 0 || idx >= viewTime.Length) return;
+            _crosshairPrice.IsVisible = true;
+            _crosshairPrice.Position = new Coordinates(idx, c.Y);
+            if (_crosshairVolume != null)
+            {
+                _crosshairVolume.IsVisible = true;
+                _crosshairVolume.Position = new Coordinates(idx, 0);
+                _crosshairVolume.HorizontalLine.IsVisible = false;
+                _crosshairVolume.VerticalLine.Text = viewTime[idx].ToString(joogiInt == 1 ? "MM/dd HH:mm" : "yyyy.MM.dd");
+            }
+        }
+
+        private bool IsMouseOverBookmarkArea()
+        {
+            Point p = formsPlotPrice.PointToClient(System.Windows.Forms.Cursor.Position);
+            if (HitTestBookmark(p.X, p.Y).HasValue) return true;
+            return listBoxBookmark.ClientRectangle.Contains(listBoxBookmark.PointToClient(System.Windows.Forms.Cursor.Position));
+        }
+
+        // 휠: 위로 = 확대(표시 개수 감소), 아래로 = 축소. 오른쪽 끝 봉은 고정
+        private void FormsPlotPrice_MouseWheel(object sender, MouseEventArgs e)
+        {
+            int total = _jisuChartMode ? _jisuTotalCnt : totalCnt;
+            if (total < 1 || (!_jisuChartMode && FullTime == null)) return;
+            int cur = hScrollBar1.LargeChange;
+            int step = Math.Max(1, cur / 10);
+            int n = e.Delta > 0 ? cur - step : cur + step;
+            if (n < 10) n = 10;
+            if (n > total) n = total;
+            if (n == cur) return;
+            int right = hScrollBar1.Value + cur;
+            hScrollBar1.ValueChanged -= hScrollBar1_ValueChanged;
+            hScrollBar1.LargeChange = n;
+            hScrollBar1.Value = Math.Max(0, Math.Min(right - n, total - n));
+            hScrollBar1.ValueChanged += hScrollBar1_ValueChanged;
+            if (_jisuChartMode) { intInputCntView.Value = n; DrawJisuFullChart(); return; }
+            휠사용중 = true;
+            DrawChart();
+        }
+
+        private void FormsPlotPrice_MouseEnter(object sender, EventArgs e)
+        {
+            // 휠 이벤트를 받으려면 포커스가 있어야 한다 (입력 중인 편집기는 건드리지 않음)
+            if (!txtJmCode.IsEditorActive && !txtAddLine.IsEditorActive) ((Control)sender).Focus();
+        }
+
+        private void FormsPlotPrice_MouseLeave(object sender, EventArgs e)
+        {
+            if (IsMouseOverAnyChart()) return;
+            _lastCrosshairX = -1; _lastCrosshairY = -1;
+            _infoOverlay?.Hide();
+            var c1 = _jisuChartMode ? GetLastCrosshair(formsPlotPrice.Plot) : _crosshairPrice;
+            var c2 = _jisuChartMode ? GetLastCrosshair(formsPlotVolume.Plot) : _crosshairVolume;
+            if (c1 != null) c1.IsVisible = false;
+            if (c2 != null) c2.IsVisible = false;
+            formsPlotPrice.Refresh();
+            formsPlotVolume.Refresh();
+        }
+
+        // 거래량 차트: 종목 모드는 드래그(패닝), 지수 모드는 아래(코스닥) 차트의 사선/보류선
+        private void FormsPlotVolume_MouseDown(object sender, MouseEventArgs e)
+        {
+            if (!_jisuChartMode)
+            {
+                if (e.Button == MouseButtons.Left && !btnDiagonal.Checked)
+                {
+                    _chartDragging = true;
+                    _dragStartX = e.X;
+                    _dragStartScrollVal = hScrollBar1.Value;
+                    formsPlotVolume.Cursor = Cursors.Hand;
+                }
+                return;
+            }
+            if (_jisuMinuteMode) return;
+            GetKosdaqSlice(hScrollBar1.Value, hScrollBar1.LargeChange, out int kqStart, out int kqLen);
+            if (_btnDiagonalKosdaq != null && _btnDiagonalKosdaq.Checked && isDispDiagonal && e.Button == MouseButtons.Left)
+            {
+                사선그리는중 = true;
+                _jisuDiagOnKosdaq = true;
+                _infoOverlay?.Hide();
+                var coord = formsPlotVolume.Plot.GetCoordinates(new Pixel(e.X, e.Y));
+                int idx = kqStart + Math.Max(0, Math.Min(kqLen - 1, (int)Math.Round(coord.X)));
+                curJm.xDate1 = GlobalChart.KosdaqDates[idx];
+                curJm.yValue1 = coord.Y;
+                curJm.xDate2 = curJm.xDate1;
+                curJm.yValue2 = curJm.yValue1;
+                return;
+            }
+            if (e.Button == MouseButtons.Left)
+            {
+                var hitD = FindNearestJisuDiagonal(formsPlotVolume, _jisuDiagKosdaq, GlobalChart.KosdaqDates, kqStart, e.X, e.Y, 8);
+                if (hitD != null)
+                {
+                    선택된사선 = hitD;
+                    MoveDiagAdjustPanel(true);
+                    panelControl3.Visible = true;
+                    DrawJisuFullChart();
+                    return;
+                }
+                if (panelControl3.Visible) { 선택된사선 = null; panelControl3.Visible = false; DrawJisuFullChart(); }
+                _chartDragging = true;
+                _dragStartX = e.X;
+                _dragStartScrollVal = hScrollBar1.Value;
+                return;
+            }
+            if (e.Button != MouseButtons.Right) return;
+            선택된사선 = null;
+            panelControl3.Visible = false;
+            var hitC = FindNearestJisuDiagonal(formsPlotVolume, _jisuDiagKosdaq, GlobalChart.KosdaqDates, kqStart, e.X, e.Y, 8);
+            if (hitC != null)
+            {
+                MySocket.DeleteDiagonal(hitC.Id, hitC.GroupId, hitC.Shcode);
+                _jisuDiagKosdaq.Remove(hitC);
+                DrawJisuFullChart();
+                return;
+            }
+            // 보류선 토글 — 코스닥은 'JS1001'
+            double hi = formsPlotVolume.Plot.GetCoordinates(new Pixel(e.X, e.Y - 2)).Y;
+            double lo = formsPlotVolume.Plot.GetCoordinates(new Pixel(e.X, e.Y + 2)).Y;
+            if (hi < lo) (hi, lo) = (lo, hi);
+            bool deleted = false;
+            foreach (DataRowView rv in _jisuLineTableKosdaq.DefaultView)
+            {
+                int val = Convert.ToInt32(rv.Row["value"]);
+                if (lo <= val && val <= hi) { rv.Row.Delete(); deleted = true; break; }
+            }
+            if (!deleted)
+                AddKosdaqLine((int)formsPlotVolume.Plot.GetCoordinates(new Pixel(e.X, e.Y)).Y);
+            else
+                SaveKosdaqLines();
+            DrawJisuFullChart();
+        }
+
+        private void FormsPlotVolume_MouseUp(object sender, MouseEventArgs e)
+        {
+            if (_chartDragging)
+            {
+                _chartDragging = false;
+                formsPlotVolume.Cursor = Cursors.Default;
+                return;
+            }
+            if (!사선그리는중 || !_jisuDiagOnKosdaq) return;
+            사선그리는중 = false;
+            _jisuDiagOnKosdaq = false;
+            if (_btnDiagonalKosdaq != null) _btnDiagonalKosdaq.Checked = false;
+            if (curJm.xDate1 != DateTime.MinValue && curJm.xDate1 != curJm.xDate2 && curJm.yValue1 > 0 && curJm.yValue2 > 0)
+            {
+                var diag = new DiagonalItem
+                {
+                    GroupId = MySocket.GetUserGroupid(),
+                    Shcode = KOSDAQ_CODE,
+                    Joogi = "일",
+                    Date1 = curJm.xDate1, Price1 = curJm.yValue1,
+                    Date2 = curJm.xDate2, Price2 = curJm.yValue2,
+                    Color = ColorToArgbInt(GlobalSetting.ColorDiagonal),
+                    Thickness = tickNessDiagonal
+                };
+                diag.Id = MySocket.InsertDiagonal(diag);
+                _jisuDiagKosdaq.Add(diag);
+            }
+            curJm.xDate1 = DateTime.MinValue; curJm.yValue1 = -1;
+            curJm.xDate2 = DateTime.MinValue; curJm.yValue2 = -1;
+            DrawJisuFullChart();
+        }
+
+        #endregion
         #endregion
     }
 }

@@ -6,6 +6,8 @@ namespace HEALER
     using System.Drawing;
     using System.Windows.Forms;
     using DevExpress.XtraEditors;
+    using DevExpress.XtraGrid;
+    using DevExpress.XtraGrid.Views.Grid;
     using ScottPlot;
     using ScottPlot.Plottables;
     using ScottPlot.TickGenerators;
@@ -117,7 +119,7 @@ namespace HEALER
                 }
                 // A trend line still being drawn is shown only once both points have prices above
                 // zero.
-                if (사선그리는중 && curJm != null
+                if (사선그리는중 && !_jisuDiagOnKosdaq && curJm != null
                     && curJm.xDate1 != DateTime.MinValue
                     && curJm.yValue1 > 0 && curJm.yValue2 > 0)
                 {
@@ -142,14 +144,15 @@ namespace HEALER
                 }
             }
 
-            // ── 코스닥(아래 차트) ──
-            DrawJisuCandle(formsPlotVolume, kosdaqDates, kosdaqOpen, kosdaqHigh, kosdaqLow, kosdaqClose, sliceStart, sliceLen, "KOSDAQ", false);
-            DrawJisuIndicators(formsPlotVolume.Plot, kosdaqClose, sliceStart, sliceLen);
+            // ── 코스닥(아래 차트) ── 코스닥 자신의 날짜로 같은 구간을 자른다
+            GetKosdaqSlice(sliceStart, sliceLen, out int kqStart, out int kqLen);
+            DrawJisuCandle(formsPlotVolume, kosdaqDates, kosdaqOpen, kosdaqHigh, kosdaqLow, kosdaqClose, kqStart, kqLen, "KOSDAQ", false);
+            DrawJisuIndicators(formsPlotVolume.Plot, kosdaqClose, kqStart, kqLen);
 
             // 가로라인(코스닥)
             if (isDispLine && !_jisuMinuteMode && _jisuLineTableKosdaq != null)
             {
-                var rightEdge = sliceLen - 0.5 + 2;
+                var rightEdge = kqLen - 0.5 + 2;
                 foreach (DataRowView drj in _jisuLineTableKosdaq.DefaultView)
                 {
                     var rowj = drj.Row;
@@ -172,7 +175,7 @@ namespace HEALER
             {
                 if (_jisuDiagKosdaq.Count > 0)
                 {
-                    DrawJisuDiagonals(formsPlotVolume.Plot, kosdaqDates, sliceStart, sliceLen, _jisuDiagKosdaq);
+                    DrawJisuDiagonals(formsPlotVolume.Plot, kosdaqDates, kqStart, kqLen, _jisuDiagKosdaq);
                 }
                 // The in-progress line is drawn on KOSDAQ only when it was started there.
                 if (사선그리는중 && _jisuDiagOnKosdaq && curJm != null
@@ -183,8 +186,8 @@ namespace HEALER
                     int i2 = FindJisuDateIndex(kosdaqDates, curJm.xDate2);
                     if (i1 != i2)
                     {
-                        int localX1 = i1 - sliceStart;
-                        int localX2 = i2 - sliceStart;
+                        int localX1 = i1 - kqStart;
+                        int localX2 = i2 - kqStart;
                         var scatter = formsPlotVolume.Plot.Add.ScatterLine(
                             new double[] { localX1, localX2 },
                             new double[] { curJm.yValue1, curJm.yValue2 });
@@ -282,12 +285,11 @@ namespace HEALER
             candle.FallingLineStyle.Color = fallingColor;
 
             double graphMax, graphMin;
-            // Whole-history scaling reads the raw arrays, not the slice. It starts from index 0
-            // even if that low is non-positive, and it skips non-positive lows later on, so
-            // scrolling keeps one fixed Y range.
+            // Whole-history scaling reads the raw arrays, not the slice. Non-positive lows are
+            // skipped, so scrolling keeps one fixed Y range.
             if (allScaleCheck)
             {
-                graphMax = highs[0]; graphMin = lows[0];
+                graphMax = highs[0]; graphMin = lows[0] > 0 ? lows[0] : double.MaxValue;
                 for (int i = 1; i < totalCount; i++)
                 {
                     if (highs[i] > graphMax) graphMax = highs[i];
@@ -517,6 +519,312 @@ namespace HEALER
             // 일봉: 종목 구간차트와 동일하게 날짜 툴팁 표시(분봉 모드는 시간이 붙어 key 매칭 불가이니 스킵)
             if (!_jisuMinuteMode)
                 ShowJisuReportOverlay(dates[actualIdx].Date, mouseX, mouseY, formsPlotPrice);
+        }
+        // ─── 지수 차트 진입/종료 ───
+
+        // 코스피 구간(sliceStart..)과 같은 날짜 구간의 코스닥 시작/길이 (두 배열 길이가 다를 수 있음)
+        private void GetKosdaqSlice(int sliceStart, int sliceLen, out int kqStart, out int kqLen)
+        {
+            var kpDates = _jisuMinuteMode ? _jminKospiDates : GlobalChart.KospiDates;
+            var kqDates = _jisuMinuteMode ? _jminKosdaqDates : GlobalChart.KosdaqDates;
+            kqStart = sliceStart; kqLen = sliceLen;
+            if (kpDates == null || kqDates == null || kqDates.Length == 0 || sliceLen < 1) return;
+            int last = kqDates.Length - 1;
+            int s = FindJisuDateIndex(kqDates, kpDates[Math.Min(sliceStart, kpDates.Length - 1)]);
+            int e = FindJisuDateIndex(kqDates, kpDates[Math.Min(sliceStart + sliceLen - 1, kpDates.Length - 1)]);
+            if (s == FIND_DATE_FAIL || e == FIND_DATE_FAIL) { kqStart = Math.Min(sliceStart, last); kqLen = Math.Min(sliceLen, kqDates.Length - kqStart); return; }
+            kqStart = Math.Max(0, Math.Min(last, s));
+            kqLen = Math.Max(1, Math.Min(last, e) - kqStart + 1);
+        }
+
+        // 지수 라벨 클릭: 종목차트 ↔ 코스피/코스닥 지수차트
+        private void BtnJisuChart_Click(object sender, EventArgs e)
+        {
+            if (_jisuChartMode) { ExitJisuChartMode(true); return; }
+            if (GlobalChart.KospiDates == null || GlobalChart.KospiDates.Length == 0
+                || GlobalChart.KosdaqDates == null || GlobalChart.KosdaqDates.Length == 0) return;
+
+            CancelDiagonalMode();
+            _infoOverlay?.Hide();
+            선택된사선 = null;
+            panelControl3.Visible = false;
+            _savedJm = curJm;
+            _savedJmCode = currentJmCode;
+            _savedFocusControl = ActiveControl;
+            _savedSplitterPos = splitChart.SplitterDistance;
+            _savedFixedPanel = splitContainerControlLineSognal.FixedPanel;
+
+            _jisuChartMode = true;
+            _jisuMinuteMode = false;
+            _bookmarkAnnotationItems.Clear();
+            if (_jisuJmKospi == null) _jisuJmKospi = new JM(KOSPI_CODE, "KOSPI", "1", "", 0, 0, 0);
+            if (_jisuJmKosdaq == null) _jisuJmKosdaq = new JM(KOSDAQ_CODE, "KOSDAQ", "2", "", 0, 0, 0);
+            curJm = _jisuJmKospi;
+
+            // 라인: 공유 테이블에 코스닥을 받아 복사해 두고, 코스피로 다시 채운다
+            int gid = MySocket.GetUserGroupid();
+            MySocket.GetLineGroupShcode(gid, KOSDAQ_CODE);
+            _jisuLineTableKosdaq = lineTable.Copy();
+            MySocket.GetLineGroupShcode(gid, KOSPI_CODE);
+            _jisuLineTableKospi = lineTable;
+            _jisuDiagKospi = MySocket.GetDiagonals(gid, KOSPI_CODE, "일") ?? new List<DiagonalItem>();
+            _jisuDiagKosdaq = MySocket.GetDiagonals(gid, KOSDAQ_CODE, "일") ?? new List<DiagonalItem>();
+            diagonalList = _jisuDiagKospi;
+
+            BuildKosdaqPanels();
+            _lineGridKosdaq.DataSource = _jisuLineTableKosdaq;
+            _pnlKosdaqLine.Height = splitContainerControlLineSognal.Panel1.Height / 2;
+            _pnlKosdaqLine.Visible = true;
+            _lblKospiHeader.Visible = true;
+            splitChart.Panel2Collapsed = false;
+            splitChart.SplitterDistance = Math.Max(60, splitChart.Height / 2);
+
+            _jisuTotalCnt = 0;
+            hScrollBar1.LargeChange = Math.Min(표시개수측정(), GlobalChart.KospiDates.Length);
+            hScrollBar1.Enabled = true;
+            lblJmName.Text = "지수 (코스피 / 코스닥)";
+            DrawJisuFullChart();
+        }
+
+        // 지수 모드 종료 → 보존한 종목으로 복원 (restore=false 면 다른 종목으로 바뀌는 중)
+        private void ExitJisuChartMode(bool restore)
+        {
+            CancelDiagonalMode();
+            선택된사선 = null;
+            panelControl3.Visible = false;
+            MoveDiagAdjustPanel(false);
+            _jisuChartMode = false;
+            _jisuMinuteMode = false;
+            _jminKospiReady = _jminKosdaqReady = false;
+            _jminKospiDates = _jminKosdaqDates = null;
+            _jisuDiagOnKosdaq = false;
+            _infoOverlay?.Hide();
+            if (_pnlKosdaqLine != null) _pnlKosdaqLine.Visible = false;
+            if (_lblKospiHeader != null) _lblKospiHeader.Visible = false;
+            if (_savedSplitterPos > 0) splitChart.SplitterDistance = _savedSplitterPos;
+            splitContainerControlLineSognal.FixedPanel = _savedFixedPanel;
+            _savedSplitterPos = -1;
+            _jisuTotalCnt = 0;
+            diagonalList = new List<DiagonalItem>();
+            JM jm = _savedJm;
+            curJm = jm;
+            currentJmCode = _savedJmCode ?? "000000";
+            _savedJm = null;
+            if (!restore) return;
+            if (jm != null) ClassCurrent_CurrentJmcodeChanged(jm);
+            else { formsPlotPrice.Plot.Clear(); formsPlotVolume.Plot.Clear(); formsPlotPrice.Refresh(); formsPlotVolume.Refresh(); }
+            _savedFocusControl?.Focus();
+        }
+
+        // 코스닥 쪽 라인/사선 패널 (지수 모드 첫 진입 때 한 번 만든다)
+        private void BuildKosdaqPanels()
+        {
+            if (_pnlKosdaqLine != null) return;
+            var panel1 = splitContainerControlLineSognal.Panel1;
+
+            _lblKospiHeader = new LabelControl { Text = "코스피", Dock = DockStyle.Top, AutoSizeMode = LabelAutoSizeMode.None, Height = 18 };
+            panel1.Controls.Add(_lblKospiHeader);
+            panel1.Controls.SetChildIndex(_lblKospiHeader, panel1.Controls.Count - 1);
+
+            _pnlKosdaqLine = new Panel { Dock = DockStyle.Bottom, Visible = false };
+            _lineGridViewKosdaq = new GridView();
+            _lineGridKosdaq = new GridControl { Dock = DockStyle.Fill };
+            _lineGridKosdaq.MainView = _lineGridViewKosdaq;
+            _lineGridKosdaq.ViewCollection.Add(_lineGridViewKosdaq);
+            _lineGridViewKosdaq.GridControl = _lineGridKosdaq;
+            _lineGridViewKosdaq.OptionsView.ShowGroupPanel = false;
+            _lineGridViewKosdaq.OptionsBehavior.Editable = false;
+
+            _pnlKosdaqDiag = new Panel { Dock = DockStyle.Top, Height = 26 };
+            _btnDiagonalKosdaq = new CheckButton { Text = "사선", Location = new Point(2, 2), Size = new Size(60, 22) };
+            _btnRemoveDiagonalKosdaq = new SimpleButton { Text = "사선삭제", Location = new Point(66, 2), Size = new Size(70, 22) };
+            _btnDiagonalKosdaq.CheckedChanged += (s, e) => { if (_btnDiagonalKosdaq.Checked && btnDiagonal.Checked) btnDiagonal.Checked = false; };
+            _btnRemoveDiagonalKosdaq.Click += (s, e) =>
+            {
+                if (_jisuDiagKosdaq.Count == 0) return;
+                if (XtraMessageBox.Show("코스닥 사선을 전체 삭제하시겠습니까?", "사선 전체 지우기", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                MySocket.DeleteAllDiagonals(MySocket.GetUserGroupid(), KOSDAQ_CODE);
+                _jisuDiagKosdaq.Clear();
+                DrawJisuFullChart();
+            };
+            _pnlKosdaqDiag.Controls.Add(_btnDiagonalKosdaq);
+            _pnlKosdaqDiag.Controls.Add(_btnRemoveDiagonalKosdaq);
+
+            var pnlAdd = new Panel { Dock = DockStyle.Top, Height = 26 };
+            var lblKosdaq = new LabelControl { Text = "코스닥", Location = new Point(2, 5) };
+            _txtAddLineKosdaq = new TextEdit { Location = new Point(44, 2), Size = new Size(60, 22) };
+            _btnRemoveLineKosdaq = new SimpleButton { Text = "라인삭제", Location = new Point(106, 2), Size = new Size(60, 22) };
+            _txtAddLineKosdaq.KeyDown += (s, e) =>
+            {
+                if (e.KeyCode != Keys.Return) return;
+                e.SuppressKeyPress = true;
+                if (int.TryParse(_txtAddLineKosdaq.Text.Trim(), out int price) && price > 0) { AddKosdaqLine(price); DrawJisuFullChart(); }
+                _txtAddLineKosdaq.Text = "";
+            };
+            _btnRemoveLineKosdaq.Click += (s, e) =>
+            {
+                if (_jisuLineTableKosdaq == null || _jisuLineTableKosdaq.Rows.Count == 0) return;
+                if (XtraMessageBox.Show("코스닥 라인을 전체 삭제하시겠습니까?", "라인 전체 지우기", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                MySocket.DeleteAllLines(MySocket.GetUserGroupid(), KOSDAQ_CODE);
+                _jisuLineTableKosdaq.Clear();
+                _jisuLineTableKosdaq.AcceptChanges();
+                DrawJisuFullChart();
+            };
+            pnlAdd.Controls.AddRange(new Control[] { lblKosdaq, _txtAddLineKosdaq, _btnRemoveLineKosdaq });
+
+            _pnlKosdaqLine.Controls.Add(_lineGridKosdaq);
+            _pnlKosdaqLine.Controls.Add(_pnlKosdaqDiag);
+            _pnlKosdaqLine.Controls.Add(pnlAdd);
+            panel1.Controls.Add(_pnlKosdaqLine);
+        }
+
+        private void AddKosdaqLine(int price)
+        {
+            DataRow row = _jisuLineTableKosdaq.NewRow();
+            row["groupid"] = MySocket.GetUserGroupid();
+            row["shcode"] = KOSDAQ_CODE;
+            row["value"] = price;
+            row["joogi"] = "일";
+            _jisuLineTableKosdaq.Rows.Add(row);
+            SaveKosdaqLines();
+        }
+
+        private void SaveKosdaqLines()
+        {
+            MySocket.SaveLines(_jisuLineTableKosdaq);
+            _jisuLineTableKosdaq.AcceptChanges();
+        }
+
+        // 지수 일봉에서 더블클릭한 날(없으면 dateEdit1 날짜)의 분봉으로
+        private void TryEnterJisuMinute(FormsPlot fp, MouseEventArgs me)
+        {
+            DateTime day = dateEdit1.DateTime.Date;
+            if (me != null && viewTime != null)
+            {
+                int idx = (int)Math.Round(fp.Plot.GetCoordinates(new Pixel(me.X, me.Y)).X);
+                if (idx >= 0 && idx < viewTime.Length) day = viewTime[idx].Date;
+            }
+            RequestJisuMinute(day);
+        }
+
+        private void RequestJisuMinute(DateTime date)
+        {
+            CancelDiagonalMode();
+            선택된사선 = null;
+            panelControl3.Visible = false;
+            _infoOverlay?.Hide();
+            _jisuMinuteMode = true;
+            _jisuMinuteDate = date.Date;
+            _jminKospiReady = _jminKosdaqReady = false;
+            ClassEbest.GetJisuMinute(joogiMin, date.Date);
+        }
+
+        private void ExitJisuMinuteMode()
+        {
+            _jisuMinuteMode = false;
+            _jminKospiReady = _jminKosdaqReady = false;
+            _jminKospiDates = _jminKosdaqDates = null;
+            _jminKospiOpen = _jminKospiHigh = _jminKospiLow = _jminKospiClose = null;
+            _jminKosdaqOpen = _jminKosdaqHigh = _jminKosdaqLow = _jminKosdaqClose = null;
+            _jisuTotalCnt = 0;
+            DrawJisuFullChart();
+        }
+
+        private void OnJisuMinuteReceived(bool isKospi, DateTime[] times, double[] o, double[] h, double[] l, double[] c)
+        {
+            if (IsDisposed) return;
+            if (InvokeRequired)
+            {
+                try { BeginInvoke(new Action(() => OnJisuMinuteReceived(isKospi, times, o, h, l, c))); }
+                catch { }
+                return;
+            }
+            if (!_jisuChartMode || !_jisuMinuteMode) return;
+            if (isKospi) { _jminKospiDates = times; _jminKospiOpen = o; _jminKospiHigh = h; _jminKospiLow = l; _jminKospiClose = c; _jminKospiReady = true; }
+            else { _jminKosdaqDates = times; _jminKosdaqOpen = o; _jminKosdaqHigh = h; _jminKosdaqLow = l; _jminKosdaqClose = c; _jminKosdaqReady = true; }
+            if (!_jminKospiReady || !_jminKosdaqReady) return;
+            _jisuTotalCnt = 0;   // 봉 수가 바뀌었으니 스크롤바를 다시 잡고 끝에 붙인다
+            DrawJisuFullChart();
+        }
+
+        // 마지막에 추가된 크로스헤어 (DrawJisuCandle 이 매번 마지막에 넣는다)
+        private Crosshair GetLastCrosshair(Plot plot)
+        {
+            Crosshair last = null;
+            foreach (var p in plot.GetPlottables())
+                if (p is Crosshair ch) last = ch;
+            return last;
+        }
+
+        private int FindJisuDateIndex(DateTime[] dates, DateTime d)
+        {
+            if (dates == null || dates.Length == 0) return FIND_DATE_FAIL;
+            return FindDateIndex(dates, dates.Length, d);
+        }
+
+        // DrawDiagonals 의 지수판 (선형 축, 오른쪽 여백 2봉까지 연장)
+        private void DrawJisuDiagonals(Plot plot, DateTime[] dates, int sliceStart, int sliceLen, List<DiagonalItem> list)
+        {
+            int endIdx = sliceStart + sliceLen - 1 + 2;
+            var buckets = new Dictionary<(int argb, int thick), (List<double> xs, List<double> ys)>();
+            foreach (DiagonalItem d in list)
+            {
+                int a = FindJisuDateIndex(dates, d.Date1);
+                int b = FindJisuDateIndex(dates, d.Date2);
+                if (a == FIND_DATE_FAIL || b == FIND_DATE_FAIL || a == b) continue;
+                int i1 = Math.Max(sliceStart, Math.Min(endIdx, a));
+                int i2 = Math.Max(sliceStart, Math.Min(endIdx, b));
+                if (i1 == i2) { i1 = sliceStart; i2 = endIdx; }
+                double slope = (d.Price2 - d.Price1) / (b - a);
+                var key = (DiagRenderArgb(d), d.Thickness);
+                if (!buckets.ContainsKey(key)) buckets[key] = (new List<double>(), new List<double>());
+                var bk = buckets[key];
+                bk.xs.Add(i1 - sliceStart); bk.ys.Add(d.Price1 + slope * (i1 - a));
+                bk.xs.Add(i2 - sliceStart); bk.ys.Add(d.Price1 + slope * (i2 - a));
+                bk.xs.Add(double.NaN); bk.ys.Add(double.NaN);
+            }
+            foreach (var kv in buckets)
+            {
+                var line = plot.Add.ScatterLine(kv.Value.xs.ToArray(), kv.Value.ys.ToArray());
+                line.Color = ScottPlot.Color.FromARGB(kv.Key.argb);
+                line.LineWidth = Math.Max(1, kv.Key.thick);
+                line.LineStyle.AntiAlias = false;
+            }
+        }
+
+        // FindNearestDiagonal 의 지수판: scroll = 그 차트의 구간 시작 인덱스
+        private DiagonalItem FindNearestJisuDiagonal(FormsPlot fp, List<DiagonalItem> list, DateTime[] dates, int scroll, int x, int y, int thresholdPx)
+        {
+            if (list == null || dates == null) return null;
+            foreach (DiagonalItem d in list)
+            {
+                int a = FindJisuDateIndex(dates, d.Date1);
+                int b = FindJisuDateIndex(dates, d.Date2);
+                if (a == FIND_DATE_FAIL || b == FIND_DATE_FAIL) continue;
+                Pixel p1 = fp.Plot.GetPixel(new Coordinates(a - scroll, d.Price1));
+                Pixel p2 = fp.Plot.GetPixel(new Coordinates(b - scroll, d.Price2));
+                double dx = p2.X - p1.X, dy = p2.Y - p1.Y, len2 = dx * dx + dy * dy;
+                if (len2 < 1.0) continue;
+                double t = ((x - p1.X) * dx + (y - p1.Y) * dy) / len2;
+                double cx = p1.X + t * dx, cy = p1.Y + t * dy;
+                if (Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy)) <= thresholdPx) return d;
+            }
+            return null;
+        }
+
+        // 그날의 시황 리포트(서버 ServerReasonReport)를 커서 옆 오버레이로
+        private void ShowJisuReportOverlay(DateTime date, int x, int y, FormsPlot fp)
+        {
+            string report = null;
+            var reports = MySocket.ServerReasonReport;
+            if (reports != null)
+                foreach (var r in reports)
+                    if (r != null && r.myDate.Date == date.Date) { report = r.report; break; }
+            if (string.IsNullOrEmpty(report) || 사선그리는중 || !IsMouseOverAnyChart()) { _infoOverlay?.Hide(); return; }
+            var overlay = GetOverlay();
+            overlay.UpdateJisuReport(date.ToString("yyyy.MM.dd"), report);
+            overlay.Location = fp.PointToScreen(new Point(x + 16, Math.Max(0, y - 40)));
+            if (!overlay.Visible) overlay.Show();
         }
     }
 }

@@ -11,6 +11,88 @@ namespace HEALER
 {
     public partial class ucChartNew : DevExpress.XtraEditors.XtraUserControl
     {
+        private double _drawnVol;
+
+        // ----- 매매설정 버튼 / 편집 패널 (알람설정과 같은 방식) -----
+        private void Setup매매설정버튼()
+        {
+            panel매매Header = new Panel { Dock = DockStyle.Top, Height = 26 };
+            var lbl매매Title = new LabelControl { Text = "매매설정", Location = new Point(4, 6) };
+            btn매매추가 = new SimpleButton { Text = "추가", Location = new Point(70, 2), Size = new Size(44, 22) };
+            btn매매수정 = new SimpleButton { Text = "수정", Location = new Point(70, 2), Size = new Size(44, 22) };
+            btn매매삭제 = new SimpleButton { Text = "삭제", Location = new Point(118, 2), Size = new Size(44, 22) };
+            panel매매Header.Controls.AddRange(new Control[] { lbl매매Title, btn매매추가, btn매매수정, btn매매삭제 });
+            panel알람Section.Controls.Add(panel매매Header);
+            panel매매Header.SendToBack();   // Dock Top 중 맨 위
+            btn매매추가.Click += Btn매매추가_Click;
+            btn매매삭제.Click += Btn매매삭제_Click;
+            btn매매수정.Click += Btn매매수정_Click;
+        }
+
+        private void Setup매매EditPanel()
+        {
+            _tradingEdit = new ucTradingEdit();
+            _tradingEdit.Visible = false;
+            _tradingEdit.Completed += (s, e) =>
+            {
+                if (curJm != null)
+                    Refresh매매설정정보(curJm.종목코드);
+            };
+            _tradingEdit.Cancelled += (s, e) =>
+            {
+                // 매매설정 변경 없음
+            };
+            _tradingEdit.삭제Clicked += (code) =>
+            {
+                // 매매설정제거 가 즉시 영속화한다
+                TradingOperation.매매설정제거(code);
+                TradingOperation.On매매설정삭제됨(code);
+                _tradingEdit.Visible = false;
+                Refresh매매설정정보(code);
+            };
+            Controls.Add(_tradingEdit);
+            _tradingEdit.BringToFront();
+        }
+
+        private void PositionAndShow매매Edit()
+        {
+            if (curJm == null || _jisuChartMode) return;
+            _infoOverlay?.Hide();
+            _alarmEdit.Visible = false;
+            Point panelLoc = this.PointToClient(panelControl2.PointToScreen(Point.Empty));
+            Point btnLoc = this.PointToClient(chkedBtnLeft.PointToScreen(new Point(0, chkedBtnLeft.Height)));
+            int y = btnLoc.Y - _tradingEdit.Height - 22;
+            if (y < 0) y = 0;
+            Point loc = new Point(panelLoc.X - _tradingEdit.Width - 3, y);
+            if (loc.X < 0) loc.X = 0;
+            _tradingEdit.Location = loc;
+            _tradingEdit.BringToFront();
+            _tradingEdit.ShowFor(curJm.종목코드);
+        }
+
+        private void Btn매매추가_Click(object sender, EventArgs e) => PositionAndShow매매Edit();
+        private void Btn매매수정_Click(object sender, EventArgs e) => PositionAndShow매매Edit();
+
+        private void Btn매매삭제_Click(object sender, EventArgs e)
+        {
+            if (curJm == null) return;
+            if (XtraMessageBox.Show(curJm.종목코드 + " " + curJm.종목명 + "\n매매설정을 삭제하시겠습니까?",
+                "매매설정 삭제", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            TradingOperation.매매설정제거(curJm.종목코드);
+            TradingOperation.On매매설정삭제됨(curJm.종목코드);
+            Refresh매매설정정보(curJm.종목코드);
+        }
+
+        public void Refresh매매설정정보(string code)
+        {
+            if (lblTrade == null) return;
+            매매설정 m = TradingOperation.매매설정찾기(code);
+            lblTrade.Text = ucTradingEdit.요약(m);
+            btn매매추가.Visible = m == null;
+            btn매매삭제.Visible = m != null;
+            btn매매수정.Visible = m != null;
+        }
+
         // ----- 알람설정 버튼 / 편집 패널 -----
         private void Setup알람설정버튼()
         {
@@ -364,12 +446,13 @@ namespace HEALER
                     }
                     else
                     {
-                        // When time passes the last candle, one new candle is added at last plus
-                        // the interval. For example, with a 3-minute interval, 09:03 becomes
-                        // 09:06. Skipped intervals are not back-filled.
+                        // When time passes the last candle, one new candle is added at the first
+                        // interval end at or after now. For example, with a 3-minute interval and
+                        // the last candle at 09:03, a tick at 09:05 gives 09:06 and a tick at 09:10
+                        // gives 09:12. Skipped intervals are not back-filled.
                         DateTime nextMinute = FullTime[last].AddMinutes(joogiMinValue);
-                        if (FullTime[totalCnt - 1] == nextMinute)
-                            return;
+                        while (nextMinute < DateTime.Now)
+                            nextMinute = nextMinute.AddMinutes(joogiMinValue);
 
                         // 신규 분봉 생성.
                         EnsureFullCapacity(totalCnt + 1);
@@ -500,13 +583,14 @@ namespace HEALER
                 double dH = FullHigh[drawLast];
                 double dL = FullLow[drawLast];
                 double dC = FullClose[drawLast];
-                // The last candle is compared with what was drawn last time, so an unchanged chart
-                // is not redrawn even when a tick arrived.
+                double dV = FullVol[drawLast];
+                // The last candle and its volume are compared with what was drawn last time, so an
+                // unchanged chart is not redrawn even when a tick arrived.
                 if (totalCnt == _drawnCount && dO == _drawnOpen && dH == _drawnHigh
-                    && dL == _drawnLow && dC == _drawnClose)
+                    && dL == _drawnLow && dC == _drawnClose && dV == _drawnVol)
                     return;   // 마지막 캔들 미변경 시 다시 그리기 건너뜀
                 _drawnCount = totalCnt;
-                _drawnOpen = dO; _drawnHigh = dH; _drawnLow = dL; _drawnClose = dC;
+                _drawnOpen = dO; _drawnHigh = dH; _drawnLow = dL; _drawnClose = dC; _drawnVol = dV;
             }
             _realChartPending = false;
             DrawChart();

@@ -64,15 +64,16 @@ namespace HEALER
 
             DataRow newRow = lineTable.NewRow();
             newRow["groupid"] = MySocket.GetUserGroupid();
-            newRow["shcode"] = currentJmCode;
+            // 지수 차트의 보류선은 KOSPI 코드와 주기 "일"로 저장
+            newRow["shcode"] = _jisuChartMode ? KOSPI_CODE : currentJmCode;
             newRow["value"] = price;
-            newRow["joogi"] = joogiStr;
+            newRow["joogi"] = _jisuChartMode ? "일" : joogiStr;
 
             lineTable.Rows.Add(newRow);
 
             // Save before redraw so the chart reflects the persisted table.
             this.MySave();
-            this.DrawChart();
+            if (_jisuChartMode) DrawJisuFullChart(); else this.DrawChart();
 
             txtAddLine.Text = "";
         }
@@ -174,21 +175,21 @@ namespace HEALER
             for (int i = startIdx; i < endIdx; i++)
             {
                 // Each row is space-separated with thousands separators inside the numbers, so
-                // consumers must split on spaces, not commas. A zero value formats as an empty
-                // field under "#,#".
-                value.Append(FullTime[i].ToString("yyyyMMdd"));
+                // consumers must split on spaces, not commas. A zero value prints as "0", so the
+                // column count never changes; minute bars carry the time in the date field.
+                value.Append(FullTime[i].ToString(joogiInt == 1 ? "yyyyMMddHHmm" : "yyyyMMdd"));
                 value.Append(" ");
-                value.Append(FullOpen[i].ToString("#,#"));
+                value.Append(FullOpen[i].ToString("#,0"));
                 value.Append(" ");
-                value.Append(FullHigh[i].ToString("#,#"));
+                value.Append(FullHigh[i].ToString("#,0"));
                 value.Append(" ");
-                value.Append(FullLow[i].ToString("#,#"));
+                value.Append(FullLow[i].ToString("#,0"));
                 value.Append(" ");
-                value.Append(FullClose[i].ToString("#,#"));
+                value.Append(FullClose[i].ToString("#,0"));
                 value.Append(" ");
-                value.Append(FullVol[i].ToString("#,#"));
+                value.Append(FullVol[i].ToString("#,0"));
                 value.Append(" ");
-                value.AppendLine(FullValue[i].ToString("#,#"));
+                value.AppendLine(FullValue[i].ToString("#,0"));
             }
 
             return value.ToString();
@@ -335,6 +336,7 @@ namespace HEALER
                 ClassEbest.EbestJisuUpdated -= OnJisuUpdated;
                 ClassEbest.EbestJisuMinuteUpdated -= OnJisuMinuteReceived;
                 MySocket.OnLineNotify -= OnLineNotifyReceived;
+                GlobalSetting.ColorsChanged -= GlobalSetting_ColorsChanged;
 
                 // fmain 핸들러 해제
                 if (fmain != null)

@@ -82,7 +82,7 @@ namespace HEALER
                 }
                 // This assumes the toast manager holds at least two notifications. Index 1 is the
                 // copy-done message.
-                toastNotificationsManager1.ShowNotification(toastNotificationsManager1.Notifications[1]);
+                toastNotificationsManager1.ShowNotification(toastNotificationsManager1.Notifications[1]);   // [1] = 클립보드 복사 완료
                 return;
             }
             if (totalCnt > 0)
@@ -90,7 +90,7 @@ namespace HEALER
                 var saveFileDialog = new SaveFileDialog();
                 // The file name is built from the stock name and the date of the last viewed
                 // candle. An empty viewTime would throw here.
-                saveFileDialog.FileName = curJm.종목명 + "_" + viewTime[viewTime.Length - 1].ToString("yyyyMMdd");
+                saveFileDialog.FileName = (curJm != null ? curJm.종목명 : currentJmCode) + "_" + viewTime[viewTime.Length - 1].ToString("yyyyMMdd");
                 saveFileDialog.DefaultExt = ".png";
                 saveFileDialog.Filter = "Png Image|*.png|JPeg Image|*.jpg|Bitmap Image|*.bmp|Gif Image|*.gif";
                 saveFileDialog.Title = "Save an Image File";
@@ -99,6 +99,7 @@ namespace HEALER
                     string path = saveFileDialog.FileName;
                     using (Bitmap bmp = RenderChartBitmap(2))
                         SaveBitmapByExtension(bmp, path);
+                    toastNotificationsManager1.ShowNotification(toastNotificationsManager1.Notifications[0]);   // [0] = 파일 저장 완료
                 }
             }
         }
@@ -137,6 +138,24 @@ namespace HEALER
             // The image is always written as PNG, whatever extension the path has.
             using (var bmp = RenderChartBitmap(scale))
                 bmp.Save(pngPath, System.Drawing.Imaging.ImageFormat.Png);
+        }
+        public enum CaptureMode { ChartOnly, UiExceptMemoButton }
+
+        /// <summary>UiExceptMemoButton: 알람/매매 메모 영역을 숨긴 이 컨트롤 화면 전체, ChartOnly: 차트만.</summary>
+        public void SaveChartImage(string pngPath, CaptureMode mode)
+        {
+            if (mode == CaptureMode.ChartOnly) { SaveChartImage(pngPath); return; }
+            bool memoVisible = panel알람Section.Visible;
+            panel알람Section.Visible = false;
+            try
+            {
+                using (var bmp = new Bitmap(Math.Max(1, Width), Math.Max(1, Height)))
+                {
+                    DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    bmp.Save(pngPath, System.Drawing.Imaging.ImageFormat.Png);
+                }
+            }
+            finally { panel알람Section.Visible = memoVisible; }
         }
         /// <summary>화면(가격+거래량 차트+OHLC 라벨)을 무손실 비트맵으로 렌더.</summary>
         public Bitmap RenderChartBitmap(int scale = 2)
@@ -223,7 +242,7 @@ namespace HEALER
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             // Lines are deleted on the server first, then in the local table. AcceptChanges clears
             // the pending deletions so the table does not report them as changes later.
-            MySocket.DeleteAllLines(MySocket.GetUserGroupid(), currentJmCode);
+            MySocket.DeleteAllLines(MySocket.GetUserGroupid(), _jisuChartMode ? KOSPI_CODE : currentJmCode);
             lineTable.Clear();
             lineTable.AcceptChanges();
             // Index chart mode redraws its own chart. Stock mode redraws only after initial load
@@ -237,7 +256,7 @@ namespace HEALER
             if (XtraMessageBox.Show("현재 종목의 사선을 전체 삭제하시겠습니까?", "사선 전체 지우기",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             int gid = MySocket.GetUserGroupid();
-            string code = currentJmCode;
+            string code = _jisuChartMode ? KOSPI_CODE : currentJmCode;
             MySocket.DeleteAllDiagonals(gid, code);
             diagonalList.Clear();
             if (_jisuChartMode) { DrawJisuFullChart(); return; }

@@ -192,7 +192,7 @@ namespace HEALER
         /// the two must be changed together.
         /// </summary>
         int joogiInt = 2;   // 1:분,  2:일,   3:주,  4:월
-        int joogiMin = 1;   // 1:1분, 2:5분, 3:10분, 4:30분, 5:60분
+        int joogiMin = 1;   // 분봉 간격(분): 1, 5, 10, 30, 60 …
 
         double chart_Max = 0;
         double chart_Min = 0;
@@ -434,13 +434,6 @@ namespace HEALER
         private System.Windows.Forms.Control _savedFocusControl = null;
 
         private System.ComponentModel.IContainer components;
-        private System.Windows.Forms.DataGridViewTextBoxColumn Column2;
-        private System.Windows.Forms.DataGridViewTextBoxColumn Colid;
-        private System.Windows.Forms.DataGridViewTextBoxColumn Column8;
-        private System.Windows.Forms.DataGridViewTextBoxColumn ColThemaJm;
-        private System.Windows.Forms.DataGridViewTextBoxColumn Column5;
-        private System.Windows.Forms.DataGridViewTextBoxColumn Column6;
-        private System.Windows.Forms.DataGridViewTextBoxColumn Column7;
         private DevExpress.XtraEditors.HScrollBar hScrollBar1;
         private DevExpress.XtraEditors.PanelControl panelControl1;
         private System.Windows.Forms.SplitContainer splitChart;
@@ -570,7 +563,7 @@ namespace HEALER
             catch { }
             try { splitContainerControlLineSognal.BackColor = GlobalSetting.ColorChartGrid; }
             catch { }
-            try { DrawChart(); }
+            try { if (_jisuChartMode) DrawJisuFullChart(); else DrawChart(); }
             catch { }
         }
 

@@ -7,18 +7,10 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using AxChampionCommAgentLib;
-using DevExpress.Utils.Filtering.Internal;
-using DevExpress.XtraBars.Rendering;
 using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraGrid.Columns;
-using DevExpress.XtraGrid.Views.Card.ViewInfo;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;
-using DevExpress.XtraRichEdit.Commands;
-using DevExpress.XtraRichEdit.Model;
-using HEALER.Repository;
 using Newtonsoft.Json.Linq;
-using static DevExpress.Data.Filtering.CriteriaOperator;
 using static HEALER.MarketTrendAnalyzer;
 using TextBox = System.Windows.Forms.TextBox;
 
@@ -115,9 +107,9 @@ namespace HEALER
             Task.Run(() =>
             {
                 string txt;
-                try { txt = BuildMyungbun(code, name, asOf, extractLabel); }
+                // 오류문은 캐시하지 않음 — 스냅샷·/myungbun이 오류문을 내보내지 않도록
+                try { txt = BuildMyungbun(code, name, asOf, extractLabel); _myungbunCache[code] = txt; }
                 catch (Exception ex) { txt = "명분 생성 오류: " + ex.Message; }
-                _myungbunCache[code] = txt;
                 // The cache is filled even when the user has moved on, so returning to this stock
                 // later needs no rebuild.
                 if (_myungbunCode != code) return; // 로딩 사이에 다른 종목으로 넘어감

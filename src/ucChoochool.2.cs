@@ -16,12 +16,8 @@ using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;
-using DevExpress.XtraGrid.Views.Layout;
 using ScottPlot;
 using ScottPlot.Plottables;
-using ucORDER.OrderUIControls;
-using static Torsavex.Mylogic.MyPatternDetector;
-using static Torsavex.Mylogic.PatternBase;
 
 
 namespace HEALER
@@ -290,7 +286,7 @@ namespace HEALER
                 var sb = new StringBuilder();
                 // When the review gate is on, this is the pre-review main list rather than the
                 // grid contents.
-                foreach (var vi in (원장전체 ?? listView))
+                foreach (var vi in (원장전체 ?? (IEnumerable<ViewItem>)listView))
                 {
                     string p = vi.저항선 > 0 ? vi.저항선.ToString("#,0") : "-";
                     sb.Append(vi.종목명).Append(" · ").Append(vi.라벨).Append(" · ").AppendLine(p);
@@ -486,7 +482,7 @@ namespace HEALER
                 // theme rank above 3 hits in a 40-stock theme.
                 foreach (var kv in cand.OrderByDescending(kv => kv.Value.Count).ThenBy(kv => sizeOf[kv.Key]).Take(8))
                 {
-                    var thName = names.FirstOrDefault(t => t.themaID == kv.Key)?.themaName ?? ("테마" + kv.Key);
+                    var thName = names.FirstOrDefault(t => t.id == kv.Key)?.themaName ?? ("테마" + kv.Key);
                     var brks = kv.Value.Where(v => v.라벨.Contains("돌파")).Select(v => v.종목명).ToList();   // 사선돌파도 포함
                     var gul = kv.Value.Where(v => v.라벨.Contains("걸침")).Select(v => v.종목명).ToList();
                     var etc = kv.Value.Where(v => !v.라벨.Contains("돌파") && !v.라벨.Contains("걸침")).Select(v => v.종목명).ToList();

@@ -11,7 +11,7 @@ namespace HEALER
 {
     public partial class ucChoochool : DevExpress.XtraEditors.XtraUserControl
     {
-        /// <summary>GET /pending_reviews — 미검수(검수대상) 전량.</summary>
+        /// <summary>GET /pending — 미검수(검수대상) 전량.</summary>
         private string 미검수JSON조립()
         {
             var sb = new StringBuilder(8192);
@@ -124,7 +124,7 @@ namespace HEALER
             };
 
             // 회차 식별(그룹 또는 이력) + 대상 매칭 — 타이머와 경합하므로 lock 하에서
-            string 그룹 = null; 검수회차정보 회차 = null; 검수대상항목 항목 = null;
+            string 그룹 = null; 검수회차정보 회차 = null; 검수대상항목 항목 = null; ViewItem 늦은판정항목 = null;
             lock (_검수락)
             {
                 foreach (var kv in _검수큐)
@@ -150,13 +150,15 @@ namespace HEALER
                 if (항목 != null) { 검수캐시쓰기(그룹, code, 항목.Item.라벨, 판정); _마지막판정도착 = DateTime.Now; }
                 else if (_검수회차이력.TryGetValue(roundId, out var grp))
                 {
-                    검수캐시쓰기(grp, code, 필드("label"), 판정); _마지막판정도착 = DateTime.Now; 그룹 = grp;
+                    // 늦은 판정 — POST 본문엔 라벨·종목명이 없으므로 큐(다른 회차)나 해제된 그리드 행에서 찾는다
+                    늦은판정항목 = 늦은판정행(grp, code);
+                    검수캐시쓰기(grp, code, 늦은판정항목?.라벨, 판정); _마지막판정도착 = DateTime.Now; 그룹 = grp;
                 }
-                else return (404, "{\"error\":\"회차번호 미상 — pending_reviews 재조회 후 제출(힐러 재시작 시 큐 리셋)\"}");
+                else return (404, "{\"error\":\"회차번호 미상 — /pending 재조회 후 제출(힐러 재시작 시 큐 리셋)\"}");
             }
 
-            검수원장기록(roundId, 그룹, code, 항목 != null ? 항목.Item.종목명 : 필드("name"),
-                        항목 != null ? 항목.Item.라벨 : 필드("label"), 판정);
+            검수원장기록(roundId, 그룹, code, 항목 != null ? 항목.Item.종목명 : 늦은판정항목?.종목명,
+                        항목 != null ? 항목.Item.라벨 : 늦은판정항목?.라벨, 판정);
 
             // Cache-only verdicts are logged but never reach the grids. They apply when a later
             // round reads the cache.
@@ -179,6 +181,18 @@ namespace HEALER
             // The reply says "display" or "hidden" from 판정.통과 only. The grid update is still
             // queued on the UI thread when the reply goes out.
             return (200, "{\"ok\":true,\"applied\":\"" + (판정.통과 ? "display" : "hidden") + "\",\"code\":\"" + SnapshotServer.J(code) + "\"}");
+        }
+
+        // _검수락 하에서 호출 — 같은 그룹의 큐 항목, 없으면 무검수로 해제된 그리드 행(복사본에서)
+        private ViewItem 늦은판정행(string 그룹, string code)
+        {
+            if (_검수큐.TryGetValue(그룹, out var 회)) { var 대 = 회.대상.Find(x => x.Item.종목코드 == code); if (대 != null) return 대.Item; }
+            try
+            {
+                var 목록 = 그룹 == "MIN" ? listViewMin : 그룹 == "TEST" ? listViewTest : listView;
+                return 목록.ToList().FirstOrDefault(v => v.종목코드 == code);
+            }
+            catch { return null; }
         }
 
         private void 검수캐시쓰기(string 그룹, string code, string 라벨, 검수판정 판정)

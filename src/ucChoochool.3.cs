@@ -4,7 +4,6 @@ using DevExpress.XtraBars.Navigation;
 using DevExpress.XtraEditors;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
-using HealerIntradayEngine;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -18,13 +17,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-using static HEALER.GlobalCommon;
 using static HEALER.GlobalCurrent;
-using static HEALER.GlobalDataList;
-using static HEALER.GlobalDevExpress;
-using static HEALER.GlobalEnum;
-using static HEALER.GlobalFunction;
-using static HEALER.GlobalJson;
 using static HEALER.GlobalSetting;
 using static HEALER.GlobalValue;
 
@@ -175,14 +168,18 @@ namespace HEALER
                     ? (double)((allCandles[allCandles.Count - 1].Close / j2.Resistance - 1m) * 100m)
                     : 0;
 
+                // 부합은 일봉 코퍼스 비교 — 분봉을 넣으면 같은 날 봉이 하나로 접혀 ≈0이 되므로 일봉으로 계산
+                var 일봉 = 일봉슬라이스(jm, false);
+                double 부합 = 일봉 != null ? 정답지부합률(ToCandleData(일봉)) : 0;
+
                 // Without 검수 mode, every labelled hit goes straight to the grid list.
                 if (!검수모드Min)
                 {
-                    plainAccum.Add(new ViewItem(jm, j2, DateTime.Now, dist, label, 정답지부합률(allCandles)));
+                    plainAccum.Add(new ViewItem(jm, j2, DateTime.Now, dist, label, 부합));
                     continue;
                 }
 
-                var 뷰 = new ViewItem(jm, j2, DateTime.Now, dist, label, 정답지부합률(allCandles));
+                var 뷰 = new ViewItem(jm, j2, DateTime.Now, dist, label, 부합);
                 검수기록 기록; lock (_검수락) _검수캐시MIN.TryGetValue(뷰.종목코드, out 기록);
                 // An item that already passed review goes to the grid with its verdict text.
                 if (기록 != null && 기록.통과)

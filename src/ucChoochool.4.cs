@@ -13,6 +13,134 @@ namespace HEALER
 {
     public partial class ucChoochool : DevExpress.XtraEditors.XtraUserControl
     {
+        /// <summary>일봉 추출 시작/중지 토글 — 오늘(어제기준=false) 또는 어제 봉 기준으로 jmList 전체를 판정해
+        /// 메인(신호 라벨·비강등)과 예비(거리 내림차순)로 나눈 뒤 완료()로 넘긴다.</summary>
+        private void 추출토글(bool 어제기준)
+        {
+            시작 = !시작;
+            if (!시작)
+            {
+                // 세대를 올려 돌던 루프를 끊고 그 완료 콜백을 폐기
+                System.Threading.Interlocked.Increment(ref _extractGen);
+                btnStart.Text = CAP_오늘추출;
+                btnStartYesterday.Text = CAP_어제추출;
+                spinIDX.Enabled = true;
+                spinSichongLimit.Enabled = true;
+                return;
+            }
+            초기화();
+            int gen = System.Threading.Interlocked.Increment(ref _extractGen);
+            string 회차번호 = 새회차번호();
+            // 설정값은 Task.Run 전에 UI 스레드에서 복사
+            double 시총제한 = (double)spinSichongLimit.Value * 1e8;
+            bool 이하모드 = _시총이하;
+            jmList = jmDic.Values.ToList();
+            lblTotal.Text = "/ " + jmList.Count.ToString("#,0");
+            var 대상 = jmList;
+            spinIDX.Enabled = false;
+            spinSichongLimit.Enabled = false;
+            (어제기준 ? btnStartYesterday : btnStart).Text = "추출중..";
+
+            Task.Run(() =>
+            {
+                try
+                {
+                    var mainPend = new List<ViewItem>();
+                    var prePend = new List<ViewItem>();
+                    var roundHits = new List<(string 종목코드, string 종목명, string 라벨)>();
+                    int n스캔 = 0, n시총 = 0, n일봉 = 0, n스크린 = 0, n라벨 = 0;
+                    for (int i = 0; i < 대상.Count; i++)
+                    {
+                        if (!시작 || gen != System.Threading.Volatile.Read(ref _extractGen)) return;   // 중지 — 완료 없음
+                        var jm = 대상[i];
+                        시작인덱스전달(gen, i);
+                        n스캔++;
+                        if (이하모드 ? jm.시가총액 > 시총제한 : jm.시가총액 < 시총제한) continue;
+                        n시총++;
+                        bool 제외중;
+                        lock (_추출제외락)
+                        {
+                            var f = 추출제외리스트.Find(x => x.종목코드 == jm.종목코드);
+                            제외중 = f != null && DateTime.Now.Date <= f.제한날짜.Date;
+                        }
+                        if (제외중) continue;
+
+                        var days = 일봉슬라이스(jm, 어제기준);
+                        if (days == null) continue;
+                        n일봉++;
+                        if (Is거래정지평봉(days)) continue;
+                        var cs = ToCandleData(days);
+                        if (!PatternClassifier.NearResistanceScreen(cs, 120, 1.3m, true)) continue;
+                        n스크린++;
+                        var jd = PatternClassifier.Classify(cs);
+                        if (jd == null) continue;
+                        DateTime 기준일 = days[days.Count - 1].날자;
+                        // 메인/예비 분리는 특정일자 추출(BtnStart_Test_Click)과 같은 규칙
+                        if (특정일자신호라벨(jd.Label) && !jd.Demote)
+                        {
+                            mainPend.Add(new ViewItem(jm, jd, 기준일, 0, null, 정답지부합률(cs)));
+                            roundHits.Add((jm.종목코드, jm.종목명, jd.Label));
+                            n라벨++;
+                        }
+                        else if (jd.Demote
+                                 || (jd.Family == PatternFamily.수평 && jd.Label == "수평")
+                                 || jd.Label == "사선선아래"
+                                 || jd.Label == "돌파유지"
+                                 || jd.Label == "신고가랠리"
+                                 || (jd.Family == PatternFamily.제외 && jd.Note != null && jd.Note.Contains("보류")))
+                        {
+                            var close = cs[cs.Count - 1].Close;
+                            double 거리 = jd.Resistance > 0 ? (double)((close / jd.Resistance - 1m) * 100m) : 0;
+                            prePend.Add(new ViewItem(jm, jd, 기준일, 거리, jd.Demote ? 예비라벨(jd) : null, 정답지부합률(cs)));
+                            n라벨++;
+                        }
+                    }
+                    prePend.Sort((x, y) => y.거리.CompareTo(x.거리));
+                    string 층분해 = string.Format("층분해: 스캔 {0:#,0} · 시총통과 {1:#,0} · 일봉보유 {2:#,0} · 스크린통과 {3:#,0} · 라벨 {4:#,0}",
+                        n스캔, n시총, n일봉, n스크린, n라벨);
+                    // 완주했는데 신호 0건이면 상류(서버 DB·일봉 적재) 장애로 보고 결과 확정을 보류
+                    bool 확정보류 = mainPend.Count == 0;
+                    완료(gen, 어제기준, 확정보류, 층분해, roundHits, mainPend, prePend, 회차번호);
+                }
+                catch (Exception ex)
+                {
+                    try { MyLog.WriteNetLog("[일봉추출] 루프 예외 — 중단·상태복구: " + ex); } catch { }
+                    ExtractUiInvoke(gen, () =>
+                    {
+                        시작 = false;
+                        _autoRun = false;
+                        btnStart.Text = CAP_오늘추출;
+                        btnStartYesterday.Text = CAP_어제추출;
+                        spinIDX.Enabled = true;
+                        spinSichongLimit.Enabled = true;
+                    });
+                }
+            });
+        }
+
+        /// <summary>최근 기간일수 개 일봉 복사본(어제기준이면 오늘 봉 제외). 일봉이 없으면 null.</summary>
+        private List<BongDay> 일봉슬라이스(JM jm, bool 오늘제외)
+        {
+            if (jm.serverDayList == null) return null;
+            lock (jm.chartLock)
+            {
+                var sdl = jm.serverDayList;
+                int end = sdl.Count;
+                if (오늘제외 && end > 0 && sdl[end - 1].날자.Date == DateTime.Today) end--;
+                if (end <= 0) return null;
+                int st = Math.Max(0, end - 기간일수);
+                return sdl.GetRange(st, end - st);
+            }
+        }
+
+        /// <summary>거래정지 더미 평봉(시=고=저=종, 거래량 0)으로 끝나는지.</summary>
+        private static bool Is거래정지평봉(List<BongDay> days)
+        {
+            if (days == null || days.Count == 0) return false;
+            var b = days[days.Count - 1];
+            return b.거래량 == 0 && b.시가 == b.고가 && b.고가 == b.저가 && b.저가 == b.종가;
+        }
+
         private void BtnStart_Test_Click(object sender, EventArgs e)
         {
             // Re-entry guard. Every exit path of the background task clears _testRunning,
@@ -146,7 +274,7 @@ namespace HEALER
                                 메인ts.Add(new ViewItem(jm, jd, 기준일, 0, null, 정답지부합률(cs)));
                             }
                             else if (jd.Demote
-                                     || (jd.Family == PatternFamily.기타 && jd.Label == "수평")
+                                     || (jd.Family == PatternFamily.수평 && jd.Label == "수평")
                                      || jd.Label == "사선선아래"
                                      || jd.Label == "돌파유지"
                                      || jd.Label == "신고가랠리"
@@ -165,9 +293,6 @@ namespace HEALER
                     // below it.
                     예비ts.Sort((a, b) => b.거리.CompareTo(a.거리));
 
-                    // The main count is taken before the merge so the count label can show
-                    // main+reserve.
-                    int 메인수 = 메인ts.Count;
                     메인ts.AddRange(예비ts);
                     // OrderBy is stable, so within one rank the main-before-reserve order and the
                     // distance order above are kept.
@@ -181,8 +306,8 @@ namespace HEALER
                             List<ViewItem> 메인적재 = 적재;
                             List<ViewItem> 예비적재 = null;
                             // With the gate on, signal-label rows go to the review queue and only
-                            // the rest reach the grid. The count label still shows the pre-split
-                            // counts.
+                            // the rest reach the grid. The count label comes from 검수카운트라벨갱신
+                            // (signal+rest of the grid, plus pending reviews).
                             if (검수게이트ON)
                             {
                                 예비적재 = 적재.Where(v => 특정일자신호라벨(v.라벨)).ToList();
@@ -195,7 +320,6 @@ namespace HEALER
                             foreach (ViewItem vi in 메인적재) listViewTest.Add(vi);
                             listViewTest.RaiseListChangedEvents = true;
                             listViewTest.ResetBindings();
-                            lblCount_Test.Text = string.Format("{0:#,0}+{1:#,0}", 메인수, 예비ts.Count);
                             if (예비적재 != null) 검수큐등록_특정일자(회차번호, 기준일, 예비적재, 메인적재);
                             검수카운트라벨갱신();
                             spinIDX_Test.Value = 대상.Count;
@@ -226,276 +350,6 @@ namespace HEALER
                     catch { _testRunning = false; }
                 }
             });
-        }
-
-        // 날짜 텍스트의 거래일 한 칸 이동 (dir: -1=앞, +1=다음) — 일봉 날짜 집합 기준, 범위 밖이면 현재 날짜 유지
-        private void 특정일자거래일이동(int dir)
-        {
-            var target = 특정일자파싱(txtDate_Test.Text);
-            if (target == null)
-            {
-                XtraMessageBox.Show("날짜 형식이 올바르지 않습니다. yyMMdd 또는 yyyyMMdd로 입력하세요.", "특정일자 추출");
-                return;
-            }
-            // Without the probe stock's daily list, the date is silently left unchanged.
-            if (!jmDic.TryGetValue("005930", out JM probe) || probe.serverDayList == null) return;
-            List<DateTime> 날짜목록;
-            lock (probe.chartLock)
-            {
-                var sdl = probe.serverDayList;
-                날짜목록 = new List<DateTime>(sdl.Count);
-                for (int i = 0; i < sdl.Count; i++) 날짜목록.Add(sdl[i].날자.Date);
-            }
-            if (날짜목록.Count == 0) return;
-            DateTime? 이동 = null;
-            // The typed date need not be a trading day. The nearest earlier or later listed date
-            // is chosen.
-            if (dir < 0)
-            {
-                for (int i = 날짜목록.Count - 1; i >= 0; i--)
-                    if (날짜목록[i] < target.Value) { 이동 = 날짜목록[i]; break; }
-            }
-            else
-            {
-                for (int i = 0; i < 날짜목록.Count; i++)
-                    if (날짜목록[i] > target.Value) { 이동 = 날짜목록[i]; break; }
-            }
-            if (이동 == null) return;
-            txtDate_Test.Text = 이동.Value.ToString("yyMMdd");
-        }
-
-        private void 특정일자행선택(ViewItem vii)
-        {
-            if (vii == null || string.IsNullOrEmpty(vii.종목코드)) return;
-            // Row selection is ignored while an extraction is running.
-            if (_testRunning) return;
-            추출라인적용(vii);
-            GlobalCurrent.FM날짜선정(vii.종목코드, vii.날자);
-        }
-
-        private void gridViewExceptionJm_RowCellClick(object sender, DevExpress.XtraGrid.Views.Grid.RowCellClickEventArgs e)
-        {
-            // Only non-negative row handles (data rows) trigger linking.
-            if (e.RowHandle > -1)
-                종목연동코드((gridViewExceptionJm.GetFocusedRow() as ExepJmView)?.종목코드);
-        }
-
-        private void gridViewExceptionJm_FocusedRowObjectChanged(object sender, FocusedRowObjectChangedEventArgs e)
-        {
-            if (e.FocusedRowHandle > -1)
-                종목연동코드((gridViewExceptionJm.GetFocusedRow() as ExepJmView)?.종목코드);
-        }
-
-        private void ShowMyungbun(ViewItem vii)
-        {
-            if (_gridApplying) return;
-            if (vii == null) return;
-            string code = vii.종목코드;
-            if (string.IsNullOrEmpty(code)) return;
-            // _myungbunCode marks the latest request. A background result is shown only while it
-            // still matches. The review note from LLM검수소견 is never cached; it is appended at
-            // display time.
-            _myungbunCode = code;
-            // 캐시 히트
-            if (_myungbunCache.TryGetValue(code, out string cached)) { _stockText = cached + LLM검수소견(code); RenderMyungbunPanel(); return; }
-            string name = vii.종목명 ?? "";
-            string extractLabel = vii.라벨 ?? "";
-            // A date before 2000 is treated as unset and replaced by today.
-            DateTime asOf = vii.날자.Year < 2000 ? DateTime.Today : vii.날자;
-            _stockText = $"[{name}] 명분 생성 중...";
-            RenderMyungbunPanel();
-            Task.Run(() =>
-            {
-                string text;
-                try { text = BuildMyungbun(code, name, asOf, extractLabel); }
-                catch (Exception ex) { text = "명분 생성 오류: " + ex.Message; }
-                // The text is stored before the currency check, so a result for a stock the user
-                // has left is reused when they return.
-                _myungbunCache[code] = text;
-                if (_myungbunCode != code) return;
-                try
-                {
-                    if (memoEditMyungbun.IsHandleCreated && !memoEditMyungbun.IsDisposed)
-                        memoEditMyungbun.BeginInvoke(new Action(() =>
-                        {
-                            // The check runs again on the UI thread, because the selection may
-                            // change between queuing and running.
-                            if (_myungbunCode == code) { _stockText = text + LLM검수소견(code); RenderMyungbunPanel(); }
-                        }));
-                }
-                catch { }
-            });
-        }
-
-        static string BuildMyungbun(string code, string name, DateTime asOf, string extractLabel = "")
-        {
-            string fin = FinanceLine(MySocket.GetFinanceByShcode(code), out string finAxis, out bool 과거매수, out bool 촉매오늘);
-            bool 정성축 = finAxis == "정성축";
-            // Only catalysts strictly before asOf are used, newest first.
-            var reasons = (MySocket.GetReasonViewFromServer(code) ?? new List<SReasonInfo>())
-                        .Where(r => r.mydate.Date < asOf.Date).OrderByDescending(r => r.mydate).ToList();
-            // A recent catalyst is one within 30 days before asOf. For example, asOf March 31 and
-            // a catalyst on March 1 still count.
-            bool catOk = reasons.Any(r => (asOf.Date - r.mydate.Date).TotalDays <= 30);
-
-            var themaIds = MySocket.GetThemaIdsByShcode(code) ?? new List<int>();
-            var themaList = MySocket.ServerThema ?? new List<SThemaInfo>();
-            var themaStrs = new List<string>();
-            MarketTrendAnalyzer.PeerShootInfo bestPeer = null;
-            // Duplicate theme ids are dropped and unnamed themes are skipped. After eight names,
-            // later themes are not scanned for peers at all.
-            foreach (int tid in themaIds.Distinct())
-            {
-                if (themaStrs.Count >= 8) break;
-                string tn = themaList.FirstOrDefault(t => t.id == tid)?.themaName;
-                if (string.IsNullOrWhiteSpace(tn)) continue;
-                var pk = MarketTrendAnalyzer.PeerShooting(tid, code, asOf);
-                if (pk == null) themaStrs.Add(tn);
-                else
-                {
-                    themaStrs.Add($"{tn}(슈팅{pk.Peers}·첫D-{pk.FirstDk}: {string.Join("·", pk.Names)})");
-                    // The best peer is the one with the most peers. On a tie, the first one found
-                    // is kept.
-                    if (bestPeer == null || pk.Peers > bestPeer.Peers) bestPeer = pk;
-                }
-            }
-            // 촉매등급: 🔥강=최근 촉매+(촉매 인정 또는 정성축) / 중=최근 촉매 또는 흑자 / ⚠약=그 외
-            string 촉매등급 = catOk && (촉매오늘 || 정성축) ? "🔥강" : (catOk || 과거매수 ? "중" : "⚠\uFE0F약");
-            // The catalyst flag passed here is the same condition used for the 🔥강 grade.
-            var pallye = MarketTrendAnalyzer.PallyeGrade(
-                code, themaIds, catOk, 촉매오늘 || 정성축, extractLabel, asOf);
-
-            var sb = new System.Text.StringBuilder();
-            sb.AppendLine($"[{name}]");
-            sb.AppendLine($"{finAxis} · {촉매등급}");
-            sb.AppendLine();
-
-            AppendChecklist(sb, code, extractLabel, pallye, themaIds, themaList, finAxis, 과거매수);
-            sb.AppendLine();
-
-            sb.AppendLine("■ 재무: " + fin);
-            sb.AppendLine();
-            if (reasons.Count > 0)
-            {
-                sb.AppendLine("■ 촉매 (기준일 이전, 최근순):");
-                foreach (var r in reasons.Take(8))
-                {
-                    // A zero rate is omitted. Otherwise it is shown with a sign, e.g. " (+3.2%)".
-                    string rt = r.rate == 0 ? "" : $" ({r.rate:+0.0;-0.0}%)";
-                    sb.AppendLine($"  {r.mydate:MM-dd}{rt} {(r.sayoo ?? "").Trim()}");
-                }
-            }
-            else sb.AppendLine("■ 촉매: 최근 없음 (차트만으로 추출)");
-            sb.AppendLine();
-
-            sb.AppendLine(themaStrs.Count > 0
-                ? "■ 테마: " + string.Join(", ", themaStrs)
-                : "■ 테마: 없음");
-            if (bestPeer != null)
-            {
-                // The self-shoot check runs only when some theme has a leading peer.
-                bool self = MarketTrendAnalyzer.SelfShoot(code, asOf, out int selfDk);
-                sb.AppendLine(self
-                    ? $"■ 순환매: 테마동반 주행(피어{bestPeer.Peers}·첫D-{bestPeer.FirstDk}·본종목 D-{selfDk} 기슈팅)"
-                    : $"■ 순환매: 후발 진입점(피어{bestPeer.Peers}·첫D-{bestPeer.FirstDk}·최근D-{bestPeer.LastDk}) — 본 종목 20일 내 미슈팅");
-            }
-            else if (themaStrs.Count > 0)
-            {
-                sb.AppendLine("■ 순환매: 선행 피어 없음 — 단독 or 테마 첫 점화(선발) 후보");
-            }
-            if (pallye != null)
-            {
-                sb.AppendLine($"■ 판례부합: {pallye.Label}");
-                string cond = string.Join(" · ", pallye.Detail);
-                if (pallye.Warns.Count > 0) cond += (cond.Length > 0 ? " · " : "") + "⚠" + string.Join(" ⚠", pallye.Warns);
-                if (cond.Length > 0) sb.AppendLine("   " + cond);
-                // The score is formatted as +3, -2 or 0.
-                sb.AppendLine($"   [7규칙 {pallye.Score:+0;-0;0}점{(pallye.ScoreDetail.Count > 0 ? ": " + string.Join("·", pallye.ScoreDetail) : "")}]");
-                if (pallye.ExitReminder) sb.AppendLine("   ↳ 청산: 예약이벤트 당일=고점 · 재료 공식화=고점 · 정치 후보확정=즉사 · 런레이트 소멸=반납");
-            }
-            return sb.ToString();
-        }
-
-        // 판례 체크리스트 ①~⑦ — O/X/U/M 마커, ⑥은 수동 판단 항목
-        static void AppendChecklist(System.Text.StringBuilder sb, string code, string extractLabel,
-            MarketTrendAnalyzer.PallyeGradeInfo pg, List<int> themeIds, List<SThemaInfo> themaList,
-            string finAxis, bool 흑자)
-        {
-            // bd is a fraction. For example, 0.053 gives "+5.3%" and NaN gives "-".
-            string P(double bd) => double.IsNaN(bd) ? "-" : (bd * 100).ToString("+0.0;-0.0") + "%";
-            var rows = new List<(char M, string K, string V)>();
-            // ① 지수
-            if (pg == null || !pg.IdxData)
-                rows.Add(('U', "지수", "지수 일봉 없음"));
-            else
-                rows.Add((pg.IdxHigh || pg.IdxRet20 > 0 ? 'O' : 'X', "지수",
-                         (pg.IdxKospi ? "코스피" : "코스닥") + " 20d " + P(pg.IdxRet20) + (pg.IdxHigh ? " · 신고가권" : "")));
-            // ② 종목 — 추출라벨이 돌파 또는 걸침·근접이면 O
-            string lb = extractLabel ?? "";
-            // Labels that also contain 유지 (for example 돌파유지) do not count as a breakout here.
-            bool 돌파 = lb.Contains("돌파") && !lb.Contains("유지");
-            bool 걸침 = lb.Contains("걸침") || lb.Contains("근접");
-            if (돌파) rows.Add(('O', "종목", lb + " — 돌파"));
-            else if (걸침) rows.Add(('O', "종목", lb + " — 돌파 대기"));
-            else rows.Add((lb.Length == 0 ? 'U' : 'X', "종목", lb.Length == 0 ? "추출 라벨 없음" : lb + " — 돌파·걸침 아님"));
-            // 테마군집 — 완주 회차 명단 교집합(같은 회차·같은 테마에 돌파·걸침 동반자 존재)
-            var rh = _lastRoundHits;
-            // _lastRoundHits is read once into a local so the whole check uses one list.
-            if (rh == null) rows.Add(('U', "테마군집", "완주 회차 없음"));
-            else if (themeIds == null || themeIds.Count == 0) rows.Add(('X', "테마군집", "소속 테마 없음"));
-            else
-            {
-                var set = new HashSet<int>(themeIds);
-                var byThema = new Dictionary<int, List<string>>();
-                foreach (var r in rh)
-                {
-                    // The stock itself is skipped. Unlike ②, any label containing 돌파 counts here,
-                    // including ones with 유지.
-                    if (r.Code == code || !(r.Label.Contains("돌파") || r.Label.Contains("걸침"))) continue;
-                    var ids = MySocket.GetThemaIdsByShcode(r.Code);
-                    if (ids == null) continue;
-                    foreach (int tid in ids)
-                    {
-                        if (!set.Contains(tid)) continue;
-                        if (!byThema.TryGetValue(tid, out var lst)) byThema[tid] = lst = new List<string>();
-                        lst.Add(r.Name);
-                    }
-                }
-                // The theme with the most companions wins, with ties keeping the first one
-                // enumerated. At most three names are shown.
-                int 최대 = 0; string 보드 = null;
-                foreach (var kv in byThema)
-                    if (kv.Value.Count > 최대) { 최대 = kv.Value.Count; string tn = themaList?.FirstOrDefault(t => t.id == kv.Key)?.themaName ?? ("테마" + kv.Key); 보드 = $"{tn} 동반{kv.Value.Count}: {string.Join("·", kv.Value.Take(3))}{(kv.Value.Count > 3 ? "…" : "")}"; }
-                rows.Add(최대 >= 1 ? ('O', "테마군집", 보드) : ('X', "테마군집", "이번 회차 동반 돌파·걸침 없음"));
-            }
-            // 순환매 — 선행피어 유무 → 후발 진입점
-            if (pg == null) rows.Add(('U', "순환매", "판정 불가"));
-            else if (pg.Peers < 0) rows.Add(('X', "순환매", "선행 피어 없음 — 단독·선발 후보"));
-            else if (pg.SelfShot) rows.Add(('X', "순환매", "본 종목 기슈팅(동반주행) — 후발 아님"));
-            else rows.Add(('O', "순환매", $"후발 진입점(피어{pg.Peers}·첫D-{pg.FirstDk}·최근D-{pg.LastDk})" + (pg.Warns.Any(w => w.StartsWith("순환매꼬리")) ? " ⚠꼬리(막차 주의)" : "")));
-            // 대장 — 주테마 대장 20d, 대장 귀속 없음은 판정불가(U)
-            if (pg == null || pg.LeaderName == null) rows.Add(('U', "대장", "주테마 대장 데이터 없음"));
-            else rows.Add((pg.LeaderStrong ? 'O' : 'X', "대장", pg.ThemaName + " 대장 " + pg.LeaderName + " 20d " + P(pg.LeaderRet20)));
-            // ⑥ 타테마 — 수동축
-            string dom = pg != null && pg.ThemaName != null
-                ? "주테마 " + pg.ThemaName + " " + (pg.Phase ?? "?") + (pg.Headwind ? "·역풍" : "") + " — 아래 주도섹터와 사슬 인접성 대조"
-                : "아래 보드 주도섹터와 사슬 인접성 대조";
-            // M marks a manual item. It is excluded from the judged count below.
-            rows.Add(('M', "타테마", dom));
-            // ⑦ 결격 — 재무축: 영업흑자/영업손실(적자) 구분
-            if (finAxis == "재무없음") rows.Add(('U', "결격", "재무 데이터 없음"));
-            else rows.Add((흑자 ? 'O' : 'X', "결격", 흑자 ? "연간 영업익 흑자" : "연간 영업손실(적자) — 결격"));
-            int 명중 = rows.Count(r => r.M == 'O');
-            // U rows stay in the denominator. For example, 4 O, 2 X or U and 1 M give "체크 4/6".
-            int 판정수 = rows.Count(r => r.M != 'M');
-            sb.AppendLine($"■ 체크 {명중}/{판정수} · ⑥수동");
-            for (int i = 0; i < rows.Count; i++)
-            {
-                string m = rows[i].M == 'O' ? "✓" : rows[i].M == 'X' ? "✗" : rows[i].M == 'M' ? "⚠" : "─";
-                // This indexes a seven-symbol string, so rows must never exceed seven. Each block
-                // above adds exactly one row.
-                sb.AppendLine($" {"①②③④⑤⑥⑦"[i]} {m} {rows[i].K} — {rows[i].V}");
-            }
         }
     }
 }

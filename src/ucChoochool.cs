@@ -1,19 +1,20 @@
 using DevExpress.Data;
 using DevExpress.XtraEditors;
+using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Menu;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;
-using DevExpress.XtraTab.Buttons;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SkiaSharp;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.Globalization;
+using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
@@ -23,6 +24,7 @@ using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Runtime.Remoting.Messaging;
 using System.Speech.Synthesis;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -90,6 +92,36 @@ namespace HEALER
         private DateTime _검수상태날짜 = DateTime.Today;       // 일자 롤오버 리셋용
         private DateTime _마지막판정도착 = DateTime.MinValue;  // 최근 판정 도착 시각
 
+        // 직전 회차 메인 적중 (명분 체크리스트가 읽음 — static AppendChecklist)
+        private static volatile List<(string 종목코드, string 종목명, string 라벨)> _lastRoundHits;
+        private static long _회차번호이전;                     // _회차번호락 하에서만
+
+        // === 추출 상태 ===
+        private const string CAP_오늘추출 = "오늘 추출";
+        private const string CAP_어제추출 = "어제 추출";
+        private bool _autoRun;                  // 타이머가 시작한 일봉 추출
+        private bool 시작;                      // 일봉 추출 진행 중
+        private volatile bool 시작Min;          // 분봉 추출 진행 중(백그라운드 루프가 읽음)
+        private bool 추출차단중;                // 자동 추출 두 타이머 차단
+        private int 추출차단시각 = 30;          // 분봉 최소 봉수 — 개장 후 30봉 전에는 분봉 추출 대상 아님
+        private int 분봉기간봉수 = 500;         // 분봉 → 캔들 변환 상한(최근 N봉)
+        private bool _gridApplying;
+        private bool _prevAutoExtractOn, _prevMinAutoOn;
+        private bool _시총이하, _시총이하_Min, _시총이하_Test;
+        private bool 시총이하모드Min;
+        private volatile bool _testRunning;
+        private int _extractGen, _extractGenMin, _marketTrendGen;
+        private long _firstTickTicks;
+        private volatile string _myungbunCode, _stockText;
+        private List<SBookmarkParent> pList;
+        private List<SBookmarkChild> cList;
+        private List<JM> jmList = new List<JM>(), jmListMin = new List<JM>();
+        private double 시가총액제한억Min;      // 원 단위(스핀 억 × 1e8)
+        private double 거래대금제한Min;        // 스핀 × 100
+        private HashSet<string> 표시셋Min;
+        private HashSet<string> _bookmarkShcodes = new HashSet<string>();
+        private static readonly string 추출제외파일 = Path.Combine(@"C:\Healer", "추출제외종목.txt");
+
 
         public ucChoochool()
         {
@@ -115,6 +147,11 @@ namespace HEALER
 
             // 설정 버튼을 맨 앞으로 이동
             btnSetting.BringToFront();
+            btnSetting.Click += (s, e) =>
+            {
+                using (var dlg = new FrmKeySetting())
+                    dlg.ShowDialog(this.FindForm());
+            };
 
             // ★ 개발자 계정일 때만 '추출TEST' 탭 버튼 노출
             sidePanelTest.Visible = string.Equals((GlobalValue.LoginId ?? "").Trim(), "devaccount", StringComparison.OrdinalIgnoreCase);
@@ -182,6 +219,10 @@ namespace HEALER
             jmList = jmDic.Values.ToList();
             #region RadarView
             gridRadar.DataSource = listView;
+            btnStart.Text = CAP_오늘추출;
+            btnStartYesterday.Text = CAP_어제추출;
+            btnStart.Click += (s, e) => 추출토글(false);
+            btnStartYesterday.Click += (s, e) => 추출토글(true);
             // 라벨 칼럼 표시
             if (dgvRadar.Columns["라벨"] != null)
             {
@@ -207,6 +248,10 @@ namespace HEALER
             dgvRadar2.RowCellClick += dgvRadar2_RowCellClick;
             dgvRadar2.RowCellStyle += dgvRadar2_RowCellStyle;
             dgvRadar2.MouseDown += dgvRadar_MouseDown;
+            dgvRadar.FocusedRowObjectChanged += dgvRadar_FocusedRowObjectChanged;
+            dgvRadar.RowCellClick += dgvRadar_RowCellClick;
+            dgvRadar.MouseDown += dgvRadar_MouseDown;
+            spinIDX.Click += spinIDX_Click;
             #endregion
 
             #region 추출제외종목
@@ -238,7 +283,12 @@ namespace HEALER
             _autoExtractTimer.Start();
 
             // 폼 Dispose 시 자동추출 타이머 정지 및 구독 해제
-            this.Disposed += (s, e) => { _autoExtractTimer.Stop(); ClassEbest.EbestRealChegyul -= OnFirstTickForAutoExtract; GlobalCurrent.CurrentJmcodeChanged -= 신규강조_현재종목변경; };
+            this.Disposed += (s, e) =>
+            {
+                _autoExtractTimer.Stop(); ClassEbest.EbestRealChegyul -= OnFirstTickForAutoExtract; GlobalCurrent.CurrentJmcodeChanged -= 신규강조_현재종목변경;
+                // 스냅샷 서버가 죽은 컨트롤을 부르지 않도록 공급원 해제
+                SnapshotServer.MyungbunProvider = null; SnapshotServer.PendingProvider = null; SnapshotServer.ReviewSink = null;
+            };
 
             // ★ 감지 종목 빨간 강조: 현재 종목 변경 구독 + 셀 그리기
             GlobalCurrent.CurrentJmcodeChanged -= 신규강조_현재종목변경;
@@ -647,6 +697,152 @@ namespace HEALER
             추출토글(false);
 
 
+        }
+
+        // 일봉 자동추출 간격 적용(1~1440분)
+        private void BtnMinAutoExtract_Click(object sender, EventArgs e)
+        {
+            string raw = (txtMinAutoExtract.Text ?? "").Trim();
+            if (!int.TryParse(raw, out int v) || v < 1 || v > 1440)
+            {
+                XtraMessageBox.Show("자동추출 간격은 1~1440 사이의 분(정수)으로 입력하세요.", "자동추출 간격",
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            GlobalSetting.SaveTelegramExtractAutoMinutes(v);
+            lblMinAutoExtract.Text = v.ToString() + " 분 마다";
+        }
+
+        #region 추출제외종목 — 파일(종목코드<TAB>yyyyMMdd) ↔ 추출제외리스트 ↔ 그리드
+        private void ReadTxt()
+        {
+            lock (_추출제외락)
+            {
+                추출제외리스트.Clear();
+                try
+                {
+                    if (!File.Exists(추출제외파일)) return;
+                    foreach (var line in File.ReadAllLines(추출제외파일, Encoding.UTF8))
+                    {
+                        var p = line.Split('\t');
+                        if (p.Length < 2 || p[0].Trim().Length == 0) continue;
+                        if (DateTime.TryParseExact(p[1].Trim(), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime d))
+                            추출제외리스트.Add(new 추출제외종목(d, p[0].Trim()));
+                    }
+                }
+                catch (Exception ex) { MyLog.WriteNetLog("[추출제외] 읽기 실패: " + ex.Message); }
+            }
+        }
+
+        private void WriteTxt()
+        {
+            lock (_추출제외락)
+            {
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(추출제외파일));
+                    File.WriteAllLines(추출제외파일, 추출제외리스트.Select(x => x.종목코드 + "\t" + x.제한날짜.ToString("yyyyMMdd")), Encoding.UTF8);
+                }
+                catch (Exception ex) { MyLog.WriteNetLog("[추출제외] 저장 실패: " + ex.Message); }
+            }
+        }
+
+        private void RefreshExepGrid()
+        {
+            List<추출제외종목> 복사;
+            lock (_추출제외락) 복사 = 추출제외리스트.ToList();
+            _exepView.RaiseListChangedEvents = false;
+            _exepView.Clear();
+            foreach (var x in 복사)
+            {
+                jmDic.TryGetValue(x.종목코드, out JM jm);
+                _exepView.Add(new ExepJmView { 종목코드 = x.종목코드, 종목명 = jm?.종목명 ?? x.종목코드, 제한날짜 = x.제한날짜 });
+            }
+            _exepView.RaiseListChangedEvents = true;
+            _exepView.ResetBindings();
+        }
+
+        // 같은 종목은 새 제한날짜로 교체
+        private void 추출제외변경(string code, DateTime? 제한날짜)
+        {
+            lock (_추출제외락)
+            {
+                추출제외리스트.RemoveAll(x => x.종목코드 == code);
+                if (제한날짜 != null) 추출제외리스트.Add(new 추출제외종목(제한날짜.Value, code));
+            }
+            WriteTxt();
+            RefreshExepGrid();
+        }
+        #endregion
+
+        // 추출 그리드 우클릭 — 추출제외 등록(기간) + 관심그룹
+        private void dgvRadar_MouseDown(object sender, MouseEventArgs e)
+        {
+            if ((e.Button & MouseButtons.Right) == 0) return;
+            var view = sender as GridView;
+            if (view == null) return;
+            var hit = view.CalcHitInfo(new Point(e.X, e.Y));
+            if (!hit.InRow || hit.RowHandle < 0) return;
+            view.FocusedRowHandle = hit.RowHandle;
+            var vi = view.GetRow(hit.RowHandle) as ViewItem;
+            if (vi == null || string.IsNullOrEmpty(vi.종목코드)) return;
+            var menu = new ViewMenu(view);
+            foreach (var (cap, days) in new[] { ("오늘", 0), ("1주", 7), ("1개월", 30) })
+                menu.Items.Add(new DevExpress.Utils.Menu.DXMenuItem("추출제외 (" + cap + ")", (s, a) => 추출제외변경(vi.종목코드, DateTime.Today.AddDays(days))));
+            BookmarkMenuHelper.Append(menu, vi.종목코드, vi.종목명, () => { _bookmarkShcodeCacheAt = DateTime.MinValue; view.GridControl.Invalidate(); });
+            menu.Show(hit.HitPoint);
+        }
+
+        // 추출제외 그리드 우클릭 — 제외 해제
+        private void gridViewExceptionJm_MouseDown(object sender, MouseEventArgs e)
+        {
+            if ((e.Button & MouseButtons.Right) == 0) return;
+            var hit = gridViewExceptionJm.CalcHitInfo(new Point(e.X, e.Y));
+            if (!hit.InRow || hit.RowHandle < 0) return;
+            gridViewExceptionJm.FocusedRowHandle = hit.RowHandle;
+            var x = gridViewExceptionJm.GetRow(hit.RowHandle) as ExepJmView;
+            if (x == null) return;
+            var menu = new ViewMenu(gridViewExceptionJm);
+            menu.Items.Add(new DevExpress.Utils.Menu.DXMenuItem("제외 해제", (s, a) => 추출제외변경(x.종목코드, null)));
+            menu.Show(hit.HitPoint);
+        }
+
+        private void dgvRadar_RowCellStyle(object sender, RowCellStyleEventArgs e)
+        {
+            if (e.RowHandle < 0) return;
+            var v = dgvRadar.GetRow(e.RowHandle) as ViewItem;
+            if (v == null || string.IsNullOrEmpty(v.종목코드)) return;
+            if (GetBookmarkShcodes().Contains(v.종목코드)) e.Appearance.ForeColor = Color.Gold;
+        }
+
+        // 관심(북마크) 종목코드 — 셀 스타일마다 불리므로 5초 캐시
+        private HashSet<string> GetBookmarkShcodes()
+        {
+            if ((DateTime.Now - _bookmarkShcodeCacheAt).TotalSeconds < 5) return _bookmarkShcodes;
+            var set = new HashSet<string>();
+            var ch = MySocket.ServerBookmarkChildren;
+            if (ch != null) foreach (var c in ch.ToList()) if (!string.IsNullOrEmpty(c.shcode)) set.Add(c.shcode);
+            _bookmarkShcodes = set;
+            _bookmarkShcodeCacheAt = DateTime.Now;
+            return set;
+        }
+
+        // 새로 나온 종목을 강조 집합에 넣고(목록에서 빠진 종목은 뺌) 그리드를 다시 그림
+        private void 신규강조등록(HashSet<string> 강조, List<ViewItem> 신규, BindingList<ViewItem> list, GridControl grid)
+        {
+            var 현재 = new HashSet<string>(list.Select(v => v.종목코드));
+            강조.RemoveWhere(c => !현재.Contains(c));
+            foreach (var v in 신규) if (!string.IsNullOrEmpty(v.종목코드)) 강조.Add(v.종목코드);
+            grid.Invalidate();
+        }
+
+        // 현재 종목으로 본 종목은 강조 해제
+        private void 신규강조_현재종목변경(JM jm)
+        {
+            if (jm == null || string.IsNullOrEmpty(jm.종목코드)) return;
+            if (InvokeRequired) { try { BeginInvoke(new Action(() => 신규강조_현재종목변경(jm))); } catch { } return; }
+            if (_신규강조.Remove(jm.종목코드)) gridRadar.Invalidate();
+            if (_신규강조Min.Remove(jm.종목코드)) gridControlRadarMin.Invalidate();
         }
     }
 

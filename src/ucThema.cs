@@ -155,12 +155,10 @@ namespace HEALER
             GlobalCurrent.CurrentThemaIdChanged += OnGlobalThemaChanged;
 
             // ServerDataLoaded 이벤트를 구독하여 초기 로딩 완료 후 테마데이타 로드
-            if (GlobalCurrent.초기로딩완료)
-            {
-                LoadAllThemas();
-                return;
-            }
+            // (구독을 먼저 해서 플래그 확인과 이벤트 사이의 로딩 완료를 놓치지 않음)
             MySocket.ServerDataLoaded += OnServerDataLoaded;
+            if (GlobalCurrent.초기로딩완료)
+                LoadAllThemas();
         }
 
         // 종목 행 우클릭 → 북마크 추가/삭제 메뉴 (우클릭 시 해당 행으로 포커스 이동)
@@ -245,14 +243,15 @@ namespace HEALER
             {
                 // 첫 번째 테마를 표시
                 _suppressThemaFocusEvent = true;
-                // Row handle 0 is the first row as the grid shows it, yet the id and caption are
-                // taken from viewTmList[0]. The suppress flag stops the focus handler from loading
-                // the stocks a second time.
+                // Row handle 0 is the first row as the grid shows it; the id and caption are taken
+                // from that row. The suppress flag stops the focus handler from loading the stocks
+                // a second time.
                 gridViewThema.FocusedRowHandle = 0;
                 _suppressThemaFocusEvent = false;
 
-                currentThemaid = viewTmList[0].id;
-                grpConThemaJms.Text = viewTmList[0].themaName;
+                SThemaInfo first = gridViewThema.GetRow(0) as SThemaInfo ?? viewTmList[0];
+                currentThemaid = first.id;
+                grpConThemaJms.Text = first.themaName;
                 LoadThemaViewJm(currentThemaid);
             }
             else
@@ -297,6 +296,7 @@ namespace HEALER
                 {
                     foreach (SThemaJmInfo jm in items)
                     {
+                        if (jm == null || jm.shcode == null) continue;
                         // When a name is found, element 1 overwrites both name and jmname on the
                         // server item. A code missing from jmDic keeps whatever rate the server
                         // item already had.
@@ -508,7 +508,7 @@ namespace HEALER
             // 
             // colthemaid
             // 
-            colthemaid.FieldName = "themaid";
+            colthemaid.FieldName = "id";
             colthemaid.MinWidth = 23;
             colthemaid.Name = "colthemaid";
             colthemaid.Width = 86;

@@ -22,18 +22,6 @@ namespace HEALER
 
         private SimpleButton btnApply, btnCancel, btnReset;
 
-        private void InitializeComponent()
-        {
-            this.SuspendLayout();
-            // 
-            // FrmChartSetting
-            // 
-            this.ClientSize = new System.Drawing.Size(298, 268);
-            this.DoubleBuffered = true;
-            this.Name = "FrmChartSetting";
-            this.ResumeLayout(false);
-        }
-
         public FrmChartSetting()
         {
             this.SuspendLayout();

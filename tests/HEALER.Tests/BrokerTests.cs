@@ -1,0 +1,256 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Windows.Forms;
+using HEALER;
+using XingApiLib.StandIn;
+using Xunit;
+
+// 한 번 로그인(LS 대역 서버)해 두고 ClassEbest 를 프로그램이 부르는 대로 부른다.
+// 응답은 로그인한 UI 스레드(메시지 루프)로 돌아온다 — 실제 xingAPI 처럼.
+public class LsFixture : IDisposable
+{
+    public readonly List<bool> Logins = new List<bool>();
+    public int JmCountAtLogin = -1;
+    public string Acct;
+    SynchronizationContext _ui;
+
+    public LsFixture()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "stubs", "res"))) dir = Path.GetDirectoryName(dir);
+        Directory.CreateDirectory(ClassEbest.RES_PATH);
+        foreach (string f in Directory.GetFiles(Path.Combine(dir, "stubs", "res")))
+            File.Copy(f, ClassEbest.RES_PATH + Path.GetFileName(f), true);
+
+        var ready = new ManualResetEventSlim();
+        new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(_ui = new WindowsFormsSynchronizationContext());
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true }.Start();
+        ready.Wait();
+
+        ClassEbest.EbestLogined += ok => { lock (Logins) { Logins.Add(ok); if (ok && JmCountAtLogin < 0) JmCountAtLogin = GlobalValue.jmDic.Count; } };
+        Ui(() => ClassEbest.TryEbestLogin(false, "tester", "", "", silent: true));
+        Wait(() => Logins.Count == 1);
+        Ui(() => ClassEbest.TryEbestLogin(false, "tester", "pw", ""));
+        Wait(() => Logins.Count == 2);
+        LsAutoRelogin.Remember(false, "tester", "pw", "");
+        Acct = Boyoo.현재계좌번호 = Boyoo.계좌리스트[0];
+        Boyoo.현재계좌비밀번호 = "0000";
+        Ui(() => { ClassEbest.InitT22200Cash(); ClassEbest.InitT0424Have(); ClassEbest.InitT0425None(); });
+    }
+
+    public void Ui(Action a) => _ui.Send(_ => a(), null);
+
+    public static void Wait(Func<bool> cond, int ms = 15000)
+    {
+        var until = DateTime.Now.AddMilliseconds(ms);
+        while (!cond() && DateTime.Now < until) Thread.Sleep(20);
+        Assert.True(cond(), "시간 안에 오지 않음");
+    }
+
+    public void Dispose() { _ui.Post(_ => Application.ExitThread(), null); }
+}
+
+[CollectionDefinition("LS")] public class LsCollection : ICollectionFixture<LsFixture> { }
+
+[Collection("LS")]
+public class BrokerTests
+{
+    readonly LsFixture fx;
+    public BrokerTests(LsFixture f) { fx = f; }
+    static void Wait(Func<bool> c, int ms = 15000) => LsFixture.Wait(c, ms);
+
+    [Fact]
+    public void Login_empty_password_refused_then_good_login_fills_master_and_accounts()
+    {
+        Assert.Equal(new[] { false, true }, fx.Logins.Take(2));
+        Assert.Equal(MarketData.Stocks.Count, fx.JmCountAtLogin);   // EbestLogined(true) 는 종목마스터 뒤
+        Assert.Equal(MarketData.Stocks[0].RecPrice, GlobalValue.jmDic["005930"].기준가);
+        Assert.Equal(2, Boyoo.계좌리스트.Count);
+        Assert.False(string.IsNullOrEmpty(Boyoo.계좌명맵[fx.Acct]));
+    }
+
+    [Fact]
+    public void Nxt_flags_from_t9945()
+    {
+        Wait(() => GlobalValue.jmDic["000660"].isNxt);
+        Assert.False(GlobalValue.jmDic["005930"].isNxt);
+    }
+
+    [Fact]
+    public void T8407_sweep_sets_price_volume_value()
+    {
+        JM jm = GlobalValue.jmDic["035420"];
+        ClassEbest.client.UnadviseReal("S3_", "035420");   // 실시간 체결이 값을 덮지 않게
+        jm.거래량 = 0; jm.거래대금 = 0;
+        fx.Ui(ClassEbest.멀티현재가받기시작);
+        Wait(() => jm.거래대금 > 0);
+        Bar today = MarketData.Daily("035420").Last();
+        Assert.Equal(today.Volume, jm.거래량);
+        Assert.Equal(today.Value, jm.거래대금);
+        Broker.Current.SubscribeReal("035420");
+    }
+
+    [Fact]
+    public void T1411_margin_sweep_sets_rates()
+    {
+        Wait(() => ClassEbest.증거금률조회완료, 20000);
+        Assert.Equal(40, GlobalValue.jmDic["086520"].위탁증거금율);
+        Assert.Equal(60, GlobalValue.jmDic["086520"].신용증거금율);
+        Assert.Equal(100, GlobalValue.jmDic["293490"].신용증거금율);
+    }
+
+    [Fact]
+    public void Index_snapshot_then_IJ_realtime()
+    {
+        string kospi = null;
+        ClassEbest.EbestJisuUpdated += (a, b, c, d) => kospi = a;
+        Wait(() => GlobalChart.KospiClose != null && ClassEbest.client != null);
+        ClassEbest.ReplayJisu();
+        Wait(() => kospi != null && kospi != "0.00");
+        // IJ_ 체결 하나 — 재생 틱이 곧 덮으므로 받을 때까지 낸다
+        Wait(() => { LsServer.Trade("001", 1234.56); Thread.Sleep(200); return kospi == "1,234.56" && GlobalChart.KospiClose.Last() == 1234.56; });
+    }
+
+    [Fact]
+    public void Index_daily_and_minute_series()
+    {
+        Wait(() => GlobalChart.KosdaqDates != null);
+        Assert.True(GlobalChart.KospiDates.Length >= 400);
+        Assert.Equal(MarketData.TradingDay, GlobalChart.KospiDates.Last().Date);
+        Assert.Equal(MarketData.Daily("301")[0].Close, GlobalChart.KosdaqClose[0], 2);
+        var got = new List<(bool, int)>();
+        ClassEbest.EbestJisuMinuteUpdated += (k, t, o, h, l, c) => { lock (got) got.Add((k, t.Length)); };
+        fx.Ui(() => ClassEbest.GetJisuMinute(5, MarketData.TradingDay));
+        int n = (MarketData.Minute("001").Count + 4) / 5;
+        if (n > 0) Wait(() => got.Count == 2);   // 장 시작 전이면 분봉이 없다
+        Assert.All(got, g => Assert.Equal(n, g.Item2));
+    }
+
+    [Fact]
+    public void Stock_daily_and_minute_chart_arrive_as_ChartItems()
+    {
+        ChartItems day = null, min = null;
+        ClassEbest.EbestChartReceive8410 += c => day = c;
+        ClassEbest.EbestChartReceive8412 += c => min = c;
+        fx.Ui(() => ClassEbest.Get8410("196170", "2", "100", false, ""));
+        Wait(() => day != null);
+        Assert.Equal(100, day.Table.Rows.Count);
+        Assert.Equal(MarketData.TradingDay, (DateTime)day.Table.Rows[99]["date"]);
+        Assert.True(day.IsNext);
+        fx.Ui(() => ClassEbest.Get8410("196170", "2", "1000", true, day.CtsDate));   // 이어받기: 나머지
+        Wait(() => day.Table.Rows.Count == MarketData.Daily("196170").Count - 100 && !day.IsNext);
+        fx.Ui(() => ClassEbest.Get8412("196170", "1", true, DateTime.Today, "500", false, "", ""));
+        Wait(() => min != null);
+        Assert.Equal(MarketData.Minute("196170").Count, min.Table.Rows.Count);
+        Assert.Equal(1, min.Ncnt);
+    }
+
+    [Fact]
+    public void T1857_condition_search_raises_result_table()
+    {
+        DataTable got = null;
+        ClassEbest.EbestReceive1857 += t => got = t;
+        fx.Ui(() => ClassEbest.GetT1857("상승종목.ACF"));
+        Wait(() => got != null);
+        Assert.All(got.Rows.Cast<DataRow>(), r => Assert.True((double)r["rate"] > 0));
+    }
+
+    [Fact]
+    public void Cash_holdings_open_orders_reach_Boyoo()
+    {
+        var oks = new List<string>();
+        ClassEbest.ReceiveT22200Cash += (ok, m) => { if (ok) oks.Add("cash"); };
+        ClassEbest.ReceiveT0424Have += (ok, m) => { if (ok) oks.Add("have"); };
+        ClassEbest.ReceiveT0425None += (ok, m) => { if (ok) oks.Add("none"); };
+        // 체결되지 않을 지정가 매수 하나를 걸어 두고 장부에서 지운 뒤 t0425 로 되살린다
+        JM jm = GlobalValue.jmDic["005380"];
+        fx.Ui(() => MaemaeTime.주문전송해야함("", "KRX", jm, 신정취.신규주문, 1, (long)jm.하한가, "2", "00", ""));
+        Wait(() => Boyoo.ArrayNone.Take(Boyoo.CntNone).Any(n => n.종목코드 == "005380"));
+        string no = Boyoo.ArrayNone.Take(Boyoo.CntNone).First(n => n.종목코드 == "005380").주문번호;
+        Boyoo.미체결제거(fx.Acct, no);
+        fx.Ui(() => { ClassEbest.RequestToLS_T22200Cash(); ClassEbest.RequestToLS_T0424Have(); ClassEbest.RequestToLS_T0425None(); });
+        Wait(() => oks.Count >= 3);
+        Assert.NotNull(Boyoo.미체결찾기(fx.Acct, no));
+        Assert.True(Boyoo.Cash > 0);
+        Assert.True(Boyoo.보유찾기(fx.Acct, "005930").보유수량 >= 10);
+        Assert.True(TradingOperation.장부준비완료);
+    }
+
+    [Fact]
+    public void Order_through_MaemaeTime_is_filled_and_booked()
+    {
+        JM jm = GlobalValue.jmDic["247540"];
+        fx.Ui(() => MaemaeTime.주문전송해야함("", "KRX", jm, 신정취.신규주문, 3, 0, "2", "03", ""));
+        Wait(() => Boyoo.보유찾기(fx.Acct, "247540")?.보유수량 == 3);
+        Assert.Equal(3, jm.have.매도가능수량);
+        Wait(() => !Boyoo.ArrayNone.Take(Boyoo.CntNone).Any(n => n.종목코드 == "247540"));
+    }
+
+    [Fact]
+    public void Rejected_order_restores_reserved_buy_trigger_and_cash()
+    {
+        JM jm = GlobalValue.jmDic["293490"];
+        매매설정 m = jm._매매설정;
+        TradingOperation.매매설정추가(m);
+        m.예약매수스위치 = false;   // 예약매수가 발동해 꺼진 상태
+        Boyoo.SetCash(0, 1_000_000);
+        long 한참위 = (long)(jm.상한가 * 1.1);
+        fx.Ui(() => MaemaeTime.주문전송해야함("예약매수", "KRX", jm, 신정취.신규주문, 1, 한참위, "2", "00", ""));
+        Wait(() => m.예약매수스위치);
+        Assert.Equal(1_000_000, Boyoo.Cash);
+        Assert.True((DateTime.Now - m.거부복원시각).TotalMinutes < 1);
+    }
+
+    [Fact]
+    public void Realtime_trade_moves_price_and_fires_alarm()
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:39297/");
+        listener.Start();
+        string sent = null;
+        listener.BeginGetContext(ar =>
+        {
+            var ctx = listener.EndGetContext(ar);
+            sent = new StreamReader(ctx.Request.InputStream).ReadToEnd();
+            ctx.Response.Close();
+        }, null);
+        GlobalSetting.TelegramApiBase = "http://127.0.0.1:39297";
+        GlobalSetting.TelegramBotToken = "1:test"; GlobalSetting.TelegramChannel = "@healer";
+        GlobalSetting.AlarmEnabled = true;
+        JM jm = GlobalValue.jmDic["005380"];
+        double level = MarketData.RoundTick(jm.기준가 * 1.2);
+        var alarm = new AlarmSetting("005380", "현대차");
+        alarm.가격[0] = level; alarm.이상[0] = true;
+        AlarmOperation.알람저장(alarm);
+        LsServer.Trade("005380", level - MarketData.Tick(level));
+        Thread.Sleep(300);
+        LsServer.Trade("005380", level);
+        Wait(() => jm.현재가 == level);
+        Wait(() => sent != null);
+        Assert.Contains("현대차", System.Text.RegularExpressions.Regex.Unescape(sent));
+        listener.Stop();
+    }
+
+    [Fact]
+    public void Lost_session_relogs_in_silently()
+    {
+        Wait(() => fx.Logins.Count >= 2);
+        var old = ClassEbest.client;
+        int before;
+        lock (fx.Logins) before = fx.Logins.Count;
+        old.SimulateSessionLost();
+        Wait(() => fx.Logins.Count >= before + 2);
+        Assert.Equal(new[] { false, true }, fx.Logins.Skip(before).Take(2));
+        Assert.NotSame(old, ClassEbest.client);
+        Assert.True(ClassEbest.client.IsConnected());
+    }
+}

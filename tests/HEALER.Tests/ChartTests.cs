@@ -1,0 +1,311 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
+using DevExpress.XtraEditors;
+using HEALER;
+using ScottPlot.Plottables;
+using XingApiLib.StandIn;
+using Xunit;
+
+// 차트 패널(ucChartNew): FrmMain 이 만든 uct 를 시험용 폼에 얹고, 차트는 ClassEbest 이벤트 다리를 거쳐
+// 데이터셋(MarketData) 봉을 돌려주는 시험용 Broker 로 받는다. 라인·사선은 대역 서버(MySocket)에 저장된다.
+[Collection("radar")]
+public class ChartTests : IDisposable
+{
+    // 데이터셋 봉을 ChartItems 로 — 마지막 봉이 오늘이 되게 날짜를 민다. 일봉은 150개씩 연속조회.
+    class ChartBroker : Broker
+    {
+        public override string BrokerName => "시험";
+        static TimeSpan Shift => DateTime.Today - MarketData.TradingDay.Date;
+        public override void RequestDailyChart(string code, 차트주기 p, int cnt, bool isNext, ChartCursor cur)
+        {
+            var bars = MarketData.Daily(code).Select(b => (d: b.Date.Date + Shift, b)).ToList();
+            var rows = p == 차트주기.일 ? bars.Select(x => (x.d, x.b.Open, x.b.High, x.b.Low, x.b.Close, (double)x.b.Volume)).ToList()
+                : bars.GroupBy(x => p == 차트주기.월 ? x.d.Year * 100 + x.d.Month : x.d.AddDays(-(int)x.d.DayOfWeek).Ticks)
+                      .Select(g => (g.Last().d, g.First().b.Open, g.Max(x => x.b.High), g.Min(x => x.b.Low), g.Last().b.Close, (double)g.Sum(x => x.b.Volume))).ToList();
+            if (isNext) rows = rows.Where(r => r.Item1 < DateTime.ParseExact(cur.CtsDate, "yyyyMMdd", null)).ToList();
+            var page = rows.Skip(Math.Max(0, rows.Count - 150)).ToList();
+            bool more = page.Count < rows.Count;
+            RaiseDailyChart(Items(code, p, 0, page, isNext, more ? page[0].Item1.ToString("yyyyMMdd") : ""));
+        }
+        public override void RequestMinuteChart(string code, int ncnt, bool isToday, DateTime date, int cnt, bool isNext, ChartCursor cur)
+        {
+            var rows = MarketData.Minute(code).GroupBy(b => (int)(b.Date.TimeOfDay.TotalMinutes / ncnt))
+                .Select(g => (DateTime.Today + g.Last().Date.TimeOfDay, g.First().Open, g.Max(b => b.High), g.Min(b => b.Low), g.Last().Close, (double)g.Sum(b => b.Volume))).ToList();
+            RaiseMinuteChart(Items(code, 차트주기.분, ncnt, rows, false, ""));
+        }
+        static ChartItems Items(string code, 차트주기 p, int ncnt, List<(DateTime, double, double, double, double, double)> rows, bool isNext, string cts)
+        {
+            DataTable t = TableHelper.CreateChartTable();
+            foreach (var r in rows)
+            {
+                DataRow dr = t.NewRow();
+                dr["date"] = r.Item1; dr["open"] = r.Item2; dr["high"] = r.Item3; dr["low"] = r.Item4; dr["close"] = r.Item5;
+                dr["jdiff_vol"] = r.Item6; dr["value"] = r.Item6 * r.Item5;
+                t.Rows.Add(dr);
+            }
+            return new ChartItems { Shcode = code, Period = p, Ncnt = ncnt, IsNext = isNext, CtsDate = cts, Table = t };
+        }
+        public override void SubscribeReal(string shcode) { }
+        public override void RequestCash() { }
+        public override void RequestHave() { }
+        public override void RequestNone() { }
+        public override void SendOrder(ORDER ord) { }
+    }
+
+    readonly StandInServer.StandIn _server;
+    readonly FrmMain _main;
+    readonly Form _host;
+    readonly ucChartNew _uc;
+    readonly Broker _oldBroker = Broker.Current;
+
+    public ChartTests()
+    {
+        var src = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(src.FullName, "stubs", "data", "server"))) src = src.Parent;
+        string dir = Path.Combine(Path.GetTempPath(), "chart-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        foreach (string f in Directory.GetFiles(Path.Combine(src.FullName, "stubs", "data", "server"))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+        _server = StandInServer.StandIn.Start(dir, FreePort(), FreePort());
+        GlobalSetting.ServerHost = "127.0.0.1";
+        GlobalSetting.ServerPort = _server.Healer.Port;
+        GlobalValue.LoginId = "devaccount";
+        GlobalValue.jmDic.Clear();
+        foreach (var s in MarketData.Stocks)
+        {
+            GlobalValue.AddJm(s.Code, s.Name, s.Market, "0", s.RecPrice, s.UpLimit, s.DnLimit);
+            GlobalCurrent.종목넣기(s.Code, s.Name, s.Market, s.RecPrice, s.UpLimit, s.DnLimit);
+        }
+        Broker.Current = new ChartBroker();
+        ClassEbest.WireBrokerEventBridge();
+
+        _main = new FrmMain();          // MySocket.Start + new ucChartNew(this)
+        _uc = _main.uct;
+        _host = new Form { Width = 1400, Height = 900 };
+        _host.Controls.Add(_uc);
+        _host.Show();
+        Pump(() => false, 200);
+    }
+
+    public void Dispose()
+    {
+        _host.Dispose();
+        _main.Dispose();
+        Broker.Current = _oldBroker;
+        _server.Stop();
+    }
+
+    static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+    static void Pump(Func<bool> until, int ms = 5000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!until() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); System.Threading.Thread.Sleep(5); }
+    }
+    T Get<T>(string name)
+    {
+        var t = typeof(ucChartNew);
+        var f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+        return (T)(f != null ? f.GetValue(_uc) : t.GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(_uc));
+    }
+    object Call(string name, params object[] args) => typeof(ucChartNew).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(_uc, args);
+    int Total => Get<int>("totalCnt");
+    bool Candles(string plot = "formsPlotPrice") => Get<ScottPlot.WinForms.FormsPlot>(plot).Plot.GetPlottables().OfType<CandlestickPlot>().Any();
+    static MouseEventArgs M(MouseButtons b, int x, int y, int delta = 0) => new MouseEventArgs(b, 1, x, y, delta);
+
+    // 종목 선택(검색어 입력 → 목록 → Enter) 후 일봉이 그려질 때까지
+    void Pick(string keyword)
+    {
+        var txt = Get<TextEdit>("txtJmCode");
+        txt.Focus();
+        txt.Text = keyword;
+        Call("txtJmCode_KeyDown", txt, new KeyEventArgs(Keys.Return));
+        Pump(() => Get<bool>("hasFinishedInitial") && Total > 0 && Candles());
+    }
+
+    [Fact]
+    public void Stock_chart_periods_scroll_zoom_crosshair_export_and_screenshot()
+    {
+        Pick("삼성");
+        Assert.Equal("005930", _uc.currentJmCode);
+        Assert.True(Candles());
+        Assert.Contains(Get<ScottPlot.WinForms.FormsPlot>("formsPlotVolume").Plot.GetPlottables(), p => p is BarPlot);
+        int daily = Total;
+
+        // 연속조회: 과거 봉을 앞에 붙이고 보던 자리를 유지
+        Call("btnDataPlus_Click", null, EventArgs.Empty);
+        Pump(() => Total > daily);
+        Assert.True(Total > daily);
+
+        Get<CheckButton>("btnWeek").Checked = true;
+        Pump(() => Get<string>("joogiStr") == "주" && Total < daily);
+        Assert.True(Total < daily);
+        Get<CheckButton>("btnMonth").Checked = true;
+        Pump(() => Get<string>("joogiStr") == "월" && Total < 40);
+        Get<CheckButton>("btnMin").Checked = true;
+        Pump(() => Get<string>("joogiStr") == "분" && Total > 100);
+        Assert.Equal(DateTime.Today, Get<DateTime[]>("FullTime")[Total - 1].Date);
+        Get<CheckButton>("btnDay").Checked = true;
+        Pump(() => Get<string>("joogiStr") == "일" && Total > 100);
+
+        // 휠 확대 → 표시 개수 감소, 오른쪽 끝 유지
+        var sb = Get<DevExpress.XtraEditors.HScrollBar>("hScrollBar1");
+        int view = sb.LargeChange, right = sb.Value + view;
+        Call("FormsPlotPrice_MouseWheel", null, M(MouseButtons.None, 100, 100, 120));
+        Assert.True(sb.LargeChange < view);
+        Assert.Equal(right, sb.Value + sb.LargeChange);
+
+        // 크로스헤어 + OHLC 범례
+        var fp = Get<ScottPlot.WinForms.FormsPlot>("formsPlotPrice");
+        Call("FormsPlotPrice_MouseMove", fp, M(MouseButtons.None, fp.Width / 2, fp.Height / 2));
+        Assert.True(Get<Crosshair>("_crosshairPrice").IsVisible);
+        Assert.StartsWith("시 ", Get<Label>("lblOhlcLegend").Text);
+
+        // 보이는 캔들 텍스트(내보내기 형식): 종목명, 머리줄, 표시 개수만큼의 행
+        string[] lines = _uc.GetVisibleCandleText().Trim().Split('\n');
+        Assert.Equal("삼성전자", lines[0].Trim());
+        Assert.Equal(sb.LargeChange, lines.Length - 2);
+        Assert.Equal(7, lines[2].Trim().Split(' ').Length);
+
+        string png = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+        _uc.SaveChartImage(png, ucChartNew.CaptureMode.UiExceptMemoButton);
+        Assert.True(new FileInfo(png).Length > 1000);
+    }
+
+    [Fact]
+    public void Lines_and_diagonals_are_kept_on_the_server()
+    {
+        Pick("005380");
+        int gid = MySocket.GetUserGroupid();
+        var lines = Get<DataTable>("lineTable");
+        double last = Get<double[]>("FullClose")[Total - 1];
+
+        var txt = Get<TextEdit>("txtAddLine");
+        txt.Text = ((int)last).ToString();
+        Call("txtAddLine_KeyDown", txt, new KeyEventArgs(Keys.Return));
+        MySocket.GetLineGroupShcode(gid, "005380");
+        Assert.Contains(lines.Rows.Cast<DataRow>(), r => Convert.ToInt32(r["value"]) == (int)last);
+
+        // 그 가격 위 우클릭 → 삭제
+        var fp = Get<ScottPlot.WinForms.FormsPlot>("formsPlotPrice");
+        var px = fp.Plot.GetPixel(new ScottPlot.Coordinates(1, Math.Log10((int)last)));
+        Call("FormsPlotPrice_MouseDown", fp, M(MouseButtons.Right, (int)px.X, (int)px.Y));
+        MySocket.GetLineGroupShcode(gid, "005380");
+        Assert.DoesNotContain(lines.Rows.Cast<DataRow>(), r => Convert.ToInt32(r["value"]) == (int)last);
+
+        // 사선: 드래그로 그림 → 서버에 저장
+        Get<CheckButton>("btnDiagonal").Checked = true;
+        int y0 = fp.Height / 2;
+        Call("FormsPlotPrice_MouseDown", fp, M(MouseButtons.Left, fp.Width / 4, y0));
+        Call("FormsPlotPrice_MouseMove", fp, M(MouseButtons.Left, fp.Width / 2, y0 - 40));
+        Call("FormsPlotPrice_MouseUp", fp, M(MouseButtons.Left, fp.Width / 2, y0 - 40));
+        var saved = MySocket.GetDiagonals(gid, "005380", "일");
+        Assert.Single(saved);
+
+        // 선택 → 오른쪽 끝 한 봉 이동 + 가격 한 틱 → 적용 → 서버 반영
+        var diag = Get<List<DiagonalItem>>("diagonalList").Single();
+        DateTime d2 = diag.Date2; double p2 = diag.Price2;
+        var a = fp.Plot.GetPixel(new ScottPlot.Coordinates(Get<DateTime[]>("viewTime").ToList().IndexOf(diag.Date1), Math.Log10(diag.Price1)));
+        Call("FormsPlotPrice_MouseDown", fp, M(MouseButtons.Left, (int)a.X, (int)a.Y));
+        Call("FormsPlotPrice_MouseUp", fp, M(MouseButtons.Left, (int)a.X, (int)a.Y));
+        Assert.True(Get<PanelControl>("panelControl3").Visible);
+        Call("btnDiagR_Right_Click", null, EventArgs.Empty);
+        Call("btnDiagR_Up_Click", null, EventArgs.Empty);
+        Get<PanelControl>("panelControl3").Controls.OfType<SimpleButton>().First(b => b.Text == "적용").PerformClick();
+        saved = MySocket.GetDiagonals(gid, "005380", "일");
+        Assert.True(saved[0].Date2 > d2 && saved[0].Price2 > p2);
+
+        // 우클릭 삭제
+        Call("FormsPlotPrice_MouseDown", fp, M(MouseButtons.Right, (int)a.X, (int)a.Y));
+        Assert.Empty(MySocket.GetDiagonals(gid, "005380", "일"));
+    }
+
+    [Fact]
+    public void Realtime_candle_tokens_and_index_chart()
+    {
+        Pick("035420");
+        Pick("005930");
+        var tokens = Get<FlowLayoutPanel>("flowLayoutPanel1").Controls.Cast<Control>().Select(c => c.Name).ToList();
+        Assert.Equal(new[] { "005930", "035420" }, tokens);
+
+        // 실시간: 현재가가 오르면 오늘 봉의 종가·고가가 따라온다
+        JM jm = GlobalValue.jmDic["005930"];
+        double hi = Get<double[]>("FullHigh")[Total - 1] * 1.1;
+        jm.현재가 = hi; jm.고가 = hi; jm.거래량 = 123456;
+        Call("RealChartTimer_Tick", null, EventArgs.Empty);
+        Assert.Equal(hi, Get<double[]>("FullClose")[Total - 1]);
+        Assert.Equal(123456, Get<double[]>("FullVol")[Total - 1]);
+
+        // 지수 차트: 코스피(위)/코스닥(아래) 일봉 → 분봉 → 종목으로 복귀
+        foreach (var (code, kospi) in new[] { ("001", true), ("301", false) })
+        {
+            var b = MarketData.Daily(code);
+            var args = new object[] { b.Select(x => x.Date).ToArray(), b.Select(x => x.Open).ToArray(), b.Select(x => x.High).ToArray(), b.Select(x => x.Low).ToArray(), b.Select(x => x.Close).ToArray() };
+            typeof(GlobalChart).GetMethod(kospi ? "SetKospi" : "SetKosdaq").Invoke(null, args);
+        }
+        Call("BtnJisuChart_Click", null, EventArgs.Empty);
+        Assert.True(_uc.IsJisuChartMode);
+        Assert.True(Candles() && Candles("formsPlotVolume"));
+        Call("RequestJisuMinute", MarketData.TradingDay);
+        foreach (var (code, kospi) in new[] { ("001", true), ("301", false) })
+        {
+            var m = MarketData.Minute(code);
+            Call("OnJisuMinuteReceived", kospi, m.Select(x => x.Date).ToArray(), m.Select(x => x.Open).ToArray(), m.Select(x => x.High).ToArray(), m.Select(x => x.Low).ToArray(), m.Select(x => x.Close).ToArray());
+        }
+        Assert.Equal(MarketData.Minute("001").Count, Get<int>("_jisuTotalCnt"));
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Get<CheckButton>("btnDay"), new object[] { EventArgs.Empty });
+        Assert.False(Get<bool>("_jisuMinuteMode"));
+        Call("BtnJisuChart_Click", null, EventArgs.Empty);
+        Pump(() => Total > 0 && Candles());
+        Assert.False(_uc.IsJisuChartMode);
+        Assert.Equal("005930", _uc.currentJmCode);
+    }
+
+    [Fact]
+    public void Alarm_and_trading_editors_save_and_colours_reset()
+    {
+        Pick("247540");
+        Get<SimpleButton>("btn알람추가").PerformClick();
+        var alarm = Get<ucAlarmEdit>("_alarmEdit");
+        Assert.True(alarm.Visible);
+        alarm.spin가격1.Value = 300000;
+        alarm.Controls.OfType<SimpleButton>().First(b => b.Text == "저장").PerformClick();
+        Assert.Equal(300000, AlarmOperation.알람찾기("247540").가격[0]);
+        Assert.Contains("300,000", Get<MemoEdit>("lblAlarm").Text);
+
+        Get<SimpleButton>("btn매매추가").PerformClick();
+        var trade = Get<ucTradingEdit>("_tradingEdit");
+        Assert.True(trade.Visible);
+        trade.spin예약매수호가.Value = 250000;
+        trade.spin예약매수금액.Value = 1000000;
+        trade.spin익절수익률[0].Value = 5;
+        trade.spin익절비율[0].Value = 30;
+        trade.spin손절손실률.Value = 3;
+        trade.Controls.OfType<CheckEdit>().First(c => c.Name == "chk예약매수").Checked = true;
+        trade.Controls.OfType<SimpleButton>().First(b => b.Text == "저장").PerformClick();
+        var m = TradingOperation.매매설정찾기("247540");
+        Assert.True(m.예약매수스위치 && m.예약매수호가 == 250000 && m.익절실행수익률1 == 5 && m.손절_손실률 == 3);
+        Assert.Contains("[예약매수] ON", Get<MemoEdit>("lblTrade").Text);
+        Get<SimpleButton>("btn매매수정").PerformClick();
+        trade.Controls.OfType<SimpleButton>().First(b => b.Text == "삭제").PerformClick();
+        Assert.Null(TradingOperation.매매설정찾기("247540"));
+
+        // 색상 대화상자: 초기화 → 적용 → ColorsChanged 로 차트가 다시 그려짐
+        var old = GlobalSetting.ColorMA5;
+        GlobalSetting.ColorMA5 = System.Drawing.Color.Pink;
+        using (var f = new FrmChartSetting())
+        {
+            typeof(FrmChartSetting).GetMethod("BtnReset_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { null, EventArgs.Empty });
+            typeof(FrmChartSetting).GetMethod("BtnApply_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { null, EventArgs.Empty });
+        }
+        Assert.NotEqual(System.Drawing.Color.Pink.ToArgb(), GlobalSetting.ColorMA5.ToArgb());
+        Pump(() => false, 100);
+        Assert.True(Candles());
+    }
+}

@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using HEALER;
+using Xunit;
+
+// 화면·전역 상태(jmDic, GlobalSetting, 스냅샷 서버)를 함께 쓰므로 테스트는 차례로 돈다
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// 추출 레이더(ucChoochool): FrmMain 처럼 new ucChoochool() 을 폼에 얹고, jmDic 은 식으로 만든 봉으로 채운다.
+[Collection("radar")]
+public class RadarTests : IDisposable
+{
+    const string Snap = "http://127.0.0.1:39181";
+    static readonly HttpClient Http = new HttpClient();
+    readonly StandInServer.StandIn _standIn;
+    readonly string _tgLog;
+    Form _host;
+
+    public RadarTests()
+    {
+        // 텔레그램 대역(자료 폴더 복사본 위에서) — 다른 테스트와 겹치지 않는 포트
+        string src = null;
+        for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null && src == null; d = d.Parent)
+            if (Directory.Exists(Path.Combine(d.FullName, "stubs", "data", "server"))) src = Path.Combine(d.FullName, "stubs", "data", "server");
+        string dir = Path.Combine(Path.GetTempPath(), "radar-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        foreach (var f in Directory.GetFiles(src)) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+        _standIn = StandInServer.StandIn.Start(dir, 39490, 39491);
+        _tgLog = _standIn.TelegramLog;
+        GlobalSetting.TelegramApiBase = "http://127.0.0.1:39491";
+        GlobalSetting.TelegramBotToken = "7000000001:HEALER-standin-token";
+        GlobalSetting.TelegramChannel = "@radar";
+        GlobalSetting.TelegramExtractSend = true;
+        GlobalSetting.SichongLimitEok = 1000;
+        GlobalSetting.LlmReviewChecked = false;
+        GlobalValue.jmDic.Clear();
+        string exep = Path.Combine(@"C:\Healer", "추출제외종목.txt");
+        if (File.Exists(exep)) File.Delete(exep);
+    }
+
+    public void Dispose() { _host?.Dispose(); _standIn.Stop(); }
+
+    // 랠리 80→110 뒤 110 근처 고점 반복, 어제는 골짜기(≈91), 오늘 112 종가로 돌파 (PatternTests 의 수평돌파 꼴)
+    static List<(DateTime t, double o, double h, double l, double c)> Bars(Func<int, DateTime> at)
+    {
+        var l = new List<(DateTime, double, double, double, double)>();
+        for (int i = 0; i < 72; i++)
+        {
+            double m = i < 30 ? 80 + i : 100 + 9 * Math.Sin(i * 2 * Math.PI / 15);
+            l.Add((at(i), m * 0.995, m * 1.01, m * 0.99, m * 1.005));
+        }
+        l.Add((at(72), 108, 113, 106.9, 112));
+        return l;
+    }
+
+    static JM Stock(string code, string name, bool pattern, double 거래대금 = 5000)
+    {
+        var jm = new JM(code, name, "1", "0", 100, 130, 70) { 시가총액 = 2e12, 거래대금 = 거래대금 };
+        var b = Bars(i => DateTime.Today.AddDays(i - 72));
+        jm.serverDayList = b.Select(x => pattern ? new BongDay(x.t, x.o, x.h, x.l, x.c, 1000, 0) : new BongDay(x.t, 100, 100, 100, 100, 0, 0)).ToList();
+        jm.Inject서버분봉(Bars(i => DateTime.Today.AddHours(9).AddMinutes(i)).Select(x => new JM.MinBar { 시각 = x.t, 시가 = x.o, 고가 = x.h, 저가 = x.l, 종가 = x.c, 거래량 = 100 }).ToList());
+        GlobalValue.jmDic[code] = jm;
+        return jm;
+    }
+
+    ucChoochool Radar()
+    {
+        var uc = new ucChoochool { Dock = DockStyle.Fill };
+        _host = new Form { Width = 900, Height = 800 };
+        _host.Controls.Add(uc);
+        _host.Show();
+        return uc;
+    }
+
+    static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+    static object Call(object o, string name, params object[] a) => o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, a);
+    static List<ucChoochool.ViewItem> Rows(object uc, string list) => F<System.ComponentModel.BindingList<ucChoochool.ViewItem>>(uc, list).ToList();
+    static Control C(Control uc, string name) => uc.Controls.Find(name, true)[0];
+    static string Tg(string path) => File.Exists(path) ? File.ReadAllText(path, Encoding.UTF8) : "";
+
+    static void Until(Func<bool> ok, int ms = 20000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!ok() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
+        Assert.True(ok());
+    }
+
+    [Fact]
+    public void DailyExtraction_TodayThenYesterday_GridsReportFilesSnapshotAndZeroSignalWarning()
+    {
+        Stock("900001", "레이더갑", true);
+        Stock("900002", "정지주", false);      // 거래정지 평봉 — 건너뜀
+        var uc = Radar();
+
+        ((Button)C(uc, "btnStart")).PerformClick();
+        Until(() => C(uc, "btnStart").Text == "오늘 추출" && Rows(uc, "listView").Count > 0);
+        var main = Rows(uc, "listView").Single();
+        Assert.Equal(("900001", "수평돌파"), (main.종목코드, main.라벨));
+        Assert.Equal("1", C(uc, "lblCount").Text);
+        Assert.Equal("900001", GlobalCurrent.추출차트라인?.종목코드);                       // 차트 라인
+        Until(() => C(uc, "memoEditMyungbun").Text.Contains("레이더갑"));                   // 명분
+        Until(() => Tg(_tgLog).Contains("수평돌파 · 레이더갑"));                           // 텔레그램 보고
+        string day = Path.Combine(@"C:\Healer-라이브추출", DateTime.Now.ToString("yyMMdd"));
+        Assert.Contains(Directory.GetFiles(day, "추출_오늘_*.txt"), f => File.ReadAllText(f).Contains("레이더갑 · 수평돌파"));
+        Until(() => { try { return Http.GetStringAsync(Snap + "/extraction").Result.Contains("\"code\":\"900001\""); } catch { return false; } });
+
+        // 어제 기준: 어제 봉은 골짜기 → 신호 0건 → 결과 확정 보류(그리드 유지) + 경고, 예비에 '수평'
+        ((Button)C(uc, "btnStartYesterday")).PerformClick();
+        Until(() => Tg(_tgLog).Contains("추출 이상 (어제)") && C(uc, "btnStartYesterday").Text == "어제 추출");
+        Assert.Contains("스크린통과 1", Tg(_tgLog));
+        Assert.Single(Rows(uc, "listView"));
+        Assert.Contains(Rows(uc, "listView2"), v => v.종목코드 == "900001" && v.라벨 == "수평");
+    }
+
+    [Fact]
+    public void MinuteExtraction_FiltersLabelSetAndExclusionList()
+    {
+        Stock("900011", "분봉갑", true);
+        Stock("900012", "거래적음", true, 거래대금: 10);   // 거래대금 필터
+        Stock("900013", "제외종목", true);
+        GlobalSetting.MinSichongLimitEok = 1000;
+        GlobalSetting.MinGuraedaegumLimitEok = 10;       // ×100 = 1000
+        GlobalSetting.MinDispLabels = new HashSet<string> { "수평돌파" };
+        var uc = Radar();
+        Call(uc, "추출제외변경", "900013", (DateTime?)DateTime.Today.AddDays(7));
+        Assert.Contains(F<System.ComponentModel.BindingList<ucChoochool.ExepJmView>>(uc, "_exepView"), x => x.종목명 == "제외종목");
+
+        ((Button)C(uc, "btnStart_Min")).PerformClick();
+        Until(() => C(uc, "btnStart_Min").Text == "추출" && Rows(uc, "listViewMin").Count > 0);
+        Assert.Equal(new[] { "900011 수평돌파" }, Rows(uc, "listViewMin").Select(v => v.종목코드 + " " + v.라벨));
+
+        // 표시 라벨에서 빼면 다음 회차에 사라지고, 제외 목록은 파일로 남아 새 화면이 다시 읽는다
+        GlobalSetting.MinDispLabels = new HashSet<string> { "수평걸침" };
+        ((Button)C(uc, "btnStart_Min")).PerformClick();
+        Until(() => C(uc, "btnStart_Min").Text == "추출" && Rows(uc, "listViewMin").Count == 0);
+        _host.Dispose();
+        var uc2 = Radar();
+        Assert.Single(F<System.ComponentModel.BindingList<ucChoochool.ExepJmView>>(uc2, "_exepView"));
+        Call(uc2, "추출제외변경", "900013", null);
+        Assert.Empty(F<System.ComponentModel.BindingList<ucChoochool.ExepJmView>>(uc2, "_exepView"));
+    }
+
+    [Fact]
+    public void ReviewGate_PendingVerdictBadVerdictAndTimeout()
+    {
+        Stock("900021", "검수갑", true);
+        Stock("900022", "검수을", true);
+        GlobalSetting.LlmReviewChecked = true;
+        GlobalSetting.LlmReviewTimeoutSec = 10;
+        var uc = Radar();
+
+        ((Button)C(uc, "btnStart")).PerformClick();
+        Until(() => C(uc, "btnStart").Text == "오늘 추출" && C(uc, "lblCount").Text == "0 검수2");
+        string pending = Http.GetStringAsync(Snap + "/pending").Result;
+        string rid = pending.Split(new[] { "\"round_id\":\"" }, StringSplitOptions.None)[1].Substring(0, 17);
+        Assert.Contains("\"code\":\"900021\"", pending);
+
+        HttpResponseMessage Post(string code, string verdict) => Http.PostAsync(Snap + "/review",
+            new StringContent("{\"round_id\":\"" + rid + "\",\"code\":\"" + code + "\",\"통과\":\"" + verdict + "\"}", Encoding.UTF8, "application/json")).Result;
+        var ok = Post("900021", "합격");
+        Assert.True(ok.IsSuccessStatusCode);
+        Until(() => Rows(uc, "listView").Any(v => v.종목코드 == "900021" && v.검수 == "합격"));
+        var bad = Post("900022", "보류");
+        Assert.False(bad.IsSuccessStatusCode);
+        Assert.Contains("'합격' 또는 '불합격'", bad.Content.ReadAsStringAsync().Result);
+
+        // 10초 넘게 판정이 없으면 남은 대기분은 무검수로 풀리고 검수 체크가 꺼진다
+        Until(() => Rows(uc, "listView").Any(v => v.종목코드 == "900022" && v.검수 == "무검수"), 30000);
+        Assert.False(((CheckBox)C(uc, "chkLlmReview")).Checked);
+        Assert.Contains("LLM검수 해제", Tg(_tgLog));
+    }
+}
