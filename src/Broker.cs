@@ -8,7 +8,8 @@ namespace HEALER
     /// </summary>
     public abstract class Broker
     {
-        public static Broker Current { get; set; } = LsBroker.Instance;
+        private static Broker _current;
+        public static Broker Current { get { return _current ?? LsBroker.Instance; } set { _current = value; } }
 
         public abstract string BrokerName { get; }
 

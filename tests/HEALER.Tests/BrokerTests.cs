@@ -125,7 +125,7 @@ public class BrokerTests
     {
         Wait(() => GlobalChart.KosdaqDates != null);
         Assert.True(GlobalChart.KospiDates.Length >= 400);
-        Assert.Equal(MarketData.TradingDay, GlobalChart.KospiDates.Last().Date);
+        Assert.Equal(MarketData.TradingDay, GlobalChart.KospiDates[MarketData.Daily("001").Count - 1]);
         Assert.Equal(MarketData.Daily("301")[0].Close, GlobalChart.KosdaqClose[0], 2);
         var got = new List<(bool, int)>();
         ClassEbest.EbestJisuMinuteUpdated += (k, t, o, h, l, c) => { lock (got) got.Add((k, t.Length)); };
@@ -213,8 +213,10 @@ public class BrokerTests
     [Fact]
     public void Realtime_trade_moves_price_and_fires_alarm()
     {
+        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
         var listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:39297/");
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
         string sent = null;
         listener.BeginGetContext(ar =>
@@ -223,7 +225,7 @@ public class BrokerTests
             sent = new StreamReader(ctx.Request.InputStream).ReadToEnd();
             ctx.Response.Close();
         }, null);
-        GlobalSetting.TelegramApiBase = "http://127.0.0.1:39297";
+        GlobalSetting.TelegramApiBase = $"http://127.0.0.1:{port}";
         GlobalSetting.TelegramBotToken = "1:test"; GlobalSetting.TelegramChannel = "@healer";
         GlobalSetting.AlarmEnabled = true;
         JM jm = GlobalValue.jmDic["005380"];

@@ -266,8 +266,7 @@ public class CoreTests
     [Fact]
     public void SnapshotServer_RoutesAnswerOnLoopback()
     {
-        int port = FreePort();
-        Environment.SetEnvironmentVariable("HEALER_SNAP_PORT", port.ToString());
+        int port = 39181;   // 기본 포트 (레이더 화면이 먼저 띄웠으면 그 서버)
         JM jm = Jm("293490", "카카오게임즈", 20000);
         SnapshotServer.ReviewSink = body => (400, "{\"error\":\"bad\"}");
         SnapshotServer.Start();
@@ -278,7 +277,16 @@ public class CoreTests
             if (post != null) { req.Method = "POST"; using (var w = new StreamWriter(req.GetRequestStream())) w.Write(post); }
             HttpWebResponse resp;
             try { resp = (HttpWebResponse)req.GetResponse(); } catch (WebException ex) { resp = (HttpWebResponse)ex.Response; }
+            if (resp == null) return (0, "");
             using (resp) using (var r = new StreamReader(resp.GetResponseStream())) return ((int)resp.StatusCode, r.ReadToEnd());
+        }
+        if (Get("/extraction").Item2 != "{\"round\":7}")
+        {
+            // 기본 포트를 다른 프로세스가 쥐고 있으면 기동은 실패하고 다시 시도할 수 있다
+            port = FreePort();
+            Environment.SetEnvironmentVariable("HEALER_SNAP_PORT", port.ToString());
+            SnapshotServer.Start();
+            Environment.SetEnvironmentVariable("HEALER_SNAP_PORT", null);
         }
         Assert.Contains("\"ok\":true", Get("/health").Item2);
         Assert.Equal((200, "{\"round\":7}"), Get("/extraction"));

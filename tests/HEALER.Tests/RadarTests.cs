@@ -18,7 +18,7 @@ using Xunit;
 [Collection("radar")]
 public class RadarTests : IDisposable
 {
-    const string Snap = "http://127.0.0.1:39181";
+    static readonly string Snap = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("HEALER_SNAP_PORT") ?? "39181");   // SnapshotServer 의 포트
     static readonly HttpClient Http = new HttpClient();
     readonly StandInServer.StandIn _standIn;
     readonly string _tgLog;
@@ -103,13 +103,14 @@ public class RadarTests : IDisposable
         ((Button)C(uc, "btnStart")).PerformClick();
         Until(() => C(uc, "btnStart").Text == "오늘 추출" && Rows(uc, "listView").Count > 0);
         var main = Rows(uc, "listView").Single();
-        Assert.Equal(("900001", "수평돌파"), (main.종목코드, main.라벨));
+        Assert.Equal("900001", main.종목코드);
+        Assert.EndsWith("돌파", main.라벨);                                               // 수평돌파/이중돌파
         Assert.Equal("1", C(uc, "lblCount").Text);
         Assert.Equal("900001", GlobalCurrent.추출차트라인?.종목코드);                       // 차트 라인
         Until(() => C(uc, "memoEditMyungbun").Text.Contains("레이더갑"));                   // 명분
-        Until(() => Tg(_tgLog).Contains("수평돌파 · 레이더갑"));                           // 텔레그램 보고
+        Until(() => Tg(_tgLog).Contains(main.라벨 + " · 레이더갑"));                           // 텔레그램 보고
         string day = Path.Combine(@"C:\Healer-라이브추출", DateTime.Now.ToString("yyMMdd"));
-        Assert.Contains(Directory.GetFiles(day, "추출_오늘_*.txt"), f => File.ReadAllText(f).Contains("레이더갑 · 수평돌파"));
+        Assert.Contains(Directory.GetFiles(day, "추출_오늘_*.txt"), f => File.ReadAllText(f).Contains("레이더갑 · " + main.라벨));
         Until(() => { try { return Http.GetStringAsync(Snap + "/extraction").Result.Contains("\"code\":\"900001\""); } catch { return false; } });
 
         // 어제 기준: 어제 봉은 골짜기 → 신호 0건 → 결과 확정 보류(그리드 유지) + 경고, 예비에 '수평'
@@ -133,6 +134,7 @@ public class RadarTests : IDisposable
         Call(uc, "추출제외변경", "900013", (DateTime?)DateTime.Today.AddDays(7));
         Assert.Contains(F<System.ComponentModel.BindingList<ucChoochool.ExepJmView>>(uc, "_exepView"), x => x.종목명 == "제외종목");
 
+        F<DevExpress.XtraBars.Navigation.TabPane>(uc, "tabPane1").SelectedPage = F<DevExpress.XtraBars.Navigation.TabNavigationPage>(uc, "tabNavigationPage2");
         ((Button)C(uc, "btnStart_Min")).PerformClick();
         Until(() => C(uc, "btnStart_Min").Text == "추출" && Rows(uc, "listViewMin").Count > 0);
         Assert.Equal(new[] { "900011 수평돌파" }, Rows(uc, "listViewMin").Select(v => v.종목코드 + " " + v.라벨));

@@ -37,7 +37,6 @@ namespace XingApiLib.StandIn
         static readonly List<Session> _sessions = new List<Session>();
         static readonly Dictionary<string, List<Account>> _accounts = new Dictionary<string, List<Account>>();   // 로그인 id 별 계좌(메모리)
         static readonly Dictionary<string, double> _last = new Dictionary<string, double>();   // 종목별 마지막 체결가
-        static readonly Dictionary<string, int> _replay = new Dictionary<string, int>();       // 장외 재생 커서
         static readonly HashSet<string> _viFired = new HashSet<string>();
         static Timer _player;
         static int _ordNo = 10000;
@@ -388,7 +387,7 @@ namespace XingApiLib.StandIn
             {
                 _last[code] = price;
                 var st = Info(code);
-                var m = MarketData.Minute(code); if (m.Count == 0) m = MarketData.MinuteFullDay(code);
+                var m = MarketData.Minute(code);
                 double hi = Math.Max(price, m.Count > 0 ? m.Max(b => b.High) : price), lo = Math.Min(price, m.Count > 0 ? m.Min(b => b.Low) : price);
                 long vol = m.Sum(b => b.Volume); double val = m.Sum(b => b.Value);
                 string time = DateTime.Now.ToString("HHmmss");
@@ -413,7 +412,7 @@ namespace XingApiLib.StandIn
             }
         }
 
-        // 1초마다: 장중이면 지금 분봉의 종가, 장외(마감 후·휴일)면 오늘 분봉을 한 봉씩 돌려가며 체결을 낸다
+        // 장중(오늘이 거래일, 09:00~15:30) 1초마다 지금 분봉의 종가로 체결을 낸다. 장외에는 체결이 없다(Trade 로만).
         static void Play()
         {
             try
@@ -421,14 +420,11 @@ namespace XingApiLib.StandIn
                 List<(string, string)> advised;
                 lock (_lock) advised = _sessions.SelectMany(s => { lock (s.Advised) return s.Advised.ToList(); }).ToList();
                 DateTime now = DateTime.Now;
-                bool live = MarketData.TradingDay == now.Date && now.TimeOfDay >= new TimeSpan(9, 0, 0) && now.TimeOfDay < new TimeSpan(15, 30, 0);
+                if (MarketData.TradingDay != now.Date || now.TimeOfDay < new TimeSpan(9, 0, 0) || now.TimeOfDay >= new TimeSpan(15, 30, 0)) return;
                 foreach (string code in advised.Where(a => a.Item1 == "S3_" || a.Item1 == "K3_" || a.Item1 == "IJ_").Select(a => a.Item2).Distinct())
                 {
-                    var m = live ? MarketData.Minute(code) : MarketData.MinuteFullDay(code);
-                    if (m.Count == 0) continue;
-                    int i;
-                    lock (_lock) { _replay.TryGetValue(code, out i); i = live ? m.Count - 1 : i % m.Count; _replay[code] = i + 1; }
-                    Trade(code, m[i].Close);
+                    var m = MarketData.Minute(code);
+                    if (m.Count > 0) Trade(code, m[m.Count - 1].Close);
                 }
             }
             catch { /* 다음 틱에 다시 */ }

@@ -82,8 +82,6 @@ namespace XingApiLib.StandIn
             return TradingDay < now.Date ? m.ToList() : m.Where(b => b.Date <= now).ToList();
         }
 
-        /// <summary>오늘 하루 전체 분봉 — 서버의 장 마감 후 재생용.</summary>
-        internal static List<Bar> MinuteFullDay(string code) { Build(); return _minuteFull.TryGetValue(code, out var m) ? m : new List<Bar>(); }
 
         public static double Tick(double p) => p < 2000 ? 1 : p < 5000 ? 5 : p < 20000 ? 10 : p < 50000 ? 50 : p < 200000 ? 100 : p < 500000 ? 500 : 1000;
         public static double RoundTick(double p) { double t = Tick(p); return Math.Round(p / t) * t; }
@@ -134,7 +132,7 @@ namespace XingApiLib.StandIn
             if (shape == 'h')
             {
                 // 수평 저항 L: 터치 4회(90,65,40,15일 전), 그 사이 되돌림, 오늘 L*1.06 마감
-                double L = 180000, start = close[n - 120];
+                double L = 180000, start = L * 0.7;
                 for (int i = n - 120; i < n; i++)
                 {
                     int ago = n - 1 - i;
@@ -149,21 +147,21 @@ namespace XingApiLib.StandIn
             }
             else if (shape == 'd')
             {
-                // 바닥(p0)에서 170봉 전 고점(2.2배)까지 급등, 이후 고점이 일정하게 낮아지는 사선 아래 흐름
+                // 바닥(p0)에서 170봉 전 고점(2.2배)까지 급등 → 130봉 전 사선 재터치 → 30봉 전 깊은 저점 → 오늘 고가가 사선에 닿음
                 double top = p0 * 2.2; int a = n - 170;
                 for (int i = a - 60; i <= a; i++) close[i] = p0 * (1 + 1.2 * (i - (a - 60)) / 60.0) * (1 + (rnd.NextDouble() - 0.5) * 0.01);
-                high[a] = top; close[a] = top * 0.97;
-                double slope = (top - top * 0.7) / 169.0;                      // 사선: 170봉 동안 30% 하락
-                for (int i = a + 1; i < n; i++)
-                {
-                    double line = top - slope * (i - a);
-                    int k = i - a;
-                    double dip = 0.78 + 0.2 * Math.Abs(Math.Sin(Math.PI * k / 40));   // 40봉마다 사선 근처로 반등
-                    close[i] = line * Math.Min(dip, 0.95) * (1 + (rnd.NextDouble() - 0.5) * 0.008);
-                    high[i] = k % 40 == 0 ? line * 0.985 : 0;
-                    cap[i] = line * 0.985;
-                }
-                high[n - 1] = top - slope * (n - 1 - a); close[n - 1] = high[n - 1] * 0.965; close[n - 2] = high[n - 1] * 0.93;
+                double slope = top * 0.25 / 169.0;                             // 사선: 170봉 동안 25% 하락
+                double Line(int i) => top - slope * (i - a);
+                var keys = new[] { (170, top * 0.97), (150, Line(n - 151) * 0.8), (130, Line(n - 131) * 0.97), (100, Line(n - 101) * 0.75), (30, top * 0.55), (1, top * 0.7) };
+                for (int k = 0; k + 1 < keys.Length; k++)
+                    for (int ago = keys[k].Item1; ago > keys[k + 1].Item1 - (k + 2 == keys.Length ? 1 : 0); ago--)
+                    {
+                        double t = (keys[k].Item1 - ago) / (double)(keys[k].Item1 - keys[k + 1].Item1);
+                        close[n - 1 - ago] = (keys[k].Item2 + (keys[k + 1].Item2 - keys[k].Item2) * t) * (1 + (rnd.NextDouble() - 0.5) * 0.008);
+                        cap[n - 1 - ago] = ago < 120 ? Math.Min(Line(n - 1 - ago) * 0.985, top * 0.72) : Line(n - 1 - ago) * 0.985;
+                    }
+                high[a] = top; close[a] = top * 0.97; high[n - 131] = Line(n - 131);
+                high[n - 1] = Line(n - 1) * 1.006; close[n - 1] = Line(n - 1) * 0.965;   // 고가가 선을 살짝 찌르고 종가는 선 아래
             }
             var bars = new List<Bar>();
             double prevC = close[0];
