@@ -152,6 +152,10 @@ namespace HEALER
                 using (var bmp = new Bitmap(Math.Max(1, Width), Math.Max(1, Height)))
                 {
                     DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    // 차트는 플롯 렌더로 덮어 그린다 (DrawToBitmap 이 FormsPlot 내용을 못 그리는 환경 대비)
+                    using (var chart = RenderChartBitmap(1))
+                    using (var g = Graphics.FromImage(bmp))
+                        g.DrawImageUnscaled(chart, PointToClient(pnlChart.PointToScreen(Point.Empty)));
                     bmp.Save(pngPath, System.Drawing.Imaging.ImageFormat.Png);
                 }
             }

@@ -65,6 +65,8 @@ public class ChartTests : IDisposable
     readonly Form _host;
     readonly ucChartNew _uc;
     readonly Broker _oldBroker = Broker.Current;
+    static readonly FieldInfo Bridge = typeof(ClassEbest).GetField("_brokerEventBridgeWired", BindingFlags.Static | BindingFlags.NonPublic);
+    readonly object _oldBridge = Bridge.GetValue(null);
 
     public ChartTests()
     {
@@ -99,6 +101,7 @@ public class ChartTests : IDisposable
         _host.Dispose();
         _main.Dispose();
         Broker.Current = _oldBroker;
+        Bridge.SetValue(null, _oldBridge);   // 원래 증권사의 배선 상태로 (다른 시험이 다시 배선해도 중복되지 않게)
         _server.Stop();
     }
 
