@@ -36,7 +36,7 @@ namespace HEALER
             txtPw = new TextBox { Name = "txtPw", Location = new Point(110, 47), Width = 190, PasswordChar = '*' };
             txtCertPw = new TextBox { Name = "txtCertPw", Location = new Point(110, 77), Width = 190, PasswordChar = '*' };
             rdoReal = new RadioButton { Name = "rdoReal", Text = "실서버", Location = new Point(110, 105), AutoSize = true };
-            rdoDemo = new RadioButton { Name = "rdoDemo", Text = "모의서버", Location = new Point(190, 105), AutoSize = true, Checked = true };
+            rdoDemo = new RadioButton { Name = "rdoDemo", Text = "모의서버", Location = new Point(210, 105), AutoSize = true, Checked = true };
             btnLogin = new Button { Name = "btnLogin", Text = "로그인", Location = new Point(130, 135), Width = 80 };
             btnLogin.Click += BtnLogin_Click;
             btnCancel = new Button { Text = "취소", Location = new Point(220, 135), Width = 80 };

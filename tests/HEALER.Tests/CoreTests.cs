@@ -120,7 +120,7 @@ public class CoreTests
         Pump(1200);   // 앞선 주문의 1초 창을 비운다
         Boyoo.현재계좌번호 = "ACC";
         Boyoo.SetCash(0, 100_000_000); Boyoo.운용자금 = 100_000_000;
-        JM jm = Jm("005930", "삼성전자", 1000);
+        JM jm = Jm("900010", "가상전자", 1000);
         var sent = new List<ORDER>();
         MaemaeTime.EHandlerOrd h = o => sent.Add(o);
         MaemaeTime.eventSndOrd += h;
@@ -140,12 +140,12 @@ public class CoreTests
     public void Boyoo_HoldingAndOpenOrderLedgers()
     {
         Boyoo.현재계좌번호 = "ACC";
-        JM jm = Jm("035420", "NAVER", 200000);
+        JM jm = Jm("900020", "가상포털", 200000);
         Boyoo.보유생성("ACC", jm, 10, 10, 190000, 1_900_000, 2_000_000, 100_000, 5.26);
-        Assert.Same(jm.have, Boyoo.보유찾기("ACC", "035420"));
-        Assert.Null(Boyoo.보유찾기("OTHER", "035420"));                     // 다른 계좌는 무시
-        Boyoo.보유제거("ACC", "035420");
-        Assert.Null(Boyoo.보유찾기("ACC", "035420"));
+        Assert.Same(jm.have, Boyoo.보유찾기("ACC", "900020"));
+        Assert.Null(Boyoo.보유찾기("OTHER", "900020"));                     // 다른 계좌는 무시
+        Boyoo.보유제거("ACC", "900020");
+        Assert.Null(Boyoo.보유찾기("ACC", "900020"));
 
         NONE n = Boyoo.미체결생성("ACC", jm, "1001", "", MDMSGB.매수, 10, 0, 10, 200000, "00", 거래소.KRX);
         n.수정가능수량조정(-1, 4);                                         // 4주 정정 진행 중
@@ -162,7 +162,7 @@ public class CoreTests
         Boyoo.현재계좌번호 = "ACC";
         Boyoo.SetCash(0, 10_000_000); Boyoo.운용자금 = 10_000_000;
         TradingOperation.매매설정전체소거("test");
-        JM a = Jm("000660", "SK하이닉스", 10100), b = Jm("005380", "현대차", 12000), c = Jm("086520", "에코프로", 9000);
+        JM a = Jm("900030", "가상반도체", 10100), b = Jm("900040", "가상자동차", 12000), c = Jm("900050", "가상소재", 9000);
         a.have.보유초기화(); b.have.보유초기화(); c.have.보유초기화();
         Boyoo.보유생성("ACC", b, 100, 100, 10000, 1_000_000, 1_200_000, 200_000, 20);
         Boyoo.보유생성("ACC", c, 50, 50, 10000, 500_000, 450_000, -50_000, -10);
@@ -183,7 +183,7 @@ public class CoreTests
         }
         finally { MaemaeTime.eventSndOrd -= h; TradingOperation.매매설정전체소거("test"); }
         string Desc(ORDER o) => $"{o.종목코드} {o.로직} {o.매도수구분} {o.주문수량int} {o.호가유형코드}";
-        Assert.Equal(new[] { "000660 예약매수 2 99 03", "005380 익절1 1 30 03", "005380 익절2 1 30 03", "086520 손절 1 50 03" },
+        Assert.Equal(new[] { "900030 예약매수 2 99 03", "900040 익절1 1 30 03", "900040 익절2 1 30 03", "900050 손절 1 50 03" },
                      sent.Select(Desc).OrderBy(x => x).ToArray());
     }
 
@@ -216,11 +216,11 @@ public class CoreTests
             GlobalSetting.TelegramApiBase = $"http://127.0.0.1:{port}";
             GlobalSetting.TelegramBotToken = "TOKEN"; GlobalSetting.TelegramChannel = "@alarms";
             GlobalSetting.AlarmEnabled = true;
-            var s = new AlarmSetting("196170", "알테오젠");
+            var s = new AlarmSetting("900060", "가상바이오");
             s.가격[0] = 30000; s.이상[0] = true;
             AlarmOperation.알람저장(s);
             foreach (double p in new[] { 29900, 30100, 30200, 29000, 30500 })
-                AlarmOperation.OnChegyul(new RealChegyul { 종목코드 = "196170", 현재가 = p });
+                AlarmOperation.OnChegyul(new RealChegyul { 종목코드 = "900060", 현재가 = p });
             for (int i = 0; i < 100 && got.Count == 0; i++) Thread.Sleep(50);
             Thread.Sleep(300);
             Assert.Single(got);
@@ -228,13 +228,13 @@ public class CoreTests
             Assert.Contains("@alarms", got[0]);
             Assert.Contains("30,000 상방돌파", System.Text.RegularExpressions.Regex.Unescape(got[0]));
         }
-        finally { AlarmOperation.알람제거("196170"); http.Stop(); GlobalSetting.TelegramBotToken = ""; }
+        finally { AlarmOperation.알람제거("900060"); http.Stop(); GlobalSetting.TelegramBotToken = ""; }
     }
 
     [Fact]
     public void Settings_SavedAndLoadedBack()
     {
-        JM jm = Jm("247540", "에코프로비엠", 150000);
+        JM jm = Jm("900070", "가상배터리", 150000);
         GlobalSetting.SaveSichongLimitEok(1234);
         GlobalSetting.ColorMA5 = System.Drawing.Color.FromArgb(1, 2, 3); GlobalSetting.SaveChartColors();
         GlobalSetting.SaveMinDispLabels(new[] { "수평돌파", "사선걸침" });
@@ -243,8 +243,8 @@ public class CoreTests
         TradingOperation.매매설정추가(new 매매설정(jm) { 손절스위치 = true, 손절_호가 = 140000, 익절완료일1 = "2024-01-02" });
         TradingOperation.매매설정로드계좌 = "555-01";
         GlobalSetting.SaveTradeSetting();
-        var al = new AlarmSetting("247540", "에코프로비엠"); al.가격[1] = 160000; al.이상[1] = false;
-        AlarmOperation.알람저장(al); GlobalSetting.SaveAlarmSetting(); AlarmOperation.알람제거("247540");
+        var al = new AlarmSetting("900070", "가상배터리"); al.가격[1] = 160000; al.이상[1] = false;
+        AlarmOperation.알람저장(al); GlobalSetting.SaveAlarmSetting(); AlarmOperation.알람제거("900070");
 
         GlobalSetting.SichongLimitEok = 1; GlobalSetting.ColorMA5 = System.Drawing.Color.Black; GlobalSetting.MinDispLabels = null; Boyoo.마지막계좌번호 = null;
         GlobalSetting.Load();
@@ -252,22 +252,22 @@ public class CoreTests
         Assert.Equal(System.Drawing.Color.FromArgb(1, 2, 3).ToArgb(), GlobalSetting.ColorMA5.ToArgb());
         Assert.True(GlobalSetting.MinDispLabels.SetEquals(new[] { "수평돌파", "사선걸침" }));
         Assert.Equal("555-01", Boyoo.마지막계좌번호);
-        Assert.Equal(160000, AlarmOperation.알람찾기("247540").가격[1]);
+        Assert.Equal(160000, AlarmOperation.알람찾기("900070").가격[1]);
 
         GlobalSetting.LoadTradeSetting("555-01");
-        var m = TradingOperation.매매설정찾기("247540");
+        var m = TradingOperation.매매설정찾기("900070");
         Assert.Equal(1, TradingOperation.Cnt매매설정);
         Assert.True(m.손절스위치 && m.손절_호가 == 140000 && m.익절완료일1 == "2024-01-02");
         GlobalSetting.LoadTradeSetting("other");
         Assert.Equal(0, TradingOperation.Cnt매매설정);
-        AlarmOperation.알람제거("247540");
+        AlarmOperation.알람제거("900070");
     }
 
     [Fact]
     public void SnapshotServer_RoutesAnswerOnLoopback()
     {
         int port = 39181;   // 기본 포트 (레이더 화면이 먼저 띄웠으면 그 서버)
-        JM jm = Jm("293490", "카카오게임즈", 20000);
+        JM jm = Jm("900080", "가상게임즈", 20000);
         SnapshotServer.ReviewSink = body => (400, "{\"error\":\"bad\"}");
         SnapshotServer.Start();
         SnapshotServer.PublishExtraction("{\"round\":7}");
@@ -290,9 +290,9 @@ public class CoreTests
         }
         Assert.Contains("\"ok\":true", Get("/health").Item2);
         Assert.Equal((200, "{\"round\":7}"), Get("/extraction"));
-        var j = Get("/jm?code=293490");
+        var j = Get("/jm?code=900080");
         Assert.Equal(200, j.Item1);
-        Assert.Contains("카카오게임즈", j.Item2);
+        Assert.Contains("가상게임즈", j.Item2);
         Assert.Equal(404, Get("/jm?code=999999").Item1);
         Assert.Equal(400, Get("/review", "{}").Item1);
         SnapshotServer.ReviewSink = null;

@@ -21,6 +21,7 @@ public class ScreensTests : IDisposable
 {
     readonly StandInServer.StandIn _server;
     readonly List<string> _boxes = new List<string>();
+    readonly List<string> _added;
     readonly System.Windows.Forms.Timer _boxCloser = new System.Windows.Forms.Timer { Interval = 50 };
 
     public ScreensTests()
@@ -36,15 +37,17 @@ public class ScreensTests : IDisposable
         GlobalSetting.ServerPort = _server.Healer.Port;
         GlobalSetting.TelegramApiBase = GlobalSetting.DeepSeekApiBase = "http://127.0.0.1:" + http;
         GlobalValue.LoginId = "devaccount";
-        foreach (var s in MarketData.Stocks)
-        {
-            GlobalValue.AddJm(s.Code, s.Name, s.Market, "0", s.RecPrice, s.UpLimit, s.DnLimit);
-            GlobalCurrent.종목넣기(s.Code, s.Name, s.Market, s.RecPrice, s.UpLimit, s.DnLimit);
-        }
+        // 없던 종목만 넣고 끝나면 뺀다(LS 로그인 시험의 종목마스터를 흐리지 않게)
+        _added = MarketData.Stocks.Where(s => GlobalValue.AddJm(s.Code, s.Name, s.Market, "0", s.RecPrice, s.UpLimit, s.DnLimit) != null).Select(s => s.Code).ToList();
         Assert.True(MySocket.Start());
     }
 
-    public void Dispose() { _boxCloser.Dispose(); _server.Stop(); }
+    public void Dispose()
+    {
+        _boxCloser.Dispose();
+        _server.Stop();
+        foreach (string c in _added) GlobalValue.jmDic.TryRemove(c, out _);
+    }
 
     static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
     static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
@@ -52,10 +55,17 @@ public class ScreensTests : IDisposable
     static List<T> Rows<T>(GridView v) => Enumerable.Range(0, v.DataRowCount).Select(h => (T)v.GetRow(h)).ToList();
     string LastBox => _boxes.LastOrDefault() ?? "";
 
-    // UI 스레드 준비: await 뒤 이어지는 처리기가 이 스레드로 돌아오게 하고, 메시지 상자 닫기 타이머를 켠다
+    // await 뒤 이어지는 처리기를 이 (시험) 스레드에 모았다가 Pump 가 돌린다
+    sealed class PumpContext : SynchronizationContext
+    {
+        public static readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)> Q = new System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)>();
+        public override void Post(SendOrPostCallback d, object state) => Q.Enqueue((d, state));
+    }
+
+    // UI 스레드 준비: 이어지는 처리기를 이 스레드로 돌리고, 메시지 상자 닫기 타이머를 켠다
     void Ui()
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        SynchronizationContext.SetSynchronizationContext(new PumpContext());
         _boxCloser.Tick += (s, e) =>
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
@@ -71,7 +81,12 @@ public class ScreensTests : IDisposable
     static void Pump(Func<bool> until, string what = "", int ms = 10000)
     {
         var sw = Stopwatch.StartNew();
-        while (!until() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(5); }
+        while (!until() && sw.ElapsedMilliseconds < ms)
+        {
+            Application.DoEvents();
+            while (PumpContext.Q.TryDequeue(out var w)) w.Item1(w.Item2);
+            Thread.Sleep(5);
+        }
         Assert.True(until(), "시간 안에 오지 않음: " + what);
     }
 
@@ -85,7 +100,7 @@ public class ScreensTests : IDisposable
             var jv = F<GridView>(uc, "gridViewThemaJm");
             Assert.Equal(MySocket.ServerThema.Count, tv.DataRowCount);
             Assert.Equal(new[] { "005930", "000660" }, Rows<SThemaJmInfo>(jv).Select(j => j.shcode));
-            Assert.Equal("삼성전자", Rows<SThemaJmInfo>(jv)[0].name);
+            Assert.Equal("삼성전자", Rows<SThemaJmInfo>(jv)[0].jmname);
 
             tv.FocusedRowHandle = MySocket.ServerThema.FindIndex(t => t.themaName == "2차전지");
             Assert.Equal(new[] { "247540", "086520" }, Rows<SThemaJmInfo>(jv).Select(j => j.shcode));
@@ -242,6 +257,7 @@ public class ScreensTests : IDisposable
         }
         finally
         {
+            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Text.StartsWith("유사판례")).ToList()) f.Dispose();
             rb.Dispose(); host.Dispose(); main.Dispose();
             Broker.Current = old;
             ClassEbest.WireBrokerEventBridge();
@@ -252,6 +268,7 @@ public class ScreensTests : IDisposable
     public void AccountSelect_refuses_no_account_then_writes_the_last_account_back()
     {
         Ui();
+        var (list, acc, pw0) = (Boyoo.계좌리스트, Boyoo.현재계좌번호, Boyoo.현재계좌비밀번호);
         Boyoo.계좌리스트 = new List<string> { "55501234501", "55501234502" };
         Boyoo.현재계좌번호 = null;
         Boyoo.마지막계좌번호 = "55501234502";
@@ -276,5 +293,6 @@ public class ScreensTests : IDisposable
         GlobalSetting.Load();                                           // 다음 실행처럼 설정에서 복원
         Assert.Equal("55501234501", Boyoo.마지막계좌번호);
         Assert.Equal("0000", Boyoo.마지막계좌비밀번호);
+        (Boyoo.계좌리스트, Boyoo.현재계좌번호, Boyoo.현재계좌비밀번호) = (list, acc, pw0);
     }
 }
