@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# Builds once, then runs each test class in a test host of its own: the program keeps its state in
+# statics (jmDic, ClassEbest's LS session, Boyoo's ledger, GlobalSetting), so each part starts fresh.
+set -u
+cd "$(dirname "$0")/.."
+dotnet build tests/HEALER.Tests -nologo -v q || exit 1
+pass=0; fail=0
+for c in $(grep -hoE "^ *public (sealed )?class [A-Za-z]+Tests\b" tests/HEALER.Tests/*.cs | awk '{print $NF}' | sort -u); do
+    out=$(dotnet test tests/HEALER.Tests --no-build --filter "FullyQualifiedName~$c." 2>&1)
+    echo "$out" | grep -vE "^(Test run for|A total of|VSTest version|Starting test execution)" | sed '/^\s*$/d'
+    p=$(echo "$out" | grep -oE "Passed: +[0-9]+" | grep -oE "[0-9]+" | tail -1)
+    f=$(echo "$out" | grep -oE "Failed: +[0-9]+" | grep -oE "[0-9]+" | tail -1)
+    [ -z "$p" ] && [ -z "$f" ] && f=1
+    pass=$((pass + ${p:-0})); fail=$((fail + ${f:-0}))
+done
+echo "$pass passed, $fail failed"
+[ "$fail" -eq 0 ]
