@@ -618,6 +618,12 @@ namespace DevExpress.XtraGrid.Views.Grid
             if (row.Font != null) g.DefaultCellStyle.Font = row.Font;
             if (!row.ForeColor.IsEmpty) g.DefaultCellStyle.ForeColor = row.ForeColor;
             if (!row.BackColor.IsEmpty) g.DefaultCellStyle.BackColor = row.BackColor;
+            else if ((DevExpress.LookAndFeel.UserLookAndFeel.Default.SkinName ?? "").Contains("Black"))
+            {
+                // 어두운 스킨(Office 2019 Black): 프로그램이 흰 글자를 쓰므로 바탕만 어둡게 깐다
+                g.BackgroundColor = g.DefaultCellStyle.BackColor = Color.FromArgb(37, 37, 38);
+                if (row.ForeColor.IsEmpty) g.DefaultCellStyle.ForeColor = Color.Gainsboro;
+            }
             if (!Appearance.Empty.BackColor.IsEmpty) g.BackgroundColor = Appearance.Empty.BackColor;
             if (!Appearance.FocusedRow.BackColor.IsEmpty) g.DefaultCellStyle.SelectionBackColor = Appearance.FocusedRow.BackColor;
             if (!Appearance.FocusedRow.ForeColor.IsEmpty) g.DefaultCellStyle.SelectionForeColor = Appearance.FocusedRow.ForeColor;

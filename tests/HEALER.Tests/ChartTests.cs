@@ -38,7 +38,7 @@ public class ChartTests : IDisposable
         public override void RequestMinuteChart(string code, int ncnt, bool isToday, DateTime date, int cnt, bool isNext, ChartCursor cur)
         {
             var rows = MarketData.Minute(code).GroupBy(b => (int)(b.Date.TimeOfDay.TotalMinutes / ncnt))
-                .Select(g => (DateTime.Today + g.Last().Date.TimeOfDay, g.First().Open, g.Max(b => b.High), g.Min(b => b.Low), g.Last().Close, (double)g.Sum(b => b.Volume))).ToList();
+                .Select(g => ((isToday ? DateTime.Today : date.Date) + g.Last().Date.TimeOfDay, g.First().Open, g.Max(b => b.High), g.Min(b => b.Low), g.Last().Close, (double)g.Sum(b => b.Volume))).ToList();
             RaiseMinuteChart(Items(code, 차트주기.분, ncnt, rows, false, ""));
         }
         static ChartItems Items(string code, 차트주기 p, int ncnt, List<(DateTime, double, double, double, double, double)> rows, bool isNext, string cts)
@@ -57,13 +57,16 @@ public class ChartTests : IDisposable
         public override void RequestCash() { }
         public override void RequestHave() { }
         public override void RequestNone() { }
-        public override void SendOrder(ORDER ord) { }
+        public readonly List<ORDER> Orders = new List<ORDER>();
+        public override void SendOrder(ORDER ord) { Orders.Add(ord); }
+        public void Trade(string code, double price) => RaiseChegyul(new RealChegyul { 종목코드 = code, 현재가 = price });
     }
 
     readonly StandInServer.StandIn _server;
     readonly FrmMain _main;
     readonly Form _host;
     readonly ucChartNew _uc;
+    readonly ChartBroker _broker = new ChartBroker();
     readonly Broker _oldBroker = Broker.Current;
     static readonly FieldInfo Bridge = typeof(ClassEbest).GetField("_brokerEventBridgeWired", BindingFlags.Static | BindingFlags.NonPublic);
     readonly object _oldBridge = Bridge.GetValue(null);
@@ -75,7 +78,9 @@ public class ChartTests : IDisposable
         string dir = Path.Combine(Path.GetTempPath(), "chart-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         foreach (string f in Directory.GetFiles(Path.Combine(src.FullName, "stubs", "data", "server"))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-        _server = StandInServer.StandIn.Start(dir, FreePort(), FreePort());
+        int http = FreePort();
+        _server = StandInServer.StandIn.Start(dir, FreePort(), http);
+        GlobalSetting.TelegramApiBase = "http://127.0.0.1:" + http;
         GlobalSetting.ServerHost = "127.0.0.1";
         GlobalSetting.ServerPort = _server.Healer.Port;
         GlobalValue.LoginId = "devaccount";
@@ -85,7 +90,7 @@ public class ChartTests : IDisposable
             GlobalValue.AddJm(s.Code, s.Name, s.Market, "0", s.RecPrice, s.UpLimit, s.DnLimit);
             GlobalCurrent.종목넣기(s.Code, s.Name, s.Market, s.RecPrice, s.UpLimit, s.DnLimit);
         }
-        Broker.Current = new ChartBroker();
+        Broker.Current = _broker;
         ClassEbest.WireBrokerEventBridge();
 
         _main = new FrmMain();          // MySocket.Start + new ucChartNew(this)
@@ -255,7 +260,13 @@ public class ChartTests : IDisposable
         Call("BtnJisuChart_Click", null, EventArgs.Empty);
         Assert.True(_uc.IsJisuChartMode);
         Assert.True(Candles() && Candles("formsPlotVolume"));
-        Call("RequestJisuMinute", MarketData.TradingDay);
+        // 지수 일봉의 그 날 더블클릭 → 그 날 분봉 요청
+        var fp = Get<ScottPlot.WinForms.FormsPlot>("formsPlotPrice");
+        DateTime jd = MarketData.Daily("001").Select(d => d.Date).Reverse().ElementAt(2);
+        int x = (int)fp.Plot.GetPixel(new ScottPlot.Coordinates(Array.IndexOf(Get<DateTime[]>("viewTime"), jd), 0)).X;
+        Call("FormsPlotPrice_DoubleClick", fp, M(MouseButtons.Left, x, fp.Height / 2));
+        Assert.True(Get<bool>("_jisuMinuteMode"));
+        Assert.Equal(jd, Get<DateTime>("_jisuMinuteDate"));
         foreach (var (code, kospi) in new[] { ("001", true), ("301", false) })
         {
             var m = MarketData.Minute(code);
@@ -281,6 +292,12 @@ public class ChartTests : IDisposable
         alarm.Controls.OfType<SimpleButton>().First(b => b.Text == "저장").PerformClick();
         Assert.Equal(300000, AlarmOperation.알람찾기("247540").가격[0]);
         Assert.Contains("300,000", Get<MemoEdit>("lblAlarm").Text);
+        // 실시간 체결이 알람가를 위로 넘으면 텔레그램(대역)으로 간다
+        GlobalSetting.TelegramBotToken = "7000000001:HEALER-standin-token"; GlobalSetting.TelegramChannel = "@healer_test";
+        _broker.Trade("247540", 290000); _broker.Trade("247540", 310000);
+        Func<string> sent = () => File.Exists(_server.TelegramLog) ? File.ReadAllText(_server.TelegramLog) : "";
+        Pump(() => sent().Contains("상방돌파"));
+        Assert.Contains("에코프로비엠 300,000 상방돌파\\n현재가 310,000", sent());
 
         Get<SimpleButton>("btn매매추가").PerformClick();
         var trade = Get<ucTradingEdit>("_tradingEdit");
@@ -290,11 +307,22 @@ public class ChartTests : IDisposable
         trade.spin익절수익률[0].Value = 5;
         trade.spin익절비율[0].Value = 30;
         trade.spin손절손실률.Value = 3;
-        trade.Controls.OfType<CheckEdit>().First(c => c.Name == "chk예약매수").Checked = true;
+        foreach (string n in new[] { "chk예약매수", "chk손절" }) trade.Controls.OfType<CheckEdit>().First(c => c.Name == n).Checked = true;
         trade.Controls.OfType<SimpleButton>().First(b => b.Text == "저장").PerformClick();
         var m = TradingOperation.매매설정찾기("247540");
         Assert.True(m.예약매수스위치 && m.예약매수호가 == 250000 && m.익절실행수익률1 == 5 && m.손절_손실률 == 3);
         Assert.Contains("[예약매수] ON", Get<MemoEdit>("lblTrade").Text);
+        // 그 설정대로 주문이 증권사로: 현재가가 돌파가 위 → 예약매수, 보유 수익률 -5% → 손절 매도
+        Boyoo.현재계좌번호 = "ACC"; Boyoo.SetCash(0, 10_000_000); Boyoo.운용자금 = 10_000_000;
+        JM jm = GlobalValue.jmDic["247540"];
+        jm.현재가 = 260000;
+        ClassEbest.WireOrderTrigger();
+        TradingOperation.매수가능 = TradingOperation.손절가능 = TradingOperation.장부준비완료 = true;
+        TradingOperation.Init();
+        Pump(() => _broker.Orders.Count == 1);
+        Boyoo.보유생성("ACC", jm, 3, 3, 270000, 810000, 780000, -30000, -5);
+        Pump(() => _broker.Orders.Count == 2);
+        Assert.Equal(new[] { "예약매수 2 3", "손절 1 3" }, _broker.Orders.Select(o => $"{o.로직} {o.매도수구분} {o.주문수량int}"));
         Get<SimpleButton>("btn매매수정").PerformClick();
         trade.Controls.OfType<SimpleButton>().First(b => b.Text == "삭제").PerformClick();
         Assert.Null(TradingOperation.매매설정찾기("247540"));
@@ -310,5 +338,91 @@ public class ChartTests : IDisposable
         Assert.NotEqual(System.Drawing.Color.Pink.ToArgb(), GlobalSetting.ColorMA5.ToArgb());
         Pump(() => false, 100);
         Assert.True(Candles());
+    }
+
+    [Fact]
+    public void Top_most_hts_switches_and_screenshot_to_clipboard()
+    {
+        Pick("005930");
+        Get<CheckButton>("chkTopFrm").Checked = true;
+        Assert.True(_main.TopMost);
+        Get<CheckButton>("chkHtsTo").Checked = true;
+        Assert.True(GlobalSetting.isToHts);
+
+        // HTS 종목 연동(xingAPI 링크 데이터): HTS→ 가 켜져 있을 때만 그 종목으로
+        var link = typeof(ClassEbest).GetMethod("Client_OnReceiveLinkData", BindingFlags.Static | BindingFlags.NonPublic);
+        Action<string> hts = code => link.Invoke(null, new object[] { null, new XingApiLib.LINKDATA_RECV_MSG { sLinkName = "&STOCK_CODE", sLinkData = code } });
+        Get<CheckButton>("chkHtsFrom").Checked = true;
+        hts("035420");
+        Pump(() => Total > 0 && Candles() && _uc.currentJmCode == "035420");
+        Assert.Equal("035420", _uc.currentJmCode);
+        Get<CheckButton>("chkHtsFrom").Checked = false;
+        hts("005930");
+        Assert.False(GlobalSetting.isFromHts);
+        Assert.Equal("035420", _uc.currentJmCode);
+
+        // 캡처 버튼 우클릭 → 클립보드 + 토스트[1]
+        Call("btnScreenShot_MouseDown", null, M(MouseButtons.Right, 5, 5));
+        Assert.Contains(Application.OpenForms.Cast<Form>(), f => f.Controls.OfType<Label>().Any(l => l.Text.Contains("클립보드에 복사")));
+    }
+
+    [Fact]
+    public void Radar_date_jump_extraction_lines_and_a_past_days_minutes()
+    {
+        Pick("005930");
+        var sb = Get<DevExpress.XtraEditors.HScrollBar>("hScrollBar1");
+        for (int k = 0; k < 10; k++) Call("FormsPlotPrice_MouseWheel", null, M(MouseButtons.None, 100, 100, 120));
+        DateTime day = Get<DateTime[]>("FullTime")[sb.Value - 30];   // 보이는 범위 왼쪽 바깥
+        GlobalCurrent.FM날짜선정("005930", day);
+        Pump(() => Array.IndexOf(Get<DateTime[]>("viewTime"), day) >= 0);
+        Assert.InRange(Array.IndexOf(Get<DateTime[]>("FullTime"), day), sb.Value, sb.Value + sb.LargeChange - 1);
+
+        // 레이더의 추출 저항선 → 그 가격에 수평선
+        var fp = Get<ScottPlot.WinForms.FormsPlot>("formsPlotPrice");
+        Func<double, bool> drawn = p => fp.Plot.GetPlottables().OfType<HorizontalLine>().Any(h => Math.Abs(h.Y - Math.Log10(p)) < 1e-9);
+        GlobalCurrent.추출차트라인설정(new GlobalCurrent.ChoochoolChartLine { 종목코드 = "005930", 저항선 = 77777 });
+        Assert.True(drawn(77777));
+
+        // 그 날 캔들 더블클릭 → 그 날의 분봉
+        int x = (int)fp.Plot.GetPixel(new ScottPlot.Coordinates(Array.IndexOf(Get<DateTime[]>("viewTime"), day), 0)).X;
+        Call("FormsPlotPrice_DoubleClick", fp, M(MouseButtons.Left, x, fp.Height / 2));
+        Pump(() => Get<string>("joogiStr") == "분" && Total > 0 && Get<DateTime[]>("FullTime")[Total - 1].Date == day);
+        Assert.Equal(day, Get<DateTime[]>("FullTime")[Total - 1].Date);
+
+        // 분봉 추출저항선
+        GlobalSetting.MinChoochoolLineChecked = true;
+        GlobalCurrent.분봉추출저항선맵설정(new Dictionary<string, double> { ["005930"] = 66666 });
+        GlobalCurrent.분봉추출라인변경알림();
+        Assert.True(drawn(66666));
+        GlobalCurrent.추출차트라인설정(null);
+    }
+
+    [Fact]
+    public void Bookmark_label_delete_menu_and_another_clients_diagonal()
+    {
+        Pick("005930");   // 서버 자료: 관심1 그룹에 005930
+        var fp = Get<ScottPlot.WinForms.FormsPlot>("formsPlotPrice");
+        Func<bool> label = () => fp.Plot.GetPlottables().OfType<Annotation>().Any(a => a.Text.StartsWith("관심1"));
+        Assert.True(label());
+        var rect = fp.Plot.LastRender.DataRect;
+        Call("FormsPlotPrice_MouseDown", fp, M(MouseButtons.Right, (int)rect.Left + 12, (int)rect.Top + 12));
+        var menu = ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
+            .Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);   // Mono 의 열린 메뉴 목록
+        Assert.Equal("[관심1] 북마크에서 삭제", menu.Items[0].Text);
+        menu.Items[0].PerformClick();
+        Assert.DoesNotContain(MySocket.ServerBookmarkChildren, c => c.shcode == "005930");
+        Assert.False(label());
+
+        // 다른 클라이언트가 사선을 넣으면 서버 알림으로 다시 읽어 그린다
+        var t = Get<DateTime[]>("FullTime");
+        var args = new Dictionary<string, object> { ["GroupId"] = MySocket.GetUserGroupid(), ["Shcode"] = "005930", ["Joogi"] = "일",
+            ["Date1"] = t[Total - 20].ToString("yyyy-MM-dd HH:mm:ss"), ["Price1"] = 70000, ["Date2"] = t[Total - 5].ToString("yyyy-MM-dd HH:mm:ss"), ["Price2"] = 72000, ["Color"] = -65536, ["Thickness"] = 2 };
+        using (var other = new TcpClient("127.0.0.1", _server.Healer.Port))
+        {
+            var w = new StreamWriter(other.GetStream(), new System.Text.UTF8Encoding(false)) { AutoFlush = true };
+            w.Write(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new { id = 1, cmd = "INSERT_DIAGONAL", args }) + "\n");
+            Pump(() => Get<List<DiagonalItem>>("diagonalList").Count == 1);
+        }
+        Assert.Equal(72000, Get<List<DiagonalItem>>("diagonalList").Single().Price2);
     }
 }

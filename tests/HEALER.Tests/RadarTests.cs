@@ -41,12 +41,15 @@ public class RadarTests : IDisposable
         GlobalSetting.TelegramExtractSend = true;
         GlobalSetting.SichongLimitEok = 1000;
         GlobalSetting.LlmReviewChecked = false;
+        GlobalSetting.TelegramExtractAuto = GlobalSetting.MinExtractAuto = false;
+        GlobalValue.LoginId = "";
         GlobalValue.jmDic.Clear();
         string exep = Path.Combine(@"C:\Healer", "추출제외종목.txt");
         if (File.Exists(exep)) File.Delete(exep);
     }
 
-    public void Dispose() { _host?.Dispose(); _standIn.Stop(); }
+    readonly TextWriter _out = Console.Out;
+    public void Dispose() { Console.SetOut(_out); _host?.Dispose(); _standIn.Stop(); }
 
     // 랠리 80→110 뒤 110 근처 고점 반복, 어제는 골짜기(≈91), 오늘 112 종가로 돌파 (PatternTests 의 수평돌파 꼴)
     static List<(DateTime t, double o, double h, double l, double c)> Bars(Func<int, DateTime> at)
@@ -65,7 +68,7 @@ public class RadarTests : IDisposable
     {
         var jm = new JM(code, name, "1", "0", 100, 130, 70) { 시가총액 = 2e12, 거래대금 = 거래대금 };
         var b = Bars(i => DateTime.Today.AddDays(i - 72));
-        jm.serverDayList = b.Select(x => pattern ? new BongDay(x.t, x.o, x.h, x.l, x.c, 1000, 0) : new BongDay(x.t, 100, 100, 100, 100, 0, 0)).ToList();
+        jm.serverDayList = b.Select(x => pattern ? new BongDay(x.t, x.o, x.h, x.l, x.c, 1e7, 0) : new BongDay(x.t, 100, 100, 100, 100, 0, 0)).ToList();
         jm.Inject서버분봉(Bars(i => DateTime.Today.AddHours(9).AddMinutes(i)).Select(x => new JM.MinBar { 시각 = x.t, 시가 = x.o, 고가 = x.h, 저가 = x.l, 종가 = x.c, 거래량 = 100 }).ToList());
         GlobalValue.jmDic[code] = jm;
         return jm;
@@ -96,29 +99,33 @@ public class RadarTests : IDisposable
     [Fact]
     public void DailyExtraction_TodayThenYesterday_GridsReportFilesSnapshotAndZeroSignalWarning()
     {
-        Stock("900001", "레이더갑", true);
+        Stock("900010", "레이더갑", true);
         Stock("900002", "정지주", false);      // 거래정지 평봉 — 건너뜀
         var uc = Radar();
 
         ((Button)C(uc, "btnStart")).PerformClick();
         Until(() => C(uc, "btnStart").Text == "오늘 추출" && Rows(uc, "listView").Count > 0);
         var main = Rows(uc, "listView").Single();
-        Assert.Equal("900001", main.종목코드);
+        Assert.Equal("900010", main.종목코드);
         Assert.EndsWith("돌파", main.라벨);                                               // 수평돌파/이중돌파
         Assert.Equal("1", C(uc, "lblCount").Text);
-        Assert.Equal("900001", GlobalCurrent.추출차트라인?.종목코드);                       // 차트 라인
+        Assert.Equal("900010", GlobalCurrent.추출차트라인?.종목코드);                       // 차트 라인
         Until(() => C(uc, "memoEditMyungbun").Text.Contains("레이더갑"));                   // 명분
         Until(() => Tg(_tgLog).Contains(main.라벨 + " · 레이더갑"));                           // 텔레그램 보고
         string day = Path.Combine(@"C:\Healer-라이브추출", DateTime.Now.ToString("yyMMdd"));
         Assert.Contains(Directory.GetFiles(day, "추출_오늘_*.txt"), f => File.ReadAllText(f).Contains("레이더갑 · " + main.라벨));
-        Until(() => { try { return Http.GetStringAsync(Snap + "/extraction").Result.Contains("\"code\":\"900001\""); } catch { return false; } });
+        Until(() => { try { return Http.GetStringAsync(Snap + "/extraction").Result.Contains("\"code\":\"900010\""); } catch { return false; } });
+        foreach (var r in new[] { "jm", "bars", "reasons", "finance", "themes", "myungbun" })    // 스냅샷의 다른 경로
+            Assert.Contains("\"code\":\"900010\"", Http.GetStringAsync(Snap + "/" + r + "?code=900010").Result);
+        Until(() => C(uc, "memoEditMyungbun").Text.Contains("═══ 시장 대세 ═══"));               // 대세 보드(명분 아래)
+        Assert.Contains("   1 레이더갑 +", C(uc, "memoEditMyungbun").Text);
 
         // 어제 기준: 어제 봉은 골짜기 → 신호 0건 → 결과 확정 보류(그리드 유지) + 경고, 예비에 '수평'
         ((Button)C(uc, "btnStartYesterday")).PerformClick();
         Until(() => Tg(_tgLog).Contains("추출 이상 (어제)") && C(uc, "btnStartYesterday").Text == "어제 추출");
         Assert.Contains("스크린통과 1", Tg(_tgLog));
         Assert.Single(Rows(uc, "listView"));
-        Assert.Contains(Rows(uc, "listView2"), v => v.종목코드 == "900001" && v.라벨 == "수평");
+        Assert.Contains(Rows(uc, "listView2"), v => v.종목코드 == "900010" && v.라벨 == "수평");
     }
 
     [Fact]
@@ -178,5 +185,73 @@ public class RadarTests : IDisposable
         Until(() => Rows(uc, "listView").Any(v => v.종목코드 == "900022" && v.검수 == "무검수"), 30000);
         Assert.False(((CheckBox)C(uc, "chkLlmReview")).Checked);
         Assert.Contains("LLM검수 해제", Tg(_tgLog));
+    }
+
+    [Fact]
+    public void AutoExtraction_OnTimer_ReportsAndSpeaksOnlyNew_RowSelectsChartAndRationale()
+    {
+        Stock("900031", "자동갑", true);
+        GlobalSetting.TelegramExtractAuto = GlobalSetting.MinExtractAuto = true;
+        GlobalSetting.MinSichongLimitEok = 1000;
+        GlobalSetting.MinGuraedaegumLimitEok = 10;
+        GlobalSetting.MinDispLabels = new HashSet<string> { "수평돌파" };
+        var uc = Radar();
+        ((CheckBox)C(uc, "chkSound")).Checked = ((CheckBox)C(uc, "chkSound_Min")).Checked = true;
+        var tts = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(tts));
+        var timer = F<System.Windows.Forms.Timer>(uc, "_autoExtractTimer");
+        void Tick() => typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(timer, new object[] { EventArgs.Empty });
+
+        Tick();                                                   // 켜짐 전환 — 첫 체결 전이라 추출 없음
+        Assert.Equal("오늘 추출", C(uc, "btnStart").Text);
+        ((Button)C(uc, "btnStart")).PerformClick();               // 수동 추출이 자동갑을 이력에 남김
+        Until(() => C(uc, "btnStart").Text == "오늘 추출" && Tg(_tgLog).Contains("자동갑"));
+        Stock("900032", "자동을", true);
+        typeof(ucChoochool).GetField("_firstTickTicks", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(uc, DateTime.Now.AddMinutes(-2).Ticks);
+        int sent = Tg(_tgLog).Split('\n').Length;
+        Tick();                                                   // 첫 체결 1분 뒤: 일봉·분봉 자동 추출
+        Until(() => C(uc, "btnStart").Text == "오늘 추출" && C(uc, "btnStart_Min").Text == "추출"
+                    && Rows(uc, "listView").Count == 2 && Rows(uc, "listViewMin").Count == 2 && Tg(_tgLog).Split('\n').Length > sent);
+        string auto = Tg(_tgLog).Split('\n')[sent - 1];
+        Assert.Contains("· 자동을 ·", auto);
+        Assert.DoesNotContain("자동갑", auto);
+        string lbl(string code) => Rows(uc, "listView").Single(v => v.종목코드 == code).라벨;
+        Until(() => tts.ToString().Contains("분봉, "));
+        var spoken = tts.ToString().Split('\n').Select(x => x.Trim()).ToList();
+        Assert.Contains("[TTS Console] 자동갑 " + lbl("900031"), spoken);
+        Assert.Contains("[TTS Console] 자동을 " + lbl("900032"), spoken);   // 자동 회차는 신규만
+
+        // 행 선택 → 현재 종목, 차트 라인, 명분
+        var gv = F<DevExpress.XtraGrid.Views.Grid.GridView>(uc, "dgvRadar");
+        int h = gv.FocusedRowHandle == 0 ? 1 : 0;
+        var vi = (ucChoochool.ViewItem)gv.GetRow(h);
+        gv.FocusedRowHandle = h;
+        Assert.Equal(vi.종목코드, GlobalCurrent.현재종목코드);
+        Assert.Equal(vi.종목코드, GlobalCurrent.추출차트라인?.종목코드);
+        Until(() => C(uc, "memoEditMyungbun").Text.StartsWith("[" + vi.종목명 + "]") && !C(uc, "memoEditMyungbun").Text.Contains("명분 생성 중"));
+    }
+
+    [Fact]
+    public void PastDateScan_DevAccount_ScansAndStepsTradingDays()
+    {
+        Stock("005930", "삼성전자", true);                        // 거래일 달력의 기준 종목
+        GlobalValue.LoginId = "devaccount";
+        var uc = Radar();
+        Assert.True(C(uc, "sidePanelTest").Visible);
+        var date = C(uc, "txtDate_Test");
+        string today = DateTime.Today.ToString("yyMMdd"), yday = DateTime.Today.AddDays(-1).ToString("yyMMdd");
+        void Scan() { ((Button)C(uc, "btnStart_Test")).PerformClick(); Until(() => C(uc, "btnStart_Test").Text == "추출" && Rows(uc, "listViewTest").Count > 0); }
+
+        date.Text = today;
+        Scan();
+        Assert.EndsWith("돌파", Rows(uc, "listViewTest").Single().라벨);
+        Assert.Equal("1+0", C(uc, "lblCount_Test").Text);
+        ((Button)C(uc, "btnPre_Test")).PerformClick();
+        Assert.Equal(yday, date.Text);
+        Scan();
+        Assert.Equal("수평", Rows(uc, "listViewTest").Single().라벨);   // 어제는 예비
+        Assert.Equal("0+1", C(uc, "lblCount_Test").Text);
+        ((Button)C(uc, "btnNext_Test")).PerformClick();
+        Assert.Equal(today, date.Text);
     }
 }
