@@ -33,6 +33,11 @@ namespace HEALER
         public static double 수수료율 { get; set; } = 0.2;   // 매도세+수수료(%), 수익률에서 뺀다
         static string 마지막계좌번호 { get; set; } = "";     // Boyoo.마지막계좌번호 저장용
         static string 마지막계좌비밀번호 { get; set; } = "";
+        // 자동매매 전역 스위치·운용자금 — 계좌 매매설정 적재 때 TradingOperation/Boyoo 로 되살린다 (기본 꺼짐)
+        static bool 매수가능 { get; set; }
+        static bool 익절가능 { get; set; }
+        static bool 손절가능 { get; set; }
+        static long 운용자금 { get; set; }
         public static bool isFromHts { get; set; }
         public static bool isToHts { get; set; }
         public static bool AlarmEnabled { get; set; } = true;
@@ -246,6 +251,10 @@ namespace HEALER
                     TradingOperation.매매설정추가(m);
                 }
             }
+            TradingOperation.매수가능 = 매수가능;
+            TradingOperation.익절가능 = 익절가능;
+            TradingOperation.손절가능 = 손절가능;
+            Boyoo.운용자금 = 운용자금;
             TradingOperation.매매설정로드계좌 = 계좌번호;
             MyLog.AddLogMM($"[매매설정] {계좌번호} 적재 {TradingOperation.Cnt매매설정}건");
         }

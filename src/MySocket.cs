@@ -15,7 +15,7 @@ namespace HEALER
     /// <summary>
     /// HEALER 서버 클라이언트(static). GlobalSetting.ServerHost:ServerPort 에 TCP 로 붙어 JSON 한 줄 요청 → 한 줄 응답
     /// (HealerResponse 모양: result/data/msg). 서버가 미는 {"push":"LINE_NOTIFY"} 는 OnLineNotify 로 알린다.
-    /// 테마·사유리포트·북마크·사용자 번호는 Start() 에서 받아 두고, 나머지는 부를 때마다 서버에 묻는다.
+    /// 테마·사유리포트·북마크·사용자 번호·상장주식수는 Start() 에서 받아 두고, 나머지는 부를 때마다 서버에 묻는다.
     /// </summary>
     public static class MySocket
     {
@@ -38,7 +38,7 @@ namespace HEALER
 
         private const string DateFmt = "yyyy-MM-dd HH:mm:ss";
 
-        /// <summary>서버 접속 → 사용자 번호/그룹 → 테마, 사유 리포트, 북마크 → 초기로딩완료 → ServerDataLoaded.</summary>
+        /// <summary>서버 접속 → 사용자 번호/그룹 → 테마, 사유 리포트, 북마크, 상장주식수 → 초기로딩완료 → ServerDataLoaded.</summary>
         public static bool Start()
         {
             try
@@ -66,6 +66,11 @@ namespace HEALER
                     ServerReasonReport.Add(new SReasonReportInfo { myDate = ToDate(r["date"]), report = (string)r["report"] });
 
                 LoadBookmarks();
+
+                // 상장주식수(서버 종목 자료) → 시가총액은 다음 체결 전에도 맞게
+                if (Data(Server.SendRequest("GET_LISTED_SHARES", null), "GET_LISTED_SHARES") is Dictionary<string, object> shares)
+                    foreach (var kv in shares)
+                        if (GlobalValue.jmDic.TryGetValue(kv.Key, out JM jm)) { jm.상장주식수 = ToDouble(kv.Value); jm.시가총액 = jm.상장주식수 * jm.현재가; }
 
                 GlobalCurrent.초기로딩완료 = true;
                 ServerDataLoaded?.Invoke();

@@ -1,7 +1,7 @@
 // Stand-in for the HEALER server that src/MySocket.cs talks to: plain JSON over TCP, one request
 // line {"id","cmd","args"} → one answer line {"id","result":"OK"|"ERR","data","msg"}; a change to
 // lines or diagonals is pushed to the other connected clients as {"push":"LINE_NOTIFY","groupid","shcode"}.
-// Themes, finance, reasons, users, bookmarks, lines and diagonals are kept in the data folder's
+// Themes, finance, reasons, listed shares, users, bookmarks, lines and diagonals are kept in the data folder's
 // files; the bars come from the market data set (XingApiLib.StandIn.MarketData).
 using System;
 using System.Collections.Generic;
@@ -25,7 +25,7 @@ namespace StandInServer
         private readonly object _lock = new object();
         private readonly TcpListener _listener;
         private readonly List<StreamWriter> _clients = new List<StreamWriter>();
-        private readonly TsvTable _users, _themes, _finance, _reasons, _reports, _parents, _children, _lines, _diagonals;
+        private readonly TsvTable _users, _themes, _finance, _reasons, _reports, _parents, _children, _lines, _diagonals, _shares;
         private volatile bool _stopped;
         public int Port { get; }
 
@@ -40,6 +40,7 @@ namespace StandInServer
             _children = new TsvTable(dir, "bookmark_children.txt", "ID", "useridint", "bookmarkPid", "shcode", "soonsu");
             _lines = new TsvTable(dir, "lines.txt", "groupid", "shcode", "value", "joogi");
             _diagonals = new TsvTable(dir, "diagonals.txt", "Id", "GroupId", "Shcode", "Joogi", "Date1", "Price1", "Date2", "Price2", "Color", "Thickness");
+            _shares = new TsvTable(dir, "listed_shares.txt", "shcode", "shares");
             Port = port;
             _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
@@ -286,6 +287,8 @@ namespace StandInServer
                 case "GET_MINBAR_ALL":
                     return new JObject(MarketData.Stocks.Select(s => new JProperty(s.Code, new JArray(MarketData.Minute(s.Code).Select(b =>
                         new JArray(b.Date.ToString("yyyyMMddHHmm"), b.Open, b.High, b.Low, b.Close, b.Volume))))));
+                case "GET_LISTED_SHARES":
+                    return new JObject(_shares.Rows.Select(r => new JProperty(r["shcode"], long.Parse(r["shares"]))));
                 default:
                     throw Refuse("알 수 없는 명령: " + cmd);
             }

@@ -254,7 +254,10 @@ public class CoreTests
         Assert.Equal("555-01", Boyoo.마지막계좌번호);
         Assert.Equal(160000, AlarmOperation.알람찾기("900070").가격[1]);
 
+        System.IO.File.AppendAllText(GlobalSetting.SettingFile, "매수가능=True\r\n운용자금=3000000\r\n");
+        GlobalSetting.Load();
         GlobalSetting.LoadTradeSetting("555-01");
+        Assert.True(TradingOperation.매수가능 && !TradingOperation.손절가능 && Boyoo.운용자금 == 3000000);
         var m = TradingOperation.매매설정찾기("900070");
         Assert.Equal(1, TradingOperation.Cnt매매설정);
         Assert.True(m.손절스위치 && m.손절_호가 == 140000 && m.익절완료일1 == "2024-01-02");

@@ -66,6 +66,12 @@ namespace HEALER.Tests
             Assert.Equal(2, MySocket.GetThemaJmCountCached(semi));
             Assert.Contains(semi, MySocket.GetThemaIdsByShcode("000660"));
             Assert.Empty(MySocket.GetThemaJmFromServer(999));
+
+            var sam = GlobalValue.AddJm("005930", "삼성전자", "1", "0", 70000, 91000, 49000) ?? GlobalValue.jmDic["005930"];
+            sam.현재가 = 70000;
+            Assert.True(MySocket.Start());
+            Assert.Equal(5969782550, sam.상장주식수);
+            Assert.Equal(5969782550 * 70000.0, sam.시가총액);
         }
 
         [Fact]
