@@ -23,7 +23,7 @@ DeepSeekApiBase=http://127.0.0.1:39191
 EOF
 mv "$ini.tmp" "$ini"
 
-[ -d run/server-data ] || cp -r stubs/data/server run/server-data
+mkdir -p run/server-data && cp -rn stubs/data/server/. run/server-data/   # 이미 있는 파일(저장된 데이터)은 그대로
 
 mono stubs/StandInServer/bin/Debug/net48/StandInServer.exe --data "$root/run/server-data" > run/standin-server.log 2>&1 &
 server=$!
