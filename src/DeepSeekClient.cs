@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -13,13 +12,7 @@ namespace HEALER
     /// <summary>DeepSeek chat-completions (주소 GlobalSetting.DeepSeekApiBase).</summary>
     public static class DeepSeekClient
     {
-        static readonly HttpClient _http = CreateHttp();
-
-        static HttpClient CreateHttp()
-        {
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            return new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
-        }
+        static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
 
         /// <summary>키 파일의 첫 줄. 파일이 없으면 null.</summary>
         public static string LoadApiKey(string path)

@@ -44,7 +44,7 @@ namespace HEALER
             double open, double high, double low, double close)
         {
             if (close <= 0) return;
-            int n = Math.Min(d.Length, Math.Min(Math.Min(o.Length, h.Length), Math.Min(l.Length, c.Length)));
+            int n = d.Length;
             DateTime today = DateTime.Today;
             bool append = n == 0 || d[n - 1].Date < today;
             int m = append ? n + 1 : n;

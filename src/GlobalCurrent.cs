@@ -44,7 +44,6 @@ namespace HEALER
 
         public static void 종목넣기(string shcode, string name, string gubun, double price, double uplmt, double dnlmt)
         {
-            if (string.IsNullOrEmpty(shcode)) return;
             lock (_tableLock)
             {
                 DataRow row = _jmTable.Rows.Find(shcode);
@@ -115,13 +114,12 @@ namespace HEALER
 
         public static double 분봉추출저항선(string code)
         {
-            if (string.IsNullOrEmpty(code)) return 0;
             return _분봉저항선.TryGetValue(code, out double v) ? v : 0;
         }
 
         public static void 분봉추출저항선맵설정(Dictionary<string, double> map)
         {
-            _분봉저항선 = map != null ? new Dictionary<string, double>(map) : new Dictionary<string, double>();
+            _분봉저항선 = map;
         }
 
         public static void 분봉추출라인변경알림() => 분봉추출라인변경?.Invoke();

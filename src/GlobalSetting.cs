@@ -18,8 +18,8 @@ namespace HEALER
     public static class GlobalSetting
     {
         public const string SettingFile = @"C:\Healer\setting.ini";
-        public const string TradeSettingFile = @"C:\Healer\tradesetting.json";
-        public const string AlarmFile = @"C:\Healer\alarm.json";
+        const string TradeSettingFile = @"C:\Healer\tradesetting.json";
+        const string AlarmFile = @"C:\Healer\alarm.json";
 
         static readonly object _fileLock = new object();
 
@@ -154,7 +154,7 @@ namespace HEALER
                     foreach (string line in File.ReadAllLines(SettingFile, Encoding.UTF8))
                     {
                         int eq = line.IndexOf('=');
-                        if (eq <= 0 || line.StartsWith("#")) continue;
+                        if (eq <= 0) continue;
                         if (!props.TryGetValue(line.Substring(0, eq).Trim(), out PropertyInfo p)) continue;
                         try { p.SetValue(null, FromText(p.PropertyType, line.Substring(eq + 1))); }
                         catch (Exception ex) { MyLog.AddLogMM("[설정] " + p.Name + " 읽기 실패: " + ex.Message); }
@@ -168,7 +168,7 @@ namespace HEALER
             LoadAlarmSetting();
         }
 
-        public static void Save()
+        static void Save()
         {
             var sb = new StringBuilder();
             foreach (PropertyInfo p in 저장속성())
@@ -201,10 +201,8 @@ namespace HEALER
             lock (_fileLock)
             {
                 string dir = Path.GetDirectoryName(path);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(path + ".tmp", text, Encoding.UTF8);
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(path + ".tmp", path);
+                if (dir != "") Directory.CreateDirectory(dir);
+                File.WriteAllText(path, text, Encoding.UTF8);
             }
         }
 

@@ -14,7 +14,7 @@ namespace HEALER
         /// <summary>종목 등록. 이미 있는 코드면 null.</summary>
         public static JM AddJm(string shcode, string name, string 시장구분, string etf구분, double 기준가, double 상한가, double 하한가)
         {
-            if (string.IsNullOrEmpty(shcode) || jmDic.ContainsKey(shcode)) return null;
+            if (jmDic.ContainsKey(shcode)) return null;
             JM jm = new JM(shcode, name, 시장구분, etf구분, 기준가, 상한가, 하한가);
             return jmDic.TryAdd(shcode, jm) ? jm : null;
         }

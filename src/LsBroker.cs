@@ -194,7 +194,6 @@ namespace HEALER
         // 예수금 / 잔고 / 미체결
         //--------------------------------------------------------------------------
         private RawQuery XAQCash, XAQ0424, XAQ0425;
-        private bool 잔고수신, 미체결수신;
 
         public void InitCashQuery()
         {
@@ -263,8 +262,6 @@ namespace HEALER
                 if (h.is신용) Boyoo.보유제거슬라이스(acc, h);
                 else { h.보유초기화(); Boyoo.보유제거(acc, h.jm.종목코드); }
             }
-            잔고수신 = true;
-            TradingOperation.장부준비완료 = 잔고수신 && 미체결수신;
             RaiseHave(true, $"잔고 {n}건");
         }
 
@@ -282,8 +279,6 @@ namespace HEALER
                     Boyoo.미체결생성(Boyoo.현재계좌번호, jm, G("ordno"), G("orgordno"), G("medosu") == "1" ? MDMSGB.매도 : MDMSGB.매수,
                         L("qty"), L("cheqty"), L("ordrem"), L("price"), G("hogagb"), G("exch") == "NXT" ? 거래소.NXT : 거래소.KRX);
                 }
-                미체결수신 = true;
-                TradingOperation.장부준비완료 = 잔고수신 && 미체결수신;
                 RaiseNone(true, $"미체결 {n}건");
             };
             XAQ0425.ReceiveMessage += (code, msg, isError) => { if (isError) RaiseNone(false, msg); };

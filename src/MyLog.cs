@@ -7,7 +7,7 @@ namespace HEALER
     /// <summary>파일 로그 — C:\Healer\Log\ 아래 일자별 파일.</summary>
     public static class MyLog
     {
-        public const string LogDir = @"C:\Healer\Log";
+        const string LogDir = @"C:\Healer\Log";
         static readonly object _lock = new object();
 
         /// <summary>주문/매매/일반 로그 (MM_yyyyMMdd.log).</summary>

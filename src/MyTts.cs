@@ -13,7 +13,6 @@ namespace HEALER
 
         public static void Speak(string text)
         {
-            if (string.IsNullOrWhiteSpace(text)) return;
             Task.Run(() =>
             {
                 try

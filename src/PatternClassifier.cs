@@ -21,7 +21,7 @@ namespace HEALER
         /// </summary>
         public static bool NearResistanceScreen(List<CandleData> c, int lookback, decimal minRally, bool includeToday)
         {
-            if (c == null || c.Count < 20) return false;
+            if (c.Count < 20) return false;
             int n = c.Count, from = Math.Max(0, n - lookback), to = includeToday ? n - 1 : n - 2;
             int hiIdx = from;
             for (int i = from; i <= to; i++) if (c[i].High > c[hiIdx].High) hiIdx = i;
@@ -35,7 +35,7 @@ namespace HEALER
         /// <summary>오늘(마지막 봉) 기준 패턴 판정. 항상 null 아닌 결과를 돌려준다.</summary>
         public static JudgeResult Classify(List<CandleData> c)
         {
-            if (c == null || c.Count < 20) return new JudgeResult { Label = "제외", Family = PatternFamily.제외, Note = "봉부족" };
+            if (c.Count < 20) return new JudgeResult { Label = "제외", Family = PatternFamily.제외, Note = "봉부족" };
             int n = c.Count;
             CandleData today = c[n - 1], prev = c[n - 2];
             var hist = c.GetRange(0, n - 1);

@@ -8,8 +8,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("HEALER.Tests")]
-
 namespace HEALER
 
 {

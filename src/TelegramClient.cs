@@ -1,5 +1,4 @@
 using System;
-using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -19,13 +18,7 @@ namespace HEALER
     /// <summary>Telegram Bot API sendMessage (주소 GlobalSetting.TelegramApiBase, 토큰/채널 GlobalSetting).</summary>
     public static class TelegramClient
     {
-        static readonly HttpClient _http = CreateHttp();
-
-        static HttpClient CreateHttp()
-        {
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            return new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-        }
+        static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
 
         public static bool HasConfig =>
             !string.IsNullOrWhiteSpace(GlobalSetting.TelegramBotToken) && !string.IsNullOrWhiteSpace(GlobalSetting.TelegramChannel);
@@ -33,7 +26,7 @@ namespace HEALER
         /// <summary>저장된 토큰/채널로 보내고 기다리지 않는다. 결과는 telegram 로그.</summary>
         public static void SendMessageFireAndForget(string text)
         {
-            if (!HasConfig || string.IsNullOrEmpty(text)) return;
+            if (!HasConfig) return;
             string token = GlobalSetting.TelegramBotToken.Trim(), channel = GlobalSetting.TelegramChannel.Trim();
             Task.Run(async () =>
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace HEALER
@@ -8,13 +7,12 @@ namespace HEALER
     /// <summary>호출자를 막지 않는 알림 팝업.</summary>
     public static class UiNotify
     {
-        public static Task ShowAsync(string message, string title)
+        public static void ShowAsync(string message, string title)
         {
-            var done = new TaskCompletionSource<DialogResult>();
             void show()
             {
-                try { done.TrySetResult(MessageBox.Show(message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning)); }
-                catch (Exception ex) { MyLog.AddLogMM("[알림] 팝업 실패: " + ex.Message); done.TrySetResult(DialogResult.None); }
+                try { MessageBox.Show(message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+                catch (Exception ex) { MyLog.AddLogMM("[알림] 팝업 실패: " + ex.Message); }
             }
             Form main = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
             if (main != null && !main.IsDisposed && main.IsHandleCreated)
@@ -25,7 +23,6 @@ namespace HEALER
                 t.SetApartmentState(ApartmentState.STA);
                 t.Start();
             }
-            return done.Task;
         }
     }
 }

@@ -356,8 +356,12 @@ namespace HEALER
                 // as several rows, for example "005930|1" and "005930|2".
                 string key = h.jm.종목코드 + "|" + h.SliceKey;
                 _miniHaveKeys.Add(key);
-                // 수익률은 보유 장부(HAVE.수익률, 수수료 반영)의 값을 그대로 표시한다.
-                double rt = h.수익률;
+                // 현재가U is preferred when it is positive; otherwise 현재가 is used.
+                double curr = h.jm.현재가U > 0 ? h.jm.현재가U : h.jm.현재가;
+                // The value is percent gain minus 수수료율. For example, an average of 10000, a
+                // current price of 10500 and a fee of 0.3 give 5.0 - 0.3 = 4.7. An average of 0 or
+                // below shows 0 instead of dividing by zero.
+                double rt = (h.평균매수단가 > 0) ? ((curr - h.평균매수단가) * 100.0 / h.평균매수단가) - GlobalSetting.수수료율 : 0.0;
                 DataRow row = dtHaveMini.Rows.Find(key);
                 if (row == null) { row = dtHaveMini.NewRow(); row["행키"] = key; dtHaveMini.Rows.Add(row); }
                 row["종목코드"] = h.jm.종목코드;

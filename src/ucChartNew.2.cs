@@ -127,10 +127,11 @@ namespace HEALER
 
             Int64 _valueNow = _value;
 
-            // Each sj64 entry is a flag bit, tested with a bit mask and cleared once found.
+            // Each sj64 entry is subtracted once when the remaining value still covers it, which
+            // treats _value as a sum of those entries taken in table order.
             for (Int64 i = 0; i < sj64.Length; i++)
             {
-                if ((_valueNow & sj64[i]) != 0)
+                if (_valueNow >= sj64[i])
                 {
                     if (fineList.Contains(sj64[i]) && sjReasonDic.ContainsKey(sj64[i]))
                     {

@@ -82,7 +82,7 @@ namespace HEALER
                 }
                 // This assumes the toast manager holds at least two notifications. Index 1 is the
                 // copy-done message.
-                toastNotificationsManager1.ShowNotification(toastNotificationsManager1.Notifications[1]);   // [1] = 클립보드 복사 완료
+                toastNotificationsManager1.ShowNotification(toastNotificationsManager1.Notifications[1]);
                 return;
             }
             if (totalCnt > 0)
@@ -90,7 +90,7 @@ namespace HEALER
                 var saveFileDialog = new SaveFileDialog();
                 // The file name is built from the stock name and the date of the last viewed
                 // candle. An empty viewTime would throw here.
-                saveFileDialog.FileName = (curJm != null ? curJm.종목명 : currentJmCode) + "_" + viewTime[viewTime.Length - 1].ToString("yyyyMMdd");
+                saveFileDialog.FileName = curJm.종목명 + "_" + viewTime[viewTime.Length - 1].ToString("yyyyMMdd");
                 saveFileDialog.DefaultExt = ".png";
                 saveFileDialog.Filter = "Png Image|*.png|JPeg Image|*.jpg|Bitmap Image|*.bmp|Gif Image|*.gif";
                 saveFileDialog.Title = "Save an Image File";
@@ -99,7 +99,6 @@ namespace HEALER
                     string path = saveFileDialog.FileName;
                     using (Bitmap bmp = RenderChartBitmap(2))
                         SaveBitmapByExtension(bmp, path);
-                    toastNotificationsManager1.ShowNotification(toastNotificationsManager1.Notifications[0]);   // [0] = 파일 저장 완료
                 }
             }
         }

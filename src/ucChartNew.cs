@@ -434,6 +434,13 @@ namespace HEALER
         private System.Windows.Forms.Control _savedFocusControl = null;
 
         private System.ComponentModel.IContainer components;
+        private System.Windows.Forms.DataGridViewTextBoxColumn Column2;
+        private System.Windows.Forms.DataGridViewTextBoxColumn Colid;
+        private System.Windows.Forms.DataGridViewTextBoxColumn Column8;
+        private System.Windows.Forms.DataGridViewTextBoxColumn ColThemaJm;
+        private System.Windows.Forms.DataGridViewTextBoxColumn Column5;
+        private System.Windows.Forms.DataGridViewTextBoxColumn Column6;
+        private System.Windows.Forms.DataGridViewTextBoxColumn Column7;
         private DevExpress.XtraEditors.HScrollBar hScrollBar1;
         private DevExpress.XtraEditors.PanelControl panelControl1;
         private System.Windows.Forms.SplitContainer splitChart;

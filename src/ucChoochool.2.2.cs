@@ -7,10 +7,16 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using DevExpress.Utils.Filtering.Internal;
+using DevExpress.XtraBars.Rendering;
 using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraGrid.Columns;
+using DevExpress.XtraGrid.Views.Card.ViewInfo;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;
+using DevExpress.XtraRichEdit.Commands;
+using DevExpress.XtraRichEdit.Model;
 using Newtonsoft.Json.Linq;
+using static DevExpress.Data.Filtering.CriteriaOperator;
 using static HEALER.MarketTrendAnalyzer;
 using TextBox = System.Windows.Forms.TextBox;
 

@@ -293,6 +293,9 @@ namespace HEALER
                     // below it.
                     예비ts.Sort((a, b) => b.거리.CompareTo(a.거리));
 
+                    // The main count is taken before the merge so the count label can show
+                    // main+reserve.
+                    int 메인수 = 메인ts.Count;
                     메인ts.AddRange(예비ts);
                     // OrderBy is stable, so within one rank the main-before-reserve order and the
                     // distance order above are kept.
@@ -306,8 +309,8 @@ namespace HEALER
                             List<ViewItem> 메인적재 = 적재;
                             List<ViewItem> 예비적재 = null;
                             // With the gate on, signal-label rows go to the review queue and only
-                            // the rest reach the grid. The count label comes from 검수카운트라벨갱신
-                            // (signal+rest of the grid, plus pending reviews).
+                            // the rest reach the grid. The count label still shows the pre-split
+                            // counts.
                             if (검수게이트ON)
                             {
                                 예비적재 = 적재.Where(v => 특정일자신호라벨(v.라벨)).ToList();
@@ -320,6 +323,7 @@ namespace HEALER
                             foreach (ViewItem vi in 메인적재) listViewTest.Add(vi);
                             listViewTest.RaiseListChangedEvents = true;
                             listViewTest.ResetBindings();
+                            lblCount_Test.Text = string.Format("{0:#,0}+{1:#,0}", 메인수, 예비ts.Count);
                             if (예비적재 != null) 검수큐등록_특정일자(회차번호, 기준일, 예비적재, 메인적재);
                             검수카운트라벨갱신();
                             spinIDX_Test.Value = 대상.Count;

@@ -6,8 +6,10 @@ using DevExpress.XtraGrid.Menu;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraGrid.Views.Grid.ViewInfo;
+using DevExpress.XtraTab.Buttons;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SkiaSharp;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -283,12 +285,9 @@ namespace HEALER
             _autoExtractTimer.Start();
 
             // 폼 Dispose 시 자동추출 타이머 정지 및 구독 해제
-            this.Disposed += (s, e) =>
-            {
-                _autoExtractTimer.Stop(); ClassEbest.EbestRealChegyul -= OnFirstTickForAutoExtract; GlobalCurrent.CurrentJmcodeChanged -= 신규강조_현재종목변경;
-                // 스냅샷 서버가 죽은 컨트롤을 부르지 않도록 공급원 해제
-                SnapshotServer.MyungbunProvider = null; SnapshotServer.PendingProvider = null; SnapshotServer.ReviewSink = null;
-            };
+            this.Disposed += (s, e) => { _autoExtractTimer.Stop(); ClassEbest.EbestRealChegyul -= OnFirstTickForAutoExtract; GlobalCurrent.CurrentJmcodeChanged -= 신규강조_현재종목변경; };
+            // 스냅샷 서버가 죽은 컨트롤을 부르지 않도록 공급원 해제
+            this.Disposed += (s, e) => { SnapshotServer.MyungbunProvider = null; SnapshotServer.PendingProvider = null; SnapshotServer.ReviewSink = null; };
 
             // ★ 감지 종목 빨간 강조: 현재 종목 변경 구독 + 셀 그리기
             GlobalCurrent.CurrentJmcodeChanged -= 신규강조_현재종목변경;

@@ -155,10 +155,12 @@ namespace HEALER
             GlobalCurrent.CurrentThemaIdChanged += OnGlobalThemaChanged;
 
             // ServerDataLoaded 이벤트를 구독하여 초기 로딩 완료 후 테마데이타 로드
-            // (구독을 먼저 해서 플래그 확인과 이벤트 사이의 로딩 완료를 놓치지 않음)
-            MySocket.ServerDataLoaded += OnServerDataLoaded;
             if (GlobalCurrent.초기로딩완료)
+            {
                 LoadAllThemas();
+                return;
+            }
+            MySocket.ServerDataLoaded += OnServerDataLoaded;
         }
 
         // 종목 행 우클릭 → 북마크 추가/삭제 메뉴 (우클릭 시 해당 행으로 포커스 이동)
@@ -296,7 +298,7 @@ namespace HEALER
                 {
                     foreach (SThemaJmInfo jm in items)
                     {
-                        if (jm == null || jm.shcode == null) continue;
+                        if (jm.shcode == null) continue;
                         // When a name is found, element 1 overwrites both name and jmname on the
                         // server item. A code missing from jmDic keeps whatever rate the server
                         // item already had.

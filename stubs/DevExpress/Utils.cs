@@ -14,10 +14,10 @@ namespace DevExpress.Utils
 {
     public enum DefaultBoolean { True, False, Default }
     public enum HorzAlignment { Default, Near, Center, Far }
-    public enum VertAlignment { Default, Top, Center, Bottom }
+    public enum VertAlignment { Default, Center, Bottom }
     public enum FormatType { None, Numeric, DateTime, Custom }
-    public enum EditorShowMode { Default, MouseDown, MouseUp, Click, MouseDownFocused }
-    public enum ToolTipAnchor { Default, BottomRight, Cursor, Object }
+    public enum EditorShowMode { Default, Click }
+    public enum ToolTipAnchor { Default }
 
     public partial class KeyShortcut
     {
@@ -47,30 +47,24 @@ namespace DevExpress.Utils
     {
         public HorzAlignment HAlignment { get; set; }
         public VertAlignment VAlignment { get; set; }
-        public WordWrap WordWrap { get; set; }
     }
-    public enum WordWrap { Default, NoWrap, Wrap }
 
     public partial class AppearanceOptions
     {
         public bool UseFont { get; set; }
         public bool UseForeColor { get; set; }
-        public bool UseBackColor { get; set; }
         public bool UseTextOptions { get; set; }
-        public bool UseBorderColor { get; set; }
     }
 
     /// <summary>글꼴/색. 값이 바뀌면 Changed 로 알려 주인 컨트롤이 반영함.</summary>
     public partial class AppearanceObject
     {
-        Font font; Color fore, back, back2, border;
+        Font font; Color fore, back;
         public event EventHandler Changed;
         void Raise() => Changed?.Invoke(this, EventArgs.Empty);
         public Font Font { get => font; set { font = value; Options.UseFont = value != null; Raise(); } }
         public Color ForeColor { get => fore; set { fore = value; Raise(); } }
         public Color BackColor { get => back; set { back = value; Raise(); } }
-        public Color BackColor2 { get => back2; set { back2 = value; Raise(); } }
-        public Color BorderColor { get => border; set { border = value; Raise(); } }
         public AppearanceOptions Options { get; } = new AppearanceOptions();
         public TextOptions TextOptions { get; } = new TextOptions();
 
@@ -123,8 +117,6 @@ namespace DevExpress.Utils
         public ToolTipController(IContainer container) { container?.Add(this); }
         public event ToolTipControllerGetActiveObjectInfoEventHandler GetActiveObjectInfo;
         public int AutoPopDelay { get => tip.AutoPopDelay; set => tip.AutoPopDelay = value; }
-        public int InitialDelay { get => tip.InitialDelay; set => tip.InitialDelay = value; }
-        public bool Active { get => tip.Active; set => tip.Active = value; }
 
         /// <summary>control 위 마우스 이동을 감시(보고 대상=owner, 좌표=owner 기준).</summary>
         internal void Attach(Control owner, Control surface)
@@ -150,7 +142,6 @@ namespace DevExpress.Utils
     {
         public DefaultToolTipController() { }
         public DefaultToolTipController(IContainer container) { container?.Add(this); }
-        public ToolTipController DefaultController { get; } = new ToolTipController();
     }
 }
 
@@ -206,7 +197,6 @@ namespace DevExpress.Utils.Menu
     public partial class DXPopupMenu : DXSubMenuItem
     {
         public DXPopupMenu() { }
-        public DXPopupMenu(EventHandler beforePopup) { }
         public void ShowPopup(Control control, Point pt)
         {
             if (control == null || Items.Count == 0) return;
@@ -256,7 +246,7 @@ namespace DevExpress.Data
 
 namespace DevExpress.Data.Filtering
 {
-    public enum FilterCondition { Default, Contains, StartsWith, Like, Equals }
+    public enum FilterCondition { Default, Contains }
     /// <summary>필터 식의 바탕 형(using static 대상). 이 stand-in 은 식을 만들지 않음.</summary>
     public abstract partial class CriteriaOperator { }
 }

@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 namespace DevExpress.XtraBars.ToastNotifications
 {
-    public enum ToastNotificationTemplate { Text01, Text02, Text03, Text04, ImageAndText01, ImageAndText02, ImageAndText03, ImageAndText04 }
+    public enum ToastNotificationTemplate { Text01 }
 
     public interface IToastNotificationProperties
     {
@@ -44,8 +44,6 @@ namespace DevExpress.XtraBars.ToastNotifications
         public ToastNotificationsManager(IContainer container) { container?.Add(this); }
         public ToastNotificationCollection Notifications { get; } = new ToastNotificationCollection();
         public string ApplicationId { get; set; }
-        public string ApplicationName { get; set; }
-        public bool CreateApplicationShortcut { get; set; }
         /// <summary>표시 시간(ms).</summary>
         public int Duration { get; set; } = 3000;
 
@@ -66,9 +64,9 @@ namespace DevExpress.XtraBars.ToastNotifications
                 FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; TopMost = true;
                 StartPosition = FormStartPosition.Manual; BackColor = Color.FromArgb(45, 45, 48); ForeColor = Color.White;
                 Size = new Size(320, 80); Padding = new Padding(10);
-                var lbl = new Label { Dock = DockStyle.Fill, Font = new Font(Font.FontFamily, 9.5f), Text = string.Join(Environment.NewLine, new[] { n.Header, n.Body, n.Body2 }.Where2()) };
+                var lbl = new Label { Dock = DockStyle.Fill, Font = new Font(Font.FontFamily, 9.5f), Text = string.Join(Environment.NewLine, new[] { n.Header, n.Body, n.Body2 }.Where(x => !string.IsNullOrEmpty(x))) };
                 var head = new Label { Dock = DockStyle.Top, Height = 20, Font = new Font(Font.FontFamily, 10f, FontStyle.Bold), Text = n.Header ?? "" };
-                if (!string.IsNullOrEmpty(n.Header)) lbl.Text = string.Join(Environment.NewLine, new[] { n.Body, n.Body2 }.Where2());
+                if (!string.IsNullOrEmpty(n.Header)) lbl.Text = string.Join(Environment.NewLine, new[] { n.Body, n.Body2 }.Where(x => !string.IsNullOrEmpty(x)));
                 Controls.Add(lbl); Controls.Add(head);
                 var wa = Screen.PrimaryScreen.WorkingArea;
                 Location = new Point(wa.Right - Width - 12, wa.Bottom - Height - 12);
@@ -81,11 +79,6 @@ namespace DevExpress.XtraBars.ToastNotifications
             protected override void OnFormClosed(FormClosedEventArgs e) { base.OnFormClosed(e); Dispose(); }
         }
     }
-
-    internal static class ToastText
-    {
-        public static IEnumerable<string> Where2(this IEnumerable<string> s) { foreach (var x in s) if (!string.IsNullOrEmpty(x)) yield return x; }
-    }
 }
 
 namespace DevExpress.XtraBars.Navigation
@@ -93,47 +86,20 @@ namespace DevExpress.XtraBars.Navigation
     public partial class NavigationPageBase : TabPage
     {
         public string Caption { get => Text; set => Text = value; }
-        public string PageText { get => Text; set => Text = value; }
     }
     public partial class TabNavigationPage : NavigationPageBase { }
 
-    public partial class SelectedPageChangedEventArgs : EventArgs
-    {
-        public SelectedPageChangedEventArgs(NavigationPageBase oldPage, NavigationPageBase page) { OldPage = oldPage; Page = page; }
-        public NavigationPageBase OldPage { get; }
-        public NavigationPageBase Page { get; }
-    }
-    public delegate void SelectedPageChangedEventHandler(object sender, SelectedPageChangedEventArgs e);
-
-    public partial class NavigationPageCollection : IEnumerable<NavigationPageBase>
+    public partial class NavigationPageCollection
     {
         readonly TabPane owner;
         internal NavigationPageCollection(TabPane owner) { this.owner = owner; }
-        public int Count => owner.TabPages.Count;
-        public NavigationPageBase this[int i] => (NavigationPageBase)owner.TabPages[i];
         public void Add(NavigationPageBase page) { if (!owner.TabPages.Contains(page)) owner.TabPages.Add(page); }
-        public void AddRange(NavigationPageBase[] pages) { foreach (var p in pages) Add(p); }
-        public void Remove(NavigationPageBase page) => owner.TabPages.Remove(page);
-        public IEnumerator<NavigationPageBase> GetEnumerator() { foreach (TabPage p in owner.TabPages) yield return (NavigationPageBase)p; }
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public partial class TabPane : TabControl, ISupportInitialize
+    public partial class TabPane : TabControl
     {
-        NavigationPageBase last;
         public TabPane() { Pages = new NavigationPageCollection(this); }
         public NavigationPageCollection Pages { get; }
         public NavigationPageBase SelectedPage { get => SelectedTab as NavigationPageBase; set { if (value != null && TabPages.Contains(value)) SelectedTab = value; } }
-        public int SelectedPageIndex { get => SelectedIndex; set => SelectedIndex = value; }
-        public Size RegularSize { get; set; }
-        public event SelectedPageChangedEventHandler SelectedPageChanged;
-        protected override void OnSelectedIndexChanged(EventArgs e)
-        {
-            base.OnSelectedIndexChanged(e);
-            var old = last; last = SelectedPage;
-            SelectedPageChanged?.Invoke(this, new SelectedPageChangedEventArgs(old, last));
-        }
-        void ISupportInitialize.BeginInit() { }
-        void ISupportInitialize.EndInit() { }
     }
 }

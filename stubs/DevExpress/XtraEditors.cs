@@ -34,8 +34,8 @@ namespace DevExpress.XtraEditors
         public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton def) => MessageBox.Show(owner, text, caption, buttons, icon, def);
     }
 
-    public enum ImageLocation { Default, TopLeft, TopCenter, TopRight, MiddleLeft, MiddleCenter, MiddleRight, BottomLeft, BottomCenter, BottomRight }
-    public enum LabelAutoSizeMode { Default, None, Horizontal, Vertical }
+    public enum ImageLocation { Default, MiddleLeft }
+    public enum LabelAutoSizeMode { Default, None, Horizontal }
     public enum SplitFixedPanel { None, Panel1, Panel2 }
 
     public partial class SimpleButtonImageOptions
@@ -64,7 +64,6 @@ namespace DevExpress.XtraEditors
         public SimpleButtonImageOptions ImageOptions { get; } = new SimpleButtonImageOptions();
         public PaintStyles PaintStyle { get; set; }
         public DefaultBoolean ShowFocusRectangle { get; set; }
-        public bool AllowFocus { get => GetStyle(ControlStyles.Selectable); set => SetStyle(ControlStyles.Selectable, value); }
         public string ToolTip { get => toolTip; set { toolTip = value; SimpleTips.Set(this, value); } }
         void ISupportInitialize.BeginInit() { }
         void ISupportInitialize.EndInit() { }
@@ -85,7 +84,6 @@ namespace DevExpress.XtraEditors
         public SimpleButtonImageOptions ImageOptions { get; } = new SimpleButtonImageOptions();
         public PaintStyles PaintStyle { get; set; }
         public DefaultBoolean ShowFocusRectangle { get; set; }
-        public int GroupIndex { get; set; } = -1;
         public string ToolTip { get => toolTip; set { toolTip = value; SimpleTips.Set(this, value); } }
         void ISupportInitialize.BeginInit() { }
         void ISupportInitialize.EndInit() { }
@@ -323,7 +321,6 @@ namespace DevExpress.XtraEditors
     {
         public SidePanel() { Appearance.Changed += (s, e) => Appearance.ApplyTo(this); }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
-        public bool AllowResize { get; set; }
         void ISupportInitialize.BeginInit() { }
         void ISupportInitialize.EndInit() { }
     }
@@ -394,10 +391,10 @@ namespace DevExpress.XtraEditors
 
 namespace DevExpress.XtraEditors.Controls
 {
-    public enum TextEditStyles { Standard, DisableTextEditor, HideTextEditor }
-    public enum BorderStyles { Default, NoBorder, Simple, Flat, HotFlat, UltraFlat, Style3D, Office2003 }
+    public enum TextEditStyles { Standard, DisableTextEditor }
+    public enum BorderStyles { Default, NoBorder }
     public enum PaintStyles { Default, Light }
-    public enum ButtonPredefines { Glyph, Close, Right, Left, Up, Down, Ellipsis, Combo, Plus, Minus, OK, Delete, Undo, Redo, Search, Clear, DropDown }
+    public enum ButtonPredefines { Combo }
 
     public partial class EditorButtonImageOptions
     {
@@ -434,14 +431,8 @@ namespace DevExpress.XtraEditors.Controls
         public object this[int i] { get => L[i]; set => L[i] = value; }
         public int Add(object item) => L.Add(item);
         public void AddRange(object[] items) { foreach (var o in items) L.Add(o); }
-        public void Insert(int index, object item) => L.Insert(index, item);
-        public void Remove(object item) => L.Remove(item);
-        public void RemoveAt(int index) => L.RemoveAt(index);
         public void Clear() => L.Clear();
-        public bool Contains(object item) => L.Contains(item);
         public int IndexOf(object item) => L.IndexOf(item);
-        public void BeginUpdate() => Owner?.BeginUpdate();
-        public void EndUpdate() => Owner?.EndUpdate();
         public IEnumerator GetEnumerator() => L.GetEnumerator();
     }
 }
@@ -464,7 +455,6 @@ namespace DevExpress.XtraEditors.Repository
         public bool ReadOnly { get => readOnly; set { readOnly = value; Apply(); } }
         public bool AutoHeight { get; set; } = true;
         public string Name { get; set; }
-        public string NullText { get; set; }
         public BorderStyles BorderStyle { get; set; }
         /// <summary>설정을 Owner 에 반영(하위형이 덧붙임).</summary>
         internal virtual void Apply()
@@ -481,8 +471,6 @@ namespace DevExpress.XtraEditors.Repository
     public partial class MaskProperties
     {
         public string EditMask { get; set; } = "";
-        public bool UseMaskAsDisplayFormat { get; set; }
-        public DevExpress.XtraEditors.Mask.MaskType MaskType { get; set; }
     }
 
     public partial class RepositoryItemTextEdit : RepositoryItem
@@ -538,7 +526,6 @@ namespace DevExpress.XtraEditors.Repository
     {
         TextEditStyles style;
         public ComboBoxItemCollection Items { get; } = new ComboBoxItemCollection();
-        public int DropDownRows { get; set; } = 7;
         public TextEditStyles TextEditStyle { get => style; set { style = value; Apply(); } }
         internal override void Apply()
         {
@@ -554,7 +541,6 @@ namespace DevExpress.XtraEditors.Repository
         DateTime min = DateTime.MinValue, max = DateTime.MinValue;
         public DateTime MinValue { get => min; set { min = value; Apply(); } }
         public DateTime MaxValue { get => max; set { max = value; Apply(); } }
-        public RepositoryItemDateEdit CalendarTimeProperties => this;
         internal override void Apply()
         {
             base.Apply();
@@ -570,7 +556,6 @@ namespace DevExpress.XtraEditors.Repository
         string on = "On", off = "Off";
         public string OnText { get => on; set { on = value; (Owner as ToggleSwitch)?.ShowState(); } }
         public string OffText { get => off; set { off = value; (Owner as ToggleSwitch)?.ShowState(); } }
-        public bool ShowText { get; set; } = true;
         public event EventHandler Toggled;
         internal void RaiseToggled(object sender, EventArgs e) => Toggled?.Invoke(sender, e);
     }
@@ -578,9 +563,4 @@ namespace DevExpress.XtraEditors.Repository
     public partial class RepositoryItemColorEdit : RepositoryItem { }
 
     public partial class RepositoryItemCollection : System.Collections.Generic.List<RepositoryItem> { }
-}
-
-namespace DevExpress.XtraEditors.Mask
-{
-    public enum MaskType { None, Numeric, DateTime, RegEx, Simple }
 }

@@ -7,7 +7,7 @@
 // Sources raising ListChanged (DataView, BindingList<T>) refresh the grid by themselves; a plain List<T> needs RefreshData().
 // Events come from the DataGridView: RowCellClick←CellMouseClick, RowCellStyle←CellFormatting (ForeColor/BackColor/Font applied),
 // CustomDrawCell←CellPainting, FocusedRowChanged/FocusedRowObjectChanged←current-row changes, CellValueChanging/Changed←edit commit,
-// CustomRowCellEdit/ShownEditor←editor start, MouseDown/MouseUp/Click/DoubleClick/KeyDown/KeyUp/KeyPress←same DataGridView events.
+// CustomRowCellEdit/ShownEditor←editor start, MouseDown/MouseUp/Click/DoubleClick/KeyDown←same DataGridView events.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,7 +28,6 @@ namespace DevExpress.XtraGrid
     public partial class GridControl : UserControl, ISupportInitialize
     {
         public const int InvalidRowHandle = int.MinValue;
-        public const int NewItemRowHandle = int.MinValue + 1;
         public const int AutoFilterRowHandle = int.MinValue + 2;
 
         internal readonly DataGridView Grid;
@@ -46,7 +45,6 @@ namespace DevExpress.XtraGrid
         }
 
         public object DataSource { get => dataSource; set { dataSource = value; (mainView as GridView)?.Bind(); } }
-        public string DataMember { get; set; }
         public BaseView MainView
         {
             get => mainView;
@@ -55,13 +53,11 @@ namespace DevExpress.XtraGrid
         public BaseView DefaultView => mainView;
         public List<BaseView> ViewCollection { get; } = new List<BaseView>();
         public RepositoryItemCollection RepositoryItems { get; } = new RepositoryItemCollection();
-        public bool UseEmbeddedNavigator { get; set; }
         public ToolTipController ToolTipController
         {
             get => toolTip;
             set { toolTip = value; value?.Attach(this, Grid); }
         }
-        public void RefreshDataSource() => (mainView as GridView)?.RefreshData();
         public void BeginUpdate() => (mainView as GridView)?.BeginUpdate();
         public void EndUpdate() => (mainView as GridView)?.EndUpdate();
         void ISupportInitialize.BeginInit() { }
@@ -151,7 +147,7 @@ namespace DevExpress.XtraGrid.Views.Base
 
 namespace DevExpress.XtraGrid.Views.Grid
 {
-    public enum DrawFocusRectStyle { Default, None, CellFocus, RowFocus, RowFullFocus }
+    public enum DrawFocusRectStyle { Default, RowFocus }
 
     public partial class RowCellClickEventArgs : MouseEventArgs
     {
@@ -191,17 +187,11 @@ namespace DevExpress.XtraGrid.Views.Grid
     }
     public partial class GridOptionsView : ViewOptionsBase
     {
-        bool showIndicator = true, showHeaders = true, autoFilter, autoWidth = true;
+        bool showIndicator = true, showHeaders = true, autoFilter;
         public bool ShowIndicator { get => showIndicator; set => Set(ref showIndicator, value); }
         public bool ShowColumnHeaders { get => showHeaders; set => Set(ref showHeaders, value); }
         public bool ShowAutoFilterRow { get => autoFilter; set => Set(ref autoFilter, value); }
-        public bool ColumnAutoWidth { get => autoWidth; set => Set(ref autoWidth, value); }
         public bool ShowGroupPanel { get; set; } = true;
-        public bool EnableAppearanceEvenRow { get; set; }
-        public bool EnableAppearanceOddRow { get; set; }
-        public bool RowAutoHeight { get; set; }
-        public DefaultBoolean ShowHorizontalLines { get; set; }
-        public DefaultBoolean ShowVerticalLines { get; set; }
     }
     public partial class GridOptionsBehavior : ViewOptionsBase
     {
@@ -210,7 +200,6 @@ namespace DevExpress.XtraGrid.Views.Grid
         public DefaultBoolean AllowAddRows { get; set; }
         public DefaultBoolean AllowDeleteRows { get; set; }
         public EditorShowMode EditorShowMode { get; set; }
-        public bool AutoPopulateColumns { get; set; } = true;
     }
     public partial class GridOptionsSelection : ViewOptionsBase
     {
@@ -222,7 +211,6 @@ namespace DevExpress.XtraGrid.Views.Grid
     public partial class GridOptionsFind : ViewOptionsBase
     {
         public DevExpress.Data.Filtering.FilterCondition Condition { get; set; }
-        public bool AlwaysVisible { get; set; }
     }
     public partial class GridOptionsFilter : ViewOptionsBase
     {
@@ -241,13 +229,8 @@ namespace DevExpress.XtraGrid.Views.Grid
         public AppearanceObject Row { get; } = new AppearanceObject();
         public AppearanceObject HeaderPanel { get; } = new AppearanceObject();
         public AppearanceObject FocusedRow { get; } = new AppearanceObject();
-        public AppearanceObject FocusedCell { get; } = new AppearanceObject();
-        public AppearanceObject SelectedRow { get; } = new AppearanceObject();
-        public AppearanceObject HideSelectionRow { get; } = new AppearanceObject();
         public AppearanceObject Empty { get; } = new AppearanceObject();
-        public AppearanceObject EvenRow { get; } = new AppearanceObject();
-        public AppearanceObject OddRow { get; } = new AppearanceObject();
-        internal IEnumerable<AppearanceObject> All => new[] { Row, HeaderPanel, FocusedRow, FocusedCell, SelectedRow, HideSelectionRow, Empty, EvenRow, OddRow };
+        internal IEnumerable<AppearanceObject> All => new[] { Row, HeaderPanel, FocusedRow, Empty };
     }
 
     /// <summary>표 보기: GridControl 안 DataGridView 에 DataSource 행을 Columns 로 보여 줌(행 핸들 규칙은 파일 머리말).</summary>
@@ -281,13 +264,11 @@ namespace DevExpress.XtraGrid.Views.Grid
         public GridOptionsDetail OptionsDetail { get; } = new GridOptionsDetail();
         public GridViewAppearances Appearance { get; } = new GridViewAppearances();
         public DrawFocusRectStyle FocusRectStyle { get; set; }
-        /// <summary>열 자동 너비가 꺼져 있을 때 남는 너비를 채우는 열.</summary>
+        /// <summary>고정 너비(FixedWidth) 열 가운데 남는 너비를 채우는 열.</summary>
         public GridColumn AutoFillColumn { get; set; }
         public DevExpress.XtraEditors.Controls.BorderStyles BorderStyle { get; set; }
         public int DetailHeight { get; set; }
-        public int RowHeight { get; set; } = -1;
         public ScrollVisibility VertScrollVisibility { get; set; } = ScrollVisibility.Auto;
-        public ScrollVisibility HorzScrollVisibility { get; set; } = ScrollVisibility.Auto;
 
         public event FocusedRowChangedEventHandler FocusedRowChanged;
         public event FocusedRowObjectChangedEventHandler FocusedRowObjectChanged;
@@ -300,8 +281,7 @@ namespace DevExpress.XtraGrid.Views.Grid
         public event EventHandler ShownEditor;
         public event MouseEventHandler MouseDown, MouseUp;
         public event EventHandler Click, DoubleClick;
-        public event KeyEventHandler KeyDown, KeyUp;
-        public event KeyPressEventHandler KeyPress;
+        public event KeyEventHandler KeyDown;
 
         DataGridView Grid => GridControl?.Grid;
 
@@ -309,23 +289,16 @@ namespace DevExpress.XtraGrid.Views.Grid
         public int DataRowCount => list?.Count ?? 0;
         public int RowCount => order.Count;
         public bool IsValidRowHandle(int h) => list != null && h >= 0 && h < list.Count;
-        public bool IsDataRow(int h) => IsValidRowHandle(h);
         public bool IsGroupRow(int h) => false;
         public int GetRowHandle(int dataSourceIndex) => IsValidRowHandle(dataSourceIndex) ? dataSourceIndex : GridControl.InvalidRowHandle;
-        public int GetDataSourceRowIndex(int h) => IsValidRowHandle(h) ? h : -1;
         public int GetVisibleIndex(int h) => h >= 0 && h < pos.Length ? pos[h] : -1;
-        public int GetVisibleRowHandle(int visibleIndex) => visibleIndex >= 0 && visibleIndex < order.Count ? order[visibleIndex] : GridControl.InvalidRowHandle;
         public object GetRow(int h) => IsValidRowHandle(h) ? list[h] : null;
         public DataRow GetDataRow(int h) => (GetRow(h) as DataRowView)?.Row ?? GetRow(h) as DataRow;
         public object GetFocusedRow() => GetRow(focused);
-        public DataRow GetFocusedDataRow() => GetDataRow(focused);
         public object GetRowCellValue(int h, string fieldName) => GetValue(GetRow(h), fieldName);
         public object GetRowCellValue(int h, GridColumn column) => column == null ? null : GetValue(GetRow(h), column.FieldName);
-        public object GetFocusedRowCellValue(string fieldName) => GetRowCellValue(focused, fieldName);
-        public object GetFocusedRowCellValue(GridColumn column) => GetRowCellValue(focused, column);
         public string GetRowCellDisplayText(int h, string fieldName) => GetRowCellDisplayText(h, Columns[fieldName] ?? new GridColumn { FieldName = fieldName });
         public string GetRowCellDisplayText(int h, GridColumn column) => column == null ? "" : column.DisplayFormat.Format(GetRowCellValue(h, column));
-        public string GetFocusedRowCellDisplayText(string fieldName) => GetRowCellDisplayText(focused, fieldName);
         public void SetRowCellValue(int h, string fieldName, object value) => SetRowCellValue(h, Columns[fieldName] ?? new GridColumn { FieldName = fieldName }, value);
         public void SetRowCellValue(int h, GridColumn column, object value)
         {
@@ -334,14 +307,8 @@ namespace DevExpress.XtraGrid.Views.Grid
             CellValueChanged?.Invoke(this, new CellValueChangedEventArgs(h, column, value));
             RefreshRow(h);
         }
-        public void SetFocusedRowCellValue(string fieldName, object value) => SetRowCellValue(focused, fieldName, value);
 
         public List<GridColumn> VisibleColumns => Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex).ToList();
-        public GridColumn FocusedColumn
-        {
-            get => Grid?.CurrentCell == null ? null : Grid.Columns[Grid.CurrentCell.ColumnIndex].Tag as GridColumn;
-            set { int vi = VisibleColumns.IndexOf(value); if (vi >= 0 && Grid?.CurrentCell != null) Grid.CurrentCell = Grid[vi, Grid.CurrentCell.RowIndex]; }
-        }
 
         // ---------- 포커스 ----------
         public int FocusedRowHandle
@@ -370,19 +337,6 @@ namespace DevExpress.XtraGrid.Views.Grid
                 SetFocused(vi >= 0 || value < 0 ? value : focused);
             }
         }
-        public int TopRowIndex
-        {
-            get => Grid?.FirstDisplayedScrollingRowIndex ?? 0;
-            set { if (Grid != null && value >= 0 && value < Grid.RowCount) Grid.FirstDisplayedScrollingRowIndex = value; }
-        }
-        public void MakeRowVisible(int h) { int vi = GetVisibleIndex(h); if (vi >= 0 && Grid != null && !Grid.Rows[vi].Displayed) TopRowIndex = vi; }
-        public void MoveFirst() { if (order.Count > 0) FocusedRowHandle = order[0]; }
-        public void MoveLast() { if (order.Count > 0) FocusedRowHandle = order[order.Count - 1]; }
-        public void MoveNext() { int vi = GetVisibleIndex(focused); if (vi + 1 < order.Count) FocusedRowHandle = order[vi + 1]; }
-        public void MovePrev() { int vi = GetVisibleIndex(focused); if (vi > 0) FocusedRowHandle = order[vi - 1]; }
-        public int[] GetSelectedRows() => focused >= 0 ? new[] { focused } : new int[0];
-        public void SelectRow(int h) => FocusedRowHandle = h;
-        public void ClearSelection() => Grid?.ClearSelection();
 
         static int FirstVisibleColumnIndex(DataGridView g) { foreach (DataGridViewColumn c in g.Columns) if (c.Visible) return c.Index; return 0; }
 
@@ -402,20 +356,12 @@ namespace DevExpress.XtraGrid.Views.Grid
         // ---------- 편집기 ----------
         /// <summary>편집 중인 셀 편집기(.NET 에서는 TextEdit; Mono 의 DataGridView 는 자체 TextBox 를 씀).</summary>
         public Control ActiveEditor => Grid?.EditingControl;
-        public bool IsEditing => Grid?.IsCurrentCellInEditMode ?? false;
-        public void ShowEditor() => Grid?.BeginEdit(true);
-        public void HideEditor() => Grid?.CancelEdit();
-        public void CloseEditor() => Grid?.EndEdit();
-        public bool PostEditor() => Grid?.EndEdit() ?? true;
         bool CanEdit(GridColumn c) => OptionsBehavior.Editable && !OptionsBehavior.ReadOnly && c != null && c.OptionsColumn.AllowEdit && !c.OptionsColumn.ReadOnly;
 
         // ---------- 갱신 ----------
         public void BeginUpdate() => updateLock++;
         public void EndUpdate() { if (updateLock > 0 && --updateLock == 0 && refreshPending) RefreshData(); }
-        public void BeginDataUpdate() => BeginUpdate();
-        public void EndDataUpdate() => EndUpdate();
         public void Invalidate() => Grid?.Invalidate();
-        public void InvalidateRow(int h) => RefreshRow(h);
         public void RefreshRow(int h) { int vi = GetVisibleIndex(h); if (Grid != null && vi >= 0 && vi < Grid.RowCount) Grid.InvalidateRow(vi); }
 
         /// <summary>DataSource 를 다시 읽어 화면 행(정렬/필터)을 만들고 포커스 행을 지킴.</summary>
@@ -481,13 +427,13 @@ namespace DevExpress.XtraGrid.Views.Grid
                 if (it != null) props = TypeDescriptor.GetProperties(it.GetGenericArguments()[0]);
                 else if (list.Count > 0) props = TypeDescriptor.GetProperties(list[0]);
             }
-            if (Columns.Count == 0 && props != null && OptionsBehavior.AutoPopulateColumns) PopulateColumns();
+            if (Columns.Count == 0 && props != null) PopulateColumns();
             focusedRow = null;
             focused = GridControl.InvalidRowHandle;
             LayoutChanged();
         }
 
-        public void PopulateColumns()
+        void PopulateColumns()
         {
             if (props == null) return;
             BeginInit();
@@ -611,9 +557,8 @@ namespace DevExpress.XtraGrid.Views.Grid
             g.RowHeadersVisible = OptionsView.ShowIndicator;
             g.RowHeadersWidth = 24;
             g.ColumnHeadersVisible = OptionsView.ShowColumnHeaders;
-            g.AutoSizeColumnsMode = OptionsView.ColumnAutoWidth ? DataGridViewAutoSizeColumnsMode.Fill : DataGridViewAutoSizeColumnsMode.None;
+            g.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             g.ScrollBars = VertScrollVisibility == ScrollVisibility.Never ? ScrollBars.Horizontal : ScrollBars.Both;
-            if (RowHeight > 0) g.RowTemplate.Height = RowHeight;
             var row = Appearance.Row;
             if (row.Font != null) g.DefaultCellStyle.Font = row.Font;
             if (!row.ForeColor.IsEmpty) g.DefaultCellStyle.ForeColor = row.ForeColor;
@@ -647,7 +592,7 @@ namespace DevExpress.XtraGrid.Views.Grid
                     dc.FillWeight = Math.Max(1, c.Width);
                     dc.SortMode = c.OptionsColumn.AllowSort == DefaultBoolean.False ? DataGridViewColumnSortMode.NotSortable : DataGridViewColumnSortMode.Programmatic;
                     dc.Resizable = c.OptionsColumn.AllowSize ? DataGridViewTriState.True : DataGridViewTriState.False;
-                    if (c.OptionsColumn.FixedWidth || !OptionsView.ColumnAutoWidth) dc.AutoSizeMode = c == AutoFillColumn ? DataGridViewAutoSizeColumnMode.Fill : DataGridViewAutoSizeColumnMode.None;
+                    if (c.OptionsColumn.FixedWidth) dc.AutoSizeMode = c == AutoFillColumn ? DataGridViewAutoSizeColumnMode.Fill : DataGridViewAutoSizeColumnMode.None;
                     if (c.AppearanceCell.Options.UseTextOptions || c.AppearanceCell.TextOptions.HAlignment != HorzAlignment.Default)
                         dc.DefaultCellStyle.Alignment = CellAlign(c.AppearanceCell.TextOptions.HAlignment);
                     if (c.AppearanceCell.Font != null) dc.DefaultCellStyle.Font = c.AppearanceCell.Font;
@@ -766,8 +711,6 @@ namespace DevExpress.XtraGrid.Views.Grid
             g.Click += (s, e) => Click?.Invoke(this, e);
             g.DoubleClick += (s, e) => DoubleClick?.Invoke(this, e);
             g.KeyDown += (s, e) => KeyDown?.Invoke(this, e);
-            g.KeyUp += (s, e) => KeyUp?.Invoke(this, e);
-            g.KeyPress += (s, e) => KeyPress?.Invoke(this, e);
             g.ColumnWidthChanged += (s, e) => PlaceFilterBoxes();
             g.Scroll += (s, e) => PlaceFilterBoxes();
             g.SizeChanged += (s, e) => PlaceFilterBoxes();
@@ -788,7 +731,6 @@ namespace DevExpress.XtraGrid.Views.Grid
                 hi.InRow = true;
                 hi.InRowCell = t.Type == DataGridViewHitTestType.Cell;
             }
-            hi.InColumn = t.Type == DataGridViewHitTestType.ColumnHeader;
             return hi;
         }
         public ViewInfo.GridHitInfo CalcHitInfo(int x, int y) => CalcHitInfo(new Point(x, y));
@@ -843,11 +785,9 @@ namespace DevExpress.XtraGrid.Views.Grid.ViewInfo
     {
         public bool InRow { get; internal set; }
         public bool InRowCell { get; internal set; }
-        public bool InColumn { get; internal set; }
         public int RowHandle { get; internal set; }
         public Columns.GridColumn Column { get; internal set; }
         public Point HitPoint { get; internal set; }
-        public bool IsValid => true;
     }
 }
 
@@ -859,14 +799,12 @@ namespace DevExpress.XtraGrid.Views.BandedGrid
 
 namespace DevExpress.XtraGrid.Columns
 {
-    public enum AutoFilterCondition { Default, Like, Equals, Contains, BeginsWith, EndsWith }
+    public enum AutoFilterCondition { Default, Contains }
 
     public partial class OptionsColumn
     {
         public bool AllowEdit { get; set; } = true;
         public bool AllowSize { get; set; } = true;
-        public bool AllowFocus { get; set; } = true;
-        public bool AllowMove { get; set; } = true;
         public bool FixedWidth { get; set; }
         public bool ReadOnly { get; set; }
         public DefaultBoolean AllowSort { get; set; }
@@ -929,10 +867,8 @@ namespace DevExpress.XtraGrid.Columns
         public GridColumn this[int index] => items[index];
         /// <summary>FieldName(없으면 Name)으로 찾음. 없으면 null.</summary>
         public GridColumn this[string fieldName] => items.FirstOrDefault(c => c.FieldName == fieldName) ?? items.FirstOrDefault(c => c.Name == fieldName);
-        public GridColumn ColumnByFieldName(string fieldName) => items.FirstOrDefault(c => c.FieldName == fieldName);
         public void Add(GridColumn column) { if (column == null || items.Contains(column)) return; column.View = view; items.Add(column); view.LayoutChanged(); }
         public void AddRange(GridColumn[] columns) { view.BeginInit(); foreach (var c in columns) Add(c); view.EndInit(); }
-        public GridColumn AddField(string fieldName) { var c = new GridColumn { FieldName = fieldName }; Add(c); return c; }
         public GridColumn AddVisible(string fieldName) => AddVisible(fieldName, fieldName);
         public GridColumn AddVisible(string fieldName, string caption)
         {

@@ -7,7 +7,7 @@ using DevExpress.XtraRichEdit.API.Native;
 
 namespace DevExpress.XtraRichEdit
 {
-    public enum RichEditViewType { PrintLayout, Draft, Simple }
+    public enum RichEditViewType { PrintLayout, Simple }
     public enum RichEditRulerVisibility { Auto, Visible, Hidden }
 
     public partial class RulerOptions { public RichEditRulerVisibility Visibility { get; set; } }

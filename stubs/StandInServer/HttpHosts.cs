@@ -88,6 +88,9 @@ namespace StandInServer
             if (msg.Trim().Length == 0) return TgError(400, "Bad Request: message text is empty", out body);
             if (msg.Length > 4096) return TgError(400, "Bad Request: message is too long", out body);
 
+            bool named = chat.StartsWith("@");
+            if (!named && !long.TryParse(chat, out _)) return TgError(400, "Bad Request: chat not found", out body);
+
             int messageId;
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             lock (_fileLock)
@@ -96,8 +99,6 @@ namespace StandInServer
                 File.AppendAllText(TelegramLog, string.Join("\t", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), messageId, bot["botName"], chat,
                     msg.Replace("\\", "\\\\").Replace("\r", "").Replace("\n", "\\n").Replace("\t", " ")) + "\n", new UTF8Encoding(false));
             }
-            bool named = chat.StartsWith("@");
-            if (!named && !long.TryParse(chat, out _)) return TgError(400, "Bad Request: chat not found", out body);
             var chatObj = new JObject
             {
                 ["id"] = named ? -1000000000000L - Math.Abs((long)chat.GetHashCode()) : long.Parse(chat),

@@ -26,7 +26,6 @@ namespace XingApiLib
         public int RequestID;
         public string TrCode;
         public byte Cont = (byte)'N';
-        public string ContKey = "";
         public List<(string Block, int Count, int Offset, int Length, bool Compressed)> Blocks = new List<(string, int, int, int, bool)>();
     }
 
@@ -67,14 +66,15 @@ namespace XingApiLib
                 Post(() => OnLogin?.Invoke(this, new LoginEventArgs { Code = "8004", Message = "아이디 또는 비밀번호를 입력하십시오." }));
                 return true;
             }
-            Session = LsServer.Login(this, id);
-            Post(() => OnLogin?.Invoke(this, new LoginEventArgs { Code = "0000", Message = "로그인 성공" }));
+            Session = LsServer.Login(this, id, pw);
+            if (Session == null) Post(() => OnLogin?.Invoke(this, new LoginEventArgs { Code = "8003", Message = "비밀번호가 맞지 않습니다." }));
+            else Post(() => OnLogin?.Invoke(this, new LoginEventArgs { Code = "0000", Message = "로그인 성공" }));
             return true;
         }
 
         public IEnumerable<string> GetAccountList() => Session?.Accounts.Select(a => a.No) ?? Enumerable.Empty<string>();
         public string GetAccountName(string acct) => Session?.Accounts.FirstOrDefault(a => a.No == acct)?.Name ?? "";
-        public void AdviseReal(string trCode, string key) { if (Session != null) Session.Advise(trCode, key); }
+        public void AdviseReal(string trCode, string key) { Session?.Advise(trCode, key); }
         public void UnadviseReal(string trCode, string key) { Session?.Unadvise(trCode, key); }
 
         /// <summary>서버 세션이 끊긴 것처럼 만든다 (XM_DISCONNECT).</summary>
@@ -86,7 +86,7 @@ namespace XingApiLib
             else ThreadPool.QueueUserWorkItem(_ => a());
         }
         // 실시간은 받은 순서대로 스레드풀 한 줄로 (접수 → 체결 순서 보존)
-        readonly System.Collections.Concurrent.ConcurrentQueue<Action> _real = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+        readonly ConcurrentQueue<Action> _real = new ConcurrentQueue<Action>();
         int _draining;
         internal void PostReal(Action a)
         {
@@ -121,9 +121,8 @@ namespace XingApiLib
         public event Action<string, string, bool> ReceiveMessage;   // (code, msg, isError)
 
         public bool DropSupersededResponses { get; set; }
-        /// <summary>마지막 응답의 연속 여부('Y'/'N')와 연속키.</summary>
+        /// <summary>마지막 응답의 연속 여부('Y'/'N').</summary>
         public byte ContFlag => _packet?.Cont ?? (byte)'N';
-        public string ContKey => _packet?.ContKey ?? "";
 
         public RawQuery(XingApiClient client) { _client = client; }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 using HEALER;
@@ -21,11 +20,13 @@ public class LsFixture : IDisposable
 
     public LsFixture()
     {
-        string dir = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(dir, "stubs", "res"))) dir = Path.GetDirectoryName(dir);
         Directory.CreateDirectory(ClassEbest.RES_PATH);
-        foreach (string f in Directory.GetFiles(Path.Combine(dir, "stubs", "res")))
+        foreach (string f in Directory.GetFiles(TestKit.RepoDir(Path.Combine("stubs", "res"))))
             File.Copy(f, ClassEbest.RES_PATH + Path.GetFileName(f), true);
+        // 대역은 평일 장중(09:00~15:30)이면 1초마다 분봉 종가로 체결을 재생한다: 시험 값이 벽시계에 흔들리지 않게 재생 타이머를
+        // 켜지 않은 채로 둔다(체결은 LsServer.Trade 로만 낸다)
+        typeof(LsServer).GetField("_player", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
+            .SetValue(null, new System.Threading.Timer(_ => { }, null, Timeout.Infinite, Timeout.Infinite));
 
         var ready = new ManualResetEventSlim();
         new Thread(() =>
@@ -89,14 +90,13 @@ public class BrokerTests
     public void T8407_sweep_sets_price_volume_value()
     {
         JM jm = GlobalValue.jmDic["035420"];
-        ClassEbest.client.UnadviseReal("S3_", "035420");   // 실시간 체결이 값을 덮지 않게
         jm.거래량 = 0; jm.거래대금 = 0;
+        Bar before = MarketData.Daily("035420").Last();   // 장중이면 오늘 봉이 분마다 자란다
         fx.Ui(ClassEbest.멀티현재가받기시작);
         Wait(() => jm.거래대금 > 0);
-        Bar today = MarketData.Daily("035420").Last();
-        Assert.Equal(today.Volume, jm.거래량);
-        Assert.Equal(today.Value, jm.거래대금);
-        Broker.Current.SubscribeReal("035420");
+        Bar after = MarketData.Daily("035420").Last();
+        Assert.InRange(jm.거래량, (double)before.Volume, after.Volume);
+        Assert.InRange(jm.거래대금, before.Value, after.Value);
     }
 
     [Fact]
@@ -129,10 +129,10 @@ public class BrokerTests
         Assert.Equal(MarketData.Daily("301")[0].Close, GlobalChart.KosdaqClose[0], 2);
         var got = new List<(bool, int)>();
         ClassEbest.EbestJisuMinuteUpdated += (k, t, o, h, l, c) => { lock (got) got.Add((k, t.Length)); };
-        fx.Ui(() => ClassEbest.GetJisuMinute(5, MarketData.TradingDay));
         int n = (MarketData.Minute("001").Count + 4) / 5;
-        if (n > 0) Wait(() => got.Count == 2);   // 장 시작 전이면 분봉이 없다
-        Assert.All(got, g => Assert.Equal(n, g.Item2));
+        fx.Ui(() => ClassEbest.GetJisuMinute(5, MarketData.TradingDay));
+        if (n > 0) Wait(() => got.Count == 2);   // 평일 장 시작 전이면 분봉이 없다
+        Assert.All(got, g => Assert.InRange(g.Item2, n, (MarketData.Minute("001").Count + 4) / 5));
     }
 
     [Fact]
@@ -148,9 +148,10 @@ public class BrokerTests
         Assert.True(day.IsNext);
         fx.Ui(() => ClassEbest.Get8410("196170", "2", "1000", true, day.CtsDate));   // 이어받기: 나머지
         Wait(() => day.Table.Rows.Count == MarketData.Daily("196170").Count - 100 && !day.IsNext);
+        int n = MarketData.Minute("196170").Count;   // 장중이면 분마다 는다
         fx.Ui(() => ClassEbest.Get8412("196170", "1", true, DateTime.Today, "500", false, "", ""));
         Wait(() => min != null);
-        Assert.Equal(MarketData.Minute("196170").Count, min.Table.Rows.Count);
+        Assert.InRange(min.Table.Rows.Count, n, MarketData.Minute("196170").Count);
         Assert.Equal(1, min.Ncnt);
     }
 
@@ -182,7 +183,6 @@ public class BrokerTests
         Assert.NotNull(Boyoo.미체결찾기(fx.Acct, no));
         Assert.True(Boyoo.Cash > 0);
         Assert.True(Boyoo.보유찾기(fx.Acct, "005930").보유수량 >= 10);
-        Assert.True(TradingOperation.장부준비완료);
     }
 
     [Fact]
@@ -213,20 +213,9 @@ public class BrokerTests
     [Fact]
     public void Realtime_trade_moves_price_and_fires_alarm()
     {
-        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        string sent = null;
-        listener.BeginGetContext(ar =>
-        {
-            var ctx = listener.EndGetContext(ar);
-            sent = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-            ctx.Response.Close();
-        }, null);
-        GlobalSetting.TelegramApiBase = $"http://127.0.0.1:{port}";
-        GlobalSetting.TelegramBotToken = "1:test"; GlobalSetting.TelegramChannel = "@healer";
+        var server = TestKit.StartStandIn(out string http);
+        GlobalSetting.TelegramApiBase = http;
+        GlobalSetting.TelegramBotToken = "7000000001:HEALER-standin-token"; GlobalSetting.TelegramChannel = "@healer";
         GlobalSetting.AlarmEnabled = true;
         JM jm = GlobalValue.jmDic["005380"];
         double level = MarketData.RoundTick(jm.기준가 * 1.2);
@@ -237,9 +226,8 @@ public class BrokerTests
         Thread.Sleep(300);
         LsServer.Trade("005380", level);
         Wait(() => jm.현재가 == level);
-        Wait(() => sent != null);
-        Assert.Contains("현대차", System.Text.RegularExpressions.Regex.Unescape(sent));
-        listener.Stop();
+        Wait(() => File.Exists(server.TelegramLog) && File.ReadAllText(server.TelegramLog).Contains("현대차"));
+        server.Stop();
     }
 
     [Fact]

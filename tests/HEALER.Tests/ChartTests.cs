@@ -4,7 +4,6 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
@@ -36,10 +35,12 @@ public class ChartTests : IDisposable
             RaiseDailyChart(Items(code, p, 0, page, isNext, more ? page[0].Item1.ToString("yyyyMMdd") : ""));
         }
         public override void RequestMinuteChart(string code, int ncnt, bool isToday, DateTime date, int cnt, bool isNext, ChartCursor cur)
+            => RaiseMinuteChart(Items(code, 차트주기.분, ncnt, Minutes(code, isToday ? DateTime.Today : date.Date, ncnt), false, ""));
+        // 그 날 09:00~15:30 분봉을 일봉 시가→종가 직선으로 — 벽시계(장중이면 지금까지의 분봉만)와 무관하게
+        public static List<(DateTime, double, double, double, double, double)> Minutes(string code, DateTime day, int ncnt)
         {
-            var rows = MarketData.Minute(code).GroupBy(b => (int)(b.Date.TimeOfDay.TotalMinutes / ncnt))
-                .Select(g => ((isToday ? DateTime.Today : date.Date) + g.Last().Date.TimeOfDay, g.First().Open, g.Max(b => b.High), g.Min(b => b.Low), g.Last().Close, (double)g.Sum(b => b.Volume))).ToList();
-            RaiseMinuteChart(Items(code, 차트주기.분, ncnt, rows, false, ""));
+            Bar b = MarketData.Daily(code).Last(x => x.Date.Date + Shift <= day);
+            return Enumerable.Range(1, 390 / ncnt).Select(k => { double p = b.Open + (b.Close - b.Open) * k * ncnt / 390; return (day.AddHours(9).AddMinutes(k * ncnt), p, p * 1.002, p * 0.998, p, 1000.0); }).ToList();
         }
         static ChartItems Items(string code, 차트주기 p, int ncnt, List<(DateTime, double, double, double, double, double)> rows, bool isNext, string cts)
         {
@@ -59,7 +60,6 @@ public class ChartTests : IDisposable
         public override void RequestNone() { }
         public readonly List<ORDER> Orders = new List<ORDER>();
         public override void SendOrder(ORDER ord) { Orders.Add(ord); }
-        public void Trade(string code, double price) => RaiseChegyul(new RealChegyul { 종목코드 = code, 현재가 = price });
     }
 
     readonly StandInServer.StandIn _server;
@@ -73,14 +73,8 @@ public class ChartTests : IDisposable
 
     public ChartTests()
     {
-        var src = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(src.FullName, "stubs", "data", "server"))) src = src.Parent;
-        string dir = Path.Combine(Path.GetTempPath(), "chart-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        foreach (string f in Directory.GetFiles(Path.Combine(src.FullName, "stubs", "data", "server"))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-        int http = FreePort();
-        _server = StandInServer.StandIn.Start(dir, FreePort(), http);
-        GlobalSetting.TelegramApiBase = "http://127.0.0.1:" + http;
+        _server = TestKit.StartStandIn(out string http);
+        GlobalSetting.TelegramApiBase = http;
         GlobalSetting.ServerHost = "127.0.0.1";
         GlobalSetting.ServerPort = _server.Healer.Port;
         GlobalValue.LoginId = "devaccount";
@@ -110,7 +104,6 @@ public class ChartTests : IDisposable
         _server.Stop();
     }
 
-    static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
     static void Pump(Func<bool> until, int ms = 5000)
     {
         var sw = Stopwatch.StartNew();
@@ -250,6 +243,11 @@ public class ChartTests : IDisposable
         Assert.Equal(hi, Get<double[]>("FullClose")[Total - 1]);
         Assert.Equal(123456, Get<double[]>("FullVol")[Total - 1]);
 
+        // 지수 시세판(EbestJisuUpdated 처리기) → lblJisu 색 글
+        Call("OnJisuUpdated", "2,512.34", "1.20", "801.00", "-0.50");
+        Pump(() => Get<Control>("lblJisu").Text.Contains("2,512.34"));
+        Assert.Contains("코스닥 <color=", Get<Control>("lblJisu").Text);
+
         // 지수 차트: 코스피(위)/코스닥(아래) 일봉 → 분봉 → 종목으로 복귀
         foreach (var (code, kospi) in new[] { ("001", true), ("301", false) })
         {
@@ -269,10 +267,10 @@ public class ChartTests : IDisposable
         Assert.Equal(jd, Get<DateTime>("_jisuMinuteDate"));
         foreach (var (code, kospi) in new[] { ("001", true), ("301", false) })
         {
-            var m = MarketData.Minute(code);
-            Call("OnJisuMinuteReceived", kospi, m.Select(x => x.Date).ToArray(), m.Select(x => x.Open).ToArray(), m.Select(x => x.High).ToArray(), m.Select(x => x.Low).ToArray(), m.Select(x => x.Close).ToArray());
+            var m = ChartBroker.Minutes(code, jd, 1);
+            Call("OnJisuMinuteReceived", kospi, m.Select(x => x.Item1).ToArray(), m.Select(x => x.Item2).ToArray(), m.Select(x => x.Item3).ToArray(), m.Select(x => x.Item4).ToArray(), m.Select(x => x.Item5).ToArray());
         }
-        Assert.Equal(MarketData.Minute("001").Count, Get<int>("_jisuTotalCnt"));
+        Assert.Equal(390, Get<int>("_jisuTotalCnt"));
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Get<CheckButton>("btnDay"), new object[] { EventArgs.Empty });
         Assert.False(Get<bool>("_jisuMinuteMode"));
         Call("BtnJisuChart_Click", null, EventArgs.Empty);
@@ -292,12 +290,6 @@ public class ChartTests : IDisposable
         alarm.Controls.OfType<SimpleButton>().First(b => b.Text == "저장").PerformClick();
         Assert.Equal(300000, AlarmOperation.알람찾기("247540").가격[0]);
         Assert.Contains("300,000", Get<MemoEdit>("lblAlarm").Text);
-        // 실시간 체결이 알람가를 위로 넘으면 텔레그램(대역)으로 간다
-        GlobalSetting.TelegramBotToken = "7000000001:HEALER-standin-token"; GlobalSetting.TelegramChannel = "@healer_test";
-        _broker.Trade("247540", 290000); _broker.Trade("247540", 310000);
-        Func<string> sent = () => File.Exists(_server.TelegramLog) ? File.ReadAllText(_server.TelegramLog) : "";
-        Pump(() => sent().Contains("상방돌파"));
-        Assert.Contains("에코프로비엠 300,000 상방돌파\\n현재가 310,000", sent());
 
         Get<SimpleButton>("btn매매추가").PerformClick();
         var trade = Get<ucTradingEdit>("_tradingEdit");

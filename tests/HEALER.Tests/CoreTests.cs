@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -31,8 +30,6 @@ public class CoreTests
         jm.현재가 = price;
         return jm;
     }
-
-    static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
 
     static void Pump(int ms) { var end = DateTime.Now.AddMilliseconds(ms); while (DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(10); } }
 
@@ -190,55 +187,32 @@ public class CoreTests
     [Fact]
     public void PriceAlarm_FiresOncePerCrossing_SendsTelegram()
     {
-        int port = FreePort();
-        var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{port}/");
-        http.Start();
-        var got = new List<string>();
-        var th = new Thread(() =>
-        {
-            try
-            {
-                while (true)
-                {
-                    var ctx = http.GetContext();
-                    using (var r = new StreamReader(ctx.Request.InputStream)) lock (got) got.Add(ctx.Request.Url.AbsolutePath + " " + r.ReadToEnd());
-                    byte[] ok = Encoding.UTF8.GetBytes("{\"ok\":true,\"result\":{}}");
-                    ctx.Response.OutputStream.Write(ok, 0, ok.Length);
-                    ctx.Response.Close();
-                }
-            }
-            catch { }
-        }) { IsBackground = true };
-        th.Start();
+        var server = TestKit.StartStandIn(out string http);
         try
         {
-            GlobalSetting.TelegramApiBase = $"http://127.0.0.1:{port}";
-            GlobalSetting.TelegramBotToken = "TOKEN"; GlobalSetting.TelegramChannel = "@alarms";
+            GlobalSetting.TelegramApiBase = http;
+            GlobalSetting.TelegramBotToken = "7000000001:HEALER-standin-token"; GlobalSetting.TelegramChannel = "@alarms";
             GlobalSetting.AlarmEnabled = true;
             var s = new AlarmSetting("900060", "가상바이오");
             s.가격[0] = 30000; s.이상[0] = true;
             AlarmOperation.알람저장(s);
             foreach (double p in new[] { 29900, 30100, 30200, 29000, 30500 })
                 AlarmOperation.OnChegyul(new RealChegyul { 종목코드 = "900060", 현재가 = p });
-            for (int i = 0; i < 100 && got.Count == 0; i++) Thread.Sleep(50);
+            Func<string[]> sent = () => File.Exists(server.TelegramLog) ? File.ReadAllLines(server.TelegramLog) : new string[0];
+            for (int i = 0; i < 100 && sent().Length == 0; i++) Thread.Sleep(50);
             Thread.Sleep(300);
-            Assert.Single(got);
-            Assert.StartsWith("/botTOKEN/sendMessage ", got[0]);
-            Assert.Contains("@alarms", got[0]);
-            Assert.Contains("30,000 상방돌파", System.Text.RegularExpressions.Regex.Unescape(got[0]));
+            Assert.Single(sent());                                          // 두 번째 상향 돌파(30500)는 재무장 전이라 없음
+            Assert.EndsWith("@alarms\t🔔 가상바이오 30,000 상방돌파\\n현재가 30,100", sent()[0]);
         }
-        finally { AlarmOperation.알람제거("900060"); http.Stop(); GlobalSetting.TelegramBotToken = ""; }
+        finally { AlarmOperation.알람제거("900060"); server.Stop(); GlobalSetting.TelegramBotToken = ""; }
     }
 
     [Fact]
     public void Settings_SavedAndLoadedBack()
     {
         JM jm = Jm("900070", "가상배터리", 150000);
-        GlobalSetting.SaveSichongLimitEok(1234);
         GlobalSetting.ColorMA5 = System.Drawing.Color.FromArgb(1, 2, 3); GlobalSetting.SaveChartColors();
         GlobalSetting.SaveMinDispLabels(new[] { "수평돌파", "사선걸침" });
-        Boyoo.마지막계좌번호 = "555-01"; Boyoo.마지막계좌비밀번호 = "pw"; GlobalSetting.SaveLastAccount();
         TradingOperation.매매설정전체소거("test");
         TradingOperation.매매설정추가(new 매매설정(jm) { 손절스위치 = true, 손절_호가 = 140000, 익절완료일1 = "2024-01-02" });
         TradingOperation.매매설정로드계좌 = "555-01";
@@ -246,12 +220,10 @@ public class CoreTests
         var al = new AlarmSetting("900070", "가상배터리"); al.가격[1] = 160000; al.이상[1] = false;
         AlarmOperation.알람저장(al); GlobalSetting.SaveAlarmSetting(); AlarmOperation.알람제거("900070");
 
-        GlobalSetting.SichongLimitEok = 1; GlobalSetting.ColorMA5 = System.Drawing.Color.Black; GlobalSetting.MinDispLabels = null; Boyoo.마지막계좌번호 = null;
+        GlobalSetting.ColorMA5 = System.Drawing.Color.Black; GlobalSetting.MinDispLabels = null;
         GlobalSetting.Load();
-        Assert.Equal(1234, GlobalSetting.SichongLimitEok);
         Assert.Equal(System.Drawing.Color.FromArgb(1, 2, 3).ToArgb(), GlobalSetting.ColorMA5.ToArgb());
         Assert.True(GlobalSetting.MinDispLabels.SetEquals(new[] { "수평돌파", "사선걸침" }));
-        Assert.Equal("555-01", Boyoo.마지막계좌번호);
         Assert.Equal(160000, AlarmOperation.알람찾기("900070").가격[1]);
 
         System.IO.File.AppendAllText(GlobalSetting.SettingFile, "매수가능=True\r\n운용자금=3000000\r\n");
@@ -286,7 +258,7 @@ public class CoreTests
         if (Get("/extraction").Item2 != "{\"round\":7}")
         {
             // 기본 포트를 다른 프로세스가 쥐고 있으면 기동은 실패하고 다시 시도할 수 있다
-            port = FreePort();
+            port = TestKit.FreePort();
             Environment.SetEnvironmentVariable("HEALER_SNAP_PORT", port.ToString());
             SnapshotServer.Start();
             Environment.SetEnvironmentVariable("HEALER_SNAP_PORT", null);

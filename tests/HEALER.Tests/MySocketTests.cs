@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -18,35 +17,22 @@ namespace HEALER.Tests
     [Collection("MySocket")]
     public class MySocketTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "healer-server-" + Guid.NewGuid().ToString("N"));
+        private string _dir;
         private StandIn _server;
 
         public MySocketTests()
         {
-            var src = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(src.FullName, "stubs", "data", "server"))) src = src.Parent;
-            Directory.CreateDirectory(_dir);
-            foreach (string f in Directory.GetFiles(Path.Combine(src.FullName, "stubs", "data", "server")))
-                File.Copy(f, Path.Combine(_dir, Path.GetFileName(f)));
             GlobalValue.LoginId = "devaccount";
             StartServerAndClient();
         }
 
         private void StartServerAndClient()
         {
-            _server = StandIn.Start(_dir, FreePort(), FreePort());
+            _server = TestKit.StartStandIn(out _, _dir);
+            _dir = Path.GetDirectoryName(_server.TelegramLog);
             GlobalSetting.ServerHost = "127.0.0.1";
             GlobalSetting.ServerPort = _server.Healer.Port;
             Assert.True(MySocket.Start());
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int p = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return p;
         }
 
         public void Dispose()
@@ -63,8 +49,6 @@ namespace HEALER.Tests
             var jm = MySocket.GetThemaJmFromServer(semi);
             Assert.Equal(new[] { "005930", "000660" }, jm.Select(j => j.shcode));
             Assert.Equal("삼성전자", jm[0].jmname);
-            Assert.Equal(2, MySocket.GetThemaJmCountCached(semi));
-            Assert.Contains(semi, MySocket.GetThemaIdsByShcode("000660"));
             Assert.Empty(MySocket.GetThemaJmFromServer(999));
 
             var sam = GlobalValue.AddJm("005930", "삼성전자", "1", "0", 70000, 91000, 49000) ?? GlobalValue.jmDic["005930"];

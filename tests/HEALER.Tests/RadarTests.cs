@@ -18,7 +18,9 @@ using Xunit;
 [Collection("radar")]
 public class RadarTests : IDisposable
 {
-    static readonly string Snap = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("HEALER_SNAP_PORT") ?? "39181");   // SnapshotServer 의 포트
+    // SnapshotServer 는 빈 포트에서 (기본 39181 은 같은 기계의 다른 실행이 쥐고 있을 수 있다) — 첫 ucChoochool 보다 먼저 정한다
+    static readonly string Snap;
+    static RadarTests() { int p = TestKit.FreePort(); Environment.SetEnvironmentVariable("HEALER_SNAP_PORT", p.ToString()); Snap = "http://127.0.0.1:" + p; }
     static readonly HttpClient Http = new HttpClient();
     readonly StandInServer.StandIn _standIn;
     readonly string _tgLog;
@@ -26,16 +28,9 @@ public class RadarTests : IDisposable
 
     public RadarTests()
     {
-        // 텔레그램 대역(자료 폴더 복사본 위에서) — 다른 테스트와 겹치지 않는 포트
-        string src = null;
-        for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null && src == null; d = d.Parent)
-            if (Directory.Exists(Path.Combine(d.FullName, "stubs", "data", "server"))) src = Path.Combine(d.FullName, "stubs", "data", "server");
-        string dir = Path.Combine(Path.GetTempPath(), "radar-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        foreach (var f in Directory.GetFiles(src)) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-        _standIn = StandInServer.StandIn.Start(dir, 39490, 39491);
+        _standIn = TestKit.StartStandIn(out string http);   // 텔레그램 대역
         _tgLog = _standIn.TelegramLog;
-        GlobalSetting.TelegramApiBase = "http://127.0.0.1:39491";
+        GlobalSetting.TelegramApiBase = http;
         GlobalSetting.TelegramBotToken = "7000000001:HEALER-standin-token";
         GlobalSetting.TelegramChannel = "@radar";
         GlobalSetting.TelegramExtractSend = true;

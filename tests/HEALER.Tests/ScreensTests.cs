@@ -4,8 +4,6 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -26,16 +24,10 @@ public class ScreensTests : IDisposable
 
     public ScreensTests()
     {
-        var src = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(src.FullName, "stubs", "data", "server"))) src = src.Parent;
-        string dir = Path.Combine(Path.GetTempPath(), "screens-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        foreach (string f in Directory.GetFiles(Path.Combine(src.FullName, "stubs", "data", "server"))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-        int http = FreePort();
-        _server = StandInServer.StandIn.Start(dir, FreePort(), http);
+        _server = TestKit.StartStandIn(out string http);
         GlobalSetting.ServerHost = "127.0.0.1";
         GlobalSetting.ServerPort = _server.Healer.Port;
-        GlobalSetting.TelegramApiBase = GlobalSetting.DeepSeekApiBase = "http://127.0.0.1:" + http;
+        GlobalSetting.TelegramApiBase = GlobalSetting.DeepSeekApiBase = http;
         GlobalValue.LoginId = "devaccount";
         // 없던 종목만 넣고 끝나면 뺀다(LS 로그인 시험의 종목마스터를 흐리지 않게)
         _added = MarketData.Stocks.Where(s => GlobalValue.AddJm(s.Code, s.Name, s.Market, "0", s.RecPrice, s.UpLimit, s.DnLimit) != null).Select(s => s.Code).ToList();
@@ -49,7 +41,6 @@ public class ScreensTests : IDisposable
         foreach (string c in _added) GlobalValue.jmDic.TryRemove(c, out _);
     }
 
-    static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
     static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
     static object Call(object o, string name, params object[] a) => o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, a);
     static List<T> Rows<T>(GridView v) => Enumerable.Range(0, v.DataRowCount).Select(h => (T)v.GetRow(h)).ToList();

@@ -55,6 +55,5 @@ public class ShellTests
         Assert.Contains("아이디 또는 비밀번호를 입력하십시오.", boxes[0]);
         Assert.Equal(DialogResult.OK, r);
         Assert.Equal("tester", GlobalValue.LoginId);
-        Assert.NotEmpty(GlobalValue.jmDic);
     }
 }

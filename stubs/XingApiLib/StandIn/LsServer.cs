@@ -25,7 +25,6 @@ namespace XingApiLib.StandIn
         public class Session
         {
             internal XingApiClient Client;
-            public string Id;
             public List<Account> Accounts;
             internal readonly HashSet<(string, string)> Advised = new HashSet<(string, string)>();
             public void Advise(string tr, string key) { lock (Advised) Advised.Add((tr, key ?? "")); }
@@ -36,16 +35,20 @@ namespace XingApiLib.StandIn
         static readonly object _lock = new object();
         static readonly List<Session> _sessions = new List<Session>();
         static readonly Dictionary<string, List<Account>> _accounts = new Dictionary<string, List<Account>>();   // 로그인 id 별 계좌(메모리)
+        static readonly Dictionary<string, string> _passwords = new Dictionary<string, string>();   // id 별 비밀번호(처음 로그인 때 등록)
         static readonly Dictionary<string, double> _last = new Dictionary<string, double>();   // 종목별 마지막 체결가
         static readonly HashSet<string> _viFired = new HashSet<string>();
         static Timer _player;
         static int _ordNo = 10000;
         static readonly CultureInfo IC = CultureInfo.InvariantCulture;
 
-        internal static Session Login(XingApiClient c, string id)
+        /// <summary>처음 보는 id 는 그 비밀번호로 등록하고, 다음부터는 같은 비밀번호만 받는다(틀리면 null).</summary>
+        internal static Session Login(XingApiClient c, string id, string pw)
         {
             lock (_lock)
             {
+                if (!_passwords.TryGetValue(id, out string known)) _passwords[id] = known = pw;
+                if (known != pw) return null;
                 if (!_accounts.TryGetValue(id, out var accts))
                     _accounts[id] = accts = new List<Account>
                     {
@@ -53,7 +56,7 @@ namespace XingApiLib.StandIn
                                       Holdings = { new Holding { Code = "005930", Qty = 10, Avg = 70000 } } },
                         new Account { No = "55501000102", Name = id + " 신용", Cash = 10_000_000 },
                     };
-                var s = new Session { Client = c, Id = id, Accounts = accts };
+                var s = new Session { Client = c, Accounts = accts };
                 _sessions.Add(s);
                 if (_player == null) _player = new Timer(_ => Play(), null, 1000, 1000);
                 return s;
@@ -67,7 +70,7 @@ namespace XingApiLib.StandIn
         static StockInfo Info(string code) => MarketData.Stocks.FirstOrDefault(s => s.Code == code);
 
         /// <summary>종목(또는 지수)의 지금 시세 — 마지막 체결가가 있으면 그것, 없으면 오늘 봉 종가.</summary>
-        public static double Price(string code) { lock (_lock) if (_last.TryGetValue(code, out double p)) return p; var d = MarketData.Daily(code); return d.Count > 0 ? d[d.Count - 1].Close : 0; }
+        static double Price(string code) { lock (_lock) if (_last.TryGetValue(code, out double p)) return p; var d = MarketData.Daily(code); return d.Count > 0 ? d[d.Count - 1].Close : 0; }
 
         //------------------------------------------------------------------ TR 요청
         internal static void Request(XingApiClient c, string resFile, ResLayout layout, int reqId, Dictionary<string, Dictionary<string, string>> input)
@@ -85,7 +88,7 @@ namespace XingApiLib.StandIn
             catch (Exception ex) { m = ("99999", "처리 오류: " + ex.Message, true); }
 
             // 레이아웃대로 인코딩(comp_yn=Y 이면 occurs 블록 압축)
-            var packet = new ReceivePacket { RequestID = reqId, TrCode = tr, Cont = (byte)(cont.Length > 0 ? 'Y' : 'N'), ContKey = cont };
+            var packet = new ReceivePacket { RequestID = reqId, TrCode = tr, Cont = (byte)(cont.Length > 0 ? 'Y' : 'N') };
             var raw = new MemoryStream();
             foreach (var def in layout.OutputBlocks)
             {
