@@ -118,6 +118,17 @@ public class ChartTests : IDisposable
     object Call(string name, params object[] args) => typeof(ucChartNew).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(_uc, args);
     int Total => Get<int>("totalCnt");
     bool Candles(string plot = "formsPlotPrice") => Get<ScottPlot.WinForms.FormsPlot>(plot).Plot.GetPlottables().OfType<CandlestickPlot>().Any();
+    // 모달 상자(Mono MessageBoxForm·저장 대화상자 DialogForm)가 뜨면 answer 로 답하며 act 를 돌린다
+    static void WhileModal(Action<Form> answer, Action act)
+    {
+        using (var t = new Timer { Interval = 50 })
+        {
+            t.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.EndsWith("Form") && f.Modal).ToList()) answer(f); };
+            t.Start(); act(); t.Stop();
+        }
+    }
+    static ContextMenuStrip OpenMenu() => ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
+        .Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);   // Mono 의 열린 메뉴 목록
     static MouseEventArgs M(MouseButtons b, int x, int y, int delta = 0) => new MouseEventArgs(b, 1, x, y, delta);
 
     // 종목 선택(검색어 입력 → 목록 → Enter) 후 일봉이 그려질 때까지
@@ -139,6 +150,24 @@ public class ChartTests : IDisposable
         Assert.Contains(Get<ScottPlot.WinForms.FormsPlot>("formsPlotVolume").Plot.GetPlottables(), p => p is BarPlot);
         int daily = Total;
 
+        // 확대 후 왼쪽 버튼 끌기(패닝): 오른쪽으로 끌면 과거 쪽으로 스크롤
+        var sb = Get<DevExpress.XtraEditors.HScrollBar>("hScrollBar1");
+        var fp = Get<ScottPlot.WinForms.FormsPlot>("formsPlotPrice");
+        Call("FormsPlotPrice_MouseWheel", null, M(MouseButtons.None, 100, 100, 120));
+        int v0 = sb.Value;
+        Call("FormsPlotPrice_MouseDown", fp, M(MouseButtons.Left, 300, 200));
+        Call("FormsPlotPrice_MouseMove", fp, M(MouseButtons.Left, 400, 200));
+        Call("FormsPlotPrice_MouseUp", fp, M(MouseButtons.Left, 400, 200));
+        Assert.True(sb.Value < v0);
+
+        // 내보내기 버튼 → 메뉴 "보이는 캔들" → 저장 대화상자에 경로 입력 → .txt 의 첫 캔들 = 보이는 첫 봉
+        string txt = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+        Call("btnDwnLoadChartData_Click", null, EventArgs.Empty);
+        WhileModal(f => { f.Controls.OfType<ComboBox>().First(c => c.Text.StartsWith("삼성전자_")).Text = txt; f.Controls.OfType<Button>().First(b => b.Text.Contains("Save")).PerformClick(); },
+            () => OpenMenu().Items[0].PerformClick());
+        int i0 = sb.Value;
+        Assert.Equal($"{Get<DateTime[]>("FullTime")[i0]:yyyyMMdd} {Get<double[]>("FullOpen")[i0]:#,0}", string.Join(" ", File.ReadAllLines(txt)[2].Split(' ').Take(2)));
+
         // 연속조회: 과거 봉을 앞에 붙이고 보던 자리를 유지
         Call("btnDataPlus_Click", null, EventArgs.Empty);
         Pump(() => Total > daily);
@@ -156,14 +185,12 @@ public class ChartTests : IDisposable
         Pump(() => Get<string>("joogiStr") == "일" && Total > 100);
 
         // 휠 확대 → 표시 개수 감소, 오른쪽 끝 유지
-        var sb = Get<DevExpress.XtraEditors.HScrollBar>("hScrollBar1");
         int view = sb.LargeChange, right = sb.Value + view;
         Call("FormsPlotPrice_MouseWheel", null, M(MouseButtons.None, 100, 100, 120));
         Assert.True(sb.LargeChange < view);
         Assert.Equal(right, sb.Value + sb.LargeChange);
 
         // 크로스헤어 + OHLC 범례
-        var fp = Get<ScottPlot.WinForms.FormsPlot>("formsPlotPrice");
         Call("FormsPlotPrice_MouseMove", fp, M(MouseButtons.None, fp.Width / 2, fp.Height / 2));
         Assert.True(Get<Crosshair>("_crosshairPrice").IsVisible);
         Assert.StartsWith("시 ", Get<Label>("lblOhlcLegend").Text);
@@ -199,6 +226,10 @@ public class ChartTests : IDisposable
         Call("FormsPlotPrice_MouseDown", fp, M(MouseButtons.Right, (int)px.X, (int)px.Y));
         MySocket.GetLineGroupShcode(gid, "005380");
         Assert.DoesNotContain(lines.Rows.Cast<DataRow>(), r => Convert.ToInt32(r["value"]) == (int)last);
+        // 빈 자리 우클릭 → 그 가격에 수평선 추가
+        Call("FormsPlotPrice_MouseDown", fp, M(MouseButtons.Right, (int)px.X, (int)px.Y));
+        MySocket.GetLineGroupShcode(gid, "005380");
+        Assert.Contains(lines.Rows.Cast<DataRow>(), r => Math.Abs(Convert.ToInt32(r["value"]) - last) < last * 0.01 && (string)r["joogi"] == "일");
 
         // 사선: 드래그로 그림 → 서버에 저장
         Get<CheckButton>("btnDiagonal").Checked = true;
@@ -211,16 +242,18 @@ public class ChartTests : IDisposable
 
         // 선택 → 오른쪽 끝 한 봉 이동 + 가격 한 틱 → 적용 → 서버 반영
         var diag = Get<List<DiagonalItem>>("diagonalList").Single();
-        DateTime d2 = diag.Date2; double p2 = diag.Price2;
+        DateTime d1 = diag.Date1, d2 = diag.Date2; double p1 = diag.Price1, p2 = diag.Price2;
         var a = fp.Plot.GetPixel(new ScottPlot.Coordinates(Get<DateTime[]>("viewTime").ToList().IndexOf(diag.Date1), Math.Log10(diag.Price1)));
         Call("FormsPlotPrice_MouseDown", fp, M(MouseButtons.Left, (int)a.X, (int)a.Y));
         Call("FormsPlotPrice_MouseUp", fp, M(MouseButtons.Left, (int)a.X, (int)a.Y));
         Assert.True(Get<PanelControl>("panelControl3").Visible);
         Call("btnDiagR_Right_Click", null, EventArgs.Empty);
         Call("btnDiagR_Up_Click", null, EventArgs.Empty);
+        Call("btnDiagL_Left_Click", null, EventArgs.Empty);
+        Call("btnDiagL_Down_Click", null, EventArgs.Empty);
         Get<PanelControl>("panelControl3").Controls.OfType<SimpleButton>().First(b => b.Text == "적용").PerformClick();
         saved = MySocket.GetDiagonals(gid, "005380", "일");
-        Assert.True(saved[0].Date2 > d2 && saved[0].Price2 > p2);
+        Assert.True(saved[0].Date2 > d2 && saved[0].Price2 > p2 && saved[0].Date1 < d1 && saved[0].Price1 < p1);
 
         // 우클릭 삭제
         Call("FormsPlotPrice_MouseDown", fp, M(MouseButtons.Right, (int)a.X, (int)a.Y));
@@ -290,6 +323,14 @@ public class ChartTests : IDisposable
         alarm.Controls.OfType<SimpleButton>().First(b => b.Text == "저장").PerformClick();
         Assert.Equal(300000, AlarmOperation.알람찾기("247540").가격[0]);
         Assert.Contains("300,000", Get<MemoEdit>("lblAlarm").Text);
+        Get<SimpleButton>("btn알람수정").PerformClick();
+        Assert.Equal(300000, alarm.spin가격1.Value);
+        alarm.spin가격1.Value = 310000;
+        alarm.Controls.OfType<SimpleButton>().First(b => b.Text == "저장").PerformClick();
+        Assert.Equal(310000, AlarmOperation.알람찾기("247540").가격[0]);
+        WhileModal(f => f.Controls.OfType<Button>().First(b => b.Text.Contains("Yes")).PerformClick(), () => Get<SimpleButton>("btn알람삭제").PerformClick());
+        Assert.Null(AlarmOperation.알람찾기("247540"));
+        Assert.Equal("설정된 알람 없음", Get<MemoEdit>("lblAlarm").Text);
 
         Get<SimpleButton>("btn매매추가").PerformClick();
         var trade = Get<ucTradingEdit>("_tradingEdit");
@@ -398,8 +439,7 @@ public class ChartTests : IDisposable
         Assert.True(label());
         var rect = fp.Plot.LastRender.DataRect;
         Call("FormsPlotPrice_MouseDown", fp, M(MouseButtons.Right, (int)rect.Left + 12, (int)rect.Top + 12));
-        var menu = ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
-            .Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);   // Mono 의 열린 메뉴 목록
+        var menu = OpenMenu();
         Assert.Equal("[관심1] 북마크에서 삭제", menu.Items[0].Text);
         menu.Items[0].PerformClick();
         Assert.DoesNotContain(MySocket.ServerBookmarkChildren, c => c.shcode == "005930");

@@ -46,6 +46,19 @@ public class ScreensTests : IDisposable
     static List<T> Rows<T>(GridView v) => Enumerable.Range(0, v.DataRowCount).Select(h => (T)v.GetRow(h)).ToList();
     string LastBox => _boxes.LastOrDefault() ?? "";
 
+    // 행을 오른쪽 단추로 누르고, 뜬 팝업 메뉴에서 caption 으로 시작하는 항목을 누른다
+    static void RightClickMenu(object uc, string handler, GridView v, int row, string caption)
+    {
+        var dgv = v.GridControl.Controls.OfType<DataGridView>().First();
+        var r = dgv.GetCellDisplayRectangle(0, row, false);
+        Call(uc, handler, v, new MouseEventArgs(MouseButtons.Right, 1, dgv.Left + r.X + 3, dgv.Top + r.Y + 3, 0));
+        var menu = ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
+            .Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);
+        IEnumerable<ToolStripMenuItem> All(ToolStripItemCollection c) => c.OfType<ToolStripMenuItem>().SelectMany(i => new[] { i }.Concat(All(i.DropDownItems)));
+        All(menu.Items).First(i => i.Text.StartsWith(caption)).PerformClick();
+        menu.Close();
+    }
+
     // await 뒤 이어지는 처리기를 이 (시험) 스레드에 모았다가 Pump 가 돌린다
     sealed class PumpContext : SynchronizationContext
     {
@@ -85,8 +98,14 @@ public class ScreensTests : IDisposable
     public void Thema_themes_then_a_themes_stocks_and_a_click_selects_the_stock()
     {
         Ui();
-        using (var uc = new ucThema())
+        using (var host = new Form { Width = 500, Height = 700 })
+        using (var uc = new ucThema { Dock = DockStyle.Fill })
+        using (var bm = new ucBookmark())                           // FrmMain 처럼 곁의 북마크 패널이 추가를 받는다
         {
+            bm.LoadBookmarkData();
+            host.Controls.Add(uc);
+            host.Show();
+            Application.DoEvents();
             var tv = F<GridView>(uc, "gridViewThema");
             var jv = F<GridView>(uc, "gridViewThemaJm");
             Assert.Equal(MySocket.ServerThema.Count, tv.DataRowCount);
@@ -97,6 +116,19 @@ public class ScreensTests : IDisposable
             Assert.Equal(new[] { "247540", "086520" }, Rows<SThemaJmInfo>(jv).Select(j => j.shcode));
             Call(uc, "gridViewThemaJm_RowCellClick", jv, new RowCellClickEventArgs(MouseButtons.Left, 1, 0, 0, 1, null, null));
             Assert.Equal("086520", GlobalCurrent.현재종목코드);
+
+            var filter = tv.GridControl.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<TextBox>()).First();
+            filter.Text = "전지";                                   // 필터 줄 → 테마 목록이 좁혀진다
+            Assert.Equal(1, tv.RowCount);
+            Assert.Equal("2차전지", ((SThemaInfo)tv.GetFocusedRow()).themaName);
+            filter.Text = "";
+
+            // 종목 우클릭 → 관심그룹 메뉴 → 다른 그룹에 추가 → 서버에 들어간다
+            var grp = MySocket.ServerBookmarkParents.Last();
+            RightClickMenu(uc, "GridViewThemaJm_MouseDown", jv, 0, $"[{grp.groupName}] 추가");
+            string code = ((SThemaJmInfo)jv.GetFocusedRow()).shcode;
+            Assert.True(MySocket.Start());
+            Assert.Contains(MySocket.ServerBookmarkChildren, c => c.bookmarkPid == grp.ID && c.shcode == code);
         }
     }
 
@@ -104,8 +136,11 @@ public class ScreensTests : IDisposable
     public void Bookmark_group_add_rename_delete_and_stock_add_remove_reach_the_server()
     {
         Ui();
-        using (var uc = new ucBookmark())
+        using (var host = new Form { Width = 500, Height = 900 })
+        using (var uc = new ucBookmark { Dock = DockStyle.Fill })
         {
+            host.Controls.Add(uc);
+            host.Show();
             uc.LoadBookmarkData();
             var pv = F<GridView>(uc, "gridViewParent");
             var cv = F<GridView>(uc, "gridViewChild");
@@ -121,14 +156,34 @@ public class ScreensTests : IDisposable
 
             GlobalCurrent.북마크추가(g.ID, "005930", "삼성전자");
             GlobalCurrent.북마크추가(g.ID, "000660", "SK하이닉스");
+            Call(uc, "gridViewChild_RowCellClick", cv, new RowCellClickEventArgs(MouseButtons.Left, 1, 0, 0, 0, null, null));
+            Assert.Equal("005930", GlobalCurrent.현재종목코드);          // 클릭 → 현재 종목
+            cv.FocusedRowHandle = 1;
+            Call(uc, "gridViewChild_KeyDown", cv, new KeyEventArgs(Keys.Enter));
+            Assert.Equal("000660", GlobalCurrent.현재종목코드);          // Enter → 현재 종목
             GlobalCurrent.북마크삭제(g.ID, "005930");
             Assert.Equal(new[] { "000660" }, Rows<BookmarkChildView>(cv).Select(c => c.shcode));
+            var other = MySocket.ServerBookmarkParents.First(p => p.ID != g.ID);
+            RightClickMenu(uc, "gridViewChild_MouseDown", cv, 0, "관심 " + other.groupName);   // 다른 그룹으로 이동
+            Assert.Equal(0, cv.DataRowCount);
             F<ToggleSwitch>(uc, "toggleSwitchEdit").IsOn = true;
             pv.SetRowCellValue(pv.FocusedRowHandle, "groupName", "바뀐그룹");
 
             Assert.True(MySocket.Start());                     // 서버에서 다시 읽어 확인
             Assert.Equal("바뀐그룹", MySocket.ServerBookmarkParents.Single(p => p.ID == g.ID).groupName);
-            Assert.Equal(new[] { "000660" }, MySocket.ServerBookmarkChildren.Where(c => c.bookmarkPid == g.ID).Select(c => c.shcode));
+            Assert.DoesNotContain(MySocket.ServerBookmarkChildren, c => c.bookmarkPid == g.ID);
+            Assert.Contains(MySocket.ServerBookmarkChildren, c => c.bookmarkPid == other.ID && c.shcode == "000660");
+
+            string acc = Boyoo.현재계좌번호;                      // 미니 그리드: Boyoo 장부의 보유·미체결
+            Boyoo.현재계좌번호 = "ACC";
+            JM jm = GlobalValue.jmDic["005380"];
+            Boyoo.보유생성("ACC", jm, 5, 5, 200000, 1_000_000, 1_050_000, 50_000, 5);
+            Boyoo.미체결생성("ACC", jm, "T9-1", "", MDMSGB.매수, 3, 0, 3, 190000, "00", 거래소.KRX);
+            Call(uc, "Ti_Tick", null, EventArgs.Empty);
+            Assert.Contains(Rows<DataRowView>(F<GridView>(uc, "gridViewHaveMini")), r => (string)r["종목코드"] == "005380" && (long)r["보유수량"] == 5);
+            Assert.Contains(Rows<DataRowView>(F<GridView>(uc, "gridViewNoneMini")), r => (string)r["주문번호"] == "T9-1" && (long)r["미체결수량"] == 3);
+            Boyoo.보유제거("ACC", "005380"); Boyoo.미체결제거("ACC", "T9-1"); jm.have.보유초기화();
+            Boyoo.현재계좌번호 = acc;
 
             uc.LoadBookmarkData();
             pv.FocusedRowHandle = MySocket.ServerBookmarkParents.FindIndex(p => p.ID == g.ID);
@@ -170,6 +225,19 @@ public class ScreensTests : IDisposable
             Assert.Contains("전송 성공", LastBox);
             Assert.Contains("텔레그램 알림 테스트", File.ReadAllText(_server.TelegramLog));
         }
+        // 분봉 디스플레이 설정: 라벨 하나를 끄고 확인 → 저장
+        var old = GlobalSetting.MinDispLabels;
+        GlobalSetting.MinDispLabels = new HashSet<string>(FrmMinDispSetting.라벨전체);
+        using (var f = new FrmMinDispSetting())
+        {
+            f.Show();
+            f.Controls.OfType<CheckEdit>().Single(c => c.Text == "수평유지").Checked = false;
+            f.Controls.OfType<SimpleButton>().Single(b => b.Text == "확인").PerformClick();
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+        }
+        Assert.Equal(FrmMinDispSetting.라벨전체.Where(l => l != "수평유지"), GlobalSetting.MinDispLabels);
+        Assert.Contains(File.ReadAllLines(GlobalSetting.SettingFile), l => l.StartsWith("MinDispLabels=수평돌파") && !l.Contains("수평유지"));
+        GlobalSetting.SaveMinDispLabels(old);
     }
 
     // 시험용 브로커 — 데이터셋 일봉을 한 번에 돌려준다(룰북 작업창이 읽을 차트용)
@@ -201,9 +269,11 @@ public class ScreensTests : IDisposable
     {
         Ui();
         Broker old = Broker.Current;
+        var oldClient = ClassEbest.client;
         Broker.Current = new DayBroker();
         ClassEbest.WireBrokerEventBridge();
-        foreach (string d in new[] { ChartSimilarity.CorpusDir, @"C:\Healer\RoleBook\판정요청" }) if (Directory.Exists(d)) Directory.Delete(d, true);
+        const string RB = @"C:\Healer\RoleBook\";
+        foreach (string d in new[] { ChartSimilarity.CorpusDir, RB + "판정요청", RB + "정답지_내의견", RB + "추출보정", RB + "T1716기관외인FM데이터" }) if (Directory.Exists(d)) Directory.Delete(d, true);
         Directory.CreateDirectory(@"C:\Healer\RoleBook");
         File.WriteAllText(@"C:\Healer\RoleBook\룰북.txt", "규칙: 수평 저항 돌파만 매수.");
         var main = new FrmMain();
@@ -235,6 +305,24 @@ public class ScreensTests : IDisposable
                 Assert.Contains("정답지 저장 완료", LastBox);
             }
             Assert.Equal(10, Directory.GetFiles(ChartSimilarity.CorpusDir, "*.png").Length);
+            F<SimpleButton>(rb, "btnSaveJungdapjiMyOpinion").PerformClick();   // 내의견·추출보정 패킷(.txt+.png)
+            F<SimpleButton>(rb, "btnSaveBojung").PerformClick();
+            foreach (string d in new[] { "정답지_내의견", "추출보정" })
+                Assert.Equal(new[] { ".png", ".txt" }, Directory.GetFiles(RB + d).Select(Path.GetExtension).OrderBy(x => x));
+
+            // t1716: 대역 LS 서버에 로그인한 세션으로 조회 → 폴더에 저장
+            Directory.CreateDirectory(ClassEbest.RES_PATH);
+            File.Copy(Path.Combine(TestKit.RepoDir(Path.Combine("stubs", "res")), "t1716.res"), ClassEbest.RES_PATH + "t1716.res", true);
+            var ls = new XingApiLib.XingApiClient();
+            Assert.True(ls.Connect("demo.ls-sec.co.kr", 20001, 1000) && ls.Login("screens", "pw", "", 0, false));
+            ls.OnReceiveData += (s, e) => XingApiLib.RawQuery.DispatchResponse(e.Packet, e.RawData);   // ClassEbest.InitQueries 의 응답 길
+            ls.OnMessage += (s, e) => XingApiLib.RawQuery.DispatchMessage(e.RequestID, e.MsgCode, e.Message, e.IsError);
+            ClassEbest.client = ls;
+            F<SimpleButton>(rb, "btnGet1716").PerformClick();
+            Pump(() => log.Text.Contains("건 수신") || log.Text.Contains("[t1716] 오류"), "t1716");
+            string[] t1716 = File.ReadAllLines(Directory.GetFiles(RB + "T1716기관외인FM데이터").Single());
+            Assert.Contains("(000660) 외인/기관", t1716[0]);
+            Assert.True(t1716.Length > 3);
 
             F<SimpleButton>(rb, "btnSendDecisionRequest").PerformClick();
             Pump(() => Directory.Exists(@"C:\Healer\RoleBook\판정요청") && Directory.GetFiles(@"C:\Healer\RoleBook\판정요청").Length > 0, "판정요청");
@@ -244,13 +332,17 @@ public class ScreensTests : IDisposable
             F<SimpleButton>(rb, "btnSimilar").PerformClick();
             Pump(() => log.Text.Contains("부합률") || log.Text.Contains("[유사판례] 실패"), "유사판례");
             Assert.Contains("부합률", log.Text);
-            Assert.Contains(Application.OpenForms.Cast<Form>(), f => f.Text.StartsWith("유사판례"));
+            var sim = Application.OpenForms.Cast<Form>().Single(f => f.Text.StartsWith("유사판례"));
+            F<ListView>(sim, "_lv").Items[0].Selected = true;
+            Call(sim, "Lv_DoubleClick", null, EventArgs.Empty);   // 판례 파일 열기 — Mono 는 .png 를 셸로 못 열어 실패 상자
+            Assert.Contains("열기 실패", LastBox);                  // (없는 파일이면 "찾을 수 없습니다")
         }
         finally
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Text.StartsWith("유사판례")).ToList()) f.Dispose();
             rb.Dispose(); host.Dispose(); main.Dispose();
             Broker.Current = old;
+            ClassEbest.client = oldClient;
             ClassEbest.WireBrokerEventBridge();
         }
     }

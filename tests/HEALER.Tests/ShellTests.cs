@@ -1,7 +1,11 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using HEALER;
 using Xunit;
 
@@ -55,5 +59,76 @@ public class ShellTests
         Assert.Contains("아이디 또는 비밀번호를 입력하십시오.", boxes[0]);
         Assert.Equal(DialogResult.OK, r);
         Assert.Equal("tester", GlobalValue.LoginId);
+    }
+
+    // 로그인 뒤 메인 창(Program.Main 처럼 new FrmMain()): 패널들이 서고, 모달 계좌 선택 창에 비밀번호를 넣고 확인하면
+    // 그 계좌의 예수금·잔고·미체결이 Boyoo 에 들어오고 장부 게이트(장부준비완료)가 열린다
+    [Fact]
+    public void MainWindow_AccountSelectFillsLedger()
+    {
+        var server = TestKit.StartStandIn(out _);
+        GlobalSetting.ServerHost = "127.0.0.1"; GlobalSetting.ServerPort = server.Healer.Port;
+        GlobalValue.LoginId = "healer2";   // 대역 서버 사용자 (devaccount 는 룰북 창까지 연다)
+        JM jm = GlobalValue.jmDic["005380"];   // 체결되지 않을 지정가 매수 하나 = 미체결
+        fx.Ui(() => MaemaeTime.주문전송해야함("", "KRX", jm, 신정취.신규주문, 1, (long)jm.하한가, "2", "00", ""));
+        LsFixture.Wait(() => Boyoo.ArrayNone.Take(Boyoo.CntNone).Any(n => n.종목코드 == "005380"));
+        string no = Boyoo.ArrayNone.Take(Boyoo.CntNone).First(n => n.종목코드 == "005380").주문번호;
+        Boyoo.Cash = 0;
+        TradingOperation.장부준비완료 = false;
+        FrmMain main = null; bool ready = false;
+        fx.Ui(() =>
+        {
+            main = new FrmMain();
+            main.thisReady += r => ready = r;
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                var dlg = Application.OpenForms.OfType<FrmAccountSelect>().FirstOrDefault(d => d.Visible);
+                if (dlg == null) return;
+                timer.Dispose();
+                dlg.Controls.OfType<TextBox>().Single().Text = "0000";
+                dlg.Controls.OfType<Button>().Single(b => b.Text == "확인").PerformClick();
+            };
+            timer.Start();
+            main.Show();   // Shown → thisReady, TradingOperation.Init, FrmAccountSelect(모달)
+        });
+        LsFixture.Wait(() => TradingOperation.장부준비완료);
+        fx.Ui(() => main.Hide());   // 닫으면(FormClosed) LS 세션을 끊는다 — 같은 모음의 시험들을 위해 숨기기만
+        server.Stop();
+
+        IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+        var kinds = All(main).Select(c => c.GetType()).ToList();
+        Assert.True(ready);
+        Assert.Contains(typeof(ucChartNew), kinds); Assert.Contains(typeof(ucChoochool), kinds);
+        Assert.Contains(typeof(ucThema), kinds); Assert.Contains(typeof(ucBookmark), kinds);
+        Assert.Equal(fx.Acct, TradingOperation.매매설정로드계좌);
+        Assert.True(Boyoo.Cash > 0);
+        Assert.True(Boyoo.보유찾기(fx.Acct, "005930").보유수량 >= 10);
+        Assert.NotNull(Boyoo.미체결찾기(fx.Acct, no));
+    }
+
+    // 미처리 UI 예외: Main 이 Application.ThreadException 에 거는 처리기를 런타임처럼 (sender, ThreadExceptionEventArgs) 로 부르면
+    // 크래시 로그(C:\Healer\crash_log.txt, 작업 폴더 기준)에 남고 오류 상자가 뜬다. 처리기는 Main 안의 람다라 리플렉션으로 찾는다.
+    [Fact]
+    public void UnhandledUiException_WrittenToCrashLog()
+    {
+        var handler = typeof(Program).GetNestedTypes(BindingFlags.NonPublic)
+            .SelectMany(t => t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic))
+            .Single(m => m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(object), typeof(ThreadExceptionEventArgs) }));
+        string tag = "시험 예외 " + Guid.NewGuid().ToString("N");
+        bool boxShown = false;
+        fx.Ui(() =>
+        {
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) => { foreach (Form box in Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name == "MessageBoxForm").ToList()) { boxShown = true; box.Close(); } };
+            timer.Start();
+            handler.Invoke(handler.IsStatic ? null : Activator.CreateInstance(handler.DeclaringType, true),
+                new object[] { null, new ThreadExceptionEventArgs(new InvalidOperationException(tag)) });
+            timer.Dispose();
+        });
+        string log = File.ReadAllText(@"C:\Healer\crash_log.txt");
+        Assert.Contains("[UI스레드 예외]", log);
+        Assert.Contains("InvalidOperationException: " + tag, log);
+        Assert.True(boxShown);
     }
 }
