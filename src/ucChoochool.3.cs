@@ -578,6 +578,17 @@ namespace HEALER
                 || label == "사선걸침" || label == "사선돌파" || label == "지지걸침";
         }
 
+        // 예비 목록 대상 — 형태강등, 수평 대기, 사선 아래, 돌파유지, 신고가랠리, 제외 중 보류
+        private static bool 예비대상(JudgeResult jd)
+        {
+            return jd.Demote
+                || (jd.Family == PatternFamily.수평 && jd.Label == "수평")
+                || jd.Label == "사선선아래"
+                || jd.Label == "돌파유지"
+                || jd.Label == "신고가랠리"
+                || (jd.Family == PatternFamily.제외 && jd.Note != null && jd.Note.Contains("보류"));
+        }
+
         // 특정일자 라벨 정렬 순위(작을수록 앞)
         private static int 특정일자라벨순위(string label)
         {

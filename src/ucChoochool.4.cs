@@ -82,12 +82,7 @@ namespace HEALER
                             roundHits.Add((jm.종목코드, jm.종목명, jd.Label));
                             n라벨++;
                         }
-                        else if (jd.Demote
-                                 || (jd.Family == PatternFamily.수평 && jd.Label == "수평")
-                                 || jd.Label == "사선선아래"
-                                 || jd.Label == "돌파유지"
-                                 || jd.Label == "신고가랠리"
-                                 || (jd.Family == PatternFamily.제외 && jd.Note != null && jd.Note.Contains("보류")))
+                        else if (예비대상(jd))
                         {
                             var close = cs[cs.Count - 1].Close;
                             double 거리 = jd.Resistance > 0 ? (double)((close / jd.Resistance - 1m) * 100m) : 0;
@@ -273,12 +268,7 @@ namespace HEALER
                             {
                                 메인ts.Add(new ViewItem(jm, jd, 기준일, 0, null, 정답지부합률(cs)));
                             }
-                            else if (jd.Demote
-                                     || (jd.Family == PatternFamily.수평 && jd.Label == "수평")
-                                     || jd.Label == "사선선아래"
-                                     || jd.Label == "돌파유지"
-                                     || jd.Label == "신고가랠리"
-                                     || (jd.Family == PatternFamily.제외 && jd.Note != null && jd.Note.Contains("보류")))
+                            else if (예비대상(jd))
                             {
                                 var close = cs[cs.Count - 1].Close;
                                 // 종가 대비 저항선 거리(%)
