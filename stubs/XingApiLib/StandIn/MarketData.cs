@@ -1,4 +1,4 @@
-// Stand-in market data set for the simulated LS server (and h4's stand-in HEALER server): a few KOSPI/KOSDAQ
+// Stand-in market data set for the simulated LS server (and the stand-in HEALER server): a few KOSPI/KOSDAQ
 // stocks and the two indices, bars generated deterministically from a small seed, laid onto weekdays ending
 // at the current trading day. 196170 breaks a horizontal resistance today; 086520 touches a falling diagonal.
 using System;
