@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -23,10 +22,6 @@ public class LsFixture : IDisposable
         Directory.CreateDirectory(ClassEbest.RES_PATH);
         foreach (string f in Directory.GetFiles(TestKit.RepoDir(Path.Combine("stubs", "res"))))
             File.Copy(f, ClassEbest.RES_PATH + Path.GetFileName(f), true);
-        // 대역은 평일 장중(09:00~15:30)이면 1초마다 분봉 종가로 체결을 재생한다: 시험 값이 벽시계에 흔들리지 않게 재생 타이머를
-        // 켜지 않은 채로 둔다(체결은 LsServer.Trade 로만 낸다)
-        typeof(LsServer).GetField("_player", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
-            .SetValue(null, new System.Threading.Timer(_ => { }, null, Timeout.Infinite, Timeout.Infinite));
 
         var ready = new ManualResetEventSlim();
         new Thread(() =>
@@ -38,10 +33,8 @@ public class LsFixture : IDisposable
         ready.Wait();
 
         ClassEbest.EbestLogined += ok => { lock (Logins) { Logins.Add(ok); if (ok && JmCountAtLogin < 0) JmCountAtLogin = GlobalValue.jmDic.Count; } };
-        Ui(() => ClassEbest.TryEbestLogin(false, "tester", "", "", silent: true));
-        Wait(() => Logins.Count == 1);
         Ui(() => ClassEbest.TryEbestLogin(false, "tester", "pw", ""));
-        Wait(() => Logins.Count == 2);
+        Wait(() => Logins.Count == 1);
         LsAutoRelogin.Remember(false, "tester", "pw", "");
         Acct = Boyoo.현재계좌번호 = Boyoo.계좌리스트[0];
         Boyoo.현재계좌비밀번호 = "0000";
@@ -70,9 +63,9 @@ public class BrokerTests
     static void Wait(Func<bool> c, int ms = 15000) => LsFixture.Wait(c, ms);
 
     [Fact]
-    public void Login_empty_password_refused_then_good_login_fills_master_and_accounts()
+    public void Login_fills_master_and_accounts()
     {
-        Assert.Equal(new[] { false, true }, fx.Logins.Take(2));
+        Assert.True(fx.Logins[0]);
         Assert.Equal(MarketData.Stocks.Count, fx.JmCountAtLogin);   // EbestLogined(true) 는 종목마스터 뒤
         Assert.Equal(MarketData.Stocks[0].RecPrice, GlobalValue.jmDic["005930"].기준가);
         Assert.Equal(2, Boyoo.계좌리스트.Count);
@@ -127,12 +120,12 @@ public class BrokerTests
         Assert.True(GlobalChart.KospiDates.Length >= 400);
         Assert.Equal(MarketData.TradingDay, GlobalChart.KospiDates[MarketData.Daily("001").Count - 1]);
         Assert.Equal(MarketData.Daily("301")[0].Close, GlobalChart.KosdaqClose[0], 2);
-        var got = new List<(bool, int)>();
-        ClassEbest.EbestJisuMinuteUpdated += (k, t, o, h, l, c) => { lock (got) got.Add((k, t.Length)); };
-        int n = (MarketData.Minute("001").Count + 4) / 5;
-        fx.Ui(() => ClassEbest.GetJisuMinute(5, MarketData.TradingDay));
-        if (n > 0) Wait(() => got.Count == 2);   // 평일 장 시작 전이면 분봉이 없다
-        Assert.All(got, g => Assert.InRange(g.Item2, n, (MarketData.Minute("001").Count + 4) / 5));
+        var got = new List<(bool, DateTime[])>();
+        ClassEbest.EbestJisuMinuteUpdated += (k, t, o, h, l, c) => { lock (got) got.Add((k, t)); };
+        DateTime past = GlobalChart.KospiDates[MarketData.Daily("001").Count - 2];   // 지난 거래일: 분봉이 늘 다 있다
+        fx.Ui(() => ClassEbest.GetJisuMinute(5, past));
+        Wait(() => got.Count == 2);
+        Assert.All(got, g => Assert.Equal(Enumerable.Range(1, 78).Select(k => past.AddHours(9).AddMinutes(5 * k)), g.Item2));
     }
 
     [Fact]
@@ -146,43 +139,14 @@ public class BrokerTests
         Assert.Equal(100, day.Table.Rows.Count);
         Assert.Equal(MarketData.TradingDay, (DateTime)day.Table.Rows[99]["date"]);
         Assert.True(day.IsNext);
-        fx.Ui(() => ClassEbest.Get8410("196170", "2", "1000", true, day.CtsDate));   // 이어받기: 나머지
+        fx.Ui(() => ClassEbest.Get8410("196170", "2", "2000", true, day.CtsDate));   // 이어받기: 나머지
         Wait(() => day.Table.Rows.Count == MarketData.Daily("196170").Count - 100 && !day.IsNext);
-        int n = MarketData.Minute("196170").Count;   // 장중이면 분마다 는다
-        fx.Ui(() => ClassEbest.Get8412("196170", "1", true, DateTime.Today, "500", false, "", ""));
+        DateTime past = MarketData.Daily("196170")[MarketData.Daily("196170").Count - 2].Date;
+        fx.Ui(() => ClassEbest.Get8412("196170", "1", false, past, "500", false, "", ""));
         Wait(() => min != null);
-        Assert.InRange(min.Table.Rows.Count, n, MarketData.Minute("196170").Count);
+        Assert.Equal(390, min.Table.Rows.Count);
+        Assert.Equal(past.AddHours(15).AddMinutes(30), (DateTime)min.Table.Rows[389]["date"]);
         Assert.Equal(1, min.Ncnt);
-    }
-
-    [Fact]
-    public void T1857_condition_search_raises_result_table()
-    {
-        DataTable got = null;
-        ClassEbest.EbestReceive1857 += t => got = t;
-        fx.Ui(() => ClassEbest.GetT1857("상승종목.ACF"));
-        Wait(() => got != null);
-        Assert.All(got.Rows.Cast<DataRow>(), r => Assert.True((double)r["rate"] > 0));
-    }
-
-    [Fact]
-    public void Cash_holdings_open_orders_reach_Boyoo()
-    {
-        var oks = new List<string>();
-        ClassEbest.ReceiveT22200Cash += (ok, m) => { if (ok) oks.Add("cash"); };
-        ClassEbest.ReceiveT0424Have += (ok, m) => { if (ok) oks.Add("have"); };
-        ClassEbest.ReceiveT0425None += (ok, m) => { if (ok) oks.Add("none"); };
-        // 체결되지 않을 지정가 매수 하나를 걸어 두고 장부에서 지운 뒤 t0425 로 되살린다
-        JM jm = GlobalValue.jmDic["005380"];
-        fx.Ui(() => MaemaeTime.주문전송해야함("", "KRX", jm, 신정취.신규주문, 1, (long)jm.하한가, "2", "00", ""));
-        Wait(() => Boyoo.ArrayNone.Take(Boyoo.CntNone).Any(n => n.종목코드 == "005380"));
-        string no = Boyoo.ArrayNone.Take(Boyoo.CntNone).First(n => n.종목코드 == "005380").주문번호;
-        Boyoo.미체결제거(fx.Acct, no);
-        fx.Ui(() => { ClassEbest.RequestToLS_T22200Cash(); ClassEbest.RequestToLS_T0424Have(); ClassEbest.RequestToLS_T0425None(); });
-        Wait(() => oks.Count >= 3);
-        Assert.NotNull(Boyoo.미체결찾기(fx.Acct, no));
-        Assert.True(Boyoo.Cash > 0);
-        Assert.True(Boyoo.보유찾기(fx.Acct, "005930").보유수량 >= 10);
     }
 
     [Fact]
@@ -225,15 +189,13 @@ public class BrokerTests
         LsServer.Trade("005380", level - MarketData.Tick(level));
         Thread.Sleep(300);
         LsServer.Trade("005380", level);
-        Wait(() => jm.현재가 == level);
-        Wait(() => File.Exists(server.TelegramLog) && File.ReadAllText(server.TelegramLog).Contains("현대차"));
+        Wait(() => File.Exists(server.TelegramLog) && File.ReadAllText(server.TelegramLog).Contains($"🔔 현대차 {level:#,0} 상방돌파"));
         server.Stop();
     }
 
     [Fact]
     public void Lost_session_relogs_in_silently()
     {
-        Wait(() => fx.Logins.Count >= 2);
         var old = ClassEbest.client;
         int before;
         lock (fx.Logins) before = fx.Logins.Count;

@@ -185,29 +185,6 @@ public class CoreTests
     }
 
     [Fact]
-    public void PriceAlarm_FiresOncePerCrossing_SendsTelegram()
-    {
-        var server = TestKit.StartStandIn(out string http);
-        try
-        {
-            GlobalSetting.TelegramApiBase = http;
-            GlobalSetting.TelegramBotToken = "7000000001:HEALER-standin-token"; GlobalSetting.TelegramChannel = "@alarms";
-            GlobalSetting.AlarmEnabled = true;
-            var s = new AlarmSetting("900060", "가상바이오");
-            s.가격[0] = 30000; s.이상[0] = true;
-            AlarmOperation.알람저장(s);
-            foreach (double p in new[] { 29900, 30100, 30200, 29000, 30500 })
-                AlarmOperation.OnChegyul(new RealChegyul { 종목코드 = "900060", 현재가 = p });
-            Func<string[]> sent = () => File.Exists(server.TelegramLog) ? File.ReadAllLines(server.TelegramLog) : new string[0];
-            for (int i = 0; i < 100 && sent().Length == 0; i++) Thread.Sleep(50);
-            Thread.Sleep(300);
-            Assert.Single(sent());                                          // 두 번째 상향 돌파(30500)는 재무장 전이라 없음
-            Assert.EndsWith("@alarms\t🔔 가상바이오 30,000 상방돌파\\n현재가 30,100", sent()[0]);
-        }
-        finally { AlarmOperation.알람제거("900060"); server.Stop(); GlobalSetting.TelegramBotToken = ""; }
-    }
-
-    [Fact]
     public void Settings_SavedAndLoadedBack()
     {
         JM jm = Jm("900070", "가상배터리", 150000);

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -44,7 +43,8 @@ public class RadarTests : IDisposable
     }
 
     readonly TextWriter _out = Console.Out;
-    public void Dispose() { Console.SetOut(_out); _host?.Dispose(); _standIn.Stop(); }
+    LsFixture _ls;
+    public void Dispose() { Console.SetOut(_out); if (_ls != null) _ls.Ui(() => _host.Dispose()); else _host?.Dispose(); _standIn.Stop(); _ls?.Dispose(); }
 
     // 랠리 80→110 뒤 110 근처 고점 반복, 어제는 골짜기(≈91), 오늘 112 종가로 돌파 (PatternTests 의 수평돌파 꼴)
     static List<(DateTime t, double o, double h, double l, double c)> Bars(Func<int, DateTime> at)
@@ -71,6 +71,7 @@ public class RadarTests : IDisposable
 
     ucChoochool Radar()
     {
+        Input.WatchMenus();
         var uc = new ucChoochool { Dock = DockStyle.Fill };
         _host = new Form { Width = 900, Height = 800 };
         _host.Controls.Add(uc);
@@ -78,10 +79,18 @@ public class RadarTests : IDisposable
         return uc;
     }
 
-    static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-    static object Call(object o, string name, params object[] a) => o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, a);
-    static List<ucChoochool.ViewItem> Rows(object uc, string list) => F<System.ComponentModel.BindingList<ucChoochool.ViewItem>>(uc, list).ToList();
     static Control C(Control uc, string name) => uc.Controls.Find(name, true)[0];
+    static DevExpress.XtraGrid.GridControl G(Control uc, string grid) => (DevExpress.XtraGrid.GridControl)C(uc, grid);
+    static List<ucChoochool.ViewItem> Rows(Control uc, string grid) => ((IEnumerable<ucChoochool.ViewItem>)G(uc, grid).DataSource).ToList();
+    static List<ucChoochool.ExepJmView> Exep(Control uc) => ((IEnumerable<ucChoochool.ExepJmView>)G(uc, "gridControlExceptionJm").DataSource).ToList();
+    // 그리드의 row 행을 오른쪽 단추로 눌러 뜬 메뉴에서 caption 으로 시작하는 항목을 누른다
+    static void RowMenu(Control uc, string grid, int row, string caption)
+    {
+        var g = G(uc, grid).Controls.OfType<DataGridView>().First();
+        var r = g.GetCellDisplayRectangle(0, row, false);
+        Input.Click(g, r.X + 3, r.Y + 3, right: true);
+        Input.OpenMenu().Items.OfType<ToolStripItem>().First(i => i.Text.StartsWith(caption)).PerformClick();
+    }
     static string Tg(string path) => File.Exists(path) ? File.ReadAllText(path, Encoding.UTF8) : "";
 
     static void Until(Func<bool> ok, int ms = 20000)
@@ -99,8 +108,8 @@ public class RadarTests : IDisposable
         var uc = Radar();
 
         ((Button)C(uc, "btnStart")).PerformClick();
-        Until(() => C(uc, "btnStart").Text == "오늘 추출" && Rows(uc, "listView").Count > 0);
-        var main = Rows(uc, "listView").Single();
+        Until(() => C(uc, "btnStart").Text == "오늘 추출" && Rows(uc, "gridRadar").Count > 0);
+        var main = Rows(uc, "gridRadar").Single();
         Assert.Equal("900010", main.종목코드);
         Assert.EndsWith("돌파", main.라벨);                                               // 수평돌파/이중돌파
         Assert.Equal("1", C(uc, "lblCount").Text);
@@ -119,8 +128,8 @@ public class RadarTests : IDisposable
         ((Button)C(uc, "btnStartYesterday")).PerformClick();
         Until(() => Tg(_tgLog).Contains("추출 이상 (어제)") && C(uc, "btnStartYesterday").Text == "어제 추출");
         Assert.Contains("스크린통과 1", Tg(_tgLog));
-        Assert.Single(Rows(uc, "listView"));
-        Assert.Contains(Rows(uc, "listView2"), v => v.종목코드 == "900010" && v.라벨 == "수평");
+        Assert.Single(Rows(uc, "gridRadar"));
+        Assert.Contains(Rows(uc, "gridControl2"), v => v.종목코드 == "900010" && v.라벨 == "수평");
     }
 
     [Fact]
@@ -133,23 +142,26 @@ public class RadarTests : IDisposable
         GlobalSetting.MinGuraedaegumLimitEok = 10;       // ×100 = 1000
         GlobalSetting.MinDispLabels = new HashSet<string> { "수평돌파" };
         var uc = Radar();
-        Call(uc, "추출제외변경", "900013", (DateTime?)DateTime.Today.AddDays(7));
-        Assert.Contains(F<System.ComponentModel.BindingList<ucChoochool.ExepJmView>>(uc, "_exepView"), x => x.종목명 == "제외종목");
-
-        F<DevExpress.XtraBars.Navigation.TabPane>(uc, "tabPane1").SelectedPage = F<DevExpress.XtraBars.Navigation.TabNavigationPage>(uc, "tabNavigationPage2");
+        ((DevExpress.XtraBars.Navigation.TabPane)C(uc, "tabPane1")).SelectedPage = (DevExpress.XtraBars.Navigation.TabNavigationPage)C(uc, "tabNavigationPage2");
         ((Button)C(uc, "btnStart_Min")).PerformClick();
-        Until(() => C(uc, "btnStart_Min").Text == "추출" && Rows(uc, "listViewMin").Count > 0);
-        Assert.Equal(new[] { "900011 수평돌파" }, Rows(uc, "listViewMin").Select(v => v.종목코드 + " " + v.라벨));
+        Until(() => C(uc, "btnStart_Min").Text == "추출" && Rows(uc, "gridControlRadarMin").Count > 1);
+        Assert.Equal(new[] { "900011 수평돌파", "900013 수평돌파" }, Rows(uc, "gridControlRadarMin").Select(v => v.종목코드 + " " + v.라벨).OrderBy(x => x));
+        // 행 우클릭 → 추출제외(1주) → 제외 목록, 다음 회차에서 빠진다
+        RowMenu(uc, "gridControlRadarMin", Rows(uc, "gridControlRadarMin").FindIndex(v => v.종목코드 == "900013"), "추출제외 (1주)");
+        Assert.Contains(Exep(uc), x => x.종목명 == "제외종목");
+        ((Button)C(uc, "btnStart_Min")).PerformClick();
+        Until(() => C(uc, "btnStart_Min").Text == "추출" && Rows(uc, "gridControlRadarMin").Count == 1);
+        Assert.Equal("900011", Rows(uc, "gridControlRadarMin").Single().종목코드);
 
         // 표시 라벨에서 빼면 다음 회차에 사라지고, 제외 목록은 파일로 남아 새 화면이 다시 읽는다
         GlobalSetting.MinDispLabels = new HashSet<string> { "수평걸침" };
         ((Button)C(uc, "btnStart_Min")).PerformClick();
-        Until(() => C(uc, "btnStart_Min").Text == "추출" && Rows(uc, "listViewMin").Count == 0);
+        Until(() => C(uc, "btnStart_Min").Text == "추출" && Rows(uc, "gridControlRadarMin").Count == 0);
         _host.Dispose();
         var uc2 = Radar();
-        Assert.Single(F<System.ComponentModel.BindingList<ucChoochool.ExepJmView>>(uc2, "_exepView"));
-        Call(uc2, "추출제외변경", "900013", null);
-        Assert.Empty(F<System.ComponentModel.BindingList<ucChoochool.ExepJmView>>(uc2, "_exepView"));
+        Assert.Single(Exep(uc2));
+        RowMenu(uc2, "gridControlExceptionJm", 0, "제외 해제");
+        Assert.Empty(Exep(uc2));
     }
 
     [Fact]
@@ -171,13 +183,13 @@ public class RadarTests : IDisposable
             new StringContent("{\"round_id\":\"" + rid + "\",\"code\":\"" + code + "\",\"통과\":\"" + verdict + "\"}", Encoding.UTF8, "application/json")).Result;
         var ok = Post("900021", "합격");
         Assert.True(ok.IsSuccessStatusCode);
-        Until(() => Rows(uc, "listView").Any(v => v.종목코드 == "900021" && v.검수 == "합격"));
+        Until(() => Rows(uc, "gridRadar").Any(v => v.종목코드 == "900021" && v.검수 == "합격"));
         var bad = Post("900022", "보류");
         Assert.False(bad.IsSuccessStatusCode);
         Assert.Contains("'합격' 또는 '불합격'", bad.Content.ReadAsStringAsync().Result);
 
         // 10초 넘게 판정이 없으면 남은 대기분은 무검수로 풀리고 검수 체크가 꺼진다
-        Until(() => Rows(uc, "listView").Any(v => v.종목코드 == "900022" && v.검수 == "무검수"), 30000);
+        Until(() => Rows(uc, "gridRadar").Any(v => v.종목코드 == "900022" && v.검수 == "무검수"), 30000);
         Assert.False(((CheckBox)C(uc, "chkLlmReview")).Checked);
         Assert.Contains("LLM검수 해제", Tg(_tgLog));
     }
@@ -185,42 +197,42 @@ public class RadarTests : IDisposable
     [Fact]
     public void AutoExtraction_OnTimer_ReportsAndSpeaksOnlyNew_RowSelectsChartAndRationale()
     {
+        _ls = new LsFixture();                                    // 첫 체결은 LS 세션의 실시간 체결(005930)로, 종목마스터의 나머지는 뺀다
+        foreach (string k in GlobalValue.jmDic.Keys.Where(k => k != "005930").ToList()) GlobalValue.jmDic.TryRemove(k, out _);
         Stock("900031", "자동갑", true);
         GlobalSetting.TelegramExtractAuto = GlobalSetting.MinExtractAuto = true;
         GlobalSetting.MinSichongLimitEok = 1000;
         GlobalSetting.MinGuraedaegumLimitEok = 10;
         GlobalSetting.MinDispLabels = new HashSet<string> { "수평돌파" };
-        var uc = Radar();
-        ((CheckBox)C(uc, "chkSound")).Checked = ((CheckBox)C(uc, "chkSound_Min")).Checked = true;
+        ucChoochool uc = null;
+        _ls.Ui(() => { uc = Radar(); ((CheckBox)C(uc, "chkSound")).Checked = ((CheckBox)C(uc, "chkSound_Min")).Checked = true; });   // 타이머는 그 스레드의 메시지 루프에서
         var tts = new StringWriter();
         Console.SetOut(TextWriter.Synchronized(tts));
-        var timer = F<System.Windows.Forms.Timer>(uc, "_autoExtractTimer");
-        void Tick() => typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(timer, new object[] { EventArgs.Empty });
-
-        Tick();                                                   // 켜짐 전환 — 첫 체결 전이라 추출 없음
+        var on = Stopwatch.StartNew();                            // 10초 타이머의 첫 틱(켜짐 전환, 첫 체결 전이라 추출 없음)이 지나가게
+        Until(() => on.ElapsedMilliseconds > 10500, 12000);
         Assert.Equal("오늘 추출", C(uc, "btnStart").Text);
-        ((Button)C(uc, "btnStart")).PerformClick();               // 수동 추출이 자동갑을 이력에 남김
+        _ls.Ui(() => ((Button)C(uc, "btnStart")).PerformClick());   // 수동 추출이 자동갑을 이력에 남김
         Until(() => C(uc, "btnStart").Text == "오늘 추출" && Tg(_tgLog).Contains("자동갑"));
         Stock("900032", "자동을", true);
-        typeof(ucChoochool).GetField("_firstTickTicks", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(uc, DateTime.Now.AddMinutes(-2).Ticks);
         int sent = Tg(_tgLog).Split('\n').Length;
-        Tick();                                                   // 첫 체결 1분 뒤: 일봉·분봉 자동 추출
+        // 첫 체결(LS 세션의 실시간 체결) 1분 뒤: 10초 타이머가 일봉·분봉 자동 추출
+        XingApiLib.StandIn.LsServer.Trade("005930", XingApiLib.StandIn.MarketData.Daily("005930").Last().Close);
         Until(() => C(uc, "btnStart").Text == "오늘 추출" && C(uc, "btnStart_Min").Text == "추출"
-                    && Rows(uc, "listView").Count == 2 && Rows(uc, "listViewMin").Count == 2 && Tg(_tgLog).Split('\n').Length > sent);
+                    && Rows(uc, "gridRadar").Count == 2 && Rows(uc, "gridControlRadarMin").Count == 2 && Tg(_tgLog).Split('\n').Length > sent, 95000);
         string auto = Tg(_tgLog).Split('\n')[sent - 1];
         Assert.Contains("· 자동을 ·", auto);
         Assert.DoesNotContain("자동갑", auto);
-        string lbl(string code) => Rows(uc, "listView").Single(v => v.종목코드 == code).라벨;
+        string lbl(string code) => Rows(uc, "gridRadar").Single(v => v.종목코드 == code).라벨;
         Until(() => tts.ToString().Contains("분봉, "));
         var spoken = tts.ToString().Split('\n').Select(x => x.Trim()).ToList();
         Assert.Contains("[TTS Console] 자동갑 " + lbl("900031"), spoken);
         Assert.Contains("[TTS Console] 자동을 " + lbl("900032"), spoken);   // 자동 회차는 신규만
 
         // 행 선택 → 현재 종목, 차트 라인, 명분
-        var gv = F<DevExpress.XtraGrid.Views.Grid.GridView>(uc, "dgvRadar");
+        var gv = (DevExpress.XtraGrid.Views.Grid.GridView)G(uc, "gridRadar").MainView;
         int h = gv.FocusedRowHandle == 0 ? 1 : 0;
         var vi = (ucChoochool.ViewItem)gv.GetRow(h);
-        gv.FocusedRowHandle = h;
+        _ls.Ui(() => gv.FocusedRowHandle = h);
         Assert.Equal(vi.종목코드, GlobalCurrent.현재종목코드);
         Assert.Equal(vi.종목코드, GlobalCurrent.추출차트라인?.종목코드);
         Until(() => C(uc, "memoEditMyungbun").Text.StartsWith("[" + vi.종목명 + "]") && !C(uc, "memoEditMyungbun").Text.Contains("명분 생성 중"));
@@ -235,16 +247,16 @@ public class RadarTests : IDisposable
         Assert.True(C(uc, "sidePanelTest").Visible);
         var date = C(uc, "txtDate_Test");
         string today = DateTime.Today.ToString("yyMMdd"), yday = DateTime.Today.AddDays(-1).ToString("yyMMdd");
-        void Scan() { ((Button)C(uc, "btnStart_Test")).PerformClick(); Until(() => C(uc, "btnStart_Test").Text == "추출" && Rows(uc, "listViewTest").Count > 0); }
+        void Scan() { ((Button)C(uc, "btnStart_Test")).PerformClick(); Until(() => C(uc, "btnStart_Test").Text == "추출" && Rows(uc, "gridRadar_Test").Count > 0); }
 
         date.Text = today;
         Scan();
-        Assert.EndsWith("돌파", Rows(uc, "listViewTest").Single().라벨);
+        Assert.EndsWith("돌파", Rows(uc, "gridRadar_Test").Single().라벨);
         Assert.Equal("1+0", C(uc, "lblCount_Test").Text);
         ((Button)C(uc, "btnPre_Test")).PerformClick();
         Assert.Equal(yday, date.Text);
         Scan();
-        Assert.Equal("수평", Rows(uc, "listViewTest").Single().라벨);   // 어제는 예비
+        Assert.Equal("수평", Rows(uc, "gridRadar_Test").Single().라벨);   // 어제는 예비
         Assert.Equal("0+1", C(uc, "lblCount_Test").Text);
         ((Button)C(uc, "btnNext_Test")).PerformClick();
         Assert.Equal(today, date.Text);

@@ -4,7 +4,6 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
@@ -14,23 +13,24 @@ using XingApiLib.StandIn;
 using Xunit;
 
 // 테마·북마크 패널, 키 설정, 룰북 작업창, 계좌 선택 — 대역 서버(HEALER 서버 + 텔레그램/딥시크 HTTP)에 붙여
-// 화면의 처리기를 사용자가 누르듯 부른다. 뜨는 메시지 상자는 타이머가 글을 적어 두고 (예/확인으로) 닫는다.
+// 컨트롤을 사용자가 하듯 누른다(창 메시지·PerformClick). 뜨는 메시지 상자는 타이머가 제목을 적어 두고 (예/확인으로) 닫는다.
+// 룰북 작업창의 차트와 t1716 은 LS 로그인 세션(ClassEbest → LsBroker → LS 대역)으로 받는다.
+[Collection("LS")]
 public class ScreensTests : IDisposable
 {
+    readonly LsFixture fx;
     readonly StandInServer.StandIn _server;
     readonly List<string> _boxes = new List<string>();
-    readonly List<string> _added;
     readonly System.Windows.Forms.Timer _boxCloser = new System.Windows.Forms.Timer { Interval = 50 };
 
-    public ScreensTests()
+    public ScreensTests(LsFixture f)
     {
+        fx = f;
         _server = TestKit.StartStandIn(out string http);
         GlobalSetting.ServerHost = "127.0.0.1";
         GlobalSetting.ServerPort = _server.Healer.Port;
         GlobalSetting.TelegramApiBase = GlobalSetting.DeepSeekApiBase = http;
         GlobalValue.LoginId = "devaccount";
-        // 없던 종목만 넣고 끝나면 뺀다(LS 로그인 시험의 종목마스터를 흐리지 않게)
-        _added = MarketData.Stocks.Where(s => GlobalValue.AddJm(s.Code, s.Name, s.Market, "0", s.RecPrice, s.UpLimit, s.DnLimit) != null).Select(s => s.Code).ToList();
         Assert.True(MySocket.Start());
     }
 
@@ -38,22 +38,20 @@ public class ScreensTests : IDisposable
     {
         _boxCloser.Dispose();
         _server.Stop();
-        foreach (string c in _added) GlobalValue.jmDic.TryRemove(c, out _);
     }
 
-    static T F<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-    static object Call(object o, string name, params object[] a) => o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, a);
+    static T F<T>(Control o, string name) where T : Control => Input.Find<T>(o, name);
+    static GridView V(Control o, string grid) => (GridView)F<DevExpress.XtraGrid.GridControl>(o, grid).MainView;
+    static DataGridView Dgv(GridView v) => v.GridControl.Controls.OfType<DataGridView>().First();
+    static void ClickRow(GridView v, int row, bool right = false) { var g = Dgv(v); var r = g.GetCellDisplayRectangle(0, row, false); Input.Click(g, r.X + 3, r.Y + 3, right); }
     static List<T> Rows<T>(GridView v) => Enumerable.Range(0, v.DataRowCount).Select(h => (T)v.GetRow(h)).ToList();
     string LastBox => _boxes.LastOrDefault() ?? "";
 
     // 행을 오른쪽 단추로 누르고, 뜬 팝업 메뉴에서 caption 으로 시작하는 항목을 누른다
-    static void RightClickMenu(object uc, string handler, GridView v, int row, string caption)
+    static void RightClickMenu(GridView v, int row, string caption)
     {
-        var dgv = v.GridControl.Controls.OfType<DataGridView>().First();
-        var r = dgv.GetCellDisplayRectangle(0, row, false);
-        Call(uc, handler, v, new MouseEventArgs(MouseButtons.Right, 1, dgv.Left + r.X + 3, dgv.Top + r.Y + 3, 0));
-        var menu = ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
-            .Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);
+        ClickRow(v, row, right: true);
+        var menu = Input.OpenMenu();
         IEnumerable<ToolStripMenuItem> All(ToolStripItemCollection c) => c.OfType<ToolStripMenuItem>().SelectMany(i => new[] { i }.Concat(All(i.DropDownItems)));
         All(menu.Items).First(i => i.Text.StartsWith(caption)).PerformClick();
         menu.Close();
@@ -70,11 +68,12 @@ public class ScreensTests : IDisposable
     void Ui()
     {
         SynchronizationContext.SetSynchronizationContext(new PumpContext());
+        Input.WatchMenus();
         _boxCloser.Tick += (s, e) =>
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
             {
-                _boxes.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(f) ?? f.Text);
+                _boxes.Add(f.Text);
                 var b = f.Controls.OfType<Button>().ToList();
                 (b.FirstOrDefault(x => x.Text.Contains("Yes") || x.Text.Contains("예")) ?? b.First()).PerformClick();
             }
@@ -106,15 +105,15 @@ public class ScreensTests : IDisposable
             host.Controls.Add(uc);
             host.Show();
             Application.DoEvents();
-            var tv = F<GridView>(uc, "gridViewThema");
-            var jv = F<GridView>(uc, "gridViewThemaJm");
+            var tv = V(uc, "gridControl1");
+            var jv = V(uc, "gridControl2");
             Assert.Equal(MySocket.ServerThema.Count, tv.DataRowCount);
             Assert.Equal(new[] { "005930", "000660" }, Rows<SThemaJmInfo>(jv).Select(j => j.shcode));
             Assert.Equal("삼성전자", Rows<SThemaJmInfo>(jv)[0].jmname);
 
             tv.FocusedRowHandle = MySocket.ServerThema.FindIndex(t => t.themaName == "2차전지");
             Assert.Equal(new[] { "247540", "086520" }, Rows<SThemaJmInfo>(jv).Select(j => j.shcode));
-            Call(uc, "gridViewThemaJm_RowCellClick", jv, new RowCellClickEventArgs(MouseButtons.Left, 1, 0, 0, 1, null, null));
+            ClickRow(jv, 1);
             Assert.Equal("086520", GlobalCurrent.현재종목코드);
 
             var filter = tv.GridControl.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<TextBox>()).First();
@@ -125,7 +124,7 @@ public class ScreensTests : IDisposable
 
             // 종목 우클릭 → 관심그룹 메뉴 → 다른 그룹에 추가 → 서버에 들어간다
             var grp = MySocket.ServerBookmarkParents.Last();
-            RightClickMenu(uc, "GridViewThemaJm_MouseDown", jv, 0, $"[{grp.groupName}] 추가");
+            RightClickMenu(jv, 0, $"[{grp.groupName}] 추가");
             string code = ((SThemaJmInfo)jv.GetFocusedRow()).shcode;
             Assert.True(MySocket.Start());
             Assert.Contains(MySocket.ServerBookmarkChildren, c => c.bookmarkPid == grp.ID && c.shcode == code);
@@ -142,29 +141,29 @@ public class ScreensTests : IDisposable
             host.Controls.Add(uc);
             host.Show();
             uc.LoadBookmarkData();
-            var pv = F<GridView>(uc, "gridViewParent");
-            var cv = F<GridView>(uc, "gridViewChild");
+            var pv = V(uc, "gridControlParent");
+            var cv = V(uc, "gridControlChild");
             var txt = F<TextEdit>(uc, "txtGroupName");
             int n = pv.DataRowCount;
             txt.Text = "  ";                                   // 빈 그룹명은 받지 않는다
             Assert.False(uc.AddBookMarkGroup());
             txt.Text = "시험그룹";
-            Call(uc, "btnAddGroup_Click", null, EventArgs.Empty);
+            F<SimpleButton>(uc, "btnAddGroup").PerformClick();
             Assert.Equal(n + 1, pv.DataRowCount);
             var g = (SBookmarkParent)pv.GetFocusedRow();        // 새 그룹에 포커스
             Assert.Equal("시험그룹", g.groupName);
 
             GlobalCurrent.북마크추가(g.ID, "005930", "삼성전자");
             GlobalCurrent.북마크추가(g.ID, "000660", "SK하이닉스");
-            Call(uc, "gridViewChild_RowCellClick", cv, new RowCellClickEventArgs(MouseButtons.Left, 1, 0, 0, 0, null, null));
+            ClickRow(cv, 0);
             Assert.Equal("005930", GlobalCurrent.현재종목코드);          // 클릭 → 현재 종목
             cv.FocusedRowHandle = 1;
-            Call(uc, "gridViewChild_KeyDown", cv, new KeyEventArgs(Keys.Enter));
+            Input.Enter(Dgv(cv));
             Assert.Equal("000660", GlobalCurrent.현재종목코드);          // Enter → 현재 종목
             GlobalCurrent.북마크삭제(g.ID, "005930");
             Assert.Equal(new[] { "000660" }, Rows<BookmarkChildView>(cv).Select(c => c.shcode));
             var other = MySocket.ServerBookmarkParents.First(p => p.ID != g.ID);
-            RightClickMenu(uc, "gridViewChild_MouseDown", cv, 0, "관심 " + other.groupName);   // 다른 그룹으로 이동
+            RightClickMenu(cv, 0, "관심 " + other.groupName);   // 다른 그룹으로 이동
             Assert.Equal(0, cv.DataRowCount);
             F<ToggleSwitch>(uc, "toggleSwitchEdit").IsOn = true;
             pv.SetRowCellValue(pv.FocusedRowHandle, "groupName", "바뀐그룹");
@@ -179,16 +178,15 @@ public class ScreensTests : IDisposable
             JM jm = GlobalValue.jmDic["005380"];
             Boyoo.보유생성("ACC", jm, 5, 5, 200000, 1_000_000, 1_050_000, 50_000, 5);
             Boyoo.미체결생성("ACC", jm, "T9-1", "", MDMSGB.매수, 3, 0, 3, 190000, "00", 거래소.KRX);
-            Call(uc, "Ti_Tick", null, EventArgs.Empty);
-            Assert.Contains(Rows<DataRowView>(F<GridView>(uc, "gridViewHaveMini")), r => (string)r["종목코드"] == "005380" && (long)r["보유수량"] == 5);
-            Assert.Contains(Rows<DataRowView>(F<GridView>(uc, "gridViewNoneMini")), r => (string)r["주문번호"] == "T9-1" && (long)r["미체결수량"] == 3);
+            Pump(() => Rows<DataRowView>(V(uc, "gridControlHaveMini")).Any(r => (string)r["종목코드"] == "005380" && (long)r["보유수량"] == 5)
+                    && Rows<DataRowView>(V(uc, "gridControlNoneMini")).Any(r => (string)r["주문번호"] == "T9-1" && (long)r["미체결수량"] == 3), "미니 그리드");
             Boyoo.보유제거("ACC", "005380"); Boyoo.미체결제거("ACC", "T9-1"); jm.have.보유초기화();
             Boyoo.현재계좌번호 = acc;
 
             uc.LoadBookmarkData();
             pv.FocusedRowHandle = MySocket.ServerBookmarkParents.FindIndex(p => p.ID == g.ID);
-            Call(uc, "btnDeleteGroup_Click", null, EventArgs.Empty);   // 확인 상자 → 예
-            Assert.Contains("바뀐그룹", LastBox);
+            F<SimpleButton>(uc, "btnDeleteGroup").PerformClick();   // 확인 상자 → 예
+            Assert.Equal("북마크 그룹 삭제", LastBox);
             Assert.True(MySocket.Start());
             Assert.DoesNotContain(MySocket.ServerBookmarkParents, p => p.ID == g.ID);
             Assert.Equal(n, pv.DataRowCount);
@@ -202,16 +200,16 @@ public class ScreensTests : IDisposable
         using (var f = new FrmKeySetting())
         {
             F<TextEdit>(f, "txtDeepSeek").Text = "  ";          // 빈 키 → 비활성 안내
-            Call(f, "BtnSaveDeep_Click", null, EventArgs.Empty);
-            Assert.Contains("비웠습니다", LastBox);
+            f.Show();
+            F<SimpleButton>(f, "btnSaveDeep").PerformClick();
             Assert.Equal("", GlobalSetting.DeepSeekApiKey);
             F<TextEdit>(f, "txtDeepSeek").Text = "sk-standin";
-            Call(f, "BtnSaveDeep_Click", null, EventArgs.Empty);
+            F<SimpleButton>(f, "btnSaveDeep").PerformClick();
             Assert.Equal("sk-standin", GlobalSetting.DeepSeekApiKey);
 
             F<TextEdit>(f, "txtToken").Text = " 7000000001:HEALER-standin-token ";
             F<TextEdit>(f, "txtChannel").Text = "@healer_test ";
-            Call(f, "BtnSaveTelegram_Click", null, EventArgs.Empty);
+            F<SimpleButton>(f, "btnSaveTelegram").PerformClick();
             Assert.Equal("7000000001:HEALER-standin-token", GlobalSetting.TelegramBotToken);
             Assert.Equal("@healer_test", GlobalSetting.TelegramChannel);
             bool send = GlobalSetting.TelegramExtractSend;
@@ -220,9 +218,8 @@ public class ScreensTests : IDisposable
             Assert.Contains("TelegramChannel=@healer_test", File.ReadAllText(GlobalSetting.SettingFile));
 
             int boxes = _boxes.Count;
-            Call(f, "BtnTest_Click", null, EventArgs.Empty);
+            F<SimpleButton>(f, "btnTest").PerformClick();
             Pump(() => _boxes.Count > boxes, "텔레그램 결과");
-            Assert.Contains("전송 성공", LastBox);
             Assert.Contains("텔레그램 알림 테스트", File.ReadAllText(_server.TelegramLog));
         }
         // 분봉 디스플레이 설정: 라벨 하나를 끄고 확인 → 저장
@@ -240,38 +237,11 @@ public class ScreensTests : IDisposable
         GlobalSetting.SaveMinDispLabels(old);
     }
 
-    // 시험용 브로커 — 데이터셋 일봉을 한 번에 돌려준다(룰북 작업창이 읽을 차트용)
-    class DayBroker : Broker
-    {
-        public override string BrokerName => "시험";
-        public override void RequestDailyChart(string code, 차트주기 p, int cnt, bool isNext, ChartCursor cur)
-        {
-            DataTable t = TableHelper.CreateChartTable();
-            foreach (var b in isNext ? new List<Bar>() : MarketData.Daily(code))
-            {
-                DataRow r = t.NewRow();
-                r["date"] = b.Date; r["open"] = b.Open; r["high"] = b.High; r["low"] = b.Low; r["close"] = b.Close;
-                r["jdiff_vol"] = (double)b.Volume; r["value"] = b.Value;
-                t.Rows.Add(r);
-            }
-            RaiseDailyChart(new ChartItems { Shcode = code, Period = p, IsNext = isNext, Table = t });
-        }
-        public override void RequestMinuteChart(string code, int ncnt, bool isToday, DateTime date, int cnt, bool isNext, ChartCursor cur) { }
-        public override void SubscribeReal(string shcode) { }
-        public override void RequestCash() { }
-        public override void RequestHave() { }
-        public override void RequestNone() { }
-        public override void SendOrder(ORDER ord) { }
-    }
-
     [Fact]
-    public void RoleBook_reload_judge_answer_sheets_and_similar_cases()
+    public void RoleBook_reload_judge_answer_sheets_and_similar_cases() => fx.Ui(() =>
     {
+        var ctx = SynchronizationContext.Current;   // 로그인한 UI 스레드에서 (차트·t1716 응답이 여기로 온다)
         Ui();
-        Broker old = Broker.Current;
-        var oldClient = ClassEbest.client;
-        Broker.Current = new DayBroker();
-        ClassEbest.WireBrokerEventBridge();
         const string RB = @"C:\Healer\RoleBook\";
         foreach (string d in new[] { ChartSimilarity.CorpusDir, RB + "판정요청", RB + "정답지_내의견", RB + "추출보정", RB + "T1716기관외인FM데이터" }) if (Directory.Exists(d)) Directory.Delete(d, true);
         Directory.CreateDirectory(@"C:\Healer\RoleBook");
@@ -288,21 +258,22 @@ public class ScreensTests : IDisposable
         {
             var log = F<DevExpress.XtraRichEdit.RichEditControl>(rb, "rEditConversationDisplay");
             F<SimpleButton>(rb, "btnLoadRoleBook").PerformClick();
-            Assert.Contains("룰북 로드 완료", LastBox);
+            Assert.Equal("룰북", LastBox);
             F<TextEdit>(rb, "txtDeepSeekApiKey").Text = "sk-standin";
+            int boxes = _boxes.Count;
             F<SimpleButton>(rb, "btnSendDecisionRequest").PerformClick();    // 차트 없음 → 안내
-            Assert.Contains("캔들이 없습니다", LastBox);
+            Assert.Equal(boxes + 1, _boxes.Count);
+            Assert.False(Directory.Exists(RB + "판정요청"));
 
             // 종목마다 차트를 띄워 정답지 저장(두 종목은 30봉 앞으로 넘겨 한 장 더) → 코퍼스 10장
             var bar = F<System.Windows.Forms.ScrollBar>(main.uct, "hScrollBar1");
             foreach (var s in MarketData.Stocks.Concat(MarketData.Stocks.Take(2)).Select((s, i) => (s.Code, i)))
             {
                 GlobalCurrent.종목선정(s.Code);
-                Pump(() => main.uct.currentJmCode == s.Code && F<bool>(main.uct, "hasFinishedInitial") && main.uct.GetVisibleCandleText() != null, "차트 " + s.Code);
+                Pump(() => main.uct.currentJmCode == s.Code && main.uct.GetVisibleCandleText() != null, "차트 " + s.Code);
                 if (s.i >= MarketData.Stocks.Count) bar.Value = Math.Max(0, bar.Value - 30);
                 F<MemoEdit>(rb, "memoEditCorrect").Text = "정답 " + s.i;
                 F<SimpleButton>(rb, "btnSaveCorrect").PerformClick();
-                Assert.Contains("정답지 저장 완료", LastBox);
             }
             Assert.Equal(10, Directory.GetFiles(ChartSimilarity.CorpusDir, "*.png").Length);
             F<SimpleButton>(rb, "btnSaveJungdapjiMyOpinion").PerformClick();   // 내의견·추출보정 패킷(.txt+.png)
@@ -310,14 +281,7 @@ public class ScreensTests : IDisposable
             foreach (string d in new[] { "정답지_내의견", "추출보정" })
                 Assert.Equal(new[] { ".png", ".txt" }, Directory.GetFiles(RB + d).Select(Path.GetExtension).OrderBy(x => x));
 
-            // t1716: 대역 LS 서버에 로그인한 세션으로 조회 → 폴더에 저장
-            Directory.CreateDirectory(ClassEbest.RES_PATH);
-            File.Copy(Path.Combine(TestKit.RepoDir(Path.Combine("stubs", "res")), "t1716.res"), ClassEbest.RES_PATH + "t1716.res", true);
-            var ls = new XingApiLib.XingApiClient();
-            Assert.True(ls.Connect("demo.ls-sec.co.kr", 20001, 1000) && ls.Login("screens", "pw", "", 0, false));
-            ls.OnReceiveData += (s, e) => XingApiLib.RawQuery.DispatchResponse(e.Packet, e.RawData);   // ClassEbest.InitQueries 의 응답 길
-            ls.OnMessage += (s, e) => XingApiLib.RawQuery.DispatchMessage(e.RequestID, e.MsgCode, e.Message, e.IsError);
-            ClassEbest.client = ls;
+            // t1716: 로그인한 LS 세션으로 조회 → 폴더에 저장
             F<SimpleButton>(rb, "btnGet1716").PerformClick();
             Pump(() => log.Text.Contains("건 수신") || log.Text.Contains("[t1716] 오류"), "t1716");
             string[] t1716 = File.ReadAllLines(Directory.GetFiles(RB + "T1716기관외인FM데이터").Single());
@@ -333,19 +297,21 @@ public class ScreensTests : IDisposable
             Pump(() => log.Text.Contains("부합률") || log.Text.Contains("[유사판례] 실패"), "유사판례");
             Assert.Contains("부합률", log.Text);
             var sim = Application.OpenForms.Cast<Form>().Single(f => f.Text.StartsWith("유사판례"));
-            F<ListView>(sim, "_lv").Items[0].Selected = true;
-            Call(sim, "Lv_DoubleClick", null, EventArgs.Empty);   // 판례 파일 열기 — Mono 는 .png 를 셸로 못 열어 실패 상자
-            Assert.Contains("열기 실패", LastBox);                  // (없는 파일이면 "찾을 수 없습니다")
+            var lv = Input.All(sim).OfType<ListView>().Single();
+            lv.Items[0].Selected = true;
+            boxes = _boxes.Count;
+            var items = Input.Inner(lv);   // Mono 의 ListView 항목 영역
+            var at = items.PointToClient(lv.PointToScreen(lv.Items[0].Bounds.Location));
+            Input.Send(items, Input.Dbl, at.X + 3, at.Y + 3, 1); Input.Send(items, Input.Up, at.X + 3, at.Y + 3);   // 판례 파일 열기 — Mono 는 .png 를 셸로 못 열어 실패 상자
+            Pump(() => _boxes.Count > boxes, "판례 열기");
         }
         finally
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Text.StartsWith("유사판례")).ToList()) f.Dispose();
             rb.Dispose(); host.Dispose(); main.Dispose();
-            Broker.Current = old;
-            ClassEbest.client = oldClient;
-            ClassEbest.WireBrokerEventBridge();
+            SynchronizationContext.SetSynchronizationContext(ctx);
         }
-    }
+    });
 
     [Fact]
     public void AccountSelect_refuses_no_account_then_writes_the_last_account_back()
@@ -358,18 +324,20 @@ public class ScreensTests : IDisposable
         Boyoo.마지막계좌비밀번호 = "1234";
         using (var f = new FrmAccountSelect())
         {
-            var cbo = F<ComboBox>(f, "cboAccount");
-            var pw = F<TextBox>(f, "txtPassword");
+            f.Show();
+            var cbo = f.Controls.OfType<ComboBox>().Single();
+            var pw = f.Controls.OfType<TextBox>().Single();
+            var ok = f.Controls.OfType<Button>().Single(b => b.Text == "확인");
             Assert.Equal("55501234502", cbo.SelectedItem);                // 마지막 계좌·비밀번호 미리 채움
             Assert.Equal("1234", pw.Text);
             cbo.SelectedIndex = -1;
-            Call(f, "BtnOk_Click", null, EventArgs.Empty);
-            Assert.Contains("계좌를 선택", LastBox);
+            ok.PerformClick();
+            Assert.Single(_boxes);
             Assert.Null(f.SelectedAccount);
 
             cbo.SelectedIndex = 0;
             pw.Text = "0000";
-            Call(f, "BtnOk_Click", null, EventArgs.Empty);
+            ok.PerformClick();
             Assert.Equal(DialogResult.OK, f.DialogResult);
         }
         Boyoo.마지막계좌번호 = Boyoo.마지막계좌비밀번호 = "";

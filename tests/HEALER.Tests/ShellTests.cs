@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Timer = System.Windows.Forms.Timer;
@@ -31,10 +30,10 @@ public class ShellTests
             var timer = new Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
-                // ClassEbest 가 띄운 실패 상자(Mono MessageBoxForm)를 읽고 닫는다
+                // ClassEbest 가 띄운 실패 상자(Mono MessageBoxForm)의 제목을 적고 닫는다
                 foreach (Form box in Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name == "MessageBoxForm").ToList())
                 {
-                    boxes.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box));
+                    boxes.Add(box.Text);
                     box.Close();
                 }
                 if (!refusedStayedOpen && boxes.Count > 0 && C("btnLogin").Enabled && f.Visible)
@@ -56,7 +55,7 @@ public class ShellTests
         });
 
         Assert.True(refusedStayedOpen);
-        Assert.Contains("아이디 또는 비밀번호를 입력하십시오.", boxes[0]);
+        Assert.Equal("LS증권 로그인", boxes[0]);
         Assert.Equal(DialogResult.OK, r);
         Assert.Equal("tester", GlobalValue.LoginId);
     }
@@ -107,28 +106,29 @@ public class ShellTests
         Assert.NotNull(Boyoo.미체결찾기(fx.Acct, no));
     }
 
-    // 미처리 UI 예외: Main 이 Application.ThreadException 에 거는 처리기를 런타임처럼 (sender, ThreadExceptionEventArgs) 로 부르면
-    // 크래시 로그(C:\Healer\crash_log.txt, 작업 폴더 기준)에 남고 오류 상자가 뜬다. 처리기는 Main 안의 람다라 리플렉션으로 찾는다.
+    // 프로그램 시작(Program.Main, 런타임이 하듯 어셈블리 실행): 로그인 창의 메시지 루프에서 난 미처리 예외는 크래시 로그
+    // (C:\Healer\crash_log.txt, 작업 폴더 기준)에 남고 오류 상자가 뜬다 (Mono 에서는 ShowDialog 밖으로 나와 Main 의 catch 가 받는다)
     [Fact]
-    public void UnhandledUiException_WrittenToCrashLog()
+    public void Main_logs_an_unhandled_UI_exception()
     {
-        var handler = typeof(Program).GetNestedTypes(BindingFlags.NonPublic)
-            .SelectMany(t => t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic))
-            .Single(m => m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(object), typeof(ThreadExceptionEventArgs) }));
         string tag = "시험 예외 " + Guid.NewGuid().ToString("N");
-        bool boxShown = false;
-        fx.Ui(() =>
+        string box = null;
+        var main = new Thread(() => AppDomain.CurrentDomain.ExecuteAssembly(typeof(Program).Assembly.Location));
+        main.SetApartmentState(ApartmentState.STA);
+        main.Start();
+        Form Open(string type) => Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.GetType().Name == type && f.Visible);
+        LsFixture.Wait(() => Open("FrmLSLogin") != null);
+        Open("FrmLSLogin").BeginInvoke(new Action(() =>   // 그 창의 메시지 루프에서 도는 타이머 처리기가 던진다
         {
-            var timer = new Timer { Interval = 100 };
-            timer.Tick += (s, e) => { foreach (Form box in Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name == "MessageBoxForm").ToList()) { boxShown = true; box.Close(); } };
-            timer.Start();
-            handler.Invoke(handler.IsStatic ? null : Activator.CreateInstance(handler.DeclaringType, true),
-                new object[] { null, new ThreadExceptionEventArgs(new InvalidOperationException(tag)) });
-            timer.Dispose();
-        });
-        string log = File.ReadAllText(@"C:\Healer\crash_log.txt");
-        Assert.Contains("[UI스레드 예외]", log);
-        Assert.Contains("InvalidOperationException: " + tag, log);
-        Assert.True(boxShown);
+            var t = new Timer { Interval = 10 };
+            t.Tick += (s, e) => { t.Dispose(); throw new InvalidOperationException(tag); };
+            t.Start();
+        }));
+        LsFixture.Wait(() => Open("MessageBoxForm") != null);
+        var b = Open("MessageBoxForm");
+        b.BeginInvoke(new Action(() => { box = b.Text; b.Close(); }));
+        Assert.True(main.Join(15000));
+        Assert.Contains("InvalidOperationException: " + tag, File.ReadAllText(@"C:\Healer\crash_log.txt"));
+        Assert.StartsWith("HEALER ", box);
     }
 }
