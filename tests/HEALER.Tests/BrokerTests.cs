@@ -175,7 +175,7 @@ public class BrokerTests
     }
 
     [Fact]
-    public void Realtime_trade_moves_price_and_fires_alarm()
+    public void Realtime_trade_fires_price_alarm_to_Telegram()
     {
         var server = TestKit.StartStandIn(out string http);
         GlobalSetting.TelegramApiBase = http;

@@ -79,7 +79,8 @@ public class ChartTests : IDisposable
     {
         Pick("삼성", "005930");
         int daily = Total;
-        Assert.Equal(MarketData.Daily("005930").Last().Close, View().Last().c);
+        var d = MarketData.Daily("005930");
+        Assert.Equal(d[d.Count - 2].Close, View()[View().Count - 2].c);   // 어제 봉(장중 체결에 흔들리지 않는)
         Assert.True(On(() => C<ScottPlot.WinForms.FormsPlot>("formsPlotVolume").Plot.GetPlottables().Any(p => p is BarPlot)));
 
         // 휠 확대 → 표시 개수 감소, 오른쪽 끝 유지; 왼쪽 버튼을 오른쪽으로 끌면 과거 쪽으로
