@@ -413,7 +413,7 @@ namespace HEALER
         // 수신 테이블(오래된 것 먼저)을 chartDt로 — 연속조회(더 보기)면 과거 봉을 앞에 붙인다
         private void ApplyChartItems(ChartItems ci)
         {
-            if (_isAppendingData && ci.IsNext)
+            if (_isAppendingData)   // 마지막 페이지(이어받을 키 없음)도 붙인다
             {
                 DataTable merged = ci.Table.Copy();
                 foreach (DataRow dr in chartDt.Rows) merged.ImportRow(dr);

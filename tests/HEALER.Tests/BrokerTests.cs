@@ -96,7 +96,7 @@ public class BrokerTests
         Wait(() => jm.거래대금 > 0);
         Bar after = MarketData.Daily("035420").Last();
         Assert.InRange(jm.거래량, (double)before.Volume, after.Volume);
-        Assert.InRange(jm.거래대금, before.Value, after.Value);
+        Assert.InRange(jm.거래대금, Math.Round(before.Value / 1e6), Math.Round(after.Value / 1e6));   // 백만원
     }
 
     [Fact]
@@ -146,7 +146,7 @@ public class BrokerTests
         Assert.Equal(100, day.Table.Rows.Count);
         Assert.Equal(MarketData.TradingDay, (DateTime)day.Table.Rows[99]["date"]);
         Assert.True(day.IsNext);
-        fx.Ui(() => ClassEbest.Get8410("196170", "2", "1000", true, day.CtsDate));   // 이어받기: 나머지
+        fx.Ui(() => ClassEbest.Get8410("196170", "2", "2000", true, day.CtsDate));   // 이어받기: 나머지
         Wait(() => day.Table.Rows.Count == MarketData.Daily("196170").Count - 100 && !day.IsNext);
         int n = MarketData.Minute("196170").Count;   // 장중이면 분마다 는다
         fx.Ui(() => ClassEbest.Get8412("196170", "1", true, DateTime.Today, "500", false, "", ""));

@@ -171,13 +171,13 @@ public class ChartTests : IDisposable
         // 연속조회: 과거 봉을 앞에 붙이고 보던 자리를 유지
         Call("btnDataPlus_Click", null, EventArgs.Empty);
         Pump(() => Total > daily);
-        Assert.True(Total > daily);
+        Assert.True(Total > daily); daily = Total;
 
         Get<CheckButton>("btnWeek").Checked = true;
         Pump(() => Get<string>("joogiStr") == "주" && Total < daily);
         Assert.True(Total < daily);
         Get<CheckButton>("btnMonth").Checked = true;
-        Pump(() => Get<string>("joogiStr") == "월" && Total < 40);
+        Pump(() => Get<string>("joogiStr") == "월" && Total < 60);
         Get<CheckButton>("btnMin").Checked = true;
         Pump(() => Get<string>("joogiStr") == "분" && Total > 100);
         Assert.Equal(DateTime.Today, Get<DateTime[]>("FullTime")[Total - 1].Date);

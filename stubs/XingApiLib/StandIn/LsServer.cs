@@ -139,7 +139,7 @@ namespace XingApiLib.StandIn
                         var d = MarketData.Daily(st.Code); var t = d[d.Count - 1]; double p = Price(st.Code);
                         Rows(o, "t8407OutBlock1").Add(new Dictionary<string, string> { ["shcode"] = st.Code, ["hname"] = st.Name, ["price"] = F(p), ["sign"] = Sign(p, st.RecPrice),
                             ["change"] = F(Math.Abs(p - st.RecPrice)), ["diff"] = F(Math.Round((p - st.RecPrice) / st.RecPrice * 100, 2)), ["volume"] = t.Volume.ToString(IC),
-                            ["value"] = F(t.Value), ["open"] = F(t.Open), ["high"] = F(Math.Max(t.High, p)), ["low"] = F(Math.Min(t.Low, p)) });
+                            ["value"] = F(Math.Round(t.Value / 1e6)), ["open"] = F(t.Open), ["high"] = F(Math.Max(t.High, p)), ["low"] = F(Math.Min(t.Low, p)) });
                     }
                     return null;
                 }
@@ -189,7 +189,7 @@ namespace XingApiLib.StandIn
                 case "t8412":
                 {
                     string code = In("shcode"); int.TryParse(In("ncnt"), out int ncnt); if (ncnt <= 0) ncnt = 1;
-                    var m = D(MarketData.TradingDay) == In("edate") || In("edate").Length == 0 || string.CompareOrdinal(In("edate"), D(MarketData.TradingDay)) > 0 ? MarketData.Minute(code) : new List<Bar>();
+                    var m = MarketData.Minute(code, In("edate").Length == 0 ? MarketData.TradingDay : DateTime.ParseExact(In("edate"), "yyyyMMdd", IC));   // edate 그날 하루
                     var bars = new List<Bar>();
                     for (int i = 0; i < m.Count; i += ncnt)
                     {
@@ -405,7 +405,7 @@ namespace XingApiLib.StandIn
                     }
                     var v = new Dictionary<string, string> { ["chetime"] = time, ["sign"] = Sign(price, st.RecPrice), ["change"] = F(Math.Abs(price - st.RecPrice)),
                         ["drate"] = F(Math.Round((price - st.RecPrice) / st.RecPrice * 100, 2)), ["price"] = F(price), ["open"] = F(m.Count > 0 ? m[0].Open : price), ["high"] = F(hi), ["low"] = F(lo),
-                        ["cvolume"] = "1", ["volume"] = vol.ToString(IC), ["value"] = F(val), ["shcode"] = code };
+                        ["cvolume"] = "1", ["volume"] = vol.ToString(IC), ["value"] = F(Math.Round(val / 1e6)), ["shcode"] = code };   // 누적거래대금: 백만원
                     Real(s, st.Market == "1" ? "S3_" : "K3_", v, code);
                     if (st.Nxt) Real(s, "NS3_", v, code);
                     if (Math.Abs(price - st.RecPrice) >= st.RecPrice * 0.1 && _viFired.Add(code))

@@ -26,7 +26,7 @@ namespace XingApiLib.StandIn
 
     public static class MarketData
     {
-        const int DAYS = 420;
+        const int DAYS = 1200, OLD = 780;   // 일봉 수; 앞쪽 OLD 개는 최근 420일의 첫 종가에서 거꾸로 걸어 만든다(최근 420일은 그대로)
         // 코드, 이름, 시장, NXT, 시작가, 위탁/신용 증거금율, 모양
         static readonly (string code, string name, string mkt, bool nxt, double p0, double jk, double sjk, char shape)[] Seeds =
         {
@@ -71,6 +71,16 @@ namespace XingApiLib.StandIn
                 Volume = m.Sum(b => b.Volume), Value = m.Sum(b => b.Value)
             });
             return list;
+        }
+
+        /// <summary>그 거래일의 1분봉 — 오늘 이후면 Minute(code), 지난 날이면 그날 일봉으로 만든 하루 전체(종목·날마다 같은 씨앗), 없는 날이면 빈 목록.</summary>
+        public static List<Bar> Minute(string codeOrIndex, DateTime day)
+        {
+            Build();
+            if (day.Date >= TradingDay) return Minute(codeOrIndex);
+            if (!_daily.TryGetValue(codeOrIndex, out var d)) return new List<Bar>();
+            int i = d.FindIndex(b => b.Date == day.Date);
+            return i < 0 ? new List<Bar>() : MakeMinutes(d[i], Seed(codeOrIndex) + 7 + (d.Count - 1 - i), _stocks.Exists(s => s.Code == codeOrIndex));
         }
 
         /// <summary>오늘(TradingDay) 1분봉 09:01~15:30 중 지금까지의 것(장 마감 후·지난 거래일이면 전부). Date = 봉 끝 시각.</summary>
@@ -124,11 +134,13 @@ namespace XingApiLib.StandIn
         // 모양: 'w' 완만한 랜덤워크, 'h' 최근 90일 한 가격대 4회 터치 후 오늘 돌파, 'd' 급등 고점 이후 낮아지는 고점들, 오늘 고가가 사선에 닿음
         static List<Bar> MakeDaily(List<DateTime> days, string code, double p0, char shape, bool stock)
         {
-            var rnd = new Random(Seed(code));
+            var rnd = new Random(Seed(code)); var old = new Random(Seed(code) + 1);   // old: 앞쪽 OLD 개 봉
             int n = days.Count;
             var close = new double[n]; var high = new double[n]; var cap = new double[n];   // high: 정확한 고가, cap: 고가 상한
             double p = p0;
-            for (int i = 0; i < n; i++) { p *= 1 + (rnd.NextDouble() - 0.49) * (stock ? 0.035 : 0.015); close[i] = p; }
+            for (int i = OLD; i < n; i++) { p *= 1 + (rnd.NextDouble() - 0.49) * (stock ? 0.035 : 0.015); close[i] = p; }
+            p = close[OLD];
+            for (int i = OLD - 1; i >= 0; i--) { close[i] = p; p /= 1 + (old.NextDouble() - 0.49) * (stock ? 0.035 : 0.015); }
             if (shape == 'h')
             {
                 // 수평 저항 L: 터치 4회(90,65,40,15일 전), 그 사이 되돌림, 오늘 L*1.06 마감
@@ -167,14 +179,15 @@ namespace XingApiLib.StandIn
             double prevC = close[0];
             for (int i = 0; i < n; i++)
             {
-                double c = close[i], o = prevC * (1 + (rnd.NextDouble() - 0.5) * 0.01);
-                double h = Math.Max(o, c) * (1 + rnd.NextDouble() * 0.008), l = Math.Min(o, c) * (1 - rnd.NextDouble() * 0.008);
+                var r = i < OLD ? old : rnd;
+                double c = close[i], o = prevC * (1 + (r.NextDouble() - 0.5) * 0.01);
+                double h = Math.Max(o, c) * (1 + r.NextDouble() * 0.008), l = Math.Min(o, c) * (1 - r.NextDouble() * 0.008);
                 if (high[i] > 0) h = high[i]; else if (cap[i] > 0 && i < n - 1) h = Math.Min(h, cap[i]);
                 if (high[i] > 0 || (cap[i] > 0 && i < n - 1)) { o = Math.Min(o, h); c = Math.Min(c, h); l = Math.Min(l, Math.Min(o, c)); }
                 if (stock) { o = RoundTick(o); h = RoundTick(h); l = RoundTick(l); c = RoundTick(c); }
                 else { o = Math.Round(o, 2); h = Math.Round(h, 2); l = Math.Round(l, 2); c = Math.Round(c, 2); }
                 h = Math.Max(h, Math.Max(o, c)); l = Math.Min(l, Math.Min(o, c));
-                long v = stock ? (long)(200000 + rnd.Next(800000) * (i == n - 1 ? 3 : 1)) : (long)(300000 + rnd.Next(200000));
+                long v = stock ? (long)(200000 + r.Next(800000) * (i == n - 1 ? 3 : 1)) : (long)(300000 + r.Next(200000));
                 bars.Add(new Bar { Date = days[i], Open = o, High = h, Low = l, Close = c, Volume = v, Value = Math.Round(v * (o + c) / 2) });
                 prevC = c;
             }
