@@ -34,7 +34,7 @@ namespace HEALER
 
             uct = new ucChartNew(this) { Dock = DockStyle.Fill };
             ucChoochool1 = new ucChoochool { Dock = DockStyle.Left, Width = 560 };
-            ucThema1 = new ucThema { Dock = DockStyle.Top, Height = 500 };
+            ucThema1 = new ucThema { Dock = DockStyle.Top, Height = 400 };
             pnlRight = new Panel { Dock = DockStyle.Right, Width = 380 };
             pnlRight.Controls.Add(ucThema1);
             // Fill 을 먼저 넣어야 좌우 도킹 후 남는 자리를 차지한다

@@ -849,7 +849,7 @@ namespace HEALER
             this.splitContainerControl1.Panel2.Controls.Add(this.sidePanelHaveNone);
             this.splitContainerControl1.Panel2.Text = "Panel2";
             this.splitContainerControl1.Size = new System.Drawing.Size(346, 922);
-            this.splitContainerControl1.SplitterPosition = 188;
+            this.splitContainerControl1.SplitterPosition = 140;
             this.splitContainerControl1.TabIndex = 1;
             // 
             // gridControlParent
@@ -1098,7 +1098,7 @@ namespace HEALER
             this.sidePanelHaveNone.Location = new System.Drawing.Point(0, 215);
             this.sidePanelHaveNone.MinimumSize = new System.Drawing.Size(0, 60);
             this.sidePanelHaveNone.Name = "sidePanelHaveNone";
-            this.sidePanelHaveNone.Size = new System.Drawing.Size(346, 509);
+            this.sidePanelHaveNone.Size = new System.Drawing.Size(346, 190);
             this.sidePanelHaveNone.TabIndex = 3;
             this.sidePanelHaveNone.Text = "sidePanelHaveNone";
             // 
@@ -1114,7 +1114,7 @@ namespace HEALER
             this.splitHaveNone.Panel2.Controls.Add(this.gridControlNoneMini);
             this.splitHaveNone.Panel2.Text = "Panel2";
             this.splitHaveNone.Size = new System.Drawing.Size(346, 508);
-            this.splitHaveNone.SplitterPosition = 302;
+            this.splitHaveNone.SplitterPosition = 96;
             this.splitHaveNone.TabIndex = 0;
             // 
             // lblAccMini

@@ -182,6 +182,20 @@ namespace HEALER
             Place(this.chkTopFrm, "chkTopFrm", "Top", 36);
             Place(this.chkHtsFrom, "chkHtsFrom", "HTS→", 44);
             Place(this.chkHtsTo, "chkHtsTo", "→HTS", 44);
+            // 차트 칸이 두 줄보다 좁으면 각 줄을 폭에 맞춰 접고 높이를 늘린다(Log 부터 둘째 줄)
+            var tools = new Control[this.pnlTop1.Controls.Count];
+            this.pnlTop1.Controls.CopyTo(tools, 0);
+            this.pnlTop1.SizeChanged += (s, e) =>
+            {
+                x = 2; y = 2;
+                foreach (Control c in tools)
+                {
+                    if (c == this.btnLogScale || x > 2 && x + c.Width > this.pnlTop1.ClientSize.Width) { x = 2; y += 26; }
+                    c.Location = new Point(x, y);
+                    x += c.Width + 2;
+                }
+                this.pnlTop1.Height = y + 28;
+            };
 
             // ── pnlTop2: 종목 정보 줄(ucJmInfor, 생성자에서 추가) ──
             this.pnlTop2.Dock = DockStyle.Top;

@@ -1,5 +1,5 @@
 // 추출 레이더(ucChoochool) 화면 구성: 위 = 일봉 추출 조작줄, 가운데 = 탭(오늘 · 예비 · 분봉 · 추출제외),
-// 아래 = 명분 메모, 오른쪽 = 추출TEST 패널(devaccount 만 보임). Dispose(bool) 는 src/ucChoochool.3.2.cs.
+// 아래 = 명분 메모, 맨 아래 = 추출TEST 패널(devaccount 만 보임). Dispose(bool) 는 src/ucChoochool.3.2.cs.
 using System.Drawing;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
@@ -142,7 +142,7 @@ namespace HEALER
             tabNavigationPage4.Controls.Add(gridControlExceptionJm);
             foreach (var pg in new[] { tabNavigationPage1, tabNavigationPage3, tabNavigationPage2, tabNavigationPage4 }) { tabPane1.Controls.Add(pg); tabPane1.Pages.Add(pg); }
             tabPane1.SelectedPage = tabNavigationPage1;
-            sidePanelTest = new SidePanel { Name = "sidePanelTest", Dock = DockStyle.Right, Width = 420 };
+            sidePanelTest = new SidePanel { Name = "sidePanelTest", Dock = DockStyle.Bottom, Height = 260 };
             sidePanelTest.Controls.Add(gridRadar_Test); sidePanelTest.Controls.Add(panelTopTest);
             Controls.Add(tabPane1); Controls.Add(memoEditMyungbun); Controls.Add(panelTop); Controls.Add(sidePanelTest);
             Name = "ucChoochool";

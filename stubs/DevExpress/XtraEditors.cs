@@ -2,7 +2,7 @@
 // Each editor is the nearest plain WinForms control: XtraForm→Form, XtraUserControl→UserControl, SimpleButton→Button,
 // CheckButton→CheckBox with button look, CheckEdit→CheckBox, TextEdit→TextBox, MemoEdit→multiline TextBox,
 // SpinEdit→NumericUpDown, ComboBoxEdit→ComboBox, DateEdit→DateTimePicker, ToggleSwitch→CheckBox (IsOn), ColorEdit→button
-// that opens a ColorDialog, LabelControl→Label (simple <color=..> markup when AllowHtmlString), PanelControl/SidePanel→Panel,
+// that opens a ColorDialog, LabelControl→Label (simple <color=..> markup when AllowHtmlString), PanelControl→Panel, SidePanel→Panel with a drag edge,
 // GroupControl→GroupBox, SplitContainerControl→SplitContainer, ListBoxControl→ListBox, HScrollBar→HScrollBar,
 // XtraMessageBox→MessageBox. Properties (RepositoryItem*) hold the editor settings and push them onto the control.
 using System;
@@ -317,10 +317,34 @@ namespace DevExpress.XtraEditors
         void ISupportInitialize.EndInit() { }
     }
 
+    /// <summary>실물처럼 도킹한 쪽의 안쪽 가장자리(Edge px, 자식이 덮지 않게 Padding 으로 비움)를 끌어 크기를 바꾼다.</summary>
     public partial class SidePanel : Panel, ISupportInitialize
     {
+        const int Edge = 4;
+        int grab = -1;
         public SidePanel() { Appearance.Changed += (s, e) => Appearance.ApplyTo(this); }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
+        bool Vertical => Dock == DockStyle.Top || Dock == DockStyle.Bottom;
+        // 끌 가장자리까지의 거리: Top→아래 변, Bottom→위 변, Left→오른 변, Right→왼 변 (Fill·None 은 없음)
+        int FromEdge(Point p) => Dock == DockStyle.Top ? Height - p.Y : Dock == DockStyle.Bottom ? p.Y : Dock == DockStyle.Left ? Width - p.X : Dock == DockStyle.Right ? p.X : int.MaxValue;
+        protected override void OnDockChanged(EventArgs e)
+        {
+            base.OnDockChanged(e);
+            Padding = new Padding(Dock == DockStyle.Right ? Edge : 0, Dock == DockStyle.Bottom ? Edge : 0, Dock == DockStyle.Left ? Edge : 0, Dock == DockStyle.Top ? Edge : 0);
+        }
+        protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); grab = FromEdge(e.Location) <= Edge ? FromEdge(e.Location) : -1; Capture = grab >= 0; }
+        protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); grab = -1; Capture = false; }
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            int d = FromEdge(e.Location), room = (Vertical ? Parent?.ClientSize.Height : Parent?.ClientSize.Width) ?? 0;
+            if (grab >= 0)
+            {
+                if (Vertical) Height = Math.Max(Edge, Math.Min(room - 8 * Edge, Height + grab - d));
+                else Width = Math.Max(Edge, Math.Min(room - 8 * Edge, Width + grab - d));
+            }
+            Cursor = grab >= 0 || d <= Edge ? (Vertical ? Cursors.HSplit : Cursors.VSplit) : Cursors.Default;
+        }
         void ISupportInitialize.BeginInit() { }
         void ISupportInitialize.EndInit() { }
     }

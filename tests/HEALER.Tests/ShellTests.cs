@@ -131,4 +131,30 @@ public class ShellTests
         Assert.Contains("InvalidOperationException: " + tag, log);
         Assert.True(boxShown);
     }
+
+    // 메인 창 제 크기(1600×900, devaccount): 차트 도구줄과 레이더 조작줄(오늘·분봉·TEST)의 컨트롤이 모두 제 패널 안에 들고,
+    // 북마크의 그룹 종목·잔고·미체결 표는 머리줄 아래 몇 줄이 보일 높이다
+    [Fact]
+    public void MainWindow_OwnSize_PanelControlsInside()
+    {
+        var server = TestKit.StartStandIn(out _);
+        GlobalSetting.ServerHost = "127.0.0.1"; GlobalSetting.ServerPort = server.Healer.Port;
+        GlobalValue.LoginId = "devaccount";
+        var clipped = new List<string>();
+        fx.Ui(() =>
+        {
+            var main = new FrmMain();
+            Control F(string name) => main.Controls.Find(name, true)[0];
+            // 컨트롤과 그 위 부모들이 저마다 제 부모의 안쪽에 다 들면 화면에 다 보인다
+            bool Inside(Control c) => c.Parent == main || c.Parent.ClientRectangle.Contains(c.Bounds) && Inside(c.Parent);
+            var tabs = (TabControl)F("tabPane1");
+            _ = tabs.Handle; tabs.SelectedTab = (TabPage)F("panelTopMin").Parent;   // 분봉 탭은 만들어 골라야 배치된다
+            foreach (string panel in new[] { "pnlTop1", "panelTop", "panelTopMin", "panelTopTest" })
+                clipped.AddRange(F(panel).Controls.Cast<Control>().Where(c => !Inside(c)).Select(c => c.Name));
+            clipped.AddRange(new[] { "gridControlChild", "gridControlHaveMini", "gridControlNoneMini" }.Where(n => !Inside(F(n)) || F(n).Height < 60));
+            main.Dispose();
+        });
+        server.Stop();
+        Assert.Empty(clipped);
+    }
 }
