@@ -89,7 +89,7 @@ public class BrokerTests
         Wait(() => jm.거래대금 > 0);
         Bar after = MarketData.Daily("035420").Last();
         Assert.InRange(jm.거래량, (double)before.Volume, after.Volume);
-        Assert.InRange(jm.거래대금, before.Value, after.Value);
+        Assert.InRange(jm.거래대금, Math.Round(before.Value / 1e6), Math.Round(after.Value / 1e6));   // 백만원
     }
 
     [Fact]
