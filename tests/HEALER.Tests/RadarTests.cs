@@ -44,7 +44,8 @@ public class RadarTests : IDisposable
 
     readonly TextWriter _out = Console.Out;
     LsFixture _ls;
-    public void Dispose() { Console.SetOut(_out); if (_ls != null) _ls.Ui(() => _host.Dispose()); else _host?.Dispose(); _standIn.Stop(); _ls?.Dispose(); }
+    // LS 세션의 UI 스레드는 여기서 끝낸다(늦게 닿은 ExitThread 가 다음 시험의 창을 닫지 않게)
+    public void Dispose() { Console.SetOut(_out); if (_ls != null) _ls.Ui(() => { _host.Dispose(); Application.ExitThread(); }); else _host?.Dispose(); _standIn.Stop(); }
 
     // 랠리 80→110 뒤 110 근처 고점 반복, 어제는 골짜기(≈91), 오늘 112 종가로 돌파 (PatternTests 의 수평돌파 꼴)
     static List<(DateTime t, double o, double h, double l, double c)> Bars(Func<int, DateTime> at)
