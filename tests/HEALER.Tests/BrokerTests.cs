@@ -104,13 +104,13 @@ public class BrokerTests
     [Fact]
     public void Index_snapshot_then_IJ_realtime()
     {
-        string kospi = null;
-        ClassEbest.EbestJisuUpdated += (a, b, c, d) => kospi = a;
+        var seen = new List<string>();   // 받은 코스피 값과 그때의 일봉 마지막 종가 (장중이면 재생 틱도 섞인다)
+        ClassEbest.EbestJisuUpdated += (a, b, c, d) => { lock (seen) seen.Add(a + " " + GlobalChart.KospiClose.Last()); };
         Wait(() => GlobalChart.KospiClose != null && ClassEbest.client != null);
         ClassEbest.ReplayJisu();
-        Wait(() => kospi != null && kospi != "0.00");
-        // IJ_ 체결 하나 — 재생 틱이 곧 덮으므로 받을 때까지 낸다
-        Wait(() => { LsServer.Trade("001", 1234.56); Thread.Sleep(200); return kospi == "1,234.56" && GlobalChart.KospiClose.Last() == 1234.56; });
+        Wait(() => { lock (seen) return seen.Any(v => !v.StartsWith("0.00 ")); });
+        // IJ_ 체결 하나 — 장중이면 재생 틱과 엇갈리므로 받을 때까지 낸다
+        Wait(() => { LsServer.Trade("001", 1234.56); Thread.Sleep(200); lock (seen) return seen.Contains("1,234.56 1234.56"); });
     }
 
     [Fact]
