@@ -5,6 +5,13 @@ set -euo pipefail
 cd "$(dirname "$0")"
 root=$PWD
 
+# HEALER 는 관리자 권한이 필요하다(아니면 Main 이 runas 로 끝없이 다시 시작한다) — Mono 에서는 root
+if [ "$(id -u)" -ne 0 ]; then
+    if command -v sudo >/dev/null && sudo -v; then exec sudo "$root/start.sh" "$@"; fi
+    echo "HEALER 는 관리자(root) 권한이 필요합니다: root 로, 또는 sudo 를 쓸 수 있는 사용자로 ./start.sh 를 실행하세요." >&2
+    exit 1
+fi
+
 dotnet build src/HEALER.csproj -nologo -v q
 dotnet build stubs/StandInServer/StandInServer.csproj -nologo -v q
 

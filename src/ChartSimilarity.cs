@@ -350,7 +350,8 @@ namespace HEALER
         private static List<CandleData> PrepWindow(List<CandleData> src)
         {
             var list = new List<CandleData>(src);
-            while (list.Count >= 2 && list[list.Count - 1].Date.Date == list[list.Count - 2].Date.Date) list.RemoveAt(list.Count - 2);
+            // 겹친 마지막 날은 여러 날에 걸친 봉에서만 정리 — 하루치 분봉 정답지는 그대로 둔다
+            while (list.Count >= 2 && list[0].Date.Date != list[list.Count - 1].Date.Date && list[list.Count - 1].Date.Date == list[list.Count - 2].Date.Date) list.RemoveAt(list.Count - 2);
             if (list.Count >= 2)
             {
                 CandleData last = list[list.Count - 1], prev = list[list.Count - 2];

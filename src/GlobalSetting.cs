@@ -23,7 +23,7 @@ namespace HEALER
 
         static readonly object _fileLock = new object();
 
-        // ── 접속 주소 (기본값 = 실제 서비스) ──
+        // ── 접속 주소 (기본값: HEALER 서버 = 이 컴퓨터 127.0.0.1:39190, 텔레그램·DeepSeek = 실제 서비스) ──
         public static string ServerHost { get; set; } = "127.0.0.1";
         public static int ServerPort { get; set; } = 39190;
         public static string TelegramApiBase { get; set; } = "https://api.telegram.org";
@@ -61,7 +61,7 @@ namespace HEALER
         public static double MinGuraedaegumLimitEok { get; set; } = 100;
         public static bool MinExtractAuto { get; set; }
         public static int MinExtractAutoMinutes { get; set; } = 5;
-        public static HashSet<string> MinDispLabels { get; set; }    // null = 전체 표시
+        public static HashSet<string> MinDispLabels { get; set; } = new HashSet<string>(FrmMinDispSetting.라벨전체);    // 키 없음 = 전체 라벨
         public static bool LlmReviewChecked { get; set; }
         public static int LlmReviewTimeoutSec { get; set; } = 180;
         public static bool RadarColResistance { get; set; } = true;

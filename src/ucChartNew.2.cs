@@ -369,6 +369,10 @@ namespace HEALER
             if (string.IsNullOrEmpty(currentJmCode) || curJm == null) return;
             _pendingChartCode = currentJmCode;
             _chartExpectJoogi = joogiInt;
+            // 같은 TR은 1초에 한 번 — 막히면 재시도 타이머가 그때의 종목·주기로 마지막 요청을 보낸다
+            _chartRetryNext = isNext;
+            if (!ClassEbest.CheckRequestTime(joogiInt == 1 ? 8412 : 8410)) { _chartRetryTimer.Enabled = true; return; }
+            _chartRetryTimer.Stop();
             // 레이더의 일자 선택으로 온 경우 그 날짜까지 닿도록 더 많이 받는다
             string cnt = _pendingFmDate.HasValue && _pendingFmCode == currentJmCode ? FM_DAILY_CNT : DEFAULT_DAILY_CNT;
             if (joogiInt == 1)

@@ -176,8 +176,8 @@ namespace HEALER
             {
                 // Each row is space-separated with thousands separators inside the numbers, so
                 // consumers must split on spaces, not commas. A zero value prints as "0", so the
-                // column count never changes; minute bars carry the time in the date field.
-                value.Append(FullTime[i].ToString(joogiInt == 1 ? "yyyyMMddHHmm" : "yyyyMMdd"));
+                // column count never changes; every period writes the 8-digit date its readers parse.
+                value.Append(FullTime[i].ToString("yyyyMMdd"));
                 value.Append(" ");
                 value.Append(FullOpen[i].ToString("#,0"));
                 value.Append(" ");
@@ -348,6 +348,7 @@ namespace HEALER
                 _realChartTimer?.Dispose();
                 _tokenTimer?.Stop();
                 _tokenTimer?.Dispose();
+                _chartRetryTimer?.Dispose();
 
                 // 오버레이 참조 해제
                 _infoOverlay?.Dispose();

@@ -60,6 +60,8 @@ namespace HEALER
         {
             this.fmain.TopMost = chkTopFrm.Checked;
         }
+        // 클립보드에 올린 그림 — Mono 의 X11 클립보드는 다른 프로그램이 읽을 때 꺼내므로 다음 복사까지 살려 둔다
+        private Bitmap _clipBmp;
         private void btnScreenShot_MouseDown(object sender, MouseEventArgs e)
         {
             // A right click copies to the clipboard and returns. A left click opens the save
@@ -67,19 +69,19 @@ namespace HEALER
             if (e.Button == MouseButtons.Right)
             {
                 // 고화질(2배)로 클립보드 복사. 실패 시 1배 폴백.
+                Bitmap prev = _clipBmp;
                 try
                 {
                     // The 2x bitmap is four times the pixel area. If rendering or the clipboard
                     // throws, the retry at 1x is not guarded and can still throw.
-                    using (Bitmap bmp = RenderChartBitmap(2))
-                        Clipboard.SetImage(bmp);
+                    Clipboard.SetImage(_clipBmp = RenderChartBitmap(2));
                 }
                 catch (Exception _ex)
                 {
                     MyLog.AddLogMM("[스크린샷] 고화질 클립보드 복사 실패 — 1배로 폴백: " + _ex.Message);
-                    using (Bitmap bmp = RenderChartBitmap(1))
-                        Clipboard.SetImage(bmp);
+                    Clipboard.SetImage(_clipBmp = RenderChartBitmap(1));
                 }
+                prev?.Dispose();
                 // This assumes the toast manager holds at least two notifications. Index 1 is the
                 // copy-done message.
                 toastNotificationsManager1.ShowNotification(toastNotificationsManager1.Notifications[1]);

@@ -87,6 +87,10 @@ namespace HEALER
             _tokenTimer.Tick += TokenTimer_Tick;
             _tokenTimer.Start();
 
+            // 차트 요청 재시도 (RequestChart 가 막힐 때만 켜진다)
+            _chartRetryTimer = new System.Windows.Forms.Timer() { Interval = 250 };
+            _chartRetryTimer.Tick += (s, ev) => { _chartRetryTimer.Stop(); RequestChart(_chartRetryNext); };
+
             ucJmInfor jmInfor = new ucJmInfor();
             pnlTop2.Controls.Add(jmInfor);
             jmInfor.Dock = DockStyle.Fill;
@@ -217,6 +221,7 @@ namespace HEALER
         private bool _dateAutoRolling = false;
 
         private System.Windows.Forms.Timer _chartRetryTimer;
+        private bool _chartRetryNext;
         private string _pendingChartCode;
         private bool sjCheck;
 

@@ -272,4 +272,17 @@ public class CoreTests
         Assert.Equal(400, Get("/review", "{}").Item1);
         SnapshotServer.ReviewSink = null;
     }
+
+    // 설정에 MinDispLabels 키가 없는 첫 실행(새 AppDomain = 처음 정적 상태): 분봉 표시 라벨은 전체
+    [Fact]
+    public void MinDispLabels_WithNoSavedKey_AreEveryLabel()
+    {
+        var d = AppDomain.CreateDomain("first-start", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            d.DoCallBack(() => AppDomain.CurrentDomain.SetData("labels", string.Join(",", GlobalSetting.MinDispLabels)));
+            Assert.Equal(FrmMinDispSetting.라벨전체, ((string)d.GetData("labels")).Split(','));
+        }
+        finally { AppDomain.Unload(d); }
+    }
 }
