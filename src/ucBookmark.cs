@@ -1126,7 +1126,7 @@ namespace HEALER
             this.lblAccMini.Appearance.Font = new System.Drawing.Font("굴림", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.lblAccMini.Appearance.Options.UseFont = true;
             this.lblAccMini.Padding = new System.Windows.Forms.Padding(4, 3, 0, 2);
-            this.lblAccMini.Size = new System.Drawing.Size(346, 18);
+            this.lblAccMini.Size = new System.Drawing.Size(346, 20);
             this.lblAccMini.TabIndex = 1;
             this.lblAccMini.Text = "계좌 미선택";
             // 
