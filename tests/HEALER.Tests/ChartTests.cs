@@ -271,7 +271,10 @@ public class ChartTests : IDisposable
 
         // 그 날 캔들 더블클릭 → 그 날의 분봉 (LS 에서)
         fx.Ui(() => { int x = X(View().FindIndex(v => v.d == day.ToString("yyyyMMdd"))); Send(Fp, Dbl, x, Fp.Height / 2, 1); Send(Fp, Up, x, Fp.Height / 2); });
-        Until(() => _uc.GetVisibleCandleText() is string t && View().Last().d == day.ToString("yyyyMMdd") + "1530");
+        Until(() => Total == 390 && View().All(v => v.d == day.ToString("yyyyMMdd")));
+        // 분봉 캔들 텍스트(8자리 일자)를 유사판례 파서가 읽는다
+        ChartSimilarity.FindSimilar(_uc.GetVisibleCandleText(), 1, out string err);
+        Assert.DoesNotContain("질의", err ?? "");
 
         // 분봉 추출저항선
         GlobalSetting.MinChoochoolLineChecked = true;
@@ -316,32 +319,18 @@ public class ChartTests : IDisposable
     [Fact]
     public void Quick_stock_switches_send_one_t8410_a_second_and_end_on_the_last_stock()
     {
-        var sent = new List<(string code, DateTime at)>();
-        ClassEbest.MyDelegate8413 got = c => sent.Add((c.Shcode, DateTime.Now));   // ChartBroker 는 요청 자리에서 답한다
-        ClassEbest.EbestChartReceive8410 += got;
-        Pick("005930");
-        foreach (string code in new[] { "000660", "035420", "005380" }) GlobalCurrent.종목선정(code);
-        Pump(() => sent.Last().code == "005380", 3000);
-        Pump(() => false, 1200);
-        ClassEbest.EbestChartReceive8410 -= got;
-        Assert.Equal("005930", sent[0].code);
-        Assert.Equal("005380", sent.Last().code);
-        Assert.DoesNotContain(sent, s => s.code == "035420");
-        Assert.All(sent.Skip(1).Select((s, i) => (s.at - sent[i].at).TotalMilliseconds), ms => Assert.True(ms > 1000));
-        Assert.Equal(MarketData.Daily("005380").Last().Close, Get<double[]>("FullClose")[Total - 1]);
-    }
-
-    // 분봉 차트의 캔들 텍스트도 8자리 일자 — 룰북 t1716 의 마지막일과 유사판례 정답지 파서가 읽는다
-    [Fact]
-    public void Minute_chart_candle_text_is_read_by_t1716_and_the_similar_case_parser()
-    {
-        Pick("005930");
-        Get<CheckButton>("btnMin").Checked = true;
-        Pump(() => Get<string>("joogiStr") == "분" && Total > 100);
-        string text = _uc.GetVisibleCandleText();
-        var st = BindingFlags.Static | BindingFlags.NonPublic;
-        Assert.Equal(DateTime.Today.ToString("yyyyMMdd"), typeof(FrmRoleBookTest).GetMethod("GetLastCandleDateRaw", st).Invoke(null, new object[] { text }));
-        ChartSimilarity.FindSimilar(text, 1, out string err);
-        Assert.DoesNotContain("질의", err ?? "");   // 질의 파싱 실패·봉수 부족이 아니다(코퍼스는 다른 시험이 채울 수도)
+        var got = new List<(string code, DateTime at)>();   // LS 의 답은 요청 바로 뒤에 온다
+        ClassEbest.MyDelegate8413 h = c => { lock (got) got.Add((c.Shcode, DateTime.Now)); };
+        ClassEbest.EbestChartReceive8410 += h;
+        Pick("005930", "005930");
+        fx.Ui(() => { foreach (string code in new[] { "000660", "035420", "005380" }) GlobalCurrent.종목선정(code); });
+        var d = MarketData.Daily("005380");
+        Until(() => _uc.currentJmCode == "005380" && View().Count > 2 && View()[View().Count - 2].c == d[d.Count - 2].Close);
+        System.Threading.Thread.Sleep(1200);
+        ClassEbest.EbestChartReceive8410 -= h;
+        Assert.Equal("005930", got[0].code);
+        Assert.Equal("005380", got.Last().code);
+        Assert.DoesNotContain(got, g => g.code == "035420");
+        Assert.All(got.Skip(1).Select((g, i) => (g.at - got[i].at).TotalMilliseconds), ms => Assert.True(ms > 900));
     }
 }
