@@ -166,11 +166,21 @@ public class ChartTests : IDisposable
     }
 
     [Fact]
-    public void Tokens_index_ticker_and_index_chart()
+    public void Realtime_candle_tokens_index_ticker_and_index_chart()
     {
         Pick("035420", "035420");
         Pick("005930", "005930");
         Assert.Equal(new[] { "005930", "035420" }, C<FlowLayoutPanel>("flowLayoutPanel1").Controls.Cast<Control>().Select(c => c.Name));
+
+        // LS 체결(S3_) → 마지막 봉: 이번 주 봉(요일·장 시간과 무관)의 고가가 체결가까지 넓어진다
+        int daily = Total;
+        fx.Ui(() => C<CheckButton>("btnWeek").Checked = true);
+        Until(() => Total < daily / 4);
+        double High() => double.Parse(_uc.GetVisibleCandleText().Trim().Split('\n').Last().Trim().Split(' ')[2]);
+        double hi = High() + 1000;
+        Until(() => { LsServer.Trade("005930", hi); return High() >= hi; });
+        fx.Ui(() => C<CheckButton>("btnDay").Checked = true);
+        Until(() => Total == daily);
 
         // LS 지수 체결(IJ_) → 시세판
         Until(() => { LsServer.Trade("001", 1234.56); return C<Control>("lblJisu").Text.Contains("1,234.56"); });
