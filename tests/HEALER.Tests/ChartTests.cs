@@ -54,8 +54,8 @@ public class ChartTests : IDisposable
     DevExpress.XtraEditors.HScrollBar Sb => C<DevExpress.XtraEditors.HScrollBar>("hScrollBar1");
     int Total => Sb.Maximum + 1;
     bool Candles(string plot = "formsPlotPrice") => C<ScottPlot.WinForms.FormsPlot>(plot).Plot.GetPlottables().OfType<CandlestickPlot>().Any();
-    // 보이는 캔들의 (일자, 종가) — 내보내기 형식 "일자 시가 고가 저가 종가 거래량 거래대금"
-    List<(string d, double c)> View() => _uc.GetVisibleCandleText().Trim().Split('\n').Skip(2).Select(l => l.Trim().Split(' ')).Select(a => (a[0], double.Parse(a[4]))).ToList();
+    // 보이는 캔들의 (일자, 고가, 종가) — 내보내기 형식 "일자 시가 고가 저가 종가 거래량 거래대금"
+    List<(string d, double h, double c)> View() => _uc.GetVisibleCandleText().Trim().Split('\n').Skip(2).Select(l => l.Trim().Split(' ')).Select(a => (a[0], double.Parse(a[2]), double.Parse(a[4]))).ToList();
     int X(int viewIdx) => (int)Fp.Plot.GetPixel(new ScottPlot.Coordinates(viewIdx, 0)).X;
     // 모달 상자(Mono MessageBoxForm·저장 대화상자)가 뜨면 answer 로 답하며 act 를 돌린다
     static void WhileModal(Action<Form> answer, Action act)
@@ -176,9 +176,8 @@ public class ChartTests : IDisposable
         int daily = Total;
         fx.Ui(() => C<CheckButton>("btnWeek").Checked = true);
         Until(() => Total < daily / 4);
-        double High() => double.Parse(_uc.GetVisibleCandleText().Trim().Split('\n').Last().Trim().Split(' ')[2]);
-        double hi = High() + 1000;
-        Until(() => { LsServer.Trade("005930", hi); return High() >= hi; });
+        double hi = View().Last().h + 1000;
+        Until(() => { LsServer.Trade("005930", hi); return View().Last().h >= hi; });
         fx.Ui(() => C<CheckButton>("btnDay").Checked = true);
         Until(() => Total == daily);
 
