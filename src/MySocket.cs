@@ -35,12 +35,14 @@ namespace HEALER
         private static int _useridint, _groupid;
         private static Dictionary<int, List<string>> _themaCodes = new Dictionary<int, List<string>>();   // 테마 id → 소속 종목
         private static readonly DataTable _lineTable = CreateLineTable();
+        private static SynchronizationContext _ui;   // Start 한 (UI) 스레드 — 화면 그리드가 묶인 라인 테이블은 그 스레드에서 바꾼다
 
         private const string DateFmt = "yyyy-MM-dd HH:mm:ss";
 
         /// <summary>서버 접속 → 사용자 번호/그룹 → 테마, 사유 리포트, 북마크, 상장주식수 → 초기로딩완료 → ServerDataLoaded.</summary>
         public static bool Start()
         {
+            _ui = SynchronizationContext.Current;
             try
             {
                 Server.Connect(GlobalSetting.ServerHost, GlobalSetting.ServerPort);
@@ -150,17 +152,21 @@ namespace HEALER
         /// <summary>차트가 함께 쓰는 라인 테이블(GetLineGroupShcode 가 채운다).</summary>
         public static DataTable GetLineTable() => _lineTable;
 
-        /// <summary>그룹·종목의 라인을 서버에서 받아 공유 라인 테이블을 그것으로 바꾼다.</summary>
+        /// <summary>그룹·종목의 라인을 서버에서 받아 공유 라인 테이블을 그것으로 바꾼다(백그라운드에서 불러도 바꾸기는 UI 스레드에서).</summary>
         public static DataTable GetLineGroupShcode(int groupId, string shcode)
         {
             if (!(Data(Server.SendRequest("GET_LINES", Args("groupid", groupId, "shcode", shcode)), "GET_LINES") is object[] rows)) return _lineTable;
-            lock (_lineTable)
+            SendOrPostCallback fill = _ =>
             {
-                _lineTable.Clear();
-                foreach (Dictionary<string, object> r in rows)
-                    _lineTable.Rows.Add(ToInt(r["groupid"]), (string)r["shcode"], ToInt(r["value"]), (string)r["joogi"]);
-                _lineTable.AcceptChanges();
-            }
+                lock (_lineTable)
+                {
+                    _lineTable.Clear();
+                    foreach (Dictionary<string, object> r in rows)
+                        _lineTable.Rows.Add(ToInt(r["groupid"]), (string)r["shcode"], ToInt(r["value"]), (string)r["joogi"]);
+                    _lineTable.AcceptChanges();
+                }
+            };
+            if (_ui != null) _ui.Send(fill, null); else fill(null);
             return _lineTable;
         }
 

@@ -6,7 +6,7 @@ cd "$(dirname "$0")/.."
 dotnet build tests/HEALER.Tests -nologo -v q || exit 1
 pass=0; fail=0
 for c in $(grep -hoE "^ *public (sealed )?class [A-Za-z]+Tests\b" tests/HEALER.Tests/*.cs | awk '{print $NF}' | sort -u); do
-    out=$(dotnet test tests/HEALER.Tests --no-build --filter "FullyQualifiedName~$c." 2>&1)
+    out=$(timeout 900 dotnet test tests/HEALER.Tests --no-build --filter "FullyQualifiedName~$c." 2>&1)   # 멈춘 클래스는 실패로
     echo "$out" | grep -vE "^(Test run for|A total of|VSTest version|Starting test execution)" | sed '/^\s*$/d'
     p=$(echo "$out" | grep -oE "Passed: +[0-9]+" | grep -oE "[0-9]+" | tail -1)
     f=$(echo "$out" | grep -oE "Failed: +[0-9]+" | grep -oE "[0-9]+" | tail -1)

@@ -28,7 +28,9 @@ public class LsFixture : IDisposable
         {
             SynchronizationContext.SetSynchronizationContext(_ui = new WindowsFormsSynchronizationContext());
             ready.Set();
-            Application.Run();
+            // UI 스레드의 예외(그리기·타이머)는 테스트 호스트에서 이 스레드를 조용히 끝내 Ui() 가 영원히 기다린다 — 모아 두고 시험을 떨어뜨린다
+            Application.ThreadException += (s, e) => { lock (Errors) Errors.Add(e.Exception); };
+            while (true) try { Application.Run(); return; } catch (Exception e) { lock (Errors) Errors.Add(e); }
         }) { IsBackground = true }.Start();
         ready.Wait();
 
@@ -41,7 +43,8 @@ public class LsFixture : IDisposable
         Ui(() => { ClassEbest.InitT22200Cash(); ClassEbest.InitT0424Have(); ClassEbest.InitT0425None(); });
     }
 
-    public void Ui(Action a) => _ui.Send(_ => a(), null);
+    public readonly List<Exception> Errors = new List<Exception>();
+    public void Ui(Action a) { _ui.Send(_ => a(), null); lock (Errors) Assert.True(Errors.Count == 0, "UI 스레드 예외: " + string.Join("\n", Errors)); }
 
     public static void Wait(Func<bool> cond, int ms = 15000)
     {

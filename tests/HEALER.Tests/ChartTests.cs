@@ -309,9 +309,12 @@ public class ChartTests : IDisposable
         Assert.DoesNotContain(MySocket.ServerBookmarkChildren, c => c.shcode == "005930");
         Assert.False(HasLabel());
 
-        // 다른 클라이언트가 사선을 넣으면 서버 알림으로 다시 읽어 그린다
-        int n = 0;
-        fx.Ui(() => n = Fp.Plot.GetPlottables().Count());
+        // 다른 클라이언트가 사선을 넣으면 서버 알림으로 다시 읽어 그린다 — 라인 그리드가 묶인 라인표는 UI 스레드에서만 바뀐다
+        int n = 0, ui = 0;
+        fx.Ui(() => { n = Fp.Plot.GetPlottables().Count(); ui = System.Threading.Thread.CurrentThread.ManagedThreadId; });
+        var cleared = new List<int>();
+        System.Data.DataTableClearEventHandler h = (s, e) => { lock (cleared) cleared.Add(System.Threading.Thread.CurrentThread.ManagedThreadId); };
+        MySocket.GetLineTable().TableCleared += h;
         var v = View();
         var args = new Dictionary<string, object> { ["GroupId"] = MySocket.GetUserGroupid(), ["Shcode"] = "005930", ["Joogi"] = "일",
             ["Date1"] = DateTime.ParseExact(v[v.Count - 20].d, "yyyyMMdd", null).ToString("yyyy-MM-dd HH:mm:ss"), ["Price1"] = 70000,
@@ -322,6 +325,9 @@ public class ChartTests : IDisposable
             w.Write(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new { id = 1, cmd = "INSERT_DIAGONAL", args }) + "\n");
             Until(() => Fp.Plot.GetPlottables().Count() > n);
         }
+        MySocket.GetLineTable().TableCleared -= h;
+        Assert.NotEmpty(cleared);
+        Assert.All(cleared, id => Assert.Equal(ui, id));
     }
 
     // 종목을 빨리 바꿔도 t8410 은 1초에 한 번(CheckRequestTime) — 막힌 요청은 재시도 타이머가 마지막 종목으로 보낸다
