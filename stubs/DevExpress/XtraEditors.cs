@@ -332,7 +332,7 @@ namespace DevExpress.XtraEditors
             base.OnDockChanged(e);
             Padding = new Padding(Dock == DockStyle.Right ? Edge : 0, Dock == DockStyle.Bottom ? Edge : 0, Dock == DockStyle.Left ? Edge : 0, Dock == DockStyle.Top ? Edge : 0);
         }
-        protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); grab = FromEdge(e.Location) <= Edge ? FromEdge(e.Location) : -1; Capture = grab >= 0; }
+        protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); int d = FromEdge(e.Location); grab = d <= Edge ? d : -1; Capture = grab >= 0; }
         protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); grab = -1; Capture = false; }
         protected override void OnMouseMove(MouseEventArgs e)
         {
