@@ -197,9 +197,9 @@ namespace HEALER
                 this.pnlTop1.Height = y + 28;
             };
 
-            // ── pnlTop2: 종목 정보 줄(ucJmInfor, 생성자에서 추가) ──
+            // ── pnlTop2: 종목 정보 두 줄(ucJmInfor, 생성자에서 추가) ──
             this.pnlTop2.Dock = DockStyle.Top;
-            this.pnlTop2.Height = 24;
+            this.pnlTop2.Height = 40;
             this.pnlTop2.Name = "pnlTop2";
 
             // ── pnlTop3: 지수 라벨 + 최근 종목 토큰 ──

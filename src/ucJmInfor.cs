@@ -5,7 +5,7 @@ using DevExpress.XtraEditors;
 
 namespace HEALER
 {
-    /// <summary>차트 상단(pnlTop2)의 현재 종목 정보 줄 — 현재가·등락률·거래량·거래대금·시총·상/하한가·증거금율.
+    /// <summary>차트 상단(pnlTop2)의 현재 종목 정보 두 줄 — 현재가·등락률 / 거래량·거래대금·시총·상/하한가·증거금율.
     /// GlobalCurrent.CurrentJmcodeChanged 로 종목을 받고, 1초마다 같은 JM 의 값을 다시 읽는다.</summary>
     public class ucJmInfor : XtraUserControl
     {
@@ -21,7 +21,7 @@ namespace HEALER
             lblInfo.Appearance.Options.UseFont = true;
             lblInfo.Appearance.TextOptions.VAlignment = DevExpress.Utils.VertAlignment.Center;
             Controls.Add(lblInfo);
-            Height = 22;
+            Height = 38;
             GlobalCurrent.CurrentJmcodeChanged += OnCurrentJmcodeChanged;
             tiRefresh.Tick += (s, e) => ShowInfo();
             tiRefresh.Start();
@@ -46,7 +46,7 @@ namespace HEALER
             if (jm == null) return;
             double rate = jm.등락률;
             string color = rate > 0 ? "#FF5050" : rate < 0 ? "#5AA0FF" : "#FFFFFF";
-            string text = string.Format("<b>{0}</b> {1}{2}  <color={3}>{4:#,0} {5:+0.00;-0.00;0.00}%</color>  거래량 {6:#,0}  대금 {7:#,0}  시총 {8:#,0}억  상 {9:#,0} 하 {10:#,0}  증거금 {11}%",
+            string text = string.Format("<b>{0}</b> {1}{2}  <color={3}>{4:#,0} {5:+0.00;-0.00;0.00}%</color><br>거래량 {6:#,0}  대금 {7:#,0}  시총 {8:#,0}억  상 {9:#,0} 하 {10:#,0}  증거금 {11}%",
                 jm.종목명, jm.종목코드, jm.isNxt ? " NXT" : "", color, jm.현재가, rate, jm.거래량,
                 jm.거래대금, jm.시가총액 / 100000000.0, jm.상한가, jm.하한가, jm.위탁증거금율);
             if (text == _lastText) return;

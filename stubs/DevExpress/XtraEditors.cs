@@ -246,7 +246,7 @@ namespace DevExpress.XtraEditors
     }
 
     /// <summary>
-    /// Label. AllowHtmlString 이면 &lt;color=red&gt;…&lt;/color&gt;(이름 또는 #RRGGBB, 또는 R,G,B) 와 &lt;b&gt;…&lt;/b&gt; 만 해석해 그림.
+    /// Label. AllowHtmlString 이면 &lt;color=red&gt;…&lt;/color&gt;(이름 또는 #RRGGBB, 또는 R,G,B), &lt;b&gt;…&lt;/b&gt;, 줄바꿈 &lt;br&gt; 만 해석해 그림.
     /// AutoSizeMode 가 None 이 아니면 글자에 맞춰 크기를 정함.
     /// </summary>
     public partial class LabelControl : Label, ISupportInitialize
@@ -270,12 +270,13 @@ namespace DevExpress.XtraEditors
             if (!html) { base.OnPaint(e); return; }
             int x = Padding.Left, y = Padding.Top;
             Color cur = ForeColor; bool bold = false;
-            foreach (Match m in Regex.Matches(Text ?? "", @"<(/?)(color|b)(?:=([^>]*))?>|[^<]+|<"))
+            foreach (Match m in Regex.Matches(Text ?? "", @"<(/?)(color|br|b)(?:=([^>]*))?>|[^<]+|<"))
             {
                 if (m.Groups[2].Success)
                 {
                     bool close = m.Groups[1].Value == "/";
-                    if (m.Groups[2].Value == "b") bold = !close;
+                    if (m.Groups[2].Value == "br") { x = Padding.Left; y += Font.Height; }
+                    else if (m.Groups[2].Value == "b") bold = !close;
                     else cur = close ? ForeColor : ParseColor(m.Groups[3].Value);
                     continue;
                 }
@@ -283,7 +284,7 @@ namespace DevExpress.XtraEditors
                 {
                     var flags = TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix;
                     TextRenderer.DrawText(e.Graphics, m.Value, f, new Point(x, y), cur, flags);
-                    x += TextRenderer.MeasureText(e.Graphics, m.Value, f, Size.Empty, flags).Width;
+                    x += TextRenderer.MeasureText(e.Graphics, m.Value + "|", f, Size.Empty, flags).Width - TextRenderer.MeasureText(e.Graphics, "|", f, Size.Empty, flags).Width;   // 끝 공백도 폭에 넣는다
                 }
             }
         }

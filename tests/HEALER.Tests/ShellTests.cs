@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Timer = System.Windows.Forms.Timer;
@@ -141,6 +142,7 @@ public class ShellTests
         GlobalSetting.ServerHost = "127.0.0.1"; GlobalSetting.ServerPort = server.Healer.Port;
         GlobalValue.LoginId = "devaccount";
         var clipped = new List<string>();
+        LsFixture.Wait(() => GlobalValue.jmDic["005930"].거래대금 > 0);   // 로그인 뒤 t8407 이 정보 줄의 거래량·대금을 채운다
         fx.Ui(() =>
         {
             var main = new FrmMain();
@@ -152,6 +154,10 @@ public class ShellTests
             foreach (string panel in new[] { "pnlTop1", "panelTop", "panelTopMin", "panelTopTest" })
                 clipped.AddRange(F(panel).Controls.Cast<Control>().Where(c => !Inside(c)).Select(c => c.Name));
             clipped.AddRange(new[] { "gridControlChild", "gridControlHaveMini", "gridControlNoneMini" }.Where(n => !Inside(F(n)) || F(n).Height < 60));
+            GlobalCurrent.종목선정("005930");                  // 차트 위 종목 정보 줄: 줄마다 제 폭 안에
+            var info = F("pnlTop2").Controls.OfType<ucJmInfor>().Single().Controls[0];
+            Assert.Contains("증거금 ", info.Text);
+            clipped.AddRange(Regex.Split(info.Text, "<br>").Where(l => TextRenderer.MeasureText(Regex.Replace(l, "<[^>]*>", ""), info.Font).Width > info.Width));
             main.Dispose();
         });
         server.Stop();

@@ -194,13 +194,13 @@ namespace XingApiLib.StandIn
             return bars;
         }
 
-        // 하루 분봉 390개: 시가 → 30분 안에 고가(오르는 날) → 저가 → 종가, 잔물결
+        // 하루 분봉 390개: 시가 → 30분 안에 고가(오르는 날) → 되돌림 → 300분에 저가 → 종가, 잔물결. 고가·저가는 그날 일봉 그대로 찍는다
         static List<Bar> MakeMinutes(Bar day, int seed, bool stock)
         {
             var rnd = new Random(seed);
             bool up = day.Close >= day.Open;
-            var pts = up ? new[] { (0, day.Open), (30, day.High), (200, day.Low + (day.High - day.Low) * 0.4), (390, day.Close) }
-                         : new[] { (0, day.Open), (30, day.Low), (200, day.High - (day.High - day.Low) * 0.4), (390, day.Close) };
+            var pts = up ? new[] { (0, day.Open), (30, day.High), (200, day.Low + (day.High - day.Low) * 0.4), (300, day.Low), (390, day.Close) }
+                         : new[] { (0, day.Open), (30, day.Low), (200, day.High - (day.High - day.Low) * 0.4), (300, day.High), (390, day.Close) };
             var list = new List<Bar>();
             double prev = day.Open;
             long volLeft = day.Volume;
