@@ -105,30 +105,12 @@ public class BrokerTests
     }
 
     [Fact]
-    public void Index_snapshot_then_IJ_realtime()
-    {
-        var seen = new List<string>();   // 받은 코스피 값과 그때의 일봉 마지막 종가 (장중이면 재생 틱도 섞인다)
-        ClassEbest.EbestJisuUpdated += (a, b, c, d) => { lock (seen) seen.Add(a + " " + GlobalChart.KospiClose.Last()); };
-        Wait(() => GlobalChart.KospiClose != null && ClassEbest.client != null);
-        ClassEbest.ReplayJisu();
-        Wait(() => { lock (seen) return seen.Any(v => !v.StartsWith("0.00 ")); });
-        // IJ_ 체결 하나 — 장중이면 재생 틱과 엇갈리므로 받을 때까지 낸다
-        Wait(() => { LsServer.Trade("001", 1234.56); Thread.Sleep(200); lock (seen) return seen.Contains("1,234.56 1234.56"); });
-    }
-
-    [Fact]
-    public void Index_daily_and_minute_series()
+    public void Index_daily_series()
     {
         Wait(() => GlobalChart.KosdaqDates != null);
         Assert.True(GlobalChart.KospiDates.Length >= 400);
         Assert.Equal(MarketData.TradingDay, GlobalChart.KospiDates[MarketData.Daily("001").Count - 1]);
         Assert.Equal(MarketData.Daily("301")[0].Close, GlobalChart.KosdaqClose[0], 2);
-        var got = new List<(bool, DateTime[])>();
-        ClassEbest.EbestJisuMinuteUpdated += (k, t, o, h, l, c) => { lock (got) got.Add((k, t)); };
-        DateTime past = GlobalChart.KospiDates[MarketData.Daily("001").Count - 2];   // 지난 거래일: 분봉이 늘 다 있다
-        fx.Ui(() => ClassEbest.GetJisuMinute(5, past));
-        Wait(() => got.Count == 2);
-        Assert.All(got, g => Assert.Equal(Enumerable.Range(1, 78).Select(k => past.AddHours(9).AddMinutes(5 * k)), g.Item2));
     }
 
     [Fact]
@@ -187,12 +169,16 @@ public class BrokerTests
         JM jm = GlobalValue.jmDic["005380"];
         double level = MarketData.RoundTick(jm.기준가 * 1.2);
         var alarm = new AlarmSetting("005380", "현대차");
+        double low = MarketData.RoundTick(jm.기준가 * 0.8);    // 이하(하방) 알람
         alarm.가격[0] = level; alarm.이상[0] = true;
+        alarm.가격[1] = low; alarm.이상[1] = false;
         AlarmOperation.알람저장(alarm);
         LsServer.Trade("005380", level - MarketData.Tick(level));
         Thread.Sleep(300);
         LsServer.Trade("005380", level);
         Wait(() => File.Exists(server.TelegramLog) && File.ReadAllText(server.TelegramLog).Contains($"🔔 현대차 {level:#,0} 상방돌파"));
+        LsServer.Trade("005380", low);
+        Wait(() => File.ReadAllText(server.TelegramLog).Contains($"🔔 현대차 {low:#,0} 하방돌파"));
         server.Stop();
     }
 

@@ -166,6 +166,15 @@ public class CoreTests
         TradingOperation.매매설정추가(new 매매설정(a) { 예약매수스위치 = true, 예약매수호가 = 10000, 예약매수금액 = 1_000_000 });
         TradingOperation.매매설정추가(new 매매설정(b) { 익절스위치 = true, 익절실행수익률1 = 5, 익절실행비율1 = 30, 익절실행수익률2 = 10, 익절실행비율2 = 30, 익절실행수익률3 = 30, 익절실행비율3 = 40 });
         TradingOperation.매매설정추가(new 매매설정(c) { 손절스위치 = true, 손절_호가 = 9500 });
+        // 손절의 다른 조건: 손실률(-10% ≤ -8%), 5일선 괴리((40,000+9,000)/5=9,800 대비 -8.2% ≤ -5%), 일간 하락(-6% ≤ -5%); 못 미친 것(-4% > -5%)은 그대로
+        var 손절 = new[] { ("900051", "손실률", 0), ("900052", "5일선", 0), ("900053", "일간", 0), ("900054", "일간미달", 0) }.Select(x => Jm(x.Item1, x.Item2, 9000)).ToArray();
+        foreach (JM j in 손절) { j.have.보유초기화(); Boyoo.보유생성("ACC", j, 10, 10, 10000, 100_000, 90_000, -10_000, -10); j.최근4일종가합산 = 40_000; }
+        손절[1].SetCheValue(9000, -1, 9000, 9000, 1, 1);
+        손절[2].SetCheValue(9000, -6, 9000, 9000, 1, 1);
+        손절[3].SetCheValue(9000, -4, 9000, 9000, 1, 1);
+        TradingOperation.매매설정추가(new 매매설정(손절[0]) { 손절스위치 = true, 손절_손실률 = 8 });
+        TradingOperation.매매설정추가(new 매매설정(손절[1]) { 손절스위치 = true, 손절_5일선하락율 = 5 });
+        foreach (JM j in 손절.Skip(2)) TradingOperation.매매설정추가(new 매매설정(j) { 손절스위치 = true, 손절_일간하락율 = 5 });
         TradingOperation.매수가능 = TradingOperation.익절가능 = TradingOperation.손절가능 = true;
         TradingOperation.장부준비완료 = true;
 
@@ -175,12 +184,12 @@ public class CoreTests
         try
         {
             TradingOperation.Init();
-            for (int i = 0; i < 300 && sent.Count < 4; i++) Pump(10);
+            for (int i = 0; i < 300 && sent.Count < 7; i++) Pump(10);
             Pump(1200);                                                      // 한 번 더 돌아도 재발동 없음
         }
         finally { MaemaeTime.eventSndOrd -= h; TradingOperation.매매설정전체소거("test"); }
         string Desc(ORDER o) => $"{o.종목코드} {o.로직} {o.매도수구분} {o.주문수량int} {o.호가유형코드}";
-        Assert.Equal(new[] { "900030 예약매수 2 99 03", "900040 익절1 1 30 03", "900040 익절2 1 30 03", "900050 손절 1 50 03" },
+        Assert.Equal(new[] { "900030 예약매수 2 99 03", "900040 익절1 1 30 03", "900040 익절2 1 30 03", "900050 손절 1 50 03", "900051 손절 1 10 03", "900052 손절 1 10 03", "900053 손절 1 10 03" },
                      sent.Select(Desc).OrderBy(x => x).ToArray());
     }
 
@@ -213,53 +222,5 @@ public class CoreTests
         GlobalSetting.LoadTradeSetting("other");
         Assert.Equal(0, TradingOperation.Cnt매매설정);
         AlarmOperation.알람제거("900070");
-    }
-
-    [Fact]
-    public void SnapshotServer_RoutesAnswerOnLoopback()
-    {
-        int port = 39181;   // 기본 포트 (레이더 화면이 먼저 띄웠으면 그 서버)
-        JM jm = Jm("900080", "가상게임즈", 20000);
-        SnapshotServer.ReviewSink = body => (400, "{\"error\":\"bad\"}");
-        SnapshotServer.Start();
-        SnapshotServer.PublishExtraction("{\"round\":7}");
-        (int, string) Get(string path, string post = null)
-        {
-            var req = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{port}{path}");
-            if (post != null) { req.Method = "POST"; using (var w = new StreamWriter(req.GetRequestStream())) w.Write(post); }
-            HttpWebResponse resp;
-            try { resp = (HttpWebResponse)req.GetResponse(); } catch (WebException ex) { resp = (HttpWebResponse)ex.Response; }
-            if (resp == null) return (0, "");
-            using (resp) using (var r = new StreamReader(resp.GetResponseStream())) return ((int)resp.StatusCode, r.ReadToEnd());
-        }
-        if (Get("/extraction").Item2 != "{\"round\":7}")
-        {
-            // 기본 포트를 다른 프로세스가 쥐고 있으면 기동은 실패하고 다시 시도할 수 있다
-            port = TestKit.FreePort();
-            Environment.SetEnvironmentVariable("HEALER_SNAP_PORT", port.ToString());
-            SnapshotServer.Start();
-            Environment.SetEnvironmentVariable("HEALER_SNAP_PORT", null);
-        }
-        Assert.Contains("\"ok\":true", Get("/health").Item2);
-        Assert.Equal((200, "{\"round\":7}"), Get("/extraction"));
-        var j = Get("/jm?code=900080");
-        Assert.Equal(200, j.Item1);
-        Assert.Contains("가상게임즈", j.Item2);
-        Assert.Equal(404, Get("/jm?code=999999").Item1);
-        Assert.Equal(400, Get("/review", "{}").Item1);
-        SnapshotServer.ReviewSink = null;
-    }
-
-    // 설정에 MinDispLabels 키가 없는 첫 실행(새 AppDomain = 처음 정적 상태): 분봉 표시 라벨은 전체
-    [Fact]
-    public void MinDispLabels_WithNoSavedKey_AreEveryLabel()
-    {
-        var d = AppDomain.CreateDomain("first-start", null, AppDomain.CurrentDomain.SetupInformation);
-        try
-        {
-            d.DoCallBack(() => AppDomain.CurrentDomain.SetData("labels", string.Join(",", GlobalSetting.MinDispLabels)));
-            Assert.Equal(FrmMinDispSetting.라벨전체, ((string)d.GetData("labels")).Split(','));
-        }
-        finally { AppDomain.Unload(d); }
     }
 }

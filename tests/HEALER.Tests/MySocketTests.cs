@@ -45,11 +45,12 @@ namespace HEALER.Tests
         public void Server_daily_and_minute_bars_are_loaded_into_jmDic()
         {
             var jm = GlobalValue.AddJm("196170", "알테오젠", "2", "0", 160000, 208000, 112000) ?? GlobalValue.jmDic["196170"];
-            int minutes = MarketData.Minute("196170").Count;
             ClassEbest.LoadServerDayAll();
             ClassEbest.LoadServerMinbarAll();
             Assert.Equal(MarketData.Daily("196170").Select(b => b.Close), jm.serverDayList.Select(b => b.종가));
-            Assert.True(jm.Get분봉Snapshot().Count >= minutes);
+            var bars = jm.Get분봉Snapshot();   // 원장은 지난 거래일 분봉도 보낸다: 시각과 무관하게 비지 않는다
+            Assert.NotEmpty(bars);
+            Assert.All(bars, b => Assert.Equal(MarketData.Minute("196170", b.시각.Date).Single(m => m.Date == b.시각).Close, b.종가));
         }
     }
 }

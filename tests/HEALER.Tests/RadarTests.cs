@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using HEALER;
@@ -104,8 +105,9 @@ public class RadarTests : IDisposable
     [Fact]
     public void DailyExtraction_TodayThenYesterday_GridsReportFilesSnapshotAndZeroSignalWarning()
     {
-        Stock("900010", "레이더갑", true);
+        JM jm = Stock("900010", "레이더갑", true);
         Stock("900002", "정지주", false);      // 거래정지 평봉 — 건너뜀
+        Stock("900003", "소형주", true).시가총액 = 5e10;   // 시총 500억 < 제한 1000억 — 건너뜀
         var uc = Radar();
 
         ((Button)C(uc, "btnStart")).PerformClick();
@@ -122,6 +124,9 @@ public class RadarTests : IDisposable
         Until(() => { try { return Http.GetStringAsync(Snap + "/extraction").Result.Contains("\"code\":\"900010\""); } catch { return false; } });
         foreach (var r in new[] { "jm", "bars", "reasons", "finance", "themes", "myungbun" })    // 스냅샷의 다른 경로
             Assert.Contains("\"code\":\"900010\"", Http.GetStringAsync(Snap + "/" + r + "?code=900010").Result);
+        string bars = Http.GetStringAsync(Snap + "/bars?code=900010&days=500").Result;      // 일봉 = 그 종목의 서버 일봉
+        Assert.Equal(jm.serverDayList.Select(b => SnapshotServer.N(b.종가)), Regex.Matches(bars, "\"close\":([0-9.]+)").Cast<Match>().Select(m => m.Groups[1].Value));
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, Http.GetAsync(Snap + "/jm?code=999999").Result.StatusCode);
         Until(() => C(uc, "memoEditMyungbun").Text.Contains("═══ 시장 대세 ═══"));               // 대세 보드(명분 아래)
         Assert.Contains("   1 레이더갑 +", C(uc, "memoEditMyungbun").Text);
 

@@ -152,6 +152,9 @@ public class ScreensTests : IDisposable
             Assert.Equal(n + 1, pv.DataRowCount);
             var g = (SBookmarkParent)pv.GetFocusedRow();        // 새 그룹에 포커스
             Assert.Equal("시험그룹", g.groupName);
+            txt.Text = " 시험그룹 ";                            // 있는 이름은 다시 넣지 않고 그 그룹에 포커스
+            F<SimpleButton>(uc, "btnAddGroup").PerformClick();
+            Assert.Same(g, pv.GetFocusedRow());
 
             GlobalCurrent.북마크추가(g.ID, "005930", "삼성전자");
             GlobalCurrent.북마크추가(g.ID, "000660", "SK하이닉스");
@@ -232,7 +235,7 @@ public class ScreensTests : IDisposable
             f.Controls.OfType<SimpleButton>().Single(b => b.Text == "확인").PerformClick();
             Assert.Equal(DialogResult.OK, f.DialogResult);
         }
-        Assert.Equal(FrmMinDispSetting.라벨전체.Where(l => l != "수평유지"), GlobalSetting.MinDispLabels);
+        Assert.True(GlobalSetting.MinDispLabels.SetEquals(FrmMinDispSetting.라벨전체.Where(l => l != "수평유지")));
         Assert.Contains(File.ReadAllLines(GlobalSetting.SettingFile), l => l.StartsWith("MinDispLabels=수평돌파") && !l.Contains("수평유지"));
         GlobalSetting.SaveMinDispLabels(old);
     }
