@@ -2,14 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using HEALER;
 using Xunit;
 
-// 로직 라이브러리·주문/장부·자동매매·알람·설정·스냅샷 서버 (모두 정적 상태를 쓰므로 한 클래스 = 순차 실행)
+// 로직 라이브러리·주문/장부·자동매매·알람·설정 (모두 정적 상태를 쓰므로 한 클래스 = 순차 실행)
 public class CoreTests
 {
     static List<CandleData> Bars(int n, Func<int, (double o, double h, double l, double c)> f)
@@ -167,7 +166,7 @@ public class CoreTests
         TradingOperation.매매설정추가(new 매매설정(b) { 익절스위치 = true, 익절실행수익률1 = 5, 익절실행비율1 = 30, 익절실행수익률2 = 10, 익절실행비율2 = 30, 익절실행수익률3 = 30, 익절실행비율3 = 40 });
         TradingOperation.매매설정추가(new 매매설정(c) { 손절스위치 = true, 손절_호가 = 9500 });
         // 손절의 다른 조건: 손실률(-10% ≤ -8%), 5일선 괴리((40,000+9,000)/5=9,800 대비 -8.2% ≤ -5%), 일간 하락(-6% ≤ -5%); 못 미친 것(-4% > -5%)은 그대로
-        var 손절 = new[] { ("900051", "손실률", 0), ("900052", "5일선", 0), ("900053", "일간", 0), ("900054", "일간미달", 0) }.Select(x => Jm(x.Item1, x.Item2, 9000)).ToArray();
+        var 손절 = new[] { ("900051", "손실률"), ("900052", "5일선"), ("900053", "일간"), ("900054", "일간미달") }.Select(x => Jm(x.Item1, x.Item2, 9000)).ToArray();
         foreach (JM j in 손절) { j.have.보유초기화(); Boyoo.보유생성("ACC", j, 10, 10, 10000, 100_000, 90_000, -10_000, -10); j.최근4일종가합산 = 40_000; }
         손절[1].SetCheValue(9000, -1, 9000, 9000, 1, 1);
         손절[2].SetCheValue(9000, -6, 9000, 9000, 1, 1);
