@@ -11,6 +11,7 @@ for c in $(grep -hoE "^ *public (sealed )?class [A-Za-z]+Tests\b" tests/HEALER.T
     p=$(echo "$out" | grep -oE "Passed: +[0-9]+" | grep -oE "[0-9]+" | tail -1)
     f=$(echo "$out" | grep -oE "Failed: +[0-9]+" | grep -oE "[0-9]+" | tail -1)
     [ -z "$p" ] && [ -z "$f" ] && f=1
+    echo "$out" | grep -q "Test Run Aborted" && [ "${f:-0}" -eq 0 ] && f=1   # 호스트가 죽은 클래스(남은 시험은 돌지 않았다)도 실패로
     pass=$((pass + ${p:-0})); fail=$((fail + ${f:-0}))
 done
 echo "$pass passed, $fail failed"
