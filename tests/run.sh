@@ -3,6 +3,9 @@
 # statics (jmDic, ClassEbest's LS session, Boyoo's ledger, GlobalSetting), so each part starts fresh.
 set -u
 cd "$(dirname "$0")/.."
+# 시험 호스트에는 UI 스레드가 둘(LS 세션·시험)이다: Mono 의 XIM 은 한 스레드가 창을 만들며(XCreateIC) 필터를 등록할 때
+# 다른 스레드의 XFilterEvent 가 libX11 에서 죽기도 한다(SIGSEGV) — 시험은 입력기를 쓰지 않으니 끈다
+export MONO_WINFORMS_XIM_STYLE=disabled
 dotnet build tests/HEALER.Tests -nologo -v q || exit 1
 pass=0; fail=0
 for c in $(grep -hoE "^ *public (sealed )?class [A-Za-z]+Tests\b" tests/HEALER.Tests/*.cs | awk '{print $NF}' | sort -u); do

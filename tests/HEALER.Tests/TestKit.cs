@@ -25,9 +25,10 @@ static class TestKit
         string dir = Path.Combine(Path.GetTempPath(), "healer-standin-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         foreach (string f in Directory.GetFiles(RepoDir(Path.Combine("stubs", "data", "server")))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-        int http = FreePort();
+        int http = FreePort(), healer;
+        do healer = FreePort(); while (healer == http);   // 놓은 포트를 다시 받을 수 있다
         httpBase = "http://127.0.0.1:" + http;
-        return StandInServer.StandIn.Start(dir, FreePort(), http);
+        return StandInServer.StandIn.Start(dir, healer, http);
     }
 }
 
