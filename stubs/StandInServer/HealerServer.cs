@@ -285,8 +285,12 @@ namespace StandInServer
                     return new JObject(MarketData.Stocks.Select(s => new JProperty(s.Code, new JArray(MarketData.Daily(s.Code).Select(b =>
                         new JArray(b.Date.ToString("yyyyMMdd"), b.Open, b.High, b.Low, b.Close, b.Volume, b.Value))))));
                 case "GET_MINBAR_ALL":   // 원장의 분봉: 지난 거래일 하루 + 오늘 지금까지
-                    return new JObject(MarketData.Stocks.Select(s => new JProperty(s.Code, new JArray(MarketData.Minute(s.Code, MarketData.Daily(s.Code).AsEnumerable().Reverse().ElementAt(1).Date).Concat(MarketData.Minute(s.Code)).Select(b =>
-                        new JArray(b.Date.ToString("yyyyMMddHHmm"), b.Open, b.High, b.Low, b.Close, b.Volume))))));
+                    return new JObject(MarketData.Stocks.Select(s =>
+                    {
+                        var days = MarketData.Daily(s.Code);
+                        return new JProperty(s.Code, new JArray(MarketData.Minute(s.Code, days[days.Count - 2].Date).Concat(MarketData.Minute(s.Code)).Select(b =>
+                            new JArray(b.Date.ToString("yyyyMMddHHmm"), b.Open, b.High, b.Low, b.Close, b.Volume))));
+                    }));
                 case "GET_LISTED_SHARES":
                     return new JObject(_shares.Rows.Select(r => new JProperty(r["shcode"], long.Parse(r["shares"]))));
                 default:
