@@ -16,6 +16,7 @@ public class LsFixture : IDisposable
     public int JmCountAtLogin = -1;
     public string Acct;
     SynchronizationContext _ui;
+    readonly Thread _thread;
 
     public LsFixture()
     {
@@ -24,15 +25,18 @@ public class LsFixture : IDisposable
             File.Copy(f, ClassEbest.RES_PATH + Path.GetFileName(f), true);
 
         var ready = new ManualResetEventSlim();
-        new Thread(() =>
+        (_thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(_ui = new WindowsFormsSynchronizationContext());
-            ready.Set();
+            // 창 체계를 세우다 난 예외도 남기고 기다리는 쪽을 풀어 준다(테스트 호스트에서 이 스레드의 예외는 소리 없이 사라진다)
+            try { SynchronizationContext.SetSynchronizationContext(_ui = new WindowsFormsSynchronizationContext()); }
+            catch (Exception e) { lock (Errors) Errors.Add(e); return; }
+            finally { ready.Set(); }
             // UI 스레드의 예외(그리기·타이머)는 테스트 호스트에서 이 스레드를 조용히 끝내 Ui() 가 영원히 기다린다 — 모아 두고 시험을 떨어뜨린다
             Application.ThreadException += (s, e) => { lock (Errors) Errors.Add(e.Exception); };
             while (true) try { Application.Run(); return; } catch (Exception e) { lock (Errors) Errors.Add(e); }
-        }) { IsBackground = true }.Start();
+        }) { IsBackground = true }).Start();
         ready.Wait();
+        lock (Errors) Assert.True(_ui != null, "UI 스레드: " + string.Join("\n", Errors));
 
         ClassEbest.EbestLogined += ok => { lock (Logins) { Logins.Add(ok); if (ok && JmCountAtLogin < 0) JmCountAtLogin = GlobalValue.jmDic.Count; } };
         Ui(() => ClassEbest.TryEbestLogin(false, "tester", "pw", ""));
@@ -53,7 +57,14 @@ public class LsFixture : IDisposable
         Assert.True(cond(), "시간 안에 오지 않음");
     }
 
-    public void Dispose() { _ui.Post(_ => Application.ExitThread(), null); }
+    // 남은 창(다른 스레드의 알림 팝업도)을 닫고 UI 스레드가 끝나기를 기다린다 — 창 루프가 도는 스레드를 남긴 채 도메인을 내리지 않게
+    public void Dispose()
+    {
+        foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) try { f.BeginInvoke((Action)f.Close); } catch (InvalidOperationException) { }   // 그새 닫힌 창
+        _ui.Post(_ => Application.ExitThread(), null);
+        _thread.Join(10000);
+        for (int i = 0; i < 100 && Application.OpenForms.Count > 0; i++) Thread.Sleep(50);
+    }
 }
 
 [CollectionDefinition("LS")] public class LsCollection : ICollectionFixture<LsFixture> { }

@@ -48,7 +48,7 @@ public class ChartTests : IDisposable
     }
 
     bool On(Func<bool> f) { bool r = false; fx.Ui(() => r = f()); return r; }
-    void Until(Func<bool> f, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0) { try { LsFixture.Wait(() => On(f)); } catch (Exception) { Assert.Fail("줄 " + line); } }
+    void Until(Func<bool> f, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0) { try { LsFixture.Wait(() => On(f)); } catch (Exception e) { Assert.Fail("줄 " + line + ": " + e.Message); } }
     T C<T>(string name) where T : Control => Find<T>(_uc, name);
     ScottPlot.WinForms.FormsPlot Fp => C<ScottPlot.WinForms.FormsPlot>("formsPlotPrice");
     DevExpress.XtraEditors.HScrollBar Sb => C<DevExpress.XtraEditors.HScrollBar>("hScrollBar1");
