@@ -187,9 +187,10 @@ public class BrokerTests
         LsServer.Trade("005380", level - MarketData.Tick(level));
         Thread.Sleep(300);
         LsServer.Trade("005380", level);
-        Wait(() => File.Exists(server.TelegramLog) && File.ReadAllText(server.TelegramLog).Contains($"🔔 현대차 {level:#,0} 상방돌파"));
+        // 알림의 현재가가 그 선을 넘은 체결가여야 한다 — 넘기 전의 틱(라이브 틱 포함)에서 먼저 울린 슬롯은 다시 울리지 않으므로 여기서 걸린다
+        Wait(() => File.Exists(server.TelegramLog) && File.ReadAllText(server.TelegramLog).Contains($"🔔 현대차 {level:#,0} 상방돌파\\n현재가 {level:#,0}"));
         LsServer.Trade("005380", low);
-        Wait(() => File.ReadAllText(server.TelegramLog).Contains($"🔔 현대차 {low:#,0} 하방돌파"));
+        Wait(() => File.ReadAllText(server.TelegramLog).Contains($"🔔 현대차 {low:#,0} 하방돌파\\n현재가 {low:#,0}"));
         server.Stop();
     }
 
