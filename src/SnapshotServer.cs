@@ -123,6 +123,7 @@ namespace HEALER
             public string Method;
             public string Target;
             public string Body;
+            public string Origin;   // 브라우저가 붙이는 Origin 헤더(POST 만 읽는다)
         }
 
         private static void Handle(TcpClient c)
@@ -154,7 +155,9 @@ namespace HEALER
                     int status; string body;
                     // Exceptions from an endpoint become a 500 with the type and message in the
                     // JSON. Socket errors are handled by the outer catch instead.
-                    try { Route(req.Method, path, q, req.Body, out status, out body); }
+                    // 브라우저 페이지의 교차 출처 POST(Origin 헤더 있음)는 받지 않는다 — 이 서버를 부르는 로컬 도구는 Origin 을 보내지 않는다
+                    if (req.Origin != null) { status = 403; body = "{\"error\":\"Origin 있는 요청(브라우저) 거부\"}"; }
+                    else try { Route(req.Method, path, q, req.Body, out status, out body); }
                     catch (Exception rex) { status = 500; body = "{\"error\":\"" + J(rex.GetType().Name + ": " + rex.Message) + "\"}"; }
                     WriteResponse(st, status, body);
                 }
@@ -641,6 +644,8 @@ namespace HEALER
                 // whatever the previous header gave it.
                 if (colon > 0 && ln.Substring(0, colon).Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
                     int.TryParse(ln.Substring(colon + 1).Trim(), out clen);
+                else if (colon > 0 && ln.Substring(0, colon).Trim().Equals("Origin", StringComparison.OrdinalIgnoreCase))
+                    req.Origin = ln.Substring(colon + 1).Trim();
             }
             // Bodies are capped at 512 KiB. A request over the cap is dropped without any
             // response.

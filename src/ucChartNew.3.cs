@@ -515,12 +515,12 @@ namespace HEALER {
                     }
 
                     // 기준선 그리기
-                    if (isDispLine) {
+                    if (isDispLine && lineTable != null) {
                         double aftX = viewCnt - 0.5 + sidePaddingX - 2.0 / pxPerInt;
                         var yValues = new List<int>();
 
-                        // lineTable is used without a null check here, unlike in the width
-                        // calculation above. It is reached whenever isDispLine is set.
+                        // With no line table loaded yet nothing is drawn, as in the width
+                        // calculation above.
                         foreach (DataRowView drv in lineTable.DefaultView) {
                             DataRow dr = drv.Row;
                             if (dr.RowState == DataRowState.Deleted) continue;

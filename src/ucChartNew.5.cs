@@ -447,8 +447,8 @@ namespace HEALER
                 if (len2 < 1.0) continue;
 
                 // t is the projection of the cursor onto the line through both endpoints, measured
-                // in units of the segment length.
-                double t = ((mouseX - p1px.X) * dx + (mouseY - p1px.Y) * dy) / len2;
+                // in units of the segment length, kept on the drawn segment (0..1).
+                double t = Math.Max(0, Math.Min(1, ((mouseX - p1px.X) * dx + (mouseY - p1px.Y) * dy) / len2));
                 double closestX = p1px.X + t * dx;
                 double closestY = p1px.Y + t * dy;
 

@@ -805,7 +805,7 @@ namespace HEALER
                 Pixel p2 = fp.Plot.GetPixel(new Coordinates(b - scroll, d.Price2));
                 double dx = p2.X - p1.X, dy = p2.Y - p1.Y, len2 = dx * dx + dy * dy;
                 if (len2 < 1.0) continue;
-                double t = ((x - p1.X) * dx + (y - p1.Y) * dy) / len2;
+                double t = Math.Max(0, Math.Min(1, ((x - p1.X) * dx + (y - p1.Y) * dy) / len2));   // 그려진 구간 위에서만
                 double cx = p1.X + t * dx, cy = p1.Y + t * dy;
                 if (Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy)) <= thresholdPx) return d;
             }

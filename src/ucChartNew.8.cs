@@ -94,6 +94,8 @@ namespace HEALER
             var cms = new ContextMenuStrip();
             cms.Items.Add("보이는 캔들 내보내기", null, (s, ev) => ExportChartDataVisible());
             cms.Items.Add("전체 캔들 내보내기", null, (s, ev) => ExportChartDataRange(0, totalCnt, "전체"));
+            // 닫힌 메뉴는 항목 클릭 처리가 끝난 뒤 버린다
+            cms.Closed += (s, ev) => BeginInvoke(new Action(cms.Dispose));
             cms.Show(btnDwnLoadChartData, new Point(0, btnDwnLoadChartData.Height));
         }
 
@@ -206,7 +208,7 @@ namespace HEALER
             // visible-range export, which adds no tag.
             string lastDate = FullTime[endIdx].ToString("yyyyMMdd");
 
-            SaveFileDialog sfd = new SaveFileDialog();
+            using SaveFileDialog sfd = new SaveFileDialog();
             sfd.FileName = string.IsNullOrEmpty(suffix)
                 ? curJm.종목명 + "_" + lastDate
                 : curJm.종목명 + "_" + lastDate + "_" + suffix;
@@ -315,6 +317,7 @@ namespace HEALER
                 _bookmarkMenuOpen = false;
                 _bookmarkMenuEverClosed = true;
                 _bookmarkMenuClosedTick = Environment.TickCount;
+                BeginInvoke(new Action(cms.Dispose));   // 항목 클릭 처리가 끝난 뒤 버린다
             };
             // Set before Show because the menu is displayed without blocking and Closed resets the
             // flag.

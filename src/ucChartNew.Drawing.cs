@@ -89,7 +89,7 @@ namespace HEALER
             }
             if (totalCnt > 0)
             {
-                var saveFileDialog = new SaveFileDialog();
+                using var saveFileDialog = new SaveFileDialog();
                 // The file name is built from the stock name and the date of the last viewed
                 // candle. An empty viewTime would throw here.
                 saveFileDialog.FileName = curJm.종목명 + "_" + viewTime[viewTime.Length - 1].ToString("yyyyMMdd");

@@ -161,6 +161,14 @@ public class ChartTests : IDisposable
         });
         var s = MySocket.GetDiagonals(gid, "005380", "일").Single();
         Assert.True(s.Date2 > d.Date2 && s.Price2 > d.Price2 && s.Date1 < d.Date1 && s.Price1 < d.Price1);
+        // 오른쪽 끝 너머 연장선 위의 빈 자리 우클릭은 사선을 지우지 않는다
+        fx.Ui(() =>
+        {
+            ScottPlot.Pixel P(DateTime t, double p) => Fp.Plot.GetPixel(new ScottPlot.Coordinates(View().FindIndex(v => v.d == t.ToString("yyyyMMdd")), Math.Log10(p)));
+            ScottPlot.Pixel a = P(s.Date1, s.Price1), b = P(s.Date2, s.Price2);
+            Input.Click(Fp, (int)(2 * b.X - a.X), (int)(2 * b.Y - a.Y), right: true);
+        });
+        Assert.Single(MySocket.GetDiagonals(gid, "005380", "일"));
         fx.Ui(() => Input.Click(Fp, (int)px.X, (int)px.Y, right: true));   // 우클릭 삭제
         Assert.Empty(MySocket.GetDiagonals(gid, "005380", "일"));
     }
@@ -188,9 +196,13 @@ public class ChartTests : IDisposable
         // 지수 시세판 클릭 → 지수 차트(코스피 위/코스닥 아래) → 지난 날 더블클릭 → 그 날 분봉 → 일 버튼 → 다시 클릭하면 종목으로
         var mins = new List<DateTime[]>();
         ClassEbest.EbestJisuMinuteUpdated += (k, t, o, h, l, c) => { lock (mins) mins.Add(t); };
+        double low0 = GlobalChart.KospiLow[0];
+        GlobalChart.KospiLow[0] = 0;                           // 첫 봉 저가 없음: 전체 스케일의 아래 끝은 양의 저가에서
         fx.Ui(() => Input.Click(C<Control>("lblJisu"), 3, 3));
         Assert.True(_uc.IsJisuChartMode);
         Assert.True(On(() => Candles() && Candles("formsPlotVolume")));
+        Assert.True(On(() => Fp.Plot.Axes.GetLimits().Bottom > GlobalChart.KospiLow.Where(l => l > 0).Min() * 0.9));
+        GlobalChart.KospiLow[0] = low0;
         fx.Ui(() => { Send(Fp, Dbl, X(Sb.LargeChange - 3), Fp.Height / 2, 1); Send(Fp, Up, X(Sb.LargeChange - 3), Fp.Height / 2); });
         LsFixture.Wait(() => mins.Count == 2);
         DateTime jd = mins[0][0].Date;

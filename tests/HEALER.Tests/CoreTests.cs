@@ -49,7 +49,7 @@ public class CoreTests
     [Fact]
     public void DiagonalResistance_FallingLineBrokenToday()
     {
-        // 0..49 상승, 50 = 고점 100, 이후 L(i)=100-0.1(i-50) 아래에서 놀다 75·100·120 에 닿고 마지막 봉이 돌파
+        // 0..49 상승, 50 = 고점 100, 이후 L(i)=100-0.1(i-50) 아래에서 놀다 75·100·120 에 닿고(꼬리와 몸통 둘 다 선 2.5% 안: 한 번으로 센다) 마지막 봉이 돌파
         const int last = 129;
         Func<int, double> L = i => 100 - 0.1 * (i - 50);
         var c = Bars(last + 1, i =>
@@ -58,7 +58,7 @@ public class CoreTests
             if (i == 50) return (97, 100, 96, 97.5);
             if (i == last) { double x = L(i) * 1.03; return (L(i) * 0.97, x * 1.005, L(i) * 0.96, x); }
             double top = (i == 75 || i == 100 || i == 120) ? L(i) : L(i) * 0.9;
-            return (top * 0.96, top, top * 0.93, top * 0.97);
+            return (top * 0.96, top, top * 0.93, top * (top == L(i) ? 0.98 : 0.97));
         });
         var r = DiagonalResistanceDetector.Find(c);
         Assert.NotNull(r);

@@ -187,6 +187,10 @@ public class RadarTests : IDisposable
 
         HttpResponseMessage Post(string code, string verdict) => Http.PostAsync(Snap + "/review",
             new StringContent("{\"round_id\":\"" + rid + "\",\"code\":\"" + code + "\",\"통과\":\"" + verdict + "\"}", Encoding.UTF8, "application/json")).Result;
+        // 브라우저 페이지가 보낸 교차 출처 POST(Origin 헤더)는 판정으로 받지 않는다 — 900022 는 아래에서 무검수로 풀린다
+        var page = new HttpRequestMessage(HttpMethod.Post, Snap + "/review") { Content = new StringContent("{\"round_id\":\"" + rid + "\",\"code\":\"900022\",\"통과\":\"합격\"}", Encoding.UTF8, "text/plain") };
+        page.Headers.Add("Origin", "http://page.example");
+        Assert.Equal(403, (int)Http.SendAsync(page).Result.StatusCode);
         var ok = Post("900021", "합격");
         Assert.True(ok.IsSuccessStatusCode);
         Until(() => Rows(uc, "gridRadar").Any(v => v.종목코드 == "900021" && v.검수 == "합격"));
