@@ -5,7 +5,7 @@ using DevExpress.XtraEditors;
 
 namespace HEALER
 {
-    // Dispose(bool) 와 components 선언은 ucChartNew.8.cs / ucChartNew.cs 에 있다.
+    // Dispose(bool) 와 components 선언은 ucChartNew.ExportAndBookmarks.cs / ucChartNew.cs 에 있다.
     public partial class ucChartNew
     {
         private void InitializeComponent()

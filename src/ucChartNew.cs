@@ -47,7 +47,7 @@ namespace HEALER
             lineGgrid.DataSource = lineTable;
             // These are static events, so each one keeps a reference to this control until it is
             // detached. The Disposed handler below detaches the GlobalCurrent date and line events
-            // and the two AlarmOperation events; Dispose(bool) (ucChartNew.8.cs) detaches the rest.
+            // and the two AlarmOperation events; Dispose(bool) (ucChartNew.ExportAndBookmarks.cs) detaches the rest.
             _fmain.thisReady += _fmain_thisReady1;
             ClassEbest.EbestChartReceive8412 += ClassEbest_EbestChartReceive8412;
             ClassEbest.EbestChartReceive8410 += ClassEbest_EbestChartReceive8410;
