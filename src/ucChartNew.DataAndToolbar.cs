@@ -109,14 +109,14 @@ namespace HEALER
             }
 
             // Wegde 세모 차트때문에 고저차이가 작으면 늘려준다
-            var gapPerec = chart_Max / chart_Min;
+            var gapRatio = chart_Max / chart_Min;
             if (joogiInt <= 1)
             {
-                if (gapPerec < 1.5) chart_Max = chart_Min * 1.5;
+                if (gapRatio < 1.5) chart_Max = chart_Min * 1.5;
             }
             else   // 일,주,월
             {
-                if (gapPerec < 5) chart_Max = chart_Min * 5;
+                if (gapRatio < 5) chart_Max = chart_Min * 5;
             }
         }
 
