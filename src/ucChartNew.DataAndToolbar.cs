@@ -172,7 +172,7 @@ namespace HEALER
             _fullCapacity = newCapacity;
         }
 
-        int isDrawJisu { get; set; } = 0;
+        int jisuOverlayMode { get; set; } = 0;
 
         // 주기별 Y축 축소 비율
         private double CurYScaleDown
@@ -567,7 +567,7 @@ namespace HEALER
         private void btnLineDisplay_CheckedChanged(object sender, EventArgs e) { isDispLine = btnLineDisplay.Checked; _cachedLineAreaPx = -1; Redraw(); }
         private void Indicator_CheckedChanged(object sender, EventArgs e) => Redraw();
         private void spinMaQuestion2_EditValueChanged(object sender, EventArgs e) { if (btnMaQuestion.Checked) Redraw(); }
-        private void cBoxJisu_SelectedIndexChanged(object sender, EventArgs e) { isDrawJisu = Math.Max(0, cBoxJisu.SelectedIndex); Redraw(); }
+        private void cBoxJisu_SelectedIndexChanged(object sender, EventArgs e) { jisuOverlayMode = Math.Max(0, cBoxJisu.SelectedIndex); Redraw(); }
 
         private void btnYscaleDwn_Click(object sender, EventArgs e)
         {

@@ -500,10 +500,10 @@ namespace HEALER {
                             ColorBollingerBorder, ColorBollingerFill, logScaleCheck);
 
                     // ─── 지수 ─────────────────
-                    if (isDrawJisu == 1 && joogiInt == 2 && curJm != null) {
+                    if (jisuOverlayMode == 1 && joogiInt == 2 && curJm != null) {
                         DrawJisuLine(ppt);
                     }
-                    if (isDrawJisu == 2 && joogiInt == 2 && curJm != null) {
+                    if (jisuOverlayMode == 2 && joogiInt == 2 && curJm != null) {
                         DrawJisuBar(ppt);
                     }
 
