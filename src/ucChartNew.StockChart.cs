@@ -42,7 +42,7 @@ namespace HEALER {
             // Read the wheel flag before clearing it. When it was set, the candle width and cached
             // side padding below are kept from the previous draw instead of being refitted, so
             // wheel zooming does not make the candles jump in size.
-            bool isLast = 휠사용중;
+            bool wheelZoomed = 휠사용중;
             if (휠사용중) {
                 // Reports only the bars the user sees, leaving out any MA warm-up bars.
                 intInputCntView.Value = viewCnt - extraPoints;
@@ -114,12 +114,12 @@ namespace HEALER {
             }
             var chartLine = ChoochoolLineActive ? GlobalCurrent.추출차트라인 : null;
             if (chartLine != null && !chartLine.사선 && chartLine.저항선 > 0) {
-                int W2 = ((long)chartLine.저항선).ToString("#,#").Length * 7 + 10;
-                if (W2 > lineAreaPx) lineAreaPx = W2;
+                int resistanceLabelW = ((long)chartLine.저항선).ToString("#,#").Length * 7 + 10;
+                if (resistanceLabelW > lineAreaPx) lineAreaPx = resistanceLabelW;
             }
             if (MinChoochoolR > 0) {
-                int W3 = ((long)MinChoochoolR).ToString("#,#").Length * 7 + 10;
-                if (W3 > lineAreaPx) lineAreaPx = W3;
+                int minResistanceLabelW = ((long)MinChoochoolR).ToString("#,#").Length * 7 + 10;
+                if (minResistanceLabelW > lineAreaPx) lineAreaPx = minResistanceLabelW;
             }
             라인영역px = lineAreaPx;
 
@@ -144,7 +144,7 @@ namespace HEALER {
             double chartAreaWidth = formsPlotPrice.Width - paddingRight;
             double availableBarWidth = chartAreaWidth - lineAreaPx;
 
-            if (!isLast) {
+            if (!wheelZoomed) {
                 int[] candleWidths = { 16, 14, 12, 10, 7, 5 };
                 캔들너비 = 5;
                 foreach (int cw in candleWidths) {
@@ -167,7 +167,7 @@ namespace HEALER {
             double sidePaddingX;
             if (availableBarWidth <= 0) {
                 sidePaddingX = 0.5;
-            } else if (_cachedLineAreaPx < 0 && !isLast) {
+            } else if (_cachedLineAreaPx < 0 && !wheelZoomed) {
                 // First fit: all slack left after viewCnt slots becomes right padding. For
                 // example, 745 px / 11 gives 67.7 slots; minus 60 bars, that is 7.7 bars, cached
                 // as about 85 px.
@@ -183,16 +183,16 @@ namespace HEALER {
                 if (sidePaddingX < 0.5) sidePaddingX = 0.5;
             }
 
-            double vmx = 0;
+            double leftPaddingX = 0;
             bool xLimitLeft = false;
 
             //왼쪽 고정제한
-            if (hScrollBar1.LargeChange >= totalCnt && !isLast) {
+            if (hScrollBar1.LargeChange >= totalCnt && !wheelZoomed) {
                 int wDay = (int)(chartAreaWidth / pxPerInt);
                 int totalSidePaddingX = (int)Math.Ceiling(sidePaddingX);
                 if (wDay >= viewCnt + totalSidePaddingX) {
                     xLimitLeft = true;
-                    vmx = wDay - viewCnt - totalSidePaddingX;
+                    leftPaddingX = wDay - viewCnt - totalSidePaddingX;
                 }
             }
 
@@ -206,7 +206,7 @@ namespace HEALER {
                     // cache.
                     int maxLineIntCount = Math.Max(1, (int)Math.Ceiling((double)(lineAreaPx + pxPerInt) / pxPerInt));
                     if (viewCnt >= totalCnt && wDay2 > viewCnt + maxLineIntCount) {
-                        vmx = (chartAreaWidth / pxPerInt) - viewCnt - maxLineIntCount;
+                        leftPaddingX = (chartAreaWidth / pxPerInt) - viewCnt - maxLineIntCount;
                         sidePaddingX = maxLineIntCount;
                         xLimitLeft = true;
                         _cachedLineAreaPx = maxLineIntCount * pxPerInt;
@@ -308,8 +308,8 @@ namespace HEALER {
                     if (xLimitLeft) {
                         double totalWidth = chartAreaWidth / pxPerInt;
                         // With xLimitLeft the X window is exactly the plot width in slots, shifted
-                        // left by vmx empty slots. The -0.5 centres bar 0 in its slot.
-                        ppt.Axes.SetLimitsX(-0.5 - vmx, -0.5 - vmx + totalWidth);
+                        // left by leftPaddingX empty slots. The -0.5 centres bar 0 in its slot.
+                        ppt.Axes.SetLimitsX(-0.5 - leftPaddingX, -0.5 - leftPaddingX + totalWidth);
                     } else {
                         ppt.Axes.SetLimitsX(-0.5, viewCnt - 0.5 + sidePaddingX);
                     }
@@ -541,7 +541,7 @@ namespace HEALER {
                         // 기준선 간 등락률 표시
                         if (yValues.Count >= 2) {
                             yValues.Sort();
-                            double textX = (xLimitLeft ? -0.5 - vmx : -0.5) + 2.0 / pxPerInt;
+                            double textX = (xLimitLeft ? -0.5 - leftPaddingX : -0.5) + 2.0 / pxPerInt;
                             for (int li = 0; li + 1 < yValues.Count; li++) {
                                 int bot = yValues[li], top = yValues[li + 1];
                                 if (bot <= 0 || top <= bot) continue;
@@ -724,17 +724,17 @@ namespace HEALER {
                         double vo = viewVo[i] / yUnitValue;
                         // 종가 >= 시가면 상승색, 아니면 하락색
                         var bc = viewCl[i] >= viewOp[i] ? volRising : volFalling;
-                        var candle1 = new ScottPlot.Bar() { Position = i, Value = vo, Size = (double)캔들너비 / pxPerInt, FillColor = bc, LineColor = bc, LineWidth = 0 };
-                        candle1.FillStyle.AntiAlias = false;
-                        candle1.LineStyle.AntiAlias = false;
-                        barList.Add(candle1);
+                        var volBar = new ScottPlot.Bar() { Position = i, Value = vo, Size = (double)캔들너비 / pxPerInt, FillColor = bc, LineColor = bc, LineWidth = 0 };
+                        volBar.FillStyle.AntiAlias = false;
+                        volBar.LineStyle.AntiAlias = false;
+                        barList.Add(volBar);
                     }
 
                     pv.Add.Bars(barList.ToArray());
 
                     if (xLimitLeft) {
                         double totalWidth = chartAreaWidth / pxPerInt;
-                        pv.Axes.SetLimitsX(-0.5 - vmx, -0.5 - vmx + totalWidth);
+                        pv.Axes.SetLimitsX(-0.5 - leftPaddingX, -0.5 - leftPaddingX + totalWidth);
                     } else {
                         pv.Axes.SetLimitsX(-0.5, viewCnt - 0.5 + sidePaddingX);
                     }
