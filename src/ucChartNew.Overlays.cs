@@ -345,8 +345,8 @@ namespace HEALER
             ScottPlot.Color downCol = ScottPlot.Color.FromColor(Color.FromArgb(100, 51, 51, 221));
 
             // 상승/하락 바를 각각 한 ScatterLine으로 모아 그림(조각은 NaN으로 분리)
-            var capX = new List<double>(); var capY = new List<double>();
-            var bodyX = new List<double>(); var bodyY = new List<double>();
+            var risingX = new List<double>(); var risingY = new List<double>();
+            var fallingX = new List<double>(); var fallingY = new List<double>();
             for (int i = 0; i < rx.Count; i++)
             {
                 double x = rx[i];
@@ -356,39 +356,37 @@ namespace HEALER
                 double cY = Norm(rclose[i]);
                 // Equal open and close count as rising and get the up color.
                 bool up = rclose[i] >= ropen[i];  // 동가 = 상승
-                // capX/capY collect the rising bars and bodyX/bodyY the falling ones, despite the
-                // names.
-                var cList = up ? capX : bodyX;
-                var cList2 = up ? capY : bodyY;
+                var barXs = up ? risingX : fallingX;
+                var barYs = up ? risingY : fallingY;
 
                 // 저가 → 고가
-                cList.Add(x); cList2.Add(lY);
-                cList.Add(x); cList2.Add(hY);
-                cList.Add(double.NaN); cList2.Add(double.NaN);
+                barXs.Add(x); barYs.Add(lY);
+                barXs.Add(x); barYs.Add(hY);
+                barXs.Add(double.NaN); barYs.Add(double.NaN);
 
                 // (x-0.5, 시가) → (x, 시가) → NaN → (x, 종가) → (x+0.5, 종가) → NaN
-                cList.Add(x - 0.5); cList2.Add(oY);
-                cList.Add(x); cList2.Add(oY);
-                cList.Add(double.NaN); cList2.Add(double.NaN);
-                cList.Add(x); cList2.Add(cY);
-                cList.Add(x + 0.5); cList2.Add(cY);
-                cList.Add(double.NaN); cList2.Add(double.NaN);
+                barXs.Add(x - 0.5); barYs.Add(oY);
+                barXs.Add(x); barYs.Add(oY);
+                barXs.Add(double.NaN); barYs.Add(double.NaN);
+                barXs.Add(x); barYs.Add(cY);
+                barXs.Add(x + 0.5); barYs.Add(cY);
+                barXs.Add(double.NaN); barYs.Add(double.NaN);
             }
 
             // One ScatterLine per direction keeps the plot to two objects whatever the bar count.
-            if (capX.Count > 0)
+            if (risingX.Count > 0)
             {
-                var capSig = plot.Add.ScatterLine(capX.ToArray(), capY.ToArray());
-                capSig.Color = upCol;
-                capSig.LineWidth = 1;
-                capSig.LineStyle.AntiAlias = false;
+                var risingSig = plot.Add.ScatterLine(risingX.ToArray(), risingY.ToArray());
+                risingSig.Color = upCol;
+                risingSig.LineWidth = 1;
+                risingSig.LineStyle.AntiAlias = false;
             }
-            if (bodyX.Count > 0)
+            if (fallingX.Count > 0)
             {
-                var bodySig = plot.Add.ScatterLine(bodyX.ToArray(), bodyY.ToArray());
-                bodySig.Color = downCol;
-                bodySig.LineWidth = 1;
-                bodySig.LineStyle.AntiAlias = false;
+                var fallingSig = plot.Add.ScatterLine(fallingX.ToArray(), fallingY.ToArray());
+                fallingSig.Color = downCol;
+                fallingSig.LineWidth = 1;
+                fallingSig.LineStyle.AntiAlias = false;
             }
         }
         #endregion
