@@ -19,12 +19,12 @@ namespace HEALER
         {
             // Hide the old crosshairs before redrawing so a stale position is not shown.
             // DrawJisuCandle clears each plot and adds new hidden ones anyway.
-            var plt1 = GetLastCrosshair(formsPlotPrice.Plot); 
-            if (plt1 != null)
-                plt1.IsVisible = false;
-            var plt2 = GetLastCrosshair(formsPlotVolume.Plot);
-            if (plt2 != null)
-                plt2.IsVisible = false;
+            var kospiCrosshair = GetLastCrosshair(formsPlotPrice.Plot); 
+            if (kospiCrosshair != null)
+                kospiCrosshair.IsVisible = false;
+            var kosdaqCrosshair = GetLastCrosshair(formsPlotVolume.Plot);
+            if (kosdaqCrosshair != null)
+                kosdaqCrosshair.IsVisible = false;
 
             var kospiDates = _jisuMinuteMode ? _jminKospiDates : GlobalChart.KospiDates;
             var kospiOpen  = _jisuMinuteMode ? _jminKospiOpen  : GlobalChart.KospiOpen;
@@ -230,8 +230,8 @@ namespace HEALER
 
         private List<OHLC> DrawJisuCandle(FormsPlot formsPlot, DateTime[] dates, double[] opens, double[] highs, double[] lows, double[] closes, int startIdx, int duration, string title, bool showXLabels = true)
         {
-            Plot plot4l = formsPlot.Plot;
-            plot4l.Clear();
+            Plot jisuPlot = formsPlot.Plot;
+            jisuPlot.Clear();
             int totalCount = dates.Length;
             if (totalCount == 0 || opens == null || highs == null || lows == null || closes == null) return new List<OHLC>();
 
@@ -261,14 +261,14 @@ namespace HEALER
                 // fit, 5 is kept and the bars overdraw.
                 if (chartWidthPixel / (widthList[m] + 1) >= ohlcCount) { candWidth = widthList[m]; break; }
             }
-            int candGap = candWidth + 1;
+            int candSlot = candWidth + 1;
             int thick = candWidth >= 10 ? 2 : 1;
 
-            var candle = plot4l.Add.Candlestick(ohlc);
+            var candle = jisuPlot.Add.Candlestick(ohlc);
             candle.Sequential = true;
             // SymbolWidth is a fraction of one bar slot, so 14/15 leaves about one pixel of gap
             // between neighbouring candles.
-            candle.SymbolWidth = (double)candWidth / candGap;
+            candle.SymbolWidth = (double)candWidth / candSlot;
             var risingColor = ScottPlot.Color.FromColor(GlobalSetting.ColorCandleRising);
             var fallingColor = ScottPlot.Color.FromColor(GlobalSetting.ColorCandleFalling);
             candle.RisingColor = risingColor;
@@ -308,24 +308,24 @@ namespace HEALER
                 }
                 graphMax = graphMax * 1.05; graphMin = graphMin * 0.97;
             }
-            plot4l.Axes.SetLimitsY(graphMin, graphMax);
+            jisuPlot.Axes.SetLimitsY(graphMin, graphMax);
             // The two extra X units on the right leave empty room after the last bar. The line
             // labels are placed at that edge (sliceLen - 0.5 + 2).
-            plot4l.Axes.SetLimitsX(-0.5, ohlcCount - 0.5 + 2);
+            jisuPlot.Axes.SetLimitsX(-0.5, ohlcCount - 0.5 + 2);
 
-            plot4l.Layout.Fixed(new PixelPadding(0, axisRight, 20, 0));
+            jisuPlot.Layout.Fixed(new PixelPadding(0, axisRight, 20, 0));
 
-            plot4l.FigureBackground.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorChartFigureBg);
-            plot4l.DataBackground.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorChartDataBg);
-            plot4l.Grid.MajorLineColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartGrid);
+            jisuPlot.FigureBackground.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorChartFigureBg);
+            jisuPlot.DataBackground.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorChartDataBg);
+            jisuPlot.Grid.MajorLineColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartGrid);
             var chartFrameColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartFrame);
-            plot4l.Axes.Bottom.FrameLineStyle.Color = chartFrameColor;
-            plot4l.Axes.Top.FrameLineStyle.Color = chartFrameColor;
-            plot4l.Axes.Top.TickGenerator = new ScottPlot.TickGenerators.EmptyTickGenerator();
-            plot4l.Axes.Left.FrameLineStyle.Color = chartFrameColor;
-            plot4l.Axes.Right.FrameLineStyle.Color = chartFrameColor;
-            plot4l.Axes.AntiAlias(false);
-            plot4l.Axes.Hairline(true);
+            jisuPlot.Axes.Bottom.FrameLineStyle.Color = chartFrameColor;
+            jisuPlot.Axes.Top.FrameLineStyle.Color = chartFrameColor;
+            jisuPlot.Axes.Top.TickGenerator = new ScottPlot.TickGenerators.EmptyTickGenerator();
+            jisuPlot.Axes.Left.FrameLineStyle.Color = chartFrameColor;
+            jisuPlot.Axes.Right.FrameLineStyle.Color = chartFrameColor;
+            jisuPlot.Axes.AntiAlias(false);
+            jisuPlot.Axes.Hairline(true);
 
             // Y축 눈금
             var yTicks = new List<Tick>();
@@ -367,20 +367,20 @@ namespace HEALER
                 yTicks = filteredTicks;
             }
             var numericTickGenerator = new NumericManual(yTicks.ToArray());
-            plot4l.Axes.Right.TickGenerator = numericTickGenerator;
-            plot4l.Axes.Right.Min = graphMin;
-            plot4l.Axes.Right.Max = graphMax;
-            plot4l.Axes.Right.IsVisible = true;
-            plot4l.Axes.Right.FrameLineStyle.Width = 1;
-            plot4l.Axes.Right.TickLabelStyle.FontSize = 11;
-            plot4l.Axes.Right.TickLabelStyle.ForeColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartText);
+            jisuPlot.Axes.Right.TickGenerator = numericTickGenerator;
+            jisuPlot.Axes.Right.Min = graphMin;
+            jisuPlot.Axes.Right.Max = graphMax;
+            jisuPlot.Axes.Right.IsVisible = true;
+            jisuPlot.Axes.Right.FrameLineStyle.Width = 1;
+            jisuPlot.Axes.Right.TickLabelStyle.FontSize = 11;
+            jisuPlot.Axes.Right.TickLabelStyle.ForeColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartText);
 
-            plot4l.Axes.Left.TickGenerator = new ScottPlot.TickGenerators.EmptyTickGenerator();
-            plot4l.Axes.Left.FrameLineStyle.Width = 0;
-            plot4l.Axes.Left.IsVisible = false;
+            jisuPlot.Axes.Left.TickGenerator = new ScottPlot.TickGenerators.EmptyTickGenerator();
+            jisuPlot.Axes.Left.FrameLineStyle.Width = 0;
+            jisuPlot.Axes.Left.IsVisible = false;
             // The grid follows the right axis, because the left axis is hidden and carries no
             // ticks.
-            plot4l.Grid.YAxis = plot4l.Axes.Right;
+            jisuPlot.Grid.YAxis = jisuPlot.Axes.Right;
 
             // X축 눈금 (Manual, 모든 센터틱 고정)
             var xTicks = new List<Tick>();
@@ -407,24 +407,24 @@ namespace HEALER
                     else if (curMonth != lastMonth) { lastMonth = curMonth; xTicks.Add(new Tick(i, viewTimeTmp[i].ToString("%M"))); }
                 }
             }
-            plot4l.Axes.Bottom.TickGenerator = new NumericManual(xTicks.ToArray());
-            plot4l.Axes.Bottom.TickLabelStyle.IsVisible = showXLabels;
-            plot4l.Axes.Bottom.TickLabelStyle.ForeColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartText);
+            jisuPlot.Axes.Bottom.TickGenerator = new NumericManual(xTicks.ToArray());
+            jisuPlot.Axes.Bottom.TickLabelStyle.IsVisible = showXLabels;
+            jisuPlot.Axes.Bottom.TickLabelStyle.ForeColor = ScottPlot.Color.FromColor(GlobalSetting.ColorChartText);
             if (!showXLabels)
             {
                 // With the labels hidden, the bottom padding is dropped so the lower chart uses
                 // the full height.
-                plot4l.Layout.Fixed(new PixelPadding(0, axisRight, 0, 0));
+                jisuPlot.Layout.Fixed(new PixelPadding(0, axisRight, 0, 0));
             }
 
-            var titleAnn = plot4l.Add.Annotation(title, ScottPlot.Alignment.UpperLeft);
+            var titleAnn = jisuPlot.Add.Annotation(title, ScottPlot.Alignment.UpperLeft);
             titleAnn.OffsetX = 5; titleAnn.OffsetY = 5;
             titleAnn.LabelFontName = "굴림"; titleAnn.LabelFontSize = 14; titleAnn.LabelBold = true;
             titleAnn.LabelFontColor = Colors.Black; titleAnn.LabelBackgroundColor = Colors.White; titleAnn.LabelBorderColor = Colors.Transparent;
 
             // 현재가 라인 & 정보 (전체차트는 우측 오버레이 대신 우측 Y축 라벨 + 호버 툴팁)
             double lastClose = ohlc[ohlcCount - 1].Close;
-            var latestPriceHorizLine = plot4l.Add.HorizontalLine(lastClose);
+            var latestPriceHorizLine = jisuPlot.Add.HorizontalLine(lastClose);
             // The line itself is invisible. It exists only to carry the last close label on the
             // right axis.
             latestPriceHorizLine.LineWidth = 0; latestPriceHorizLine.LineColor = Colors.Transparent;
@@ -438,7 +438,7 @@ namespace HEALER
 
             // The crosshair is added last, so GetLastCrosshair finds this one after every Clear
             // and redraw.
-            var crosshair = plot4l.Add.Crosshair(0, 0);
+            var crosshair = jisuPlot.Add.Crosshair(0, 0);
             crosshair.IsVisible = false;
             crosshair.LineColor = Colors.Gray; crosshair.LineWidth = 1;
             crosshair.HorizontalLine.LinePattern = ScottPlot.LinePattern.Dotted;
