@@ -599,7 +599,7 @@ namespace HEALER
                         Date2 = curJm.xDate2,
                         Price2 = curJm.yValue2,
                         Color = ColorToArgbInt(GlobalSetting.ColorDiagonal),
-                        Thickness = tickNessDiagonal
+                        Thickness = diagonalThickness
                     };
                     // The id comes from the server insert before the line is added, because later
                     // updates and deletes are sent by Id.
@@ -1180,7 +1180,7 @@ namespace HEALER
                     Date1 = curJm.xDate1, Price1 = curJm.yValue1,
                     Date2 = curJm.xDate2, Price2 = curJm.yValue2,
                     Color = ColorToArgbInt(GlobalSetting.ColorDiagonal),
-                    Thickness = tickNessDiagonal
+                    Thickness = diagonalThickness
                 };
                 diag.Id = MySocket.InsertDiagonal(diag);
                 _jisuDiagKosdaq.Add(diag);

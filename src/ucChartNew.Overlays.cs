@@ -674,7 +674,7 @@ namespace HEALER
                     double y1 = logScaleCheck && priceStart > 0 ? Math.Log10(priceStart) : priceStart;
                     double y2 = logScaleCheck && priceEnd > 0 ? Math.Log10(priceEnd) : priceEnd;
                     int argb = GlobalSetting.ColorDiagonal.ToArgb();
-                    var bk = (argb, tickNessDiagonal);
+                    var bk = (argb, diagonalThickness);
                     if (!dBuckets.ContainsKey(bk)) dBuckets[bk] = (new List<double>(), new List<double>());
                     var b = dBuckets[bk];
                     b.xs.Add(x1); b.ys.Add(y1); b.xs.Add(x2); b.ys.Add(y2);

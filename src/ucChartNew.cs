@@ -369,8 +369,8 @@ namespace HEALER
 
         private List<DiagonalItem> diagonalList = new List<DiagonalItem>();
         private int currentYpixel { get; set; } = -1;
-        private int tickNessLine { get; set; } = 1;
-        private int tickNessDiagonal { get; set; } = 1;
+        private int hLineThickness { get; set; } = 1;
+        private int diagonalThickness { get; set; } = 1;
         private int _jisuTotalCnt = 0;
         // ─── 지수 분봉 ───
         private const string KOSPI_CODE = "JS0001";
