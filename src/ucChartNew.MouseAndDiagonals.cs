@@ -186,10 +186,10 @@ namespace HEALER
                 // (D) 우클릭: 보류선 삭제 — 지수는 shcode가 'JS0001'
                 var coordC = formsPlotPrice.Plot.GetCoordinates(new Pixel(e.X, e.Y - 2));
                 var coordD2 = formsPlotPrice.Plot.GetCoordinates(new Pixel(e.X, e.Y + 2));
-                double bnfHigh = coordC.Y, bnfLow = coordD2.Y;
+                double hitHigh = coordC.Y, hitLow = coordD2.Y;
                 // Screen Y grows downward, so the pixel above usually maps to the higher price.
                 // The swap makes the order certain.
-                if (bnfHigh < bnfLow) (bnfHigh, bnfLow) = (bnfLow, bnfHigh);
+                if (hitHigh < hitLow) (hitHigh, hitLow) = (hitLow, hitHigh);
 
                 bool deleted = false;
                 foreach (System.Data.DataRowView rowView in lineTable.DefaultView)
@@ -198,7 +198,7 @@ namespace HEALER
                     if (r.RowState != DataRowState.Deleted)
                     {
                         int val = Convert.ToInt32(r["value"]);
-                        if (bnfLow <= val && val <= bnfHigh)
+                        if (hitLow <= val && val <= hitHigh)
                         {
                             r.Delete();
                             deleted = true;
@@ -273,9 +273,9 @@ namespace HEALER
 
                 var coordB = formsPlotPrice.Plot.GetCoordinates(new Pixel(e.X, e.Y - 2));
                 var coordC = formsPlotPrice.Plot.GetCoordinates(new Pixel(e.X, e.Y + 2));
-                double bnfHigh = logScaleCheck ? Math.Pow(10, coordB.Y) : coordB.Y;
-                double bnfLow = logScaleCheck ? Math.Pow(10, coordC.Y) : coordC.Y;
-                if (bnfHigh < bnfLow) { var t = bnfHigh; bnfHigh = bnfLow; bnfLow = t; }
+                double hitHigh = logScaleCheck ? Math.Pow(10, coordB.Y) : coordB.Y;
+                double hitLow = logScaleCheck ? Math.Pow(10, coordC.Y) : coordC.Y;
+                if (hitHigh < hitLow) { var t = hitHigh; hitHigh = hitLow; hitLow = t; }
 
                 if (e.Button == MouseButtons.Left)
                 {
@@ -333,7 +333,7 @@ namespace HEALER
                                 // hit. Otherwise a level of any period is removed.
                                 if (onlyJoogi)
                                 {
-                                    if (r["joogi"].ToString() == joogiStr && bnfLow <= val && val <= bnfHigh)
+                                    if (r["joogi"].ToString() == joogiStr && hitLow <= val && val <= hitHigh)
                                     {
                                         r.Delete();
                                         deleted = true;
@@ -342,7 +342,7 @@ namespace HEALER
                                 }
                                 else
                                 {
-                                    if (bnfLow <= val && val <= bnfHigh)
+                                    if (hitLow <= val && val <= hitHigh)
                                     {
                                         r.Delete();
                                         deleted = true;
@@ -884,13 +884,13 @@ namespace HEALER
             if (선택된사선 == null) return 100;
             // The step is chosen from the higher of the two endpoint prices. For example, 72,000
             // gives a step of 100 and 4,800 gives 5.
-            double avgPrice = Math.Max(선택된사선.Price1, 선택된사선.Price2);
-            if (avgPrice >= 500000) return 1000;
-            if (avgPrice >= 100000) return 500;
-            if (avgPrice >= 50000) return 100;
-            if (avgPrice >= 10000) return 50;
-            if (avgPrice >= 5000) return 10;
-            if (avgPrice >= 1000) return 5;
+            double higherPrice = Math.Max(선택된사선.Price1, 선택된사선.Price2);
+            if (higherPrice >= 500000) return 1000;
+            if (higherPrice >= 100000) return 500;
+            if (higherPrice >= 50000) return 100;
+            if (higherPrice >= 10000) return 50;
+            if (higherPrice >= 5000) return 10;
+            if (higherPrice >= 1000) return 5;
             return 1;
         }
 
