@@ -296,7 +296,7 @@ namespace HEALER
         private void 토큰추가(string _shcode, string _jmName)
         {
             // Codes not in the dictionary get a rate of 0, which shows white.
-            double 등락률 = GlobalValue.jmDic.TryGetValue(_shcode, out JM _q) ? _q.등락률 : 0;   // 미등록 코드는 0(흰색)
+            double 등락률 = GlobalValue.jmDic.TryGetValue(_shcode, out JM tokenJm) ? tokenJm.등락률 : 0;   // 미등록 코드는 0(흰색)
             Color 등락색 = 토큰등락색(등락률);
             string newText = string.Format("{0} {1:0.0}", _jmName, 등락률);
 
@@ -396,15 +396,15 @@ namespace HEALER
             if (last < 0 || last >= totalCnt)
                 return;
 
-            double upperLimit2 = curJm?.상한가 ?? 0;
-            double lowerLimit3 = curJm?.하한가 ?? 0;
+            double upperLimit = curJm?.상한가 ?? 0;
+            double lowerLimit = curJm?.하한가 ?? 0;
             // A price outside the upper or lower limit is only logged. The candle is still updated
             // with it.
-            if ((upperLimit2 > 0 && _price > upperLimit2)
-                || (lowerLimit3 > 0 && _price < lowerLimit3))
+            if ((upperLimit > 0 && _price > upperLimit)
+                || (lowerLimit > 0 && _price < lowerLimit))
             {
                 MyLog.WriteNetLog(string.Format("[차트 이상 price] {0} price={1} high={2} low={3} 상한={4} 하한={5} joogiInt={6} last={7} FullTime[last]={8:HH:mm} FullHigh[last]={9} _realMinuteHigh={10}",
-                    currentJmCode, _price, _high, _low, upperLimit2, lowerLimit3, joogiInt, last, FullTime[last], FullHigh[last], _realMinuteHigh));
+                    currentJmCode, _price, _high, _low, upperLimit, lowerLimit, joogiInt, last, FullTime[last], FullHigh[last], _realMinuteHigh));
             }
 
             switch (joogiInt)
@@ -434,10 +434,10 @@ namespace HEALER
                         if (_price < _realMinuteLow)
                             _realMinuteLow = _price;
 
-                        if (upperLimit2 > 0 && _realMinuteHigh > upperLimit2)
+                        if (upperLimit > 0 && _realMinuteHigh > upperLimit)
                         {
                             MyLog.WriteNetLog(string.Format("[MinHigh 이상] {0} beforeHigh={1} afterHigh={2} _price={3} 상한={4} FullTime[last]={5:HH:mm}",
-                                currentJmCode, _beforeHigh, _realMinuteHigh, _price, upperLimit2, FullTime[last]));
+                                currentJmCode, _beforeHigh, _realMinuteHigh, _price, upperLimit, FullTime[last]));
                         }
 
                         FullHigh[last] = _realMinuteHigh;
@@ -536,8 +536,8 @@ namespace HEALER
                 return;
             // Market cap is shown in units of 100,000,000 (억). For example, 523,400,000,000 shows
             // as 5,234. Values below one unit show 0.
-            long marketCapBil = (long)(jm.시가총액 / 100000000.0);
-            string labelText = jm.종목명 + "   시총 " + (marketCapBil > 0 ? marketCapBil.ToString("#,#") : "0");
+            long marketCapEok = (long)(jm.시가총액 / 100000000.0);
+            string labelText = jm.종목명 + "   시총 " + (marketCapEok > 0 ? marketCapEok.ToString("#,#") : "0");
             if (lblJmName.Text != labelText)
                 lblJmName.Text = labelText;
         }
@@ -559,17 +559,17 @@ namespace HEALER
                 return;
             if (!_jisuChartMode)
             {
-                JM curJm2 = curJm;   // 폴링 대상 종목
-                if (curJm2 != null)
+                JM polledJm = curJm;   // 폴링 대상 종목
+                if (polledJm != null)
                 {
-                    double pull현재가 = curJm2.현재가, pull거래량 = curJm2.거래량;
+                    double pull현재가 = polledJm.현재가, pull거래량 = polledJm.거래량;
                     // The price is polled from the shared stock object. A tick is applied only
                     // when price or volume changed since the last poll.
                     if (pull거래량 != _lastPullVol || pull현재가 != _lastPullPrice)   // 값이 바뀐 경우에만 반영
                     {
                         _lastPullVol = pull거래량; _lastPullPrice = pull현재가;
-                        ApplyRealtimeTick(pull현재가, curJm2.고가, curJm2.저가, pull거래량);
-                        SetJmNameLabel(curJm2);
+                        ApplyRealtimeTick(pull현재가, polledJm.고가, polledJm.저가, pull거래량);
+                        SetJmNameLabel(polledJm);
                     }
                 }
             }
