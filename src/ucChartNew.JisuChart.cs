@@ -138,7 +138,7 @@ namespace HEALER
                             new double[] { localX1, localX2 },
                             new double[] { curJm.yValue1, curJm.yValue2 });
                         scatter.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorDiagonal);
-                        scatter.LineWidth = (float)diagonalThickness;
+                        scatter.LineWidth = diagonalThickness;
                         scatter.LineStyle.AntiAlias = false;
                     }
                 }
@@ -192,7 +192,7 @@ namespace HEALER
                             new double[] { localX1, localX2 },
                             new double[] { curJm.yValue1, curJm.yValue2 });
                         scatter.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorDiagonal);
-                        scatter.LineWidth = (float)diagonalThickness;
+                        scatter.LineWidth = diagonalThickness;
                         scatter.LineStyle.AntiAlias = false;
                     }
                 }

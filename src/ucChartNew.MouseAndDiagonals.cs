@@ -559,7 +559,7 @@ namespace HEALER
                     else
                     {
                         long dayStep = totalCnt > 1 ? (FullTime[totalCnt - 1].Ticks - FullTime[0].Ticks) / (totalCnt - 1) : (long)864000000000;
-                        curJm.xDate2 = FullTime[0].AddTicks(dayStep * (long)(fullDayIdx));
+                        curJm.xDate2 = FullTime[0].AddTicks(dayStep * fullDayIdx);
                     }
                 }
             }

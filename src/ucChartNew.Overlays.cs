@@ -541,7 +541,7 @@ namespace HEALER
                             }
                             else
                             {
-                                double slope = (double)(diagonal.Price2 - diagonal.Price1) / (endIndex2 - startIndex2);
+                                double slope = (diagonal.Price2 - diagonal.Price1) / (endIndex2 - startIndex2);
                                 priceStart2 = diagonal.Price1 + slope * (i1 - startIndex2);
                                 priceEnd2 = diagonal.Price1 + slope * (i2 - startIndex2);
                             }

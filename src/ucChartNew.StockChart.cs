@@ -175,7 +175,7 @@ namespace HEALER {
                 if (sidePaddingX < 0.5) sidePaddingX = 0.5;
                 _cachedLineAreaPx = sidePaddingX * pxPerInt;
             } else {
-                double lineAreaPx2 = _cachedLineAreaPx > 0 ? _cachedLineAreaPx : (double)lineAreaPx;
+                double lineAreaPx2 = _cachedLineAreaPx > 0 ? _cachedLineAreaPx : lineAreaPx;
                 // Keeps the divisor (chartAreaWidth - lineAreaPx2) at 1 or more, so the padding
                 // never divides by zero or goes negative.
                 if (lineAreaPx2 >= chartAreaWidth) lineAreaPx2 = chartAreaWidth - 1;
