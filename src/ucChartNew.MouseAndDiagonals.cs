@@ -539,7 +539,7 @@ namespace HEALER
                     {
                         // 864000000000 ticks is one day, used as the step when only one bar
                         // exists. Otherwise the step is the average spacing between bars.
-                        long dayStep = totalCnt > 1 ? (FullTime[totalCnt - 1].Ticks - FullTime[0].Ticks) / (totalCnt - 1) : (long)864000000000;
+                        long dayStep = totalCnt > 1 ? (FullTime[totalCnt - 1].Ticks - FullTime[0].Ticks) / (totalCnt - 1) : TimeSpan.TicksPerDay;
                         curJm.xDate2 = FullTime[totalCnt - 1].AddTicks(dayStep * (fullDayIdx - (totalCnt - 1)));
                     }
                 }
@@ -558,7 +558,7 @@ namespace HEALER
                     }
                     else
                     {
-                        long dayStep = totalCnt > 1 ? (FullTime[totalCnt - 1].Ticks - FullTime[0].Ticks) / (totalCnt - 1) : (long)864000000000;
+                        long dayStep = totalCnt > 1 ? (FullTime[totalCnt - 1].Ticks - FullTime[0].Ticks) / (totalCnt - 1) : TimeSpan.TicksPerDay;
                         curJm.xDate2 = FullTime[0].AddTicks(dayStep * fullDayIdx);
                     }
                 }
