@@ -366,8 +366,7 @@ namespace HEALER
                 }
                 yTicks = filteredTicks;
             }
-            var numericTickGenerator = new NumericManual(yTicks.ToArray());
-            jisuPlot.Axes.Right.TickGenerator = numericTickGenerator;
+            jisuPlot.Axes.Right.TickGenerator = new NumericManual(yTicks.ToArray());
             jisuPlot.Axes.Right.Min = graphMin;
             jisuPlot.Axes.Right.Max = graphMax;
             jisuPlot.Axes.Right.IsVisible = true;

@@ -752,14 +752,12 @@ namespace HEALER
             {
                 // The shcode picks the KOSPI or KOSDAQ date array, so nudges step over that
                 // index's own trading days.
-                DateTime newD1 = _jisuChartMode ? GetAdjustedDateJisu(선택된사선.Date1, dayDelta, 선택된사선.Shcode) : GetAdjustedDate(선택된사선.Date1, dayDelta);
-                선택된사선.Date1 = newD1;
+                선택된사선.Date1 = _jisuChartMode ? GetAdjustedDateJisu(선택된사선.Date1, dayDelta, 선택된사선.Shcode) : GetAdjustedDate(선택된사선.Date1, dayDelta);
                 선택된사선.Price1 += priceDelta;
             }
             else
             {
-                DateTime newD2 = _jisuChartMode ? GetAdjustedDateJisu(선택된사선.Date2, dayDelta, 선택된사선.Shcode) : GetAdjustedDate(선택된사선.Date2, dayDelta);
-                선택된사선.Date2 = newD2;
+                선택된사선.Date2 = _jisuChartMode ? GetAdjustedDateJisu(선택된사선.Date2, dayDelta, 선택된사선.Shcode) : GetAdjustedDate(선택된사선.Date2, dayDelta);
                 선택된사선.Price2 += priceDelta;
             }
             if (_jisuChartMode) DrawJisuFullChart(); else DrawChart();

@@ -407,8 +407,7 @@ namespace HEALER
             // price stays linear.
             double logY = (logScaleCheck && priceValue > 0) ? Math.Log10(priceValue) : priceValue;
             var hLine = plot.Add.HorizontalLine(logY);
-            Color c = GlobalSetting.ColorLine;
-            hLine.Color = ScottPlot.Color.FromColor(c);
+            hLine.Color = ScottPlot.Color.FromColor(GlobalSetting.ColorLine);
             hLine.LineStyle.Width = 1;
             hLine.LineStyle.AntiAlias = false;
 

@@ -108,8 +108,7 @@ namespace HEALER {
                 }
                 라인글자길이 = maxY.ToString("#,#").Length;
                 if (maxY > 0) {
-                    int lineW = maxY.ToString("#,#").Length * 7 + 10;
-                    lineAreaPx = lineW;
+                    lineAreaPx = maxY.ToString("#,#").Length * 7 + 10;
                 }
             }
             var chartLine = ChoochoolLineActive ? GlobalCurrent.추출차트라인 : null;
@@ -365,8 +364,7 @@ namespace HEALER {
                                 reduced.Add(logTicks[(int)(ti / 4.0 * (logTicks.Count - 1))]);
                             logTicks = reduced;
                         }
-                        var tickGen = new NumericManual(logTicks.ToArray());
-                        ppt.Axes.Left.TickGenerator = tickGen;
+                        ppt.Axes.Left.TickGenerator = new NumericManual(logTicks.ToArray());
                     } else {
                         var numTickGen = new NumericAutomatic();
                         if (curJm != null && curJm.미국주식)
@@ -375,8 +373,7 @@ namespace HEALER {
                     }
 
                     // 오른쪽 Y축도 동일 틱 적용
-                    var yTickGen = ppt.Axes.Left.TickGenerator;
-                    ppt.Axes.Right.TickGenerator = yTickGen;
+                    ppt.Axes.Right.TickGenerator = ppt.Axes.Left.TickGenerator;
                     ppt.Axes.Right.Min = axisMin;
                     ppt.Axes.Right.Max = axisMax;
                     ppt.Axes.Right.IsVisible = true;
