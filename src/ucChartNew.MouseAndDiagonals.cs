@@ -103,7 +103,7 @@ namespace HEALER
                 }
             }
 
-            // ENHANCED -16- 차트 우클릭 삭제 기능(boolJotDel)
+            // 차트 우클릭 삭제 기능(boolJotDel)
             if (e.Button == MouseButtons.Right && _bookmarkAnnotationItems.Count > 0) {
                 var hitBm = HitTestBookmark(e.X, e.Y);
                 if (hitBm.HasValue) {
@@ -115,7 +115,7 @@ namespace HEALER
         // 지수 모드에서 KOSDAQ 사선 버튼이 눌려 있으면 끈다.
         if (_jisuChartMode && _btnDiagonalKosdaq != null && _btnDiagonalKosdaq.Checked)
         _btnDiagonalKosdaq.Checked = false;
-        // ENHANCED DI-9 차트 드래그(PAN)
+        // 차트 드래그(PAN)
         if (e.Button == MouseButtons.Left && !btnDiagonal.Checked) {
             _chartDragging = true;
             _dragStartX = e.X;
@@ -131,7 +131,7 @@ namespace HEALER
             // (A) 사선 모드 + 드래그 시작: 위치/최신 날짜 초기화
             if (btnDiagonal.Checked && isDispDiagonal && e.Button == MouseButtons.Left) {
                 사선그리는중 = true;
-                _jisuDiagOnKosdaq = false; // MVP2b — KOSPI로 시작
+                _jisuDiagOnKosdaq = false; // KOSPI로 시작
                 _infoOverlay?.Hide();
                 사선시작X = e.X; 사선시작Y = e.Y;
                 사선끝X = e.X; 사선끝Y = e.Y;
@@ -225,7 +225,7 @@ namespace HEALER
             }
             return;
             }
-            // 위까지 지수 분기 전용(MVP2c) — 아래부터는 종목차트/일자차트 로직
+            // 위까지 지수 분기 전용 — 아래부터는 종목차트/일자차트 로직
 
             // (1) 차트 상태 확인
             if (FullTime == null || totalCnt < 1 || totalCnt == 0) return;
@@ -367,7 +367,7 @@ namespace HEALER
                         }
 
                         MySave();
-                        // ENHANCED — 라벨 글자길이가 바뀌면 오른쪽이 가려지므로 표시 개수와 스크롤 위치를 다시 맞춘다
+                        // 라벨 글자길이가 바뀌면 오른쪽이 가려지므로 표시 개수와 스크롤 위치를 다시 맞춘다
                         {
                         int maxVal = 0;
                         // The widest price label decides the right margin. "#,#" formats 1234567
@@ -461,7 +461,7 @@ namespace HEALER
 
         /// <summary>
         /// 사선 그리는 중 마우스 위치로 끝점 추정.
-        /// MVP2b — 지수 사선(_jisuChartMode)은 활성 차트의 스크롤/날짜 배열(_jisuDiagOnKosdaq 기준) 기준으로.
+        /// 지수 사선(_jisuChartMode)은 활성 차트의 스크롤/날짜 배열(_jisuDiagOnKosdaq 기준) 기준으로.
         /// </summary>
         private void ExtrapolateDiagonalEndPoint(int mx, int my)
         {
@@ -568,7 +568,7 @@ namespace HEALER
 
         private void FormsPlotPrice_MouseUp(object sender, MouseEventArgs e)
         {
-            // ENHANCED DI-9 차트 드래그 끝
+            // 차트 드래그 끝
             if (_chartDragging)
             {
                 _chartDragging = false;
@@ -763,7 +763,7 @@ namespace HEALER
             if (_jisuChartMode) DrawJisuFullChart(); else DrawChart();
         }
 
-        // ENHANCED — 지수(코스피/코스닥) 차트 전용 사선 날짜 조정
+        // 지수(코스피/코스닥) 차트 전용 사선 날짜 조정
         private DateTime GetAdjustedDateJisu(DateTime baseDate, int dayDelta, string shcode)
         {
             DateTime[] dates = (shcode == KOSDAQ_CODE) ? GlobalChart.KosdaqDates : GlobalChart.KospiDates;
