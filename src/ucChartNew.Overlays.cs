@@ -394,7 +394,7 @@ namespace HEALER
 
         #region 그림그리기
 
-        #region HorizonTOTALALALALA
+        #region 수평선 / 사선
         /// <summary>
         /// 수평선과 가격 라벨 그리기
         /// </summary>
