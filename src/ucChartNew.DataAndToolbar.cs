@@ -81,7 +81,7 @@ namespace HEALER
             DataRow dr = chartDt.Rows[0];
             chart_Min = Convert.ToDouble(dr["sjlow"]);  // 최소값
             chart_Max = Convert.ToDouble(dr["sjhigh"]);  // 최대값
-            chart_MaxJdValue = Convert.ToDouble(dr["jdiff_vol"]);  // 최대 거래대금
+            chart_MaxJdVol = Convert.ToDouble(dr["jdiff_vol"]);  // 최대 거래량
 
             for (int i = 0; i < totalCnt; i++)
             {
@@ -102,9 +102,9 @@ namespace HEALER
                 {
                     chart_Max = Convert.ToDouble(dr["sjhigh"]);
                 }
-                if (Convert.ToDouble(dr["jdiff_vol"]) > chart_MaxJdValue)
+                if (Convert.ToDouble(dr["jdiff_vol"]) > chart_MaxJdVol)
                 {
-                    chart_MaxJdValue = Convert.ToDouble(dr["jdiff_vol"]);
+                    chart_MaxJdVol = Convert.ToDouble(dr["jdiff_vol"]);
                 }
             }
 

@@ -711,8 +711,8 @@ namespace HEALER {
                     // Volume is divided by 1, 1000 or 1000000, depending on the largest volume, to
                     // keep the axis labels short. The same divisor scales both the bars and the Y
                     // limits.
-                    if (1000000 <= chart_MaxJdValue) yUnitValue = 1000000;
-                    else if (1000 <= chart_MaxJdValue) yUnitValue = 1000;
+                    if (1000000 <= chart_MaxJdVol) yUnitValue = 1000000;
+                    else if (1000 <= chart_MaxJdVol) yUnitValue = 1000;
                     else yUnitValue = 1;
 
                     var volRising = ScottPlot.Color.FromColor(ColorCandleRising);
@@ -738,7 +738,7 @@ namespace HEALER {
                     // 10% headroom above the tallest bar. When all visible volumes are zero, a
                     // 0..1 range is used so the Y range is never empty.
                     if (allScaleCheck)
-                        pv.Axes.SetLimitsY(0, chart_MaxJdValue / yUnitValue * 1.1);
+                        pv.Axes.SetLimitsY(0, chart_MaxJdVol / yUnitValue * 1.1);
                     else {
                         double volumeViewMax = 0;
                         for (int i = 0; i < viewCnt; i++) if (viewVo[i] > volumeViewMax) volumeViewMax = viewVo[i];

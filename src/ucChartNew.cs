@@ -200,7 +200,7 @@ namespace HEALER
 
         double chart_Max = 0;
         double chart_Min = 0;
-        double chart_MaxJdValue = 0;
+        double chart_MaxJdVol = 0;
         private bool logScaleCheck { get; set; } = true;
         private bool allScaleCheck { get; set; } = true;
 
