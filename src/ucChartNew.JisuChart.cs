@@ -505,9 +505,9 @@ namespace HEALER
             {
                 // The lower chart has its own Y scale, so only the X coordinate is shared. Y is
                 // just a mid-height point, and the horizontal line stays hidden.
-                var scatterPos = formsPlotVolume.Plot.GetCoordinates(new Pixel(mouseX, formsPlotVolume.Height / 2));
+                var midCoord = formsPlotVolume.Plot.GetCoordinates(new Pixel(mouseX, formsPlotVolume.Height / 2));
                 crosshairVol.IsVisible = true;
-                crosshairVol.Position = new Coordinates(coords.X, scatterPos.Y);
+                crosshairVol.Position = new Coordinates(coords.X, midCoord.Y);
                 crosshairVol.HorizontalLine.IsVisible = false;
                 crosshairVol.HorizontalLine.Text = "";
                 crosshairVol.VerticalLine.IsVisible = true;
