@@ -233,11 +233,11 @@ namespace HEALER
                 double[] jisuYNorm = new double[ys.Count];
                 for (int k = 0; k < ys.Count; k++)
                 {
-                    double dt = ys[k];
+                    double jisuValue = ys[k];
                     // 로그 변환 (로그 모드면)
-                    double logDt = (logScaleCheck && dt > 0) ? Math.Log10(dt) : dt;
+                    double logJisuValue = (logScaleCheck && jisuValue > 0) ? Math.Log10(jisuValue) : jisuValue;
                     // 종목 y범위로 정규화
-                    jisuYNorm[k] = logPriceYMin + (logDt - logJisuMin) / logJisuRange * priceRange;
+                    jisuYNorm[k] = logPriceYMin + (logJisuValue - logJisuMin) / logJisuRange * priceRange;
                 }
 
                 var sig = plot.Add.SignalXY(xs.ToArray(), jisuYNorm);
@@ -334,10 +334,10 @@ namespace HEALER
 
             // Local function capturing the range values above; it must be declared after they are
             // set.
-            double Norm(double dt)  // 업종 가격 → y범위(+로그 모드면 log10 변환) 정규화
+            double Norm(double jisuValue)  // 업종 가격 → y범위(+로그 모드면 log10 변환) 정규화
             {
-                double logDt = (logScaleCheck && dt > 0) ? Math.Log10(dt) : dt;
-                return logPriceYMin + (logDt - logJisuMin) / logJisuRange * priceRange;
+                double logJisuValue = (logScaleCheck && jisuValue > 0) ? Math.Log10(jisuValue) : jisuValue;
+                return logPriceYMin + (logJisuValue - logJisuMin) / logJisuRange * priceRange;
             }
 
             // 반투명 빨강/파랑
