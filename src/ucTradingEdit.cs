@@ -100,10 +100,10 @@ namespace HEALER
             var sb = new StringBuilder();
             sb.AppendLine(string.Format("[예약매수] {0} {1:N0} 돌파 {2:N0}원{3}", m.예약매수스위치 ? "ON" : "OFF", m.예약매수호가, m.예약매수금액, m.신용매수스위치 ? " 신용" : ""));
             sb.Append("[익절] " + (m.익절스위치 ? "ON" : "OFF"));
-            double[] r = { m.익절실행수익률1, m.익절실행수익률2, m.익절실행수익률3, m.익절실행수익률4, m.익절실행수익률5 };
-            double[] q = { m.익절실행비율1, m.익절실행비율2, m.익절실행비율3, m.익절실행비율4, 100 };
+            double[] 수익률 = { m.익절실행수익률1, m.익절실행수익률2, m.익절실행수익률3, m.익절실행수익률4, m.익절실행수익률5 };
+            double[] 비율 = { m.익절실행비율1, m.익절실행비율2, m.익절실행비율3, m.익절실행비율4, 100 };
             for (int i = 0; i < 익절단계; i++)
-                if (r[i] > 0) sb.Append(string.Format(" {0}%:{1}%", r[i], i == 익절단계 - 1 ? "잔량" : q[i].ToString()));
+                if (수익률[i] > 0) sb.Append(string.Format(" {0}%:{1}%", 수익률[i], i == 익절단계 - 1 ? "잔량" : 비율[i].ToString()));
             sb.AppendLine();
             sb.Append(string.Format("[손절] {0}", m.손절스위치 ? "ON" : "OFF"));
             if (m.손절_호가 > 0) sb.Append(string.Format(" {0:N0}↓", m.손절_호가));
