@@ -72,8 +72,8 @@ namespace HEALER
             {
                 // Empty or non-positive stored slots are shown as 0, which Save treats as empty
                 // again.
-                double a = 설정 != null && 설정.가격[i] > 0 ? 설정.가격[i] : 0;
-                spin가격[i].Value = (decimal)a;
+                double storedPrice = 설정 != null && 설정.가격[i] > 0 ? 설정.가격[i] : 0;
+                spin가격[i].Value = (decimal)storedPrice;
                 cbo방향[i].SelectedIndex = (설정 == null || 설정.이상[i]) ? 0 : 1;
             }
             Visible = true;
