@@ -1,5 +1,5 @@
 // 추출 레이더(ucChoochool) 화면 구성: 위 = 일봉 추출 조작줄, 가운데 = 탭(오늘 · 예비 · 분봉 · 추출제외),
-// 아래 = 명분 메모, 맨 아래 = 추출TEST 패널(devaccount 만 보임). Dispose(bool) 는 src/ucChoochool.3.2.cs.
+// 아래 = 명분 메모, 맨 아래 = 추출TEST 패널(devaccount 만 보임). Dispose(bool) 는 src/ucChoochool.Review.cs.
 using System.Drawing;
 using System.Windows.Forms;
 using DevExpress.XtraEditors;
