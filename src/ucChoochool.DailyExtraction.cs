@@ -297,13 +297,13 @@ namespace HEALER
                         this.BeginInvoke(new Action(() =>
                         {
                             List<ViewItem> 메인적재 = 적재;
-                            List<ViewItem> 예비적재 = null;
+                            List<ViewItem> 검수대기적재 = null;
                             // With the gate on, signal-label rows go to the review queue and only
                             // the rest reach the grid. The count label still shows the pre-split
                             // counts.
                             if (검수게이트ON)
                             {
-                                예비적재 = 적재.Where(v => 특정일자신호라벨(v.라벨)).ToList();
+                                검수대기적재 = 적재.Where(v => 특정일자신호라벨(v.라벨)).ToList();
                                 메인적재 = 적재.Where(v => !특정일자신호라벨(v.라벨)).ToList();
                             }
                             // Per-add notifications are suppressed, and one ResetBindings
@@ -314,7 +314,7 @@ namespace HEALER
                             listViewTest.RaiseListChangedEvents = true;
                             listViewTest.ResetBindings();
                             lblCount_Test.Text = string.Format("{0:#,0}+{1:#,0}", 메인수, 예비ts.Count);
-                            if (예비적재 != null) 검수큐등록_특정일자(회차번호, 기준일, 예비적재, 메인적재);
+                            if (검수대기적재 != null) 검수큐등록_특정일자(회차번호, 기준일, 검수대기적재, 메인적재);
                             검수카운트라벨갱신();
                             spinIDX_Test.Value = 대상.Count;
                             btnStart_Test.Text = "추출";

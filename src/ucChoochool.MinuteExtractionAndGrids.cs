@@ -145,7 +145,7 @@ namespace HEALER
 
                 var allBars = jm.Get분봉Snapshot(true);
                 if (allBars.Count == 0) continue;
-                if (allBars.Count < 추출차단시각) continue;
+                if (allBars.Count < 분봉최소봉수) continue;
 
                 var allCandles = ToCandleDataMin(allBars, 분봉기간봉수);
 

@@ -227,10 +227,10 @@ namespace HEALER
         /// <summary>검수 합격 항목 표시 추가 — MIN=분봉 그리드 + 저항선맵 재구축, TEST=특정일자 재적재, 나머지=오늘 그리드.</summary>
         private void 검수표시추가(string 그룹, ViewItem it)
         {
-            var 상향제거 = new HashSet<string>();
+            var 버림회차코드 = new HashSet<string>();
             if (그룹 == "MIN")
             {
-                그리드업서트(listViewMin, it, 상향제거);
+                그리드업서트(listViewMin, it, 버림회차코드);
                 분봉저항선맵재구축();
                 return;
             }
@@ -239,7 +239,7 @@ namespace HEALER
                 특정일자재적재(new List<ViewItem> { it });
                 return;
             }
-            그리드업서트(listView, it, 상향제거);
+            그리드업서트(listView, it, 버림회차코드);
         }
 
         /// <summary>특정일자 그리드 재적재 — 기존 항목 + 추가 항목을 라벨순위로 정렬.</summary>
@@ -303,12 +303,12 @@ namespace HEALER
             bool 만료 = false;
             lock (_검수락)
             {
-                DateTime 최조 = DateTime.MaxValue;
+                DateTime 최초등록 = DateTime.MaxValue;
                 foreach (var kv in _검수큐)
                     foreach (var 대 in kv.Value.대상)
-                        if (대.등록시각 < 최조) 최조 = 대.등록시각;
-                if (최조 == DateTime.MaxValue) return;
-                bool 대상경과 = (now - 최조).TotalSeconds > 타임아웃;
+                        if (대.등록시각 < 최초등록) 최초등록 = 대.등록시각;
+                if (최초등록 == DateTime.MaxValue) return;
+                bool 대상경과 = (now - 최초등록).TotalSeconds > 타임아웃;
                 // Expiry needs both conditions: the oldest pending item is older than the timeout
                 // and no verdict has arrived for the same span. While verdicts keep arriving, old
                 // items keep waiting. DateTime.MinValue means no verdict has arrived yet, so that
@@ -354,13 +354,13 @@ namespace HEALER
                 }
                 else
                 {
-                    var 상향제거 = new HashSet<string>();
+                    var 버림회차코드 = new HashSet<string>();
                     // Released minute items also set the minute dedup, so a verdict in the next
                     // hour does not alert again.
-                    if (그룹 == "MIN") { 그리드업서트(listViewMin, it, 상향제거); _extractHistoryMin[it.종목코드] = now; 분봉변경 = true; }
+                    if (그룹 == "MIN") { 그리드업서트(listViewMin, it, 버림회차코드); _extractHistoryMin[it.종목코드] = now; 분봉변경 = true; }
                     else
                     {
-                        그리드업서트(listView, it, 상향제거);
+                        그리드업서트(listView, it, 버림회차코드);
                         if (회차.종류 == "오늘") { 텔압축.Add(it); _extractHistory[it.종목코드] = now; }
                     }
                 }

@@ -105,7 +105,7 @@ namespace HEALER
         private bool 시작;                      // 일봉 추출 진행 중
         private volatile bool 시작Min;          // 분봉 추출 진행 중(백그라운드 루프가 읽음)
         private bool 추출차단중;                // 자동 추출 두 타이머 차단
-        private int 추출차단시각 = 30;          // 분봉 최소 봉수 — 개장 후 30봉 전에는 분봉 추출 대상 아님
+        private int 분봉최소봉수 = 30;          // 분봉 최소 봉수 — 개장 후 30봉 전에는 분봉 추출 대상 아님
         private int 분봉기간봉수 = 500;         // 분봉 → 캔들 변환 상한(최근 N봉)
         private bool _gridApplying;
         private bool _prevAutoExtractOn, _prevMinAutoOn;
@@ -678,12 +678,12 @@ namespace HEALER
             if (now < new DateTime(ticks).AddMinutes(1)) return;
 
             // 설정한 분 간격(최소 1분)
-            double hours = Math.Max(1, GlobalSetting.TelegramExtractAutoMinutes);
+            double intervalMinutes = Math.Max(1, GlobalSetting.TelegramExtractAutoMinutes);
 
             // The setting is in minutes, and values below 1 are raised to 1. For example, a
             // setting of 5 with the last run at 09:10:00 skips every tick until 09:15:00.
             if (_lastAutoExtract != DateTime.MinValue &&
-                now < _lastAutoExtract.AddMinutes(hours))
+                now < _lastAutoExtract.AddMinutes(intervalMinutes))
                 return;  // 마지막 추출 + 설정 분 경과 전이면 스킵
 
             // ★ 핸들을 강제 생성해 백그라운드에서도 추출이 돌도록 유지
