@@ -494,9 +494,9 @@ namespace HEALER
                     // The "/size" suffix is omitted when the theme size is unknown (0).
                     string cap = sizeOf[kv.Key] > 0 ? $"/{sizeOf[kv.Key]}" : "";
                     // 같은 테마 타종목의 앞선 슈팅 이력이 있으면 추가 표시
-                    var shootPr = MarketTrendAnalyzer.PeerShooting(kv.Key, null, DateTime.Now);
-                    string joyHintPr = shootPr != null ? $" ★기주행(슈팅{shootPr.Peers}·첫D-{shootPr.FirstDk})" : "";
-                    sb.AppendLine($"  {thName} {kv.Value.Count}{cap}{joyHintPr} — {string.Join(" / ", parts)}");
+                    var peerShootInfo = MarketTrendAnalyzer.PeerShooting(kv.Key, null, DateTime.Now);
+                    string peerShootHint = peerShootInfo != null ? $" ★기주행(슈팅{peerShootInfo.Peers}·첫D-{peerShootInfo.FirstDk})" : "";
+                    sb.AppendLine($"  {thName} {kv.Value.Count}{cap}{peerShootHint} — {string.Join(" / ", parts)}");
                 }
                 return sb.ToString();
             }

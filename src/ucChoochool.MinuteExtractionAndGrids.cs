@@ -159,13 +159,13 @@ namespace HEALER
 
                 if (!PatternClassifier.NearResistanceScreen(allCandles, 120, 1.05m, true)) continue;
 
-                JudgeResult j2 = PatternClassifier.Classify(allCandles);
-                string label = 분봉라벨(j2, allCandles, 표시셋Min);
+                JudgeResult minJudge = PatternClassifier.Classify(allCandles);
+                string label = 분봉라벨(minJudge, allCandles, 표시셋Min);
                 if (label == null) continue;
                 // Percent distance of the last close from resistance. Close 10,500 against
                 // resistance 10,000 gives +5.0. It is 0 when there is no resistance.
-                double dist = (j2 != null && j2.Resistance > 0)
-                    ? (double)((allCandles[allCandles.Count - 1].Close / j2.Resistance - 1m) * 100m)
+                double dist = (minJudge != null && minJudge.Resistance > 0)
+                    ? (double)((allCandles[allCandles.Count - 1].Close / minJudge.Resistance - 1m) * 100m)
                     : 0;
 
                 // 부합은 일봉 코퍼스 비교 — 분봉을 넣으면 같은 날 봉이 하나로 접혀 ≈0이 되므로 일봉으로 계산
@@ -175,11 +175,11 @@ namespace HEALER
                 // Without 검수 mode, every labelled hit goes straight to the grid list.
                 if (!검수모드Min)
                 {
-                    plainAccum.Add(new ViewItem(jm, j2, DateTime.Now, dist, label, 부합));
+                    plainAccum.Add(new ViewItem(jm, minJudge, DateTime.Now, dist, label, 부합));
                     continue;
                 }
 
-                var 뷰 = new ViewItem(jm, j2, DateTime.Now, dist, label, 부합);
+                var 뷰 = new ViewItem(jm, minJudge, DateTime.Now, dist, label, 부합);
                 검수기록 기록; lock (_검수락) _검수캐시MIN.TryGetValue(뷰.종목코드, out 기록);
                 // An item that already passed review goes to the grid with its verdict text.
                 if (기록 != null && 기록.통과)
@@ -564,11 +564,11 @@ namespace HEALER
             return null;
         }
         // ==================================================
-        private void 종목연동코드(string tmpCode)
+        private void 종목연동코드(string jmCode)
         {
             if (_gridApplying) return; // 새로고침으로 인한 그리드 재배치 면에서는 차트 전환 안 시킴
-            if (string.IsNullOrEmpty(tmpCode)) return;
-            GlobalCurrent.종목선정(tmpCode);
+            if (string.IsNullOrEmpty(jmCode)) return;
+            GlobalCurrent.종목선정(jmCode);
         }
 
         // 특정일자 신호 라벨 여부
