@@ -578,11 +578,11 @@ namespace HEALER
 
                 bool material = hasRecentReason && finBoost;
                 // 후발 = 본 종목이 슈팅하지 않았고 20일 등락률이 테마 중앙값 아래
-                bool exhaust = !selfShot && wind != null && !double.IsNaN(wind.Median20)
+                bool themeLaggard = !selfShot && wind != null && !double.IsNaN(wind.Median20)
                     && !double.IsNaN(selfRet20) && selfRet20 < wind.Median20;
                 // A theme laggard needs the spread phase, a strong leader, the stock trailing the
                 // theme median without having shot, and no headwind, all at once.
-                bool confirmAll = phase == "확산" && leaderStrong && exhaust && !headwind;
+                bool confirmAll = phase == "확산" && leaderStrong && themeLaggard && !headwind;
                 string label = extractLabel ?? "";
                 // Labels are matched by substring. Labels with "걸침" or "근접" count as near a
                 // breakout.
