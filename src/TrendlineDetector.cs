@@ -70,21 +70,21 @@ namespace HEALER
                 );
 
                 // лучший high вокруг pivot
-                decimal yesterdayPivotHigh =
+                decimal adjacentPivotHigh =
                     candles[anchor.Index - 1 >= 0
                         ? anchor.Index - 1
                         : anchor.Index].High;
 
                 if (anchor.Index + 1 <= last)
-                    yesterdayPivotHigh = Math.Max(
-                        yesterdayPivotHigh,
+                    adjacentPivotHigh = Math.Max(
+                        adjacentPivotHigh,
                         candles[anchor.Index + 1].High
                     );
 
                 // второй максимум должен быть ниже
                 bool rejectionFromCluster =
-                    yesterdayPivotHigh > 0 &&
-                    yesterdayPivotHigh < anchorHigh * 0.98m;
+                    adjacentPivotHigh > 0 &&
+                    adjacentPivotHigh < anchorHigh * 0.98m;
 
                 // Either the anchor doubled off the prior floor (e.g. floor 10, anchor at least
                 // 20) and today's close holds 65% of the anchor or of the lower neighbouring high;
@@ -96,7 +96,7 @@ namespace HEALER
                         candles[last].Close >= anchorHigh * 0.65m ||
                         (
                             rejectionFromCluster &&
-                            candles[last].Close >= yesterdayPivotHigh * 0.65m
+                            candles[last].Close >= adjacentPivotHigh * 0.65m
                         )
                     );
 
