@@ -149,12 +149,12 @@ namespace HEALER
         public static List<SimilarMatch> FindSimilar(string queryCandleText, int topK, out string error)
         {
             error = null;
-            string[] qlines0 = (queryCandleText ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            List<CandleData> query = ParseCandles(qlines0);
+            string[] queryLines = (queryCandleText ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            List<CandleData> query = ParseCandles(queryLines);
             if (query.Count == 0) { error = "질의 캔들 파싱 실패(캔들 행 없음)"; return null; }
             // The first non-empty line is taken as the stock name. It is compared with the corpus
             // file-name prefix to flag self-matches.
-            string qstock = qlines0.Length > 0 ? qlines0[0].Trim() : "질의";
+            string qstock = queryLines.Length > 0 ? queryLines[0].Trim() : "질의";
             Sim q = BuildSim(qstock, null, query);
             // ParseCandles may succeed while PrepWindow leaves fewer than 30 bars, which gives the
             // second error.
