@@ -707,8 +707,8 @@ namespace HEALER
         {
             byte[] bytes = Encoding.UTF8.GetBytes(body ?? "");
             // The status line carries the code given (e.g. 400 from the review sink).
-            string status200 = status + " " + (status == 200 ? "OK" : status == 400 ? "Bad Request" : status == 404 ? "Not Found" : status == 500 ? "Internal Server Error" : "Error");
-            string head = "HTTP/1.1 " + status200 + "\r\nContent-Type: application/json; charset=utf-8\r\n"
+            string statusText = status + " " + (status == 200 ? "OK" : status == 400 ? "Bad Request" : status == 404 ? "Not Found" : status == 500 ? "Internal Server Error" : "Error");
+            string head = "HTTP/1.1 " + statusText + "\r\nContent-Type: application/json; charset=utf-8\r\n"
                         + "Content-Length: " + bytes.Length + "\r\nConnection: close\r\n\r\n";
             byte[] hb = Encoding.ASCII.GetBytes(head);
             st.Write(hb, 0, hb.Length);
