@@ -157,7 +157,7 @@ namespace HEALER
                 for (int i = allCandles.Count - 1; i >= 0 && allCandles[i].Date.Date == today; i--) todayMinBars++;
                 if (todayMinBars <= 1) continue;
 
-                if (!PatternClassifier.NearResistanceScreen(allCandles, 120, 1.05m, true)) continue;
+                if (!PatternClassifier.NearResistanceScreen(allCandles, 120, 분봉MinRally, true)) continue;
 
                 JudgeResult minJudge = PatternClassifier.Classify(allCandles);
                 string label = 분봉라벨(minJudge, allCandles, 표시셋Min);
@@ -235,7 +235,7 @@ namespace HEALER
                 // Ratio to resistance. Close 9,850 against resistance 10,000 gives -0.015, inside
                 // the ±0.02 band.
                 decimal d = candles[candles.Count - 1].Close / j.Resistance - 1m;
-                if (d >= -0.02m && d <= 0.02m) result = "수평근접"; // 저항선 ±2% 관측만
+                if (d >= -분봉근접밴드 && d <= 분봉근접밴드) result = "수평근접"; // 저항선 ±2% 관측만
             }
             if (result == null) return null;
             // A null run set falls back to the global setting. If both are null, no label is
