@@ -526,7 +526,7 @@ namespace HEALER
                 // phase is computed. The median fallback applies only when no theme has shooters.
                 if (peer != null) windByTheme.TryGetValue(pkThemaId, out wind);
                 else if (windByTheme.Count > 0)
-                    wind = windByTheme.Values.Where(x => x.Valid >= 3 && !double.IsNaN(x.Median20))
+                    wind = windByTheme.Values.Where(x => x.Valid >= MIN_THEMA_MEMBERS && !double.IsNaN(x.Median20))
                                        .OrderByDescending(x => x.Median20).FirstOrDefault();
 
                 bool selfShot = SelfShoot(code, asOf, out _);
@@ -553,7 +553,7 @@ namespace HEALER
                     heatOk = heat >= PG_HEAT_RET && !atHigh;
 
                 bool leaderStrong = wind != null && !double.IsNaN(wind.LeaderRet20) && wind.LeaderRet20 >= PG_LEADER_RET20;
-                bool headwind = wind != null && wind.Valid >= 3 && !double.IsNaN(wind.Median20) && wind.Median20 <= PG_HEADWIND_MEDIAN;
+                bool headwind = wind != null && wind.Valid >= MIN_THEMA_MEMBERS && !double.IsNaN(wind.Median20) && wind.Median20 <= PG_HEADWIND_MEDIAN;
 
                 // 단계 위계: 쇠퇴→포화→확산→점화→중립
                 string phase = null;
@@ -568,7 +568,7 @@ namespace HEALER
                     // falling leader and median override any shooting activity.
                     if (!double.IsNaN(wind.LeaderRet20) && wind.LeaderRet20 < 0 && !double.IsNaN(wind.Median20) && wind.Median20 <= 0)
                         phase = "쇠퇴";
-                    else if (peer != null && peer.Peers >= 3 && peer.Fresh == 0 && peer.LastDk > 3)
+                    else if (peer != null && peer.Peers >= PG_SHOOT_STRONG && peer.Fresh == 0 && peer.LastDk > PG_TAIL_QUIET_DK)
                         phase = "포화";
                     else if (fresh)
                         phase = "확산";
@@ -628,7 +628,7 @@ namespace HEALER
                 // 참고 점수(매수 판정에 쓰지 않음)
                 int score = 0;
                 var scoreDetail = new List<string>();
-                if (wind != null && wind.Valid >= 3)
+                if (wind != null && wind.Valid >= MIN_THEMA_MEMBERS)
                 {
                     // Points for a strong leader and points from the median/breadth fallback are
                     // exclusive, so this adds at most 2.
@@ -638,7 +638,7 @@ namespace HEALER
                 }
                 if (peer != null)
                 {
-                    int pkPts = peer.Peers >= 3 ? 2 : 1;
+                    int pkPts = peer.Peers >= PG_SHOOT_STRONG ? 2 : 1;
                     score += pkPts; scoreDetail.Add($"슈팅+{pkPts}({peer.Peers})");
                 }
                 if (hasRecentReason) { score += 2; scoreDetail.Add("재료+2"); }
