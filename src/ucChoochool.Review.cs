@@ -199,7 +199,7 @@ namespace HEALER
         {
             Dictionary<string, 검수기록> 캐시 = 그룹 == "DAY" ? _검수캐시DAY
                                               : 그룹 == "MIN" ? _검수캐시MIN
-                                              : (Dictionary<string, 검수기록>)null;
+                                              : null;
             // Groups other than DAY and MIN, such as TEST, have no verdict cache, so their
             // verdicts are only logged.
             if (캐시 == null) return;

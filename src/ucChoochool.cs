@@ -379,7 +379,7 @@ namespace HEALER
 
             // 분봉 거래대금 N억 단위(소수점 1자리)
             spinGuraedaegumLimit_Min.Properties.IsFloatValue = true;
-            spinGuraedaegumLimit_Min.Properties.Increment = (decimal)0.1;
+            spinGuraedaegumLimit_Min.Properties.Increment = 0.1m;
             // The mask and display format together allow one decimal place. For example, 12.34 is
             // entered as 12.3, and 5.0 shows as "5".
             spinGuraedaegumLimit_Min.Properties.Mask.EditMask = "n1";
