@@ -123,7 +123,6 @@ namespace HEALER
             var pendAccum = new List<ViewItem>();
             var 전체_Min = jmListMin;
             int total = 전체_Min.Count;
-            bool 검수모드Min = 검수모드;
 
             for (int j = 0; j < total; j++)
             {
@@ -173,7 +172,7 @@ namespace HEALER
                 double 부합 = 일봉 != null ? 정답지부합률(ToCandleData(일봉)) : 0;
 
                 // Without 검수 mode, every labelled hit goes straight to the grid list.
-                if (!검수모드Min)
+                if (!검수모드)
                 {
                     plainAccum.Add(new ViewItem(jm, minJudge, DateTime.Now, dist, label, 부합));
                     continue;
