@@ -24,7 +24,7 @@ namespace HEALER
 {
     public partial class ucChoochool : DevExpress.XtraEditors.XtraUserControl
     {
-        #region 특정일자 거래일 이동(⏪/⏩) — v11343
+        #region 특정일자 거래일 이동(⏪/⏩)
         /// <summary>텍스트박스 날짜가 거래일이 아닐 수 있으므로 기준 일봉의 거래일 목록에서 이전/다음 거래일로 이동한다(dir:-1/+1).</summary>
         private void 특정일자거래일이동(int dir)
         {
@@ -48,7 +48,7 @@ namespace HEALER
         }
         #endregion
 
-        #region 특정일자 행선택 — 추출 분봉 표시 + 해당 거래일 일봉 표시 — v11343
+        #region 특정일자 행선택 — 추출 분봉 표시 + 해당 거래일 일봉 표시
         /// <summary>특정일자 추출 결과행(ViewItem 바인딩) 선택 시 이력이 아닌 추출 라인을 적용하고, 해당 거래일 일봉을 표시한다.</summary>
         private void 특정일자행선택(ViewItem vii)
         {
@@ -77,7 +77,7 @@ namespace HEALER
                 종목연동코드((gridViewExceptionJm.GetFocusedRow() as ExepJmView)?.종목코드);
         }
 
-        #region ShowMyungbun : 분봉 추출행 클릭 시 명분 패널 표시 (v11322) ──
+        #region ShowMyungbun : 분봉 추출행 클릭 시 명분 패널 표시 ──
         // 명분 패널은 UC 내부 memoEditMyungbun에 표시한다.
         #endregion
         private void ShowMyungbun(ViewItem vii)
@@ -135,7 +135,7 @@ namespace HEALER
             });
         }
 
-        // ─── 구조적 설명 빌더 (v3.08) ───
+        // ─── 구조적 설명 빌더 ───
         private static string BuildMyungbun(string code, string name, DateTime asOf, string extractLabel = "")
         {
             // 재무: 성숙도(정량/정성 축)
@@ -152,7 +152,7 @@ namespace HEALER
             var themeIds = MySocket.GetThemaIdsByShcode(code) ?? new List<int>();
             var themaList = MySocket.ServerThema ?? new List<SThemaInfo>();
             var themas = new List<string>();
-            // [v3.33 A] 순환매 피어슈팅 검사 — 테마 중 선행급등 종목이 있으면 후발 근거 부각
+            // 순환매 피어슈팅 검사 — 테마 중 선행급등 종목이 있으면 후발 근거 부각
             MarketTrendAnalyzer.PeerShootInfo peerShoot = null;
             foreach (var tid in themeIds.Distinct())
             {
@@ -175,7 +175,7 @@ namespace HEALER
             // 강/중/약 등급(촉매 + 실적성장/정성축, 촉매 또는 흑자)
             string grade = catalystFresh && (흑자성장 || 정성축) ? "🔥강" : catalystFresh || 흑자 ? "중" : "⚠️약";
 
-            // [v2.8.05] 체크리스트 — 7규칙 기반 증거 목록(판정 없음 — 해석·수동판정은 위원회)
+            // 체크리스트 — 7규칙 기반 증거 목록(판정 없음 — 해석·수동판정은 위원회)
             var pg = MarketTrendAnalyzer.PallyeGrade(code, themeIds, catalystFresh, 정성축 || 흑자성장, extractLabel, asOf);
             var sb = new StringBuilder();
             sb.AppendLine("[" + name + "]");
@@ -221,7 +221,7 @@ namespace HEALER
             return sb.ToString();
         }
 
-        /// <summary>[v2.8.05] 위원회 체크리스트 — 7항목 증거 목록.
+        /// <summary>위원회 체크리스트 — 7항목 증거 목록.
         /// 표식: O=근거 있음, X=근거 없음, U=판단불가, M=확인필요(⑥ 타테마는 수동 대조).</summary>
         private static void AppendChecklist(StringBuilder sb, string code, string extractLabel,
             MarketTrendAnalyzer.PallyeGradeInfo pg, List<int> themeIds, List<SThemaInfo> themaList,
@@ -403,11 +403,11 @@ namespace HEALER
             return "YoY " + ((cur / prev - 1) * 100).ToString("+0.0;-0.0") + "%";
         }
 
-        #region 검수 게이트 — 유틸·문구 (v11294)
+        #region 검수 게이트 — 유틸·문구
         // LLM 검수 on/off = GlobalSetting 설정값.
         private bool 검수게이트ON { get { return GlobalSetting.LlmReviewChecked; } }
 
-        // [v11299 G1] 공용 회차번호 — 포맷 yyyyMMddHHmmssfff 17자, 같은 ms에 발급되면 +1로 단조증가 보장.
+        // 공용 회차번호 — 포맷 yyyyMMddHHmmssfff 17자, 같은 ms에 발급되면 +1로 단조증가 보장.
         internal static string 새회차번호()
         {
             lock (_회차번호락)
@@ -448,7 +448,7 @@ namespace HEALER
         }
         #endregion
 
-        /// <summary>[v11299 G1-e] 일봉 회차 결과행을 검수 캐시로 분류한다.
+        /// <summary>일봉 회차 결과행을 검수 캐시로 분류한다.
         /// 캐시 합격 종목은 표시문구를 달아 반환하고, 같은 라벨로 불합격한 종목은 건너뛰며,
         /// 나머지(라벨이 바뀐 불합격 포함)는 검수큐["DAY"]에 등록한다. 이미 대기 중이던 종목은 원 등록 시각을 보존한다.</summary>
         private List<ViewItem> 검수분류_일봉(string 회차번호, bool 어제기준, List<ViewItem> mainPend, List<ViewItem> prePend, bool 자동런)
@@ -496,7 +496,7 @@ namespace HEALER
             return pass;
         }
 
-        /// <summary>[v11299 G2] 분봉 회차 결과행을 검수큐["MIN"]에 등록한다(자동 검수).
+        /// <summary>분봉 회차 결과행을 검수큐["MIN"]에 등록한다(자동 검수).
         /// 검수 게이트가 꺼져 있으면 "무검수"로 즉시 그리드에 반영한다. 이미 대기 중이던 종목은 원 등록 시각을 보존한다.</summary>
         private void 검수큐등록_분봉(string 회차번호, List<ViewItem> 대기목록)
         {
@@ -537,7 +537,7 @@ namespace HEALER
             검수카운트라벨갱신();
         }
 
-        /// <summary>[v11299 G2-e] 특정일자 회차 결과행을 수동 검수 대상으로 검수큐["TEST"]에 등록한다.</summary>
+        /// <summary>특정일자 회차 결과행을 수동 검수 대상으로 검수큐["TEST"]에 등록한다.</summary>
         private void 검수큐등록_특정일자(string 회차번호, DateTime 기준일, List<ViewItem> 대기목록, List<ViewItem> 예비류)
         {
             var 등록 = DateTime.Now;

@@ -260,7 +260,7 @@ namespace HEALER
             listViewTest.ResetBindings();
         }
 
-        // LLM-Team 2026-07-20: 완파동 합격 통합 알림 — 오늘그리드(listView) 합격 + 분봉/영역돌파(listViewMin) 합격 단일 매핑.
+        // 완파동 합격 통합 알림 — 오늘그리드(listView) 합격 + 분봉/영역돌파(listViewMin) 합격 단일 매핑.
         // 1h dedup — 체크박스 OFF여도 dedup 이력은 갱신. 분봉 사운드=수평유지 제외. 텔레그램=오늘그리드만(분봉·돌파 비전송).
         private void 검수합격알림(string 종류, ViewItem it)
         {
@@ -343,7 +343,7 @@ namespace HEALER
             var now = DateTime.Now;
             bool 분봉변경 = false;
             var 텔압축 = new List<ViewItem>();   // 오늘 회차 항목의 무검수 사후 표시 — 요약 1건
-            var 특정항목 = new List<ViewItem>();  // LLM-Team 2026-07-19: 특정일자 대기 전량 무검수 처리
+            var 특정항목 = new List<ViewItem>();  // 특정일자 대기 전량 무검수 처리
             foreach (var (그룹, 회차, 대) in 꺼낸것)
             {
                 var it = 대.Item;
