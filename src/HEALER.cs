@@ -477,9 +477,9 @@ namespace HEALER
                 FrmLSLogin frmLSLogin = new FrmLSLogin();
                 if (frmLSLogin.ShowDialog() == DialogResult.OK)
                 {
-                    FrmMain form0 = new FrmMain();
-                    HangWatchdog.Start(form0);   // ⭐ 메시지루프 멈춤(행) 감지
-                    Application.Run(form0);
+                    FrmMain frmMain = new FrmMain();
+                    HangWatchdog.Start(frmMain);   // ⭐ 메시지루프 멈춤(행) 감지
+                    Application.Run(frmMain);
                 }
                 // This is also logged when the login dialog is cancelled.
                 SafeLog($"[정상종료] {DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}");
@@ -534,11 +534,11 @@ namespace HEALER
                 _paintHealTimer = null;
                 try
                 {
-                    var F = BindingFlags.Instance | BindingFlags.NonPublic;
+                    var bindFlags = BindingFlags.Instance | BindingFlags.NonPublic;
                     // These are non-public Control methods found by name. If they are absent, the
                     // heal does nothing.
-                    var getM = typeof(System.Windows.Forms.Control).GetMethod("GetState", F); // get_/set_ 가 아닌 순수 메서드명
-                    var setM = typeof(System.Windows.Forms.Control).GetMethod("SetState", F);
+                    var getM = typeof(System.Windows.Forms.Control).GetMethod("GetState", bindFlags); // get_/set_ 가 아닌 순수 메서드명
+                    var setM = typeof(System.Windows.Forms.Control).GetMethod("SetState", bindFlags);
                     if (getM == null || setM == null) return;
                     int healed = 0;
                     foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms)
