@@ -712,7 +712,7 @@ namespace HEALER
                 for (int i = 0; i < nCount; i++)
                 {
                     string shcode = XAQ8436.GetFieldData("t8436OutBlock", "shcode", i);
-                    string finance = XAQ8436.GetFieldData("t8436OutBlock", "hname", i).Trim();
+                    string jmName = XAQ8436.GetFieldData("t8436OutBlock", "hname", i).Trim();
                     string gubun = XAQ8436.GetFieldData("t8436OutBlock", "gubun", i);
                     double.TryParse(XAQ8436.GetFieldData("t8436OutBlock", "recprice", i), out double price);
                     double.TryParse(XAQ8436.GetFieldData("t8436OutBlock", "uplmtprice", i), out double uplmtprice);
@@ -723,9 +723,9 @@ namespace HEALER
                     // ETF·스팩 제외
                     if (etfGubun == "0" && spacGubun == "N")
                     {
-                        GlobalCurrent.종목넣기(shcode, finance, gubun, price, uplmtprice, dnlmtprice);
+                        GlobalCurrent.종목넣기(shcode, jmName, gubun, price, uplmtprice, dnlmtprice);
                         // 신규 등록이 아니면 기존 종목의 기준가/상한가/하한가 갱신
-                        var refJm = GlobalValue.AddJm(shcode, finance, gubun, etfGubun, price, uplmtprice, dnlmtprice);
+                        var refJm = GlobalValue.AddJm(shcode, jmName, gubun, etfGubun, price, uplmtprice, dnlmtprice);
                         // AddJm returns null for a code already present. In that case the existing
                         // entry's base, upper-limit and lower-limit prices are refreshed instead.
                         if (refJm == null && GlobalValue.jmDic.TryGetValue(shcode, out var existJm))
