@@ -359,10 +359,10 @@ namespace HEALER
             }
         }
 
-        public static void 보유제거(string ccNo, string _종목코드)
+        public static void 보유제거(string accNo, string _종목코드)
         {
             // 현재계좌의 것인지 검사하고
-            if (ccNo == Boyoo.현재계좌번호)
+            if (accNo == Boyoo.현재계좌번호)
             {
                 lock (ObjBoyoo)
                 {
@@ -432,10 +432,10 @@ namespace HEALER
             MyLog.AddLogMM($"[계좌] JM 보유 장부 소거({사유}) — 현금 초기화 {n현금초기화}건·신용 슬라이스 제거 {n신용슬라이스}건");
         }
 
-        public static HAVE 보유찾기(string ccNo, string _종목코드)
+        public static HAVE 보유찾기(string accNo, string _종목코드)
         {
             // 현재계좌의 것인지 검사하고
-            if (ccNo == Boyoo.현재계좌번호)
+            if (accNo == Boyoo.현재계좌번호)
             {
                 lock (ObjBoyoo)
                 {
