@@ -90,7 +90,7 @@ namespace HEALER
                 {
                     // 장부확보 sweep 진행 중: 증거금율 미조회(0 이하 또는 100 이상) 종목만 큐에 넣는다
                     string[] unmeasured = null;
-                    int um = 0;
+                    int nUnmeasured = 0;
                     for (int i = 0; i < cnt; i++)
                     {
                         매매설정 m = snapshot[i];
@@ -102,11 +102,11 @@ namespace HEALER
                             // Allocated only on the first unmeasured code, so a tick with
                             // everything measured allocates nothing.
                             if (unmeasured == null) unmeasured = new string[cnt];
-                            unmeasured[um++] = m.jm.종목코드;
+                            unmeasured[nUnmeasured++] = m.jm.종목코드;
                         }
                     }
                     if (unmeasured == null) return;
-                    if (um != unmeasured.Length) Array.Resize(ref unmeasured, um);
+                    if (nUnmeasured != unmeasured.Length) Array.Resize(ref unmeasured, nUnmeasured);
                     yujinMarginBroker.EnqueueMarginCodes(unmeasured);
                     return;
                 }
@@ -360,7 +360,7 @@ namespace HEALER
         public static long 매도분배주문(JM _jm, long _수량, long _가격, string _호가유형코드, string _거래소, string _로직)
         {
             // 로그용 로직명 — 비어 있으면 "호가매도"
-            string __로직 = string.IsNullOrEmpty(_로직) ? "호가매도" : _로직;
+            string 로그로직명 = string.IsNullOrEmpty(_로직) ? "호가매도" : _로직;
             long 잔여 = _수량;
 
             foreach (HAVE 슬 in 매도슬라이스순서(_jm))
@@ -379,13 +379,13 @@ namespace HEALER
                     // 신용구분코드가 없으면 브로커별 기본값
                         신용구분 = string.IsNullOrEmpty(슬.신용구분코드) ? ((Broker.Current is YujinBroker) ? "030" : "02") : 슬.신용구분코드;
                         대출일 = 슬.대출일자;
-                    MyLog.AddLogMM($"[{__로직}] {_jm.종목코드} 상환매도 분배 {배분}주 (구분={신용구분} 대출일={대출일})");
+                    MyLog.AddLogMM($"[{로그로직명}] {_jm.종목코드} 상환매도 분배 {배분}주 (구분={신용구분} 대출일={대출일})");
                 }
                 MaemaeTime.주문전송해야함(_로직, _거래소, _jm, 신정취.신규주문, 배분, _가격, "1", _호가유형코드, "", 신용구분, 대출일);
             }
 
             // 분배하지 못한 잔여는 로그만 남긴다
-            if (잔여 > 0) MyLog.AddLogMM($"[{__로직}] {_jm.종목코드} 매도 분배 잔여 {잔여}주 — 슬라이스 매도가능 부족(판단 스냅샷과 차이)");
+            if (잔여 > 0) MyLog.AddLogMM($"[{로그로직명}] {_jm.종목코드} 매도 분배 잔여 {잔여}주 — 슬라이스 매도가능 부족(판단 스냅샷과 차이)");
 
             // Returns the quantity actually sent. Example: asking for 100 when the slices hold 60
             // returns 60 and logs 40 as left over.
