@@ -537,7 +537,7 @@ namespace HEALER
                 if (평균매수단가 > 0)
                 {
                     // Example: average 10,000, price 10,500 → 5.0 minus the fee rate.
-                    수익률 = ((double)(_price - 평균매수단가) * 100 / (double)평균매수단가) - GlobalSetting.수수료율;
+                    수익률 = ((double)(_price - 평균매수단가) * 100 / 평균매수단가) - GlobalSetting.수수료율;
                 }
             }
         }

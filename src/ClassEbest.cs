@@ -1078,7 +1078,7 @@ namespace HEALER
                 string shcodeStr = 멀티현재가리스트[0];
                 // Codes are packed as fixed six-character codes, so length / 6 gives the count.
                 // Example: a 300-character batch is 50 codes.
-                int nCount = (int)(shcodeStr.Length / 6); // 문자열 길이를 코드 길이(6)로 나누어 종목 수 계산
+                int nCount = shcodeStr.Length / 6; // 문자열 길이를 코드 길이(6)로 나누어 종목 수 계산
 
                 if (nCount > 0)
                 {
@@ -1178,7 +1178,7 @@ namespace HEALER
 
             // The query is bound to a specific client. After a relogin creates a new client, the
             // query is recreated, and its ReceiveData is hooked only on that new instance.
-            if (XAQ1411 == null || _xaq1411Client != (object)client)
+            if (XAQ1411 == null || _xaq1411Client != client)
             {
                 XAQ1411 = new RawQuery(client);
                 _xaq1411Client = client;
