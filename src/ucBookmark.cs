@@ -745,7 +745,6 @@ namespace HEALER
 
         private void gridViewChild_FocusedRowObjectChanged(object sender, DevExpress.XtraGrid.Views.Base.FocusedRowObjectChangedEventArgs e)
         {
-            int i = e.FocusedRowHandle;
         }
 
         private void ClassCurrent_CurrentJmcodeChanged(JM _jm)
