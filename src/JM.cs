@@ -15,7 +15,7 @@ namespace HEALER
         // ── 가격 필드 (KRX+NXT 통합 단일 피드) ──
         // 64-bit double 원자 read/write tear 방지 (ARM64/x86 모두 non-atomic 통과).
         private long _현재가Bits, _현재가KrxBits, _현재가NxtBits, _현재가UBits;
-        private long _등락률Bits, _시가Bits, _고가Bits, _저가Bits, _거래량Bits, _거래대금;
+        private long _등락률Bits, _시가Bits, _고가Bits, _저가Bits, _거래량Bits, _거래대금Bits;
 
         public double 현재가 { get => BitConverter.Int64BitsToDouble(Interlocked.Read(ref _현재가Bits));    set => Interlocked.Exchange(ref _현재가Bits,    BitConverter.DoubleToInt64Bits(value)); }
         public double 현재가Krx { get => BitConverter.Int64BitsToDouble(Interlocked.Read(ref _현재가KrxBits)); set => Interlocked.Exchange(ref _현재가KrxBits, BitConverter.DoubleToInt64Bits(value)); }
@@ -26,7 +26,7 @@ namespace HEALER
         public double 고가     { get => BitConverter.Int64BitsToDouble(Interlocked.Read(ref _고가Bits));      set => Interlocked.Exchange(ref _고가Bits,      BitConverter.DoubleToInt64Bits(value)); }
         public double 저가     { get => BitConverter.Int64BitsToDouble(Interlocked.Read(ref _저가Bits));      set => Interlocked.Exchange(ref _저가Bits,      BitConverter.DoubleToInt64Bits(value)); }
         public double 거래량   { get => BitConverter.Int64BitsToDouble(Interlocked.Read(ref _거래량Bits));    set => Interlocked.Exchange(ref _거래량Bits,    BitConverter.DoubleToInt64Bits(value)); }
-        public double 거래대금 { get => BitConverter.Int64BitsToDouble(Interlocked.Read(ref _거래대금));      set => Interlocked.Exchange(ref _거래대금,      BitConverter.DoubleToInt64Bits(value)); }
+        public double 거래대금 { get => BitConverter.Int64BitsToDouble(Interlocked.Read(ref _거래대금Bits));  set => Interlocked.Exchange(ref _거래대금Bits,  BitConverter.DoubleToInt64Bits(value)); }
         public double 상장주식수 { get; set; }
         public double 시가총액 { get; set; }
 
