@@ -61,7 +61,7 @@ namespace HEALER
         // 로그인 이벤트에 대리자 넣어주기
         public static event MyDelegateLogin EbestLogined;
         // 차트 데이터 수신 이벤트에 대리자 넣어주기
-        public static event MyDelegate8413 EbestChartReceive8410;
+        public static event MyDelegate8410 EbestChartReceive8410;
         public static event MyDelegate8412 EbestChartReceive8412;
 
         // 증권사 차트 결과(ChartItems)를 기존 이벤트로 전달
@@ -1666,7 +1666,7 @@ namespace HEALER
         public delegate void MyDelegate0425(bool _success, string _msg);
         public delegate void MyDelegate1857(DataTable _serchTable);
         public delegate void MyDelegate8412(ChartItems _chartItems);
-        public delegate void MyDelegate8413(ChartItems _chartItems);
+        public delegate void MyDelegate8410(ChartItems _chartItems);
         public delegate void MyDelegateCash(bool _success, string _msg);
         public delegate void MyDelegateJisu(string kospiJisu, string kospiDrate, string kosdaqJisu, string kosdaqDrate);
         public delegate void MyDelegateJisuMinute(bool isKospi, DateTime[] times, double[] opens, double[] highs, double[] lows, double[] closes);

@@ -334,7 +334,7 @@ namespace HEALER
             {
                 // 전역 이벤트 구독 해제
                 ClassEbest.EbestChartReceive8412 -= new ClassEbest.MyDelegate8412(ClassEbest_EbestChartReceive8412);
-                ClassEbest.EbestChartReceive8410 -= new ClassEbest.MyDelegate8413(ClassEbest_EbestChartReceive8410);
+                ClassEbest.EbestChartReceive8410 -= new ClassEbest.MyDelegate8410(ClassEbest_EbestChartReceive8410);
                 GlobalCurrent.CurrentJmcodeChanged -= new GlobalCurrent.MyDel_CurrentChanged(ClassCurrent_CurrentJmcodeChanged);
                 ClassEbest.EbestJisuUpdated -= OnJisuUpdated;
                 ClassEbest.EbestJisuMinuteUpdated -= OnJisuMinuteReceived;

@@ -347,7 +347,7 @@ public class ChartTests : IDisposable
     public void Quick_stock_switches_send_one_t8410_a_second_and_end_on_the_last_stock()
     {
         var got = new List<(string code, DateTime at)>();   // LS 의 답은 요청 바로 뒤에 온다
-        ClassEbest.MyDelegate8413 h = c => { lock (got) got.Add((c.Shcode, DateTime.Now)); };
+        ClassEbest.MyDelegate8410 h = c => { lock (got) got.Add((c.Shcode, DateTime.Now)); };
         ClassEbest.EbestChartReceive8410 += h;
         Pick("005930", "005930");
         fx.Ui(() => { foreach (string code in new[] { "000660", "035420", "005380" }) GlobalCurrent.종목선정(code); });
