@@ -74,14 +74,14 @@ namespace HEALER
         }
 
         // Broker.Current 이벤트 → 기존 이벤트 배선
-        private static Broker _brokerEventBridgeWired = null;
+        private static Broker _bridgedBroker = null;
         /// <summary>
         /// Skipped while no broker exists and made idempotent per broker, so handlers are never
         /// attached twice even across relogins; a new Broker.Current gets its own bridge.
         /// </summary>
         public static void WireBrokerEventBridge() {
             if (Broker.Current == null) return;
-            if (_brokerEventBridgeWired == Broker.Current) return;
+            if (_bridgedBroker == Broker.Current) return;
             Broker.Current.DailyChartReceived    += OnBrokerDailyChart;   // ← ClassEbest.EbestChartReceive8410
             Broker.Current.MinuteChartReceived   += OnBrokerMinuteChart;  // ← ClassEbest.EbestChartReceive8412
             Broker.Current.CashReceived          += OnBrokerCash;         // ← ClassEbest.ReceiveT22200Cash
@@ -91,7 +91,7 @@ namespace HEALER
             // The alarm handler listens to the same fill event directly, alongside the bridge to
             // EbestRealChegyul.
             Broker.Current.ChegyulReceived       += AlarmOperation.OnChegyul;
-            _brokerEventBridgeWired = Broker.Current;
+            _bridgedBroker = Broker.Current;
         }
 
         // 주문 경로 — MaemaeTime.eventSndOrd 구독, Broker.Current.SendOrder 로 중계
